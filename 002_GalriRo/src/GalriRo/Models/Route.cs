@@ -1,0 +1,10 @@
+namespace GalriRo.Models
+{
+    public class Route
+    {
+        public Route()
+        {
+
+        }
+    }
+}

@@ -1,0 +1,19 @@
+namespace Server
+{
+	internal enum JoinDecisionKind
+	{
+		Ignore,
+		Dispatcher,
+		AiHost,
+		Operator,
+		VersionRejected,
+		Refused
+	}
+}
+
+namespace Server.Multiplayer
+{
+	internal partial class Server
+	{
+	}
+}

@@ -1,0 +1,57 @@
+using System;
+using System.Windows.Forms;
+using OpenBveApi.Interface;
+using Server.Multiplayer;
+
+namespace Server
+{
+	static class Program
+	{
+		internal static Host CurrentHost;
+		internal static OpenBveApi.FileSystem.FileSystem FileSystem;
+		public static Server.Multiplayer.Server Server;
+		public static Logger Logger;
+
+		private static void Main(string[] args)
+		{
+			CurrentHost = new Host();
+			try
+			{
+				FileSystem = OpenBveApi.FileSystem.FileSystem.FromCommandLineArgs(args, CurrentHost);
+				FileSystem.CreateFileSystem();
+			}
+			catch (Exception ex)
+			{
+				MessageBox.Show(Translations.GetInterfaceString(OpenBveApi.Hosts.HostApplication.OpenBve, new[] { "errors", "filesystem_invalid" }) + Environment.NewLine + Environment.NewLine + ex.Message, Translations.GetInterfaceString(OpenBveApi.Hosts.HostApplication.OpenBve, new[] { "program", "title" }), MessageBoxButtons.OK, MessageBoxIcon.Error);
+				return;
+			}
+
+			Application.ThreadException += CrashHandler.UIThreadException;
+			Application.SetUnhandledExceptionMode(UnhandledExceptionMode.CatchException);
+			AppDomain.CurrentDomain.UnhandledException += CrashHandler.CurrentDomain_UnhandledException;
+			Logger = new Logger();
+			PlayerVerification.Initialize();
+			int port = global::Server.Multiplayer.Server.ResolveListenPort();
+			TrainBridge = new TrainBridgeService();
+			TrainBridge.Start(port);
+			try
+			{
+				Server = new Server.Multiplayer.Server();
+			}
+			catch (InvalidOperationException ex)
+			{
+				MessageBox.Show(ex.Message, "OBND Server", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+				return;
+			}
+			SiteContent.Initialize();
+			Server.LoadConfiguredRoute();
+			AiHost = new AiHostService();
+			AiHost.Start(port);
+			Server.Start();
+		}
+
+		public static TrainBridgeService TrainBridge;
+
+		public static AiHostService AiHost;
+	}
+}

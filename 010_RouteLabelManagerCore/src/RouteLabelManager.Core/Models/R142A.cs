@@ -1,0 +1,45 @@
+using GalriRo.Models;
+using RouteSystemManager.Models;
+using System.Collections.Generic;
+using System.Security.Cryptography;
+
+namespace RouteSystemManager
+{
+    public class R142A : RouteSystem
+    {
+        public R142A(TrainType name, DivisionType division, bool hasStripmaps)
+        {
+            Name = name;
+            Division = division;
+            HasStripmaps = hasStripmaps;
+        }
+
+        public override void AssemblePrograms(List<ProgramData> programs)
+        {
+            foreach (ProgramData data in programs) { }
+        }
+        
+        public override string GenerateAnimatedFile (Program program)
+        {
+            return "Animated file generated.";
+        }
+
+        public override void GetAnimatedTemplates (out string assemblyTemplate, out string animatedTemplate)
+        {
+            assemblyTemplate = "";
+            animatedTemplate = "";
+        }
+
+        public override void GetB3DTemplates (out string TODStations, out string TODStationsSP, out string LEDStations)
+        {
+            TODStations = "";
+            TODStationsSP = "";
+            LEDStations = "";
+        }
+
+        public override TrainType Name { get; set; }
+        public override DivisionType Division { get; set; }
+        public override bool HasStripmaps { get; set; }
+        public override ConsistType ActiveConsist { get; set; }
+    }
+}
