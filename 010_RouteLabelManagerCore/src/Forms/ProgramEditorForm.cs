@@ -151,7 +151,7 @@ namespace RouteSystemManager.Forms
             {
                 var preceding = currentProgram.Stations.Last();
 
-                Branch preceedingBranch = ADivision.Branches.BranchesList?.FirstOrDefault(b => b.Name == preceding.Branch?.Name);
+                Branch preceedingBranch = GalriRo.ADivision.Branches.BranchesList?.FirstOrDefault(b => b.Name == preceding.Branch?.Name);
 
                 if (preceedingBranch != null && preceedingBranch.Stations != null && preceedingBranch.Stations.Count > 0)
                 {
@@ -227,8 +227,8 @@ namespace RouteSystemManager.Forms
             // Create new copies so the editor can modify safely
             var editable = new StationData
             {
-                Branch = ADivision.Branches.BranchesList.FirstOrDefault(b => b.Name == existing.Branch?.Name),
-                Station = ADivision.Branches.BranchesList
+                Branch = GalriRo.ADivision.Branches.BranchesList.FirstOrDefault(b => b.Name == existing.Branch?.Name),
+                Station = GalriRo.ADivision.Branches.BranchesList
                             .FirstOrDefault(b => b.Name == existing.Branch?.Name)?
                             .Stations.FirstOrDefault(s => s.Name == existing.Station?.Name),
                 AnnouncementInfo = existing.AnnouncementInfo != null ? new AnnouncementData

@@ -82,17 +82,17 @@ namespace RouteSystemManager.Forms
                 {
                     switch (data.Line)
                     {
-                        case LineType._1:
-                        case LineType._2:
-                        case LineType._3:
+                        case LineType.One:
+                        case LineType.Two:
+                        case LineType.Three:
                             station.AnnouncementInfo.Announcer = "Dianne";
                             break;
-                        case LineType._4:
-                        case LineType._5:
-                        case LineType._6:
+                        case LineType.Four:
+                        case LineType.Five:
+                        case LineType.Six:
                             station.AnnouncementInfo.Announcer = "Jessica";
                             break;
-                        case LineType._7:
+                        case LineType.Seven:
                             station.AnnouncementInfo.Announcer = "Kathleen";
                             break;
                         case LineType.S:
@@ -105,7 +105,7 @@ namespace RouteSystemManager.Forms
                 // prefill service bound
                 if (string.IsNullOrEmpty(station.AnnouncementInfo.ServiceBounds))
                 {
-                    if (data.Direction == DirectionType.North)
+                    if (data.Direction == DirectionType.NB)
                     {
                         switch (station.Branch.Name)
                         {
@@ -128,7 +128,7 @@ namespace RouteSystemManager.Forms
                                 {
                                     if (data.Terminal == TerminalType._3_Av_138_St)
                                         station.AnnouncementInfo.ServiceBounds = @"3 Av-138 St";
-                                    else if (data.Terminal == TerminalType.Hunt_s_Point_Av)
+                                    else if (data.Terminal == TerminalType.Hunts_Point_Av)
                                         station.AnnouncementInfo.ServiceBounds = @"Hunts Pt Av Local";
                                     else if (data.Day == DayType.Weekend)
                                         station.AnnouncementInfo.ServiceBounds = @"Manhattan Local";
@@ -143,7 +143,7 @@ namespace RouteSystemManager.Forms
                             case "Jerome Av":
                                 if (data.Stations.Where(b => b.Branch.Name == "Jerome Av").ToList().Exists(s => s.Station.ServiceType == ServiceType.Express))
                                 {
-                                    if (data.Terminal == TerminalType._149_St)
+                                    if (data.Terminal == TerminalType._149_St_Concourse)
                                         station.AnnouncementInfo.ServiceBounds = "149 St";
                                     else
                                         station.AnnouncementInfo.ServiceBounds = @"Manhattan";
@@ -167,7 +167,7 @@ namespace RouteSystemManager.Forms
                                 {
                                     if (data.Terminal == TerminalType.Bowling_Green)
                                         station.AnnouncementInfo.ServiceBounds = @"Bowling Green Local";
-                                    else if (data.Terminal == TerminalType.Grand_Central)
+                                    else if (data.Terminal == TerminalType.Grand_Central_42_St)
                                         station.AnnouncementInfo.ServiceBounds = @"Grand Central Local";
                                     else if (data.Terminal == TerminalType.Brooklyn_Bridge)
                                         station.AnnouncementInfo.ServiceBounds = @"Brooklyn Bridge Local";
@@ -178,7 +178,7 @@ namespace RouteSystemManager.Forms
                                 {
                                     if (data.Terminal == TerminalType.Bowling_Green)
                                         station.AnnouncementInfo.ServiceBounds = @"Bowling Green Express";
-                                    else if (data.Terminal == TerminalType.Grand_Central)
+                                    else if (data.Terminal == TerminalType.Grand_Central_42_St)
                                         station.AnnouncementInfo.ServiceBounds = @"Grand Central Express";
                                     else if (data.Terminal == TerminalType.Brooklyn_Bridge)
                                         station.AnnouncementInfo.ServiceBounds = @"Brooklyn Bridge Express";
@@ -193,33 +193,33 @@ namespace RouteSystemManager.Forms
                                     station.AnnouncementInfo.ServiceBounds = @"Brooklyn";
                                 break;
                             case "7 Av":
-                                if (data.Line == LineType._1)
+                                if (data.Line == LineType.One)
                                 {
                                     station.AnnouncementInfo.ServiceBounds = "South Ferry";
                                     continue;
                                 }
                                 if (data.Stations.Where(b => b.Branch.Name == "7 Av").ToList().Exists(s => s.Station.ServiceType == ServiceType.Express))
                                 {
-                                    if (data.Terminal == TerminalType.South_Ferry_7_Av_local)
+                                    if (data.Terminal == TerminalType.South_Ferry)
                                         station.AnnouncementInfo.ServiceBounds = "South Ferry Local";
-                                    else if (data.Terminal == TerminalType.South_Ferry_Rector_St)
+                                    else if (data.Terminal == TerminalType.Rector_St)
                                         station.AnnouncementInfo.ServiceBounds = "Rector St Local";
                                     else if (data.Terminal == TerminalType.South_Ferry_Wall_St)
                                         station.AnnouncementInfo.ServiceBounds = "Chambers St Local";
-                                    else if (data.Terminal == TerminalType.South_Ferry_Time_Sq)
+                                    else if (data.Terminal == TerminalType.Times_Sq_42_St)
                                         station.AnnouncementInfo.ServiceBounds = @"Times Sq Local";
                                     else
                                         station.AnnouncementInfo.ServiceBounds = @"Brooklyn Local";
                                 }
                                 else
                                 {
-                                    if (data.Terminal == TerminalType.South_Ferry_7_Av_local)
+                                    if (data.Terminal == TerminalType.South_Ferry)
                                         station.AnnouncementInfo.ServiceBounds = "South Ferry Express";
-                                    else if (data.Terminal == TerminalType.South_Ferry_Rector_St)
+                                    else if (data.Terminal == TerminalType.Rector_St)
                                         station.AnnouncementInfo.ServiceBounds = "Rector St Express";
                                     else if (data.Terminal == TerminalType.South_Ferry_Wall_St)
                                         station.AnnouncementInfo.ServiceBounds = "Chambers St Express";
-                                    else if (data.Terminal == TerminalType.South_Ferry_Time_Sq)
+                                    else if (data.Terminal == TerminalType.Times_Sq_42_St)
                                         station.AnnouncementInfo.ServiceBounds = @"Times Sq Express";
                                     else
                                         station.AnnouncementInfo.ServiceBounds = @"Brooklyn Express";
@@ -228,7 +228,7 @@ namespace RouteSystemManager.Forms
                             case "Eastern Pkwy":
                                 if (data.Stations.Where(b => b.Branch.Name == "Eastern Pkwy").ToList().Exists(s => s.Station.ServiceType == ServiceType.Express))
                                 {
-                                    if (data.Terminal == TerminalType.Utica_Av_via_Fulton)
+                                    if (data.Terminal == TerminalType.Crown_Hts_Utica_Av)
                                         station.AnnouncementInfo.ServiceBounds = @"Utica Av";
                                     else if (data.Terminal == TerminalType.New_Lots_Av)
                                         station.AnnouncementInfo.ServiceBounds = @"New Lots Av Local";
@@ -237,7 +237,7 @@ namespace RouteSystemManager.Forms
                                 }
                                 else
                                 {
-                                    if (data.Terminal == TerminalType.Utica_Av_via_Fulton)
+                                    if (data.Terminal == TerminalType.Crown_Hts_Utica_Av)
                                         station.AnnouncementInfo.ServiceBounds = @"Utica Av Express";
                                     else if (data.Terminal == TerminalType.New_Lots_Av)
                                         station.AnnouncementInfo.ServiceBounds = @"New Lots Av Express";
@@ -246,7 +246,7 @@ namespace RouteSystemManager.Forms
                                 }
                                 break;
                             case "Nostrand Av":
-                                if (data.Stations.Where(b => b.Branch.Name == "Eastern Pkwy").ToList().Exists(s => s.Station.ServiceType == ServiceType.Express) && data.Line == LineType._5)
+                                if (data.Stations.Where(b => b.Branch.Name == "Eastern Pkwy").ToList().Exists(s => s.Station.ServiceType == ServiceType.Express) && data.Line == LineType.Five)
                                     station.AnnouncementInfo.ServiceBounds = @"Flatbush Av Local";
                                 else
                                     station.AnnouncementInfo.ServiceBounds = @"Flatbush Av";
@@ -255,7 +255,7 @@ namespace RouteSystemManager.Forms
                                 break;
                         }
                     }
-                    else if (data.Direction == DirectionType.South)
+                    else if (data.Direction == DirectionType.SB)
                     {
                         switch (station.Branch.Name)
                         {
@@ -274,7 +274,7 @@ namespace RouteSystemManager.Forms
                                             station.AnnouncementInfo.ServiceBounds = @"Wakefield Local";
                                         else if (data.Terminal == TerminalType.Nereid_Av)
                                             station.AnnouncementInfo.ServiceBounds = @"Nereid Av Local";
-                                        else if (data.Terminal == TerminalType.Eastchester_Dyre_Av)
+                                        else if (data.Terminal == TerminalType.Eastchester_Dyre)
                                             station.AnnouncementInfo.ServiceBounds = @"Eastchester Local";
                                         else if (data.Terminal == TerminalType.E_180_St)
                                             station.AnnouncementInfo.ServiceBounds = @"E 180 St Local";
@@ -285,7 +285,7 @@ namespace RouteSystemManager.Forms
                                             station.AnnouncementInfo.ServiceBounds = @"Wakefield";
                                         else if (data.Terminal == TerminalType.Nereid_Av)
                                             station.AnnouncementInfo.ServiceBounds = @"Nereid Av";
-                                        else if (data.Terminal == TerminalType.Eastchester_Dyre_Av)
+                                        else if (data.Terminal == TerminalType.Eastchester_Dyre)
                                             station.AnnouncementInfo.ServiceBounds = @"Eastchester";
                                         else if (data.Terminal == TerminalType.E_180_St)
                                             station.AnnouncementInfo.ServiceBounds = @"E 180 St";
@@ -297,7 +297,7 @@ namespace RouteSystemManager.Forms
                                         station.AnnouncementInfo.ServiceBounds = @"Wakefield Express";
                                     else if (data.Terminal == TerminalType.Nereid_Av)
                                         station.AnnouncementInfo.ServiceBounds = @"Nereid Av Express";
-                                    else if (data.Terminal == TerminalType.Eastchester_Dyre_Av)
+                                    else if (data.Terminal == TerminalType.Eastchester_Dyre)
                                         station.AnnouncementInfo.ServiceBounds = @"Eastchester Express";
                                     else if (data.Terminal == TerminalType.E_180_St)
                                         station.AnnouncementInfo.ServiceBounds = @"E 180 St Express";
@@ -308,7 +308,7 @@ namespace RouteSystemManager.Forms
                                 {
                                     if (data.Terminal == TerminalType.Pelham_Bay_Park)
                                         station.AnnouncementInfo.ServiceBounds = @"Pelham Local";
-                                    else if (data.Terminal == TerminalType.Hunt_s_Point_Av)
+                                    else if (data.Terminal == TerminalType.Hunts_Point_Av)
                                         station.AnnouncementInfo.ServiceBounds = @"Hunts Pt Av Local";
                                     else if (data.Terminal == TerminalType.Parkchester)
                                         station.AnnouncementInfo.ServiceBounds = @"Parkchester Local";
@@ -317,7 +317,7 @@ namespace RouteSystemManager.Forms
                                 {
                                     if (data.Terminal == TerminalType.Pelham_Bay_Park)
                                         station.AnnouncementInfo.ServiceBounds = @"Pelham Express";
-                                    else if (data.Terminal == TerminalType.Hunt_s_Point_Av)
+                                    else if (data.Terminal == TerminalType.Hunts_Point_Av)
                                         station.AnnouncementInfo.ServiceBounds = @"Hunts Pt Av Local";
                                     else if (data.Terminal == TerminalType.Parkchester)
                                         station.AnnouncementInfo.ServiceBounds = @"Parkchester Express";
@@ -326,7 +326,7 @@ namespace RouteSystemManager.Forms
                             case "Jerome Av":
                                 if (data.Stations.Where(b => b.Branch.Name == "Jerome Av").ToList().Exists(s => s.Station.ServiceType == ServiceType.Express))
                                 {
-                                    if (data.Terminal == TerminalType._149_St)
+                                    if (data.Terminal == TerminalType._149_St_Concourse)
                                         station.AnnouncementInfo.ServiceBounds = "149 St";
                                     else if (data.Terminal == TerminalType.Bedford_Park_Blvd_Grand_Concourse)
                                         station.AnnouncementInfo.ServiceBounds = "Bedford Pk Blvd";
@@ -337,7 +337,7 @@ namespace RouteSystemManager.Forms
                                 }
                                 else
                                 {
-                                    if (data.Terminal == TerminalType._149_St)
+                                    if (data.Terminal == TerminalType._149_St_Concourse)
                                         station.AnnouncementInfo.ServiceBounds = "149 St";
                                     else if (data.Terminal == TerminalType._205_St)
                                         station.AnnouncementInfo.ServiceBounds = @"Burnside Av Express";
@@ -395,13 +395,13 @@ namespace RouteSystemManager.Forms
                                         station.AnnouncementInfo.ServiceBounds = @"Harlem-148 St Local";
                                     else if (data.Terminal == TerminalType._145_St_ex_Lenox)
                                         station.AnnouncementInfo.ServiceBounds = @"135 St Express";
-                                    else if (data.Terminal == TerminalType.ex_Broadway && data.Line == LineType._1)
+                                    else if (data.Terminal == TerminalType.ex_Broadway && data.Line == LineType.One)
                                         station.AnnouncementInfo.ServiceBounds = @"137 St";
-                                    else if (data.Terminal == TerminalType.ex_Broadway && data.Line == LineType._2)
+                                    else if (data.Terminal == TerminalType.ex_Broadway && data.Line == LineType.Two)
                                         station.AnnouncementInfo.ServiceBounds = @"137 St Local via 1";
-                                    else if (data.Terminal == TerminalType._96_St_ex_Broadway)
+                                    else if (data.Terminal == TerminalType._96_St_7Av)
                                         station.AnnouncementInfo.ServiceBounds = @"96 St Local";
-                                    else if (data.Line == LineType._1)
+                                    else if (data.Line == LineType.One)
                                         station.AnnouncementInfo.ServiceBounds = @"Bronx";
                                     else station.AnnouncementInfo.ServiceBounds = @"Bronx Local";
                                 }
@@ -411,13 +411,13 @@ namespace RouteSystemManager.Forms
                                         station.AnnouncementInfo.ServiceBounds = @"Harlem-148 St Express";
                                     else if (data.Terminal == TerminalType._145_St_ex_Lenox)
                                         station.AnnouncementInfo.ServiceBounds = @"135 St Express";
-                                    else if (data.Terminal == TerminalType.ex_Broadway && data.Line == LineType._1)
+                                    else if (data.Terminal == TerminalType.ex_Broadway && data.Line == LineType.One)
                                         station.AnnouncementInfo.ServiceBounds = @"137 St";
-                                    else if (data.Terminal == TerminalType.ex_Broadway && data.Line == LineType._2)
+                                    else if (data.Terminal == TerminalType.ex_Broadway && data.Line == LineType.Two)
                                         station.AnnouncementInfo.ServiceBounds = @"137 St Express via 1";
-                                    else if (data.Terminal == TerminalType._96_St_ex_Broadway)
+                                    else if (data.Terminal == TerminalType._96_St_7Av)
                                         station.AnnouncementInfo.ServiceBounds = @"96 St Express";
-                                    else if (data.Line == LineType._1)
+                                    else if (data.Line == LineType.One)
                                         station.AnnouncementInfo.ServiceBounds = @"Bronx";
                                     else station.AnnouncementInfo.ServiceBounds = @"Bronx Express";
                                 }
@@ -441,7 +441,7 @@ namespace RouteSystemManager.Forms
                                 }
                                 break;
                             case "Nostrand Av":
-                                if (data.Stations.Where(b => b.Branch.Name == "Eastern Pkwy").ToList().Exists(s => s.Station.ServiceType == ServiceType.Express) && data.Line == LineType._5)
+                                if (data.Stations.Where(b => b.Branch.Name == "Eastern Pkwy").ToList().Exists(s => s.Station.ServiceType == ServiceType.Express) && data.Line == LineType.Five)
                                     station.AnnouncementInfo.ServiceBounds = @"Manhattan Local";
                                 else station.AnnouncementInfo.ServiceBounds = @"Manhattan";
                                 break;
@@ -751,10 +751,10 @@ namespace RouteSystemManager.Forms
                 DirectionType invertedDirection;
                 if (Enum.IsDefined(type, selectedProgram.Direction))
                 {
-                    if (selectedProgram.Direction == DirectionType.North)
-                        invertedDirection = DirectionType.South;
-                    else if (selectedProgram.Direction == DirectionType.South)
-                        invertedDirection = DirectionType.North;
+                    if (selectedProgram.Direction == DirectionType.NB)
+                        invertedDirection = DirectionType.SB;
+                    else if (selectedProgram.Direction == DirectionType.SB)
+                        invertedDirection = DirectionType.NB;
                     else
                     {
                         MessageBox.Show("Unsupported direction value.", "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);

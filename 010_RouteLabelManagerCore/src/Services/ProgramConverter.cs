@@ -24,7 +24,7 @@ namespace RouteSystemManager.Services
                 // Map each group to a fresh Branch from your global list
                 .Select(g =>
                 {
-                    var localBranch = ADivision.Branches.BranchesList
+                    var localBranch = GalriRo.ADivision.Branches.BranchesList
                         .FirstOrDefault(b => b.Name == g.Key.Name);
 
                     if (localBranch == null)
@@ -93,19 +93,19 @@ namespace RouteSystemManager.Services
                 {
                     program.Stations.Add(new StationData
                     {
-                        Station = ADivision.Branches.BranchesList
+                        Station = GalriRo.ADivision.Branches.BranchesList
                             .Find(b => b.Name.Contains(s.BranchName))
                             .Stations
                             .Find(sd => sd.Name.Contains(s.StationName)),
-                        Branch = ADivision.Branches.BranchesList
+                        Branch = GalriRo.ADivision.Branches.BranchesList
                             .Find(b => b.Name.Contains(s.BranchName))
                     });
                 } catch
                 {
                     program.Stations.Add(new StationData
                     {
-                        Station = ADivision.Branches.BranchesList.LastOrDefault().Stations.FirstOrDefault(),
-                        Branch = ADivision.Branches.BranchesList.LastOrDefault()
+                        Station = GalriRo.ADivision.Branches.BranchesList.LastOrDefault().Stations.FirstOrDefault(),
+                        Branch = GalriRo.ADivision.Branches.BranchesList.LastOrDefault()
                     });
                 }
             }

@@ -50,7 +50,7 @@ namespace RouteSystemManager.Services
             }
             string templateExtLEDb;
             string templateLEDb;
-            RouteSystemService.CurrentSystem.GetB3DTemplatesB(out templateExtLEDb, out templateLEDb);
+            RouteSystemService.CurrentSystem.GetB3DTemplatesB(out templateLEDb, out templateExtLEDb);
 
             if (program == null || program.Stations == null || !program.Stations.Any())
             {
@@ -73,11 +73,11 @@ namespace RouteSystemManager.Services
             foreach (var branch in program.Branches)
             {
                 // 2) Validate the branch and stations
-                if (!ADivision.Branches.BranchesList.Exists(b => b.Name == branch.Name))
+                if (!GalriRo.ADivision.Branches.BranchesList.Exists(b => b.Name == branch.Name))
                 {
                     throw new InvalidOperationException($"Branch '{branch}' is not a valid branch.");
                 }
-                var foundBranch = ADivision.Branches.BranchesList
+                var foundBranch = GalriRo.ADivision.Branches.BranchesList
                     .First(b => b.Name == branch.Name);
 
                 // 3) Create the folder structure for this branch
@@ -96,7 +96,7 @@ namespace RouteSystemManager.Services
                 // 4) Create each station’s file, using template placeholders
                 foreach (var station in foundBranch.Stations)
                 {
-                    if (!ADivision.Branches.BranchesList
+                    if (!GalriRo.ADivision.Branches.BranchesList
                          .Where(b => b.Stations.Exists(s => s.Name == station.Name))
                          .Any())
                     {
@@ -126,6 +126,7 @@ namespace RouteSystemManager.Services
                         string SPUpperBounds, SPLowerBounds;
                         switch (RouteSystemService.CurrentSystem.Name)
                         {
+                            case TrainType.R142:
                             case TrainType.R46:
                             case TrainType.R160:
                             case TrainType.R188:
@@ -158,6 +159,7 @@ namespace RouteSystemManager.Services
                         string LEDUpperBounds, LEDLowerBounds;
                         switch (RouteSystemService.CurrentSystem.Name)
                         {
+                            case TrainType.R142:
                             case TrainType.R46:
                             case TrainType.R160:
                             case TrainType.R188:
@@ -189,6 +191,7 @@ namespace RouteSystemManager.Services
                         string ExtLEDUpperBounds, ExtLEDLowerBounds;
                         switch (RouteSystemService.CurrentSystem.Name)
                         {
+                            case TrainType.R142:
                             case TrainType.R46:
                             case TrainType.R160:
                             case TrainType.R188:

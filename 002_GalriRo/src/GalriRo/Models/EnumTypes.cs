@@ -114,6 +114,60 @@ namespace GalriRo.Models
 
         [Description("Pitkin")]
         Pitkin,
+
+        [Description("Mid Consist")]
+        MidConsist,
+
+        [Description("Canarsie")]
+        Canarsie,
+
+        [Description("R142 LI1")]
+        R142_LI1,
+
+        [Description("R142 LI2")]
+        R142_LI2,
+
+        [Description("R32 5-Car")]
+        R32_5,
+
+        [Description("R40 10-Car")]
+        R40_10,
+
+        [Description("R42 10-Car")]
+        R42_10,
+
+        [Description("R44 8-Car")]
+        R44_8,
+
+        [Description("R62A 8-Car")]
+        R62A_8,
+
+        [Description("R68 10-Car")]
+        R68_10,
+
+        [Description("R68A 8-Car")]
+        R68A_8,
+
+        [Description("R188")]
+        R188,
+
+        [Description("Peak")]
+        Peak,
+
+        [Description("Off Peak")]
+        OffPeak,
+
+        [Description("Overnight Peak")]
+        Overnight_Peak,
+
+        [Description("B")]
+        B,
+
+        [Description("Local")]
+        local,
+
+        [Description("Express")]
+        express,
     }
 
     public enum CyclesType
@@ -452,6 +506,24 @@ namespace GalriRo.Models
 
         [Description("Z")]
         Z,
+
+        [Description("4 Av")]
+        Fourth_Avenue,
+
+        [Description("6 Express")]
+        Lexington_6_Express,
+
+        [Description("Concourse")]
+        Concourse,
+
+        [Description("West End Peak")]
+        West_End_Peak,
+
+        [Description("Nassau")]
+        Nassau,
+
+        [Description("Williamsburg Bridge")]
+        Williamsburg_Bridge,
     }
 
     public enum ServiceType
@@ -459,6 +531,7 @@ namespace GalriRo.Models
         Local,
         Express,
         NonRevenue,
+        InRevenueService,
     }
 
     public enum TerminalType
@@ -591,6 +664,30 @@ namespace GalriRo.Models
 
         [Description("Wakefield-241 St")]
         Wakefield_241_St,
+
+        [Description("137 St (ex Broadway)")]
+        ex_Broadway,
+
+        [Description("145 St (ex Lenox)")]
+        _145_St_ex_Lenox,
+
+        [Description("Amsterdam Av (ex Lenox)")]
+        Amsterdam_Av_ex_Lenox,
+
+        [Description("25 St (Bway)")]
+        _25_St_Bway,
+
+        [Description("205 St")]
+        _205_St,
+
+        [Description("South Ferry (Wall St)")]
+        South_Ferry_Wall_St,
+
+        [Description("Crown Hts-New Lots")]
+        Crown_Hts_New_Lots,
+
+        [Description("Bedford Park Blvd-Grand Concourse")]
+        Bedford_Park_Blvd_Grand_Concourse,
     }
 
     public enum TrainType
@@ -621,5 +718,32 @@ namespace GalriRo.Models
 
         [Description("R211")]
         R211,
+
+        [Description("R32")]
+        R32,
+
+        [Description("R32 Only")]
+        R32only,
+
+        [Description("R40")]
+        R40,
+
+        [Description("R42")]
+        R42,
+
+        [Description("R44")]
+        R44,
+
+        [Description("R46")]
+        R46,
+
+        [Description("R62A")]
+        R62A,
+
+        [Description("R68")]
+        R68,
+
+        [Description("R68A")]
+        R68A,
     }
 }

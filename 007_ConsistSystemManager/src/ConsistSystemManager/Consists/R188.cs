@@ -32,9 +32,9 @@ namespace ConsistSystemManager
             var fleets = new List<Fleet>();
             int num = -1;
             
-            for (int i = 7211; i == 7590; i++)
+            for (int i = 7211; i <= 7590; i++)
             {
-                int vr = i - 6;
+                int vr = (i - 7211) % 10;
 
                 switch (vr)
                 {

@@ -69,12 +69,12 @@ namespace ConsistSystemManager.Forms
             EnumDisplayHelper.BindEnumToComboBox(
                 enumType: typeof(ConsistType),
                 comboBox: comboConsist,
-                startIndex: system.Division == DivisionType.ADIV ? 0 : 6,
-                endIndex: system.Division == DivisionType.ADIV ? 5 : 9
+                startValue: system.Division == DivisionType.A ? 0 : 6,
+                endValue: system.Division == DivisionType.A ? 5 : 9
             );
 
             // If editing an existing ConsistsSet, select the corresponding values
-            if (CurrentSet != null)
+            if (CurrentSet?.FrontSet != null)
             {
                 comboFrontSet.SelectedItem = ((List<Fleet>)comboFrontSet.DataSource).FirstOrDefault(f => f.Cars.Exists(c => c.Number == CurrentSet.FrontSet.Cars[0].Number));
                 comboBackSet.SelectedItem = ((List<Fleet>)comboBackSet.DataSource).FirstOrDefault(f => f.Cars.Exists(c => c.Number == CurrentSet.BackSet.Cars[0].Number));

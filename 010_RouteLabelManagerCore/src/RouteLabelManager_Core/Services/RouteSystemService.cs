@@ -35,6 +35,7 @@ namespace RouteSystemManager.Services
                     CurrentSystem.ActiveConsist = ConsistType.R44_8;
 
                     break;
+                case TrainType.R142:
                 case TrainType.R46:
                     CurrentSystem.ActiveConsist = consist;
 

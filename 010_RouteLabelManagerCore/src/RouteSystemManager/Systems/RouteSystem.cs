@@ -47,7 +47,7 @@ namespace RouteSystemManager
             if (!this.HasStripmaps)
                 return false; // No stripmaps needed for this system
 
-            if (this.Division == DivisionType.IRT)
+            if (this.Division == DivisionType.A)
             {
                 switch (this.Name)
                 {
@@ -61,13 +61,13 @@ namespace RouteSystemManager
                                (program.Consist == ConsistType.OffPeak && (program.Line == LineType.Fourth_Avenue || program.Line == LineType.Concourse));
 
                     case TrainType.R142:
-                        return program.Consist == ConsistType.R188 && program.Line == LineType.Flushing_7;
+                        return program.Consist == ConsistType.R188 && program.Line == LineType.Seven;
 
                     default:
                         return false;
                 }
             }
-            else if (this.Division == DivisionType.BMT)
+            else if (this.Division == DivisionType.B)
             {
                 switch (this.Name)
                 {
@@ -75,7 +75,7 @@ namespace RouteSystemManager
                         return program.Consist == ConsistType.Overnight_Peak && program.Line == LineType.West_End_Peak;
 
                     case TrainType.R160:
-                        return program.Consist == ConsistType.B && (program.Line == LineType.Nassau || program.Line == LineType.Canarsie || program.Line == LineType.Williamsburg_Bridge);
+                        return program.Consist == ConsistType.B && (program.Line == LineType.Nassau || program.Line == LineType.L || program.Line == LineType.Williamsburg_Bridge);
 
                     default:
                         return false;

@@ -81,7 +81,7 @@ public partial class ScenarioGrammarParser : Parser {
 		_interp = new ParserATNSimulator(this, _ATN);
 	}
 
-	public static readonly string _serializedATN = "";
+	public static readonly string _serializedATN = _grammarATN;
 	public static readonly ATN _ATN =
 		new ATNDeserializer().Deserialize(_serializedATN.ToCharArray());
 }
