@@ -195,7 +195,7 @@ namespace OpenBve.Multiplayer
 			double previousPosition = this.motion.LatestPosition;
 			RemoteTrainMotion.Taken taken = this.motion.Take(sampleSeconds, localNow, sample.Position, sample.Speed,
 					sample.TimeFactorActive, sample.TimeElapsed);
-			if (taken == RemoteTrainMotion.Taken.Stale)
+			if (taken == RemoteTrainMotion.Taken.Old)
 			{
 				return;
 			}
@@ -281,7 +281,7 @@ namespace OpenBve.Multiplayer
 					MultiplayerMotionTrace.Event(this.Id, "path", newPath + " for rails " + sample.FrontRail + "/" + sample.RearRail + " from " + this.Train.FrontRail + "/" + this.Train.RearRail);
 					Program.FileSystem.AppendToLogFile("multiplayer: remote train " + this.Id + " goes across by " + newPath + ", as its report on Tracks " + sample.FrontRail + "/" + sample.RearRail + " says, from Tracks " + this.Train.FrontRail + "/" + this.Train.RearRail + " here.", true);
 					break;
-				case RemoteRailChange.Decision.Clear:
+				case RemoteRailChange.Decision.ClearPath:
 					this.Train.MultiplayerRailPath = null;
 					break;
 				case RemoteRailChange.Decision.Place:

@@ -31,7 +31,7 @@ namespace Server.Multiplayer
 
             LogCritical(
                 $"[ConsistOp] #{serial} AUTHORIZED by {by} at {Clock(now)}: {ConsistOperationRules.Describe(operation, ConsistName(operation.TrainId))}. " +
-                $"{operation.Requests.Count(r => r.State == ConsistRequestState.Waiting)} request(s) still to be granted, each before the move that needs it.");
+                $"{operation.Requests.Count(r => r.State == ConsistRequestState.Requested)} request(s) still to be granted, each before the move that needs it.");
 
             AnnounceConsistOperations();
             TickConsistOperations(now);
@@ -233,7 +233,7 @@ namespace Server.Multiplayer
 
             // Every leg of the new plan ends its journey with a stop.
             foreach (ConsistLegData leg in (plan.Steps ?? new List<ConsistStepData>()).Where(s => s?.Legs != null).SelectMany(s => s.Legs).Where(l => l?.Route?.Journey != null))
-                leg.Route.Journey.End = AiJourneyEnd.Stop;
+                leg.Route.Journey.End = AiJourneyEnd.HoldForDispatcher;
 
             lock (operationGate) operation = ConsistOperations.Reroute(serial, by, OperationUnderWay(old), plan, now, out error);
 
@@ -281,7 +281,7 @@ namespace Server.Multiplayer
             }
 
             ConsistRequestData request = operation.Request(requestId);
-            string route = request.Kind == ConsistRequestKind.Route
+            string route = request.Kind == ConsistRequestKind.RightOfWay
                 ? "TRACK 0 PROTECTION"
                 : request.Kind == ConsistRequestKind.SignalBypass
                     ? "SIGNAL BYPASS"
@@ -289,7 +289,7 @@ namespace Server.Multiplayer
 
             LogCritical(
                 $"[ConsistOp] #{serial} {route} {(grant ? (rightOfWay ? "AUTHORIZED" : "GRANTED") : "DENIED")} by {by} at {Clock(now)}: {ConsistOperationRules.RequestWords(request)}" +
-                (grant && request.Kind == ConsistRequestKind.Route ? " -- " + ConsistOperationRules.ModeText(request.Mode) : string.Empty) +
+                (grant && request.Kind == ConsistRequestKind.RightOfWay ? " -- " + ConsistOperationRules.ModeText(request.Mode) : string.Empty) +
                 "." +
                 (grant ? " Verified again at the moment of the move." : " The train holds short of the move until it is granted, rerouted or cancelled."));
 
@@ -343,9 +343,9 @@ namespace Server.Multiplayer
             }
 
             // Waiting on a person: nothing moves until they answer.
-            if (op.Status == ConsistOperationStatus.AwaitingGrant && step.StartedUnixMs <= 0) return;
+            if (op.Status == ConsistOperationStatus.Waiting && step.StartedUnixMs <= 0) return;
 
-            if (step.Status == ConsistStepStatus.Completed || step.Status == ConsistStepStatus.Held || step.Status == ConsistStepStatus.Failed) return;
+            if (step.Status == ConsistStepStatus.Done || step.Status == ConsistStepStatus.Held || step.Status == ConsistStepStatus.Failed) return;
 
             // A step's start is stamped the first time it is driven.
             if (step.StartedUnixMs <= 0)
@@ -381,8 +381,8 @@ namespace Server.Multiplayer
                 want.Serial = 0;
                 want.TrainId = op.TrainId;
                 want.By = ActorOf(op);
-                want.LocationKind = UncoupleLocationKind.Explicit;
-                want.Execute = UncoupleExecute.Automatic;
+                want.LocationKind = UncoupleLocationKind.TrackPosition;
+                want.Execute = UncoupleExecute.Now;
                 want.ConsistSequence = report != null ? report.ConsistSequence : want.ConsistSequence;
 
                 if (s.CutAfterCars > 0)
@@ -400,8 +400,8 @@ namespace Server.Multiplayer
                     want.Label = string.Empty;
                 }
 
-                if (want.RemainingControl == UncoupleControl.Unset || want.RemainingControl == UncoupleControl.Unassigned)
-                    want.RemainingControl = UncoupleControl.AI;
+                if (want.RemainingControl == UncoupleControl.Keep || want.RemainingControl == UncoupleControl.Keep)
+                    want.RemainingControl = UncoupleControl.Ai;
 
                 string refused = BeginUncouple(want, out UncoupleInstructionData taken);
                 if (refused != null)
@@ -434,7 +434,7 @@ namespace Server.Multiplayer
                 return;
             }
 
-            if (our.Status == UncoupleStatus.TimedOut || our.Status == UncoupleStatus.Aborted)
+            if (our.Status == UncoupleStatus.Failed || our.Status == UncoupleStatus.Cancelled)
             {
                 FailOperation(op.Serial, "Uncouple Train #" + our.Serial + " is " + UncoupleRules.StatusText(our.Status) + ": " + our.Reason, false);
                 return;
@@ -477,7 +477,7 @@ namespace Server.Multiplayer
                     TargetId = target,
                     ApproachMph = s.ApproachMph,
                     CouplingMph = s.CouplingMph,
-                    PostControl = remoteTarget ? RecouplePostControl.Player : RecouplePostControl.AI
+                    PostControl = remoteTarget ? RecouplePostControl.Player : RecouplePostControl.Ai
                 };
 
                 string refused = AssignRecouple(op.TrainId, want, ActorOf(op));
@@ -507,7 +507,7 @@ namespace Server.Multiplayer
 
             switch (our.Status)
             {
-                case RecoupleStatus.AwaitingRequest:
+                case RecoupleStatus.AwaitingAuthorization:
                     if (our.RequestedUnixMs <= 0) break;
 
                     string safe = RecoupleRules.AuthorizeRefusal(our);
@@ -543,8 +543,7 @@ namespace Server.Multiplayer
                     return;
 
                 case RecoupleStatus.Failed:
-                case RecoupleStatus.Abandoned:
-                case RecoupleStatus.LeftTooManyCars:
+                case RecoupleStatus.Cancelled:
                     FailOperation(op.Serial, "Recoupling #" + our.Serial + " is " + RecoupleRules.StatusText(our.Status) + ": " + our.Reason + " It is not assigned again by itself.", false);
                     return;
             }
@@ -576,12 +575,12 @@ namespace Server.Multiplayer
                     string taken = AuthorizeRecoupleBypass(our.Serial, have.By);
                     if (taken != null) Program.Logger.Info($"[ConsistOp] #{op.Serial}: the bypass of recoupling #{our.Serial} was not taken: {taken}");
                 }
-                else if (our.Status == RecoupleStatus.AwaitingBypass)
+                else if (our.Status == RecoupleStatus.AwaitingAuthorization)
                 {
                     Wait(op.Serial, "Recoupling #" + our.Serial + " holds short of the red protecting " + PlainName(our.TargetId) + ": grant request " + have.Id + " (the signal bypass).", now);
                 }
             }
-            else if (op.Status == ConsistOperationStatus.Waiting && RecoupleRules.Authorized(our.Status) && our.Status != RecoupleStatus.AwaitingBypass)
+            else if (op.Status == ConsistOperationStatus.Waiting && RecoupleRules.Authorized(our.Status) && our.Status != RecoupleStatus.AwaitingAuthorization)
             {
                 Unwait(op.Serial, "Recoupling #" + our.Serial + " goes on: " + RecoupleRules.StatusText(our.Status) + ".", now);
             }

@@ -89,7 +89,7 @@ namespace Server.Multiplayer
 						foreach (Connection refused in readTheRejection)
 						{
 							Program.Logger.Info(string.Format("Closing client (ID={0}): its build was refused and it has had the update notice.", refused.Data.ClientData.ID));
-							refused.Disconnect(DisconnectKind.VersionRejected, "Their game cannot sign in, which this server requires.");
+							refused.Disconnect(DisconnectKind.Rejected, "Their game cannot sign in, which this server requires.");
 							refused.ProcessActions(int.MaxValue, int.MaxValue);
 						}
 
@@ -127,7 +127,7 @@ namespace Server.Multiplayer
 							{
 								// best effort only; the drop is what matters
 							}
-							conn.Disconnect(DisconnectKind.VersionRejected, "They did not finish joining in time.");
+							conn.Disconnect(DisconnectKind.Rejected, "They did not finish joining in time.");
 						}
 					}
 					catch (Exception e)
@@ -164,7 +164,7 @@ namespace Server.Multiplayer
 						List<Connection> operators = new List<Connection>();
 						ExecuteForEachConnection((id, connection) =>
 						{
-							if (connection.Data?.ClientData?.Type == ClientType.Train)
+							if (connection.Data?.ClientData?.Type == ClientType.Operator)
 							{
 								operators.Add(connection);
 							}
@@ -427,23 +427,23 @@ namespace Server.Multiplayer
 					return;
 				}
 
-				case ClientType.Train:
-				case ClientType.Station:
+				case ClientType.Operator:
+				case ClientType.AiHost:
 				{
 					// A station client may only send results, integrity alerts and cab transfers.
-					if (who != ClientType.Train && command.Kind != ConsistControlKind.EndValveResult && command.Kind != ConsistControlKind.TruckIntegrityAlert && command.Kind != ConsistControlKind.CabTransferred)
+					if (who != ClientType.Operator && command.Kind != ConsistControlKind.Result && command.Kind != ConsistControlKind.IntegrityAlert && command.Kind != ConsistControlKind.CabTransfer)
 					{
 						return;
 					}
 					switch (command.Kind)
 					{
-						case ConsistControlKind.EndValve:
+						case ConsistControlKind.SetValve:
 						{
 							PlayerSetsValve(from, command, now);
 							break;
 						}
 
-						case ConsistControlKind.EndValveResult:
+						case ConsistControlKind.Result:
 						{
 							RemoteResult(from, command, now);
 							break;
@@ -455,7 +455,7 @@ namespace Server.Multiplayer
 							break;
 						}
 
-						case ConsistControlKind.TruckIntegrityAlert:
+						case ConsistControlKind.IntegrityAlert:
 						{
 							// The alert is attributed to this connection's own train unless it
 							// hosts the train it named.
@@ -469,13 +469,13 @@ namespace Server.Multiplayer
 							break;
 						}
 
-						case ConsistControlKind.CabTransferred:
+						case ConsistControlKind.CabTransfer:
 						{
 							CabTransferred(from, command, now);
 							break;
 						}
 
-						case ConsistControlKind.SectionTransferRequest:
+						case ConsistControlKind.TransferSection:
 						{
 							// Attributed to the connection itself, not the name it claims.
 							string playerName = from.Data.OperatorData?.UserName ?? string.Empty;
@@ -530,8 +530,8 @@ namespace Server.Multiplayer
 		private void IntegrityAlert(int trainId, int otherId, string text, string by, long now)
 		{
 			BroadcastToDispatchers(PacketBuilder.Init()
-				.SetType(PacketType.ConsistControl)
-				.AddData(new ConsistControlCommandData { Kind = ConsistControlKind.TruckIntegrityAlert, TrainId = trainId, OtherId = otherId, Refusal = text ?? string.Empty, By = by ?? string.Empty, UnixMs = now })
+				.SetType(PacketType.CONSIST_CONTROL_COMMAND)
+				.AddData(new ConsistControlCommandData { Kind = ConsistControlKind.IntegrityAlert, TrainId = trainId, OtherId = otherId, Refusal = text ?? string.Empty, By = by ?? string.Empty, UnixMs = now })
 				.Build());
 		}
 
@@ -594,10 +594,10 @@ namespace Server.Multiplayer
 				return;
 			}
 			to.SendData(PacketBuilder.Init()
-				.SetType(PacketType.ConsistControl)
+				.SetType(PacketType.CONSIST_CONTROL_COMMAND)
 				.AddData(new ConsistControlCommandData
 				{
-					Kind = ConsistControlKind.EndValveResult,
+					Kind = ConsistControlKind.Result,
 					ResultOf = asked.Kind,
 					RequestId = asked.RequestId,
 					TrainId = asked.TrainId,
@@ -621,7 +621,7 @@ namespace Server.Multiplayer
 			Connection found = null;
 			ExecuteForEachConnection((id, connection) =>
 			{
-				if (id == trainId && connection.Data?.ClientData?.Type == ClientType.Train)
+				if (id == trainId && connection.Data?.ClientData?.Type == ClientType.Operator)
 				{
 					found = connection;
 				}
@@ -836,23 +836,23 @@ namespace Server.Multiplayer
 				{
 					// An override that would close a valve as charged is checked for continuity first.
 					EndValveOverride wished = (EndValveOverride)command.Value;
-					refusal = wished == EndValveOverride.ClosedAsCharged ? ValveContinuityRefusal(command.TrainId, command.End) : null;
+					refusal = wished == EndValveOverride.ForceClosed ? ValveContinuityRefusal(command.TrainId, command.End) : null;
 					if (refusal == null)
 					{
-						refusal = ConsistControls.OverrideValve(command.TrainId, command.End, wished, attributed, now, ref changed);
+						refusal = ConsistControls.OverrideValve(command.TrainId, command.End, wished, attributed, now, out changed);
 					}
 					if (refusal == null)
 					{
 						ConsistControlRecord record = ConsistControls.Get(command.TrainId);
-						Program.Logger.Info(string.Concat("[Consist] valve: ", attribution, " ", wished == EndValveOverride.Uncommanded ? "released the override of" : "overrode", " the ", ConsistControlRules.DescribeValve(command.End, record?.Valve(command.End)), " of ", ConsistName(command.TrainId), "."));
+						Program.Logger.Info(string.Concat("[Consist] valve: ", attribution, " ", wished == EndValveOverride.None ? "released the override of" : "overrode", " the ", ConsistControlRules.DescribeValve(command.End, record?.Valve(command.End)), " of ", ConsistName(command.TrainId), "."));
 					}
 					break;
 				}
 
-				case ConsistControlKind.SetCouplingPermission:
+				case ConsistControlKind.SetPermission:
 				{
 					CouplingPermission wanted = (CouplingPermission)command.Value;
-					refusal = ConsistControls.SetPermission(command.TrainId, wanted, attributed, now, ref changed);
+					refusal = ConsistControls.SetPermission(command.TrainId, wanted, attributed, now, out changed);
 					if (refusal == null)
 					{
 						Program.Logger.Info(string.Concat("[Consist] permission: ", attribution, " set the coupling permission of ", ConsistName(command.TrainId), " to ", ConsistControlRules.PermissionName(wanted), "."));
@@ -860,14 +860,14 @@ namespace Server.Multiplayer
 					break;
 				}
 
-				case ConsistControlKind.SplitTrain:
+				case ConsistControlKind.AuthorizeSplit:
 				{
 					refusal = AuthorizeSplit(command, attributed, attribution, now);
 					changed = refusal == null;
 					break;
 				}
 
-				case ConsistControlKind.RevokeSplitAuthorization:
+				case ConsistControlKind.RevokeSplit:
 				{
 					refusal = ConsistControls.RevokeSplit(command.TrainId);
 					changed = refusal == null;
@@ -878,7 +878,7 @@ namespace Server.Multiplayer
 					break;
 				}
 
-				case ConsistControlKind.UncoupleRequested:
+				case ConsistControlKind.RemoteUncouple:
 				{
 					refusal = RemoteUncouple(command, attributed, attribution, now);
 					if (refusal == null)
@@ -888,7 +888,7 @@ namespace Server.Multiplayer
 					break;
 				}
 
-				case ConsistControlKind.ConnectRequested:
+				case ConsistControlKind.RemoteConnect:
 				{
 					refusal = RemoteConnect(command, attributed, attribution, now);
 					if (refusal == null)
@@ -898,7 +898,7 @@ namespace Server.Multiplayer
 					break;
 				}
 
-				case ConsistControlKind.CabRequest:
+				case ConsistControlKind.SelectCab:
 				{
 					refusal = SelectCab(command, attributed, attribution, now);
 					if (refusal == null)
@@ -908,7 +908,7 @@ namespace Server.Multiplayer
 					break;
 				}
 
-				case ConsistControlKind.SectionTransferRequest:
+				case ConsistControlKind.TransferSection:
 				{
 					refusal = TransferSection(from, command, true, attributed, now);
 					if (refusal == null)
@@ -926,7 +926,7 @@ namespace Server.Multiplayer
 
 				case ConsistControlKind.SetGrouping:
 				{
-					refusal = ConsistControls.SetGrouping(command.TrainModel, command.PiecesPerCar, attributed, now, ref changed);
+					refusal = ConsistControls.SetGrouping(command.TrainModel, command.PiecesPerCar, attributed, now, out changed);
 					if (refusal == null && changed)
 					{
 						string groupingModel = CarGrouping.ModelOf(command.TrainModel);
@@ -935,7 +935,7 @@ namespace Server.Multiplayer
 					break;
 				}
 
-				case ConsistControlKind.RenameCars:
+				case ConsistControlKind.SetCarNumbers:
 				{
 					// Car numbers are applied and broadcast as they stand, with no answer.
 					refusal = null;

@@ -174,7 +174,7 @@ public static class AiPaths
 		}
 
 		AiJourneyStepData end = path.Steps[path.Steps.Count - 1];
-		string after = end.RailIndex == 0 ? end.Kind == AiStepKind.Loop ? "reclaim position " + AiReclaim.PositionWords(end.Position) + ", then its timetable" : "stopping at " + AiReclaim.PositionWords(end.Position) + " on Track 0, then its timetable" : "holding on Track " + end.RailIndex.ToString(CultureInfo.InvariantCulture) + " at " + AiReclaim.PositionWords(end.Position);
+		string after = end.RailIndex == 0 ? end.Kind == AiJourneyStepKind.Pass ? "reclaim position " + AiReclaim.PositionWords(end.Position) + ", then its timetable" : "stopping at " + AiReclaim.PositionWords(end.Position) + " on Track 0, then its timetable" : "holding on Track " + end.RailIndex.ToString(CultureInfo.InvariantCulture) + " at " + AiReclaim.PositionWords(end.Position);
 		return "track path " + (string.IsNullOrEmpty(path.TfoId) ? "?" : path.TfoId) + ", " + (runs.Count == 0 ? "on Track " + current : string.Join(", ", runs)) + ", " + after;
 	}
 }

@@ -197,11 +197,11 @@ namespace Multiplayer.Data
 			{
 				return "the emergency brake is applied (EMG).";
 			}
-			if (at != null && at.SeparationHold != GardenBranchHold.None)
+			if (at != null && at.SeparationHold != SeparationHoldState.None)
 			{
 				return "a brake pipe separation holds the train.";
 			}
-			if (at != null && at.SignalViolationStage != SignalSupervisionStage.None)
+			if (at != null && at.SignalViolationStage != SignalViolationStage.None)
 			{
 				return "the train is held for a signal violation.";
 			}

@@ -194,7 +194,7 @@ namespace Multiplayer.Data
                 case AiCommandKind.AuthorizeDeparture:
                     return SpecialControls.Service;
                 case AiCommandKind.SetAuthority:
-                    return command.Authority == AiAuthority.None ? SpecialControls.Speed | SpecialControls.Hold | SpecialControls.WorkZone
+                    return command.Authority == AiAuthority.Normal ? SpecialControls.Speed | SpecialControls.Hold | SpecialControls.WorkZone
                         : command.Authority == AiAuthority.Hold ? SpecialControls.Hold : SpecialControls.Service;
                 case AiCommandKind.ResumeTimetable:
                     return SpecialControls.Speed | SpecialControls.Hold | SpecialControls.WorkZone;

@@ -78,7 +78,7 @@ namespace Multiplayer.Data {
             lock (lockObject) return orders.Values.FirstOrDefault(o => o.ReturningPlayerId == playerId)?.Copy();
         }
 
-        public AiOrdersData PlayerReconnected(int trainId, int playerId, string userName, long nowMs) => PlayerReconnected(trainId, playerId, userName, AiClaimBasis.ClaimFrame, nowMs, null);
+        public AiOrdersData PlayerReconnected(int trainId, int playerId, string userName, long nowMs) => PlayerReconnected(trainId, playerId, userName, AiClaimBasis.Name, nowMs, null);
 
         /// <summary>
         /// A player asks for a train whose claim may be theirs. Returns the new entry, or null when the claim does not match.

@@ -173,7 +173,7 @@ namespace Multiplayer.Data {
                 EndHandBackWait(next);
             }
             next.AutoReclaim = AutoReclaimState.Pending;
-            next.AutoReclaimMet &= ~AutoReclaimConditions.AtSameStationAsAi;
+            next.AutoReclaimMet &= ~AutoReclaimConditions.PlayerConnected;
             next.AutoReclaimDetail = quotedName + " disconnected: still pending, for them to come back.";
             next.AutoReclaimSinceUnixMs = nowMs;
             return true;

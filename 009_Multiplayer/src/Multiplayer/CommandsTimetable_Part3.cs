@@ -1077,15 +1077,4 @@ namespace Multiplayer.Data
 			return copy;
 		}
 	}
-
-	/// <summary>
-	/// What one pass over every live spawn produced: spawns that fell away, the ones to check now, and the
-	/// ones only waited on this time round.
-	/// </summary>
-	public sealed class PendingSpawnTick
-	{
-		public readonly List<PendingSpawn> Dropped = new List<PendingSpawn>();
-		public readonly List<PendingSpawnCheck> Checks = new List<PendingSpawnCheck>();
-		public readonly List<PendingSpawn> Held = new List<PendingSpawn>();
-	}
 }

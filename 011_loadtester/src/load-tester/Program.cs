@@ -230,11 +230,11 @@ namespace MultiplayerLoadTester
         {
             OnPacketsReceived += () => ProcessActions(int.MaxValue, int.MaxValue);
 
-            SendData(PacketBuilder.Init().SetType(PacketType.Login).Build());
+            SendData(PacketBuilder.Init().SetType(PacketType.CONNECTION_WELCOME).Build());
             Thread.Sleep(50);
             ProcessActions(int.MaxValue, int.MaxValue);
 
-            SendData(PacketBuilder.Init().SetType(PacketType.Start).AddData(new OperatorData
+            SendData(PacketBuilder.Init().SetType(PacketType.CLIENT_CONNECTED).AddData(new OperatorData
             {
                 TrainFolder = _train,
                 UserName = "LoadTester#" + _label
@@ -261,7 +261,7 @@ namespace MultiplayerLoadTester
                 try
                 {
                     var pkt = PacketBuilder.Init()
-                        .SetType(PacketType.Train)
+                        .SetType(PacketType.CLIENT_UPDATE_POSITION)
                         .AddData(new TrainData
                         {
                             Position = position,
@@ -288,7 +288,7 @@ namespace MultiplayerLoadTester
             _running = false;
             try
             {
-                SendData(PacketBuilder.Init().SetType(PacketType.Quit).Build());
+                SendData(PacketBuilder.Init().SetType(PacketType.DISCONNECT).Build());
             }
             catch { }
             Disconnect();

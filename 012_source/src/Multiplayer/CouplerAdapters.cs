@@ -40,22 +40,22 @@ namespace OpenBve.Multiplayer {
             ownSide = SideOf(own, ownId, ownEnd, ownName); otherSide = SideOf(other, otherId, otherEnd, otherName);
             return ownSide == null || otherSide == null ? null : CouplerAdapterRules.Evaluate(ownSide, otherSide, Book.Catalogue);
         }
-        internal static CouplingLink LinkOf(CouplingVerdictData v) { return v == null ? new CouplingLink() : new CouplingLink { BrakePipe = v.Pneumatic == PneumaticCompatibility.ConnectedAndWorking && v.ValvesOpen, Trainline = v.Electrical == ElectricalCompatibility.CompatibleTrainline }; }
+        internal static CouplingLink LinkOf(CouplingVerdictData v) { return v == null ? new CouplingLink() : new CouplingLink { BrakePipe = v.Pneumatic == PneumaticCompatibility.ConnectedAndWorking && v.ValvesOpen, Trainline = v.Electrical == ElectricalCompatibility.Compatible }; }
         internal static CouplerEndStatusData OwnEnd(ConsistEnd end) { int id = Program.Connection?.Data?.ID ?? -1; return id < 0 ? null : Book.EndOf(id, end); }
-        private static int Send(CouplerAdapterCommandData command) { var c = Program.Connection; if (c?.Data == null) return 0; command.RequestId = ++nextRequest; Asked[command.RequestId] = command; c.SendData(PacketBuilder.Init().SetType(PacketType.SharedCouplerAdapter).AddData(command).Build()); return command.RequestId; }
+        private static int Send(CouplerAdapterCommandData command) { var c = Program.Connection; if (c?.Data == null) return 0; command.RequestId = ++nextRequest; Asked[command.RequestId] = command; c.SendData(PacketBuilder.Init().SetType(PacketType.COUPLER_ADAPTER_COMMAND).AddData(command).Build()); return command.RequestId; }
         internal static int Request(CouplerAdapterCommandKind kind, ConsistEnd end, string adapterKey, out string refusal) { refusal = null; if (!ConsistControls.InSession) { refusal = "Coupler adapters are for multiplayer sessions."; return 0; }
             int id = Send(new CouplerAdapterCommandData { Kind = kind, TrainId = Program.Connection.Data.ID, End = end, AdapterKey = adapterKey ?? string.Empty });
             Program.FileSystem.AppendToLogFile("multiplayer: asked for the adapter " + kind + " at the " + (end == ConsistEnd.Rear ? "rear" : "front") + " end of the player's train" + (string.IsNullOrEmpty(adapterKey) ? string.Empty : " (" + adapterKey + ")") + " (request " + id + ").");
             MultiplayerTestMetrics.Emit("adapter_asked", ("kind", kind.ToString()), ("end", end.ToString()), ("adapter", adapterKey ?? string.Empty), ("request", id)); return id; }
         internal static void AdapterPressed(ConsistEnd end) { CouplerAdapterCommandKind kind; CouplerAdapterKind(end, out kind); string refusal; Request(kind, end, null, out refusal); if (refusal != null) Refused(refusal); }
-        internal static void LockPressed(ConsistEnd end) { var s = OwnEnd(end); if (s?.Adapter != CouplerAdapterDisplay.Present) { Refused("No adapter is fitted to the " + (end == ConsistEnd.Rear ? "rear" : "front") + " of your train."); return; } string refusal;
+        internal static void LockPressed(ConsistEnd end) { var s = OwnEnd(end); if (s?.Adapter != CouplerAdapterDisplay.Installed) { Refused("No adapter is fitted to the " + (end == ConsistEnd.Rear ? "rear" : "front") + " of your train."); return; } string refusal;
             Request(s.Lock == CouplerAdapterLockDisplay.Locked ? CouplerAdapterCommandKind.Unlock : CouplerAdapterCommandKind.Lock, end, null, out refusal); if (refusal != null) Refused(refusal); }
         private static void Refused(string refusal) { if (!Program.MultiplayerAiHostMode) MultiplayerMessages.ShowBriefly(refusal, MessageColor.Orange); Say(refusal, false); Program.FileSystem.AppendToLogFile("multiplayer: adapter not asked for: " + refusal); MultiplayerTestMetrics.Emit("adapter_refused", ("reason", refusal)); }
         internal static string EndLine(CouplerEndStatusData s, long nowUnixMs) {
             if (s == null) return "ADAPTER — · " + CouplerAdapterRules.CompatibilityText(EndCompatibility.Unknown) + " · " + CouplerAdapterRules.ConnectionText(EndConnectionStatus.Unknown);
             string adapter = s.Adapter == CouplerAdapterDisplay.Unknown ? "—" : CouplerAdapterRules.AdapterText(s.Adapter);
             if (s.Pending != CouplerAdapterAction.None && s.PendingDueUnixMs > 0) adapter = (s.Pending == CouplerAdapterAction.Install ? "Installing" : s.Pending == CouplerAdapterAction.Remove ? "Removing" : s.Pending == CouplerAdapterAction.Lock ? "Locking" : "Unlocking") + " " + Remaining(s.PendingDueUnixMs - nowUnixMs);
-            else if (s.Adapter == CouplerAdapterDisplay.Present) adapter += ", " + CouplerAdapterRules.LockText(s.Lock);
+            else if (s.Adapter == CouplerAdapterDisplay.Installed) adapter += ", " + CouplerAdapterRules.LockText(s.Lock);
             return "ADAPTER " + adapter + " · " + CouplerAdapterRules.CompatibilityText(s.Compatibility) + " · " + CouplerAdapterRules.ConnectionText(s.Connection);
         }
         private static string Remaining(long ms) { long s = Math.Max(0, (ms + 999) / 1000); return (s / 60).ToString(System.Globalization.CultureInfo.InvariantCulture) + ":" + (s % 60).ToString("00", System.Globalization.CultureInfo.InvariantCulture); }

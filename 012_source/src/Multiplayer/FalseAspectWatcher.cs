@@ -71,7 +71,7 @@ namespace OpenBve.Multiplayer {
 
 			for (int t = tails.Count - 1; t >= 0; t--) {
 				var w = tails[t];
-				w.Encounter.Step(f.DtReal, 0, 0, f.TimeFactor, FalseAspectClass.Unseen, false, false, false);
+				w.Encounter.Step(f.DtReal, 0, 0, f.TimeFactor, FalseAspectClass.None, false, false, false);
 				if (w.Encounter.Redraw && w.Section < sections.Length && sections[w.Section] != null) Draw(w.Section, -1, true);
 				else tails.RemoveAt(t);
 			}
@@ -169,7 +169,7 @@ namespace OpenBve.Multiplayer {
 				if (!e.IsOver && next != w.Section && w.Distance > 0) e.Abort(FalseAspectAbortReason.Passed);
 			}
 
-			int drawn = s != null && e.Overlay != FalseAspectClass.Unseen ? SignalFalseAspect.IndexForClass(s.Aspects, e.Overlay) : -1;
+			int drawn = s != null && e.Overlay != FalseAspectClass.None ? SignalFalseAspect.IndexForClass(s.Aspects, e.Overlay) : -1;
 			if (drawn != w.DrawnIndex) {
 				// Logged only on change.
 				w.DrawnIndex = drawn;
@@ -183,7 +183,7 @@ namespace OpenBve.Multiplayer {
 			if (!e.IsOver) return;
 
 			current = null;
-			bool risen = e.State == FalseAspectEncounterState.Complete && (e.AbortReason == FalseAspectAbortReason.NoFalse || e.AbortReason == FalseAspectAbortReason.NoTrain || e.AbortReason == FalseAspectAbortReason.Passed || e.AbortReason == FalseAspectAbortReason.Reset);
+			bool risen = e.State == FalseAspectEncounterState.Aborted && (e.AbortReason == FalseAspectAbortReason.NoFalse || e.AbortReason == FalseAspectAbortReason.NoTrain || e.AbortReason == FalseAspectAbortReason.Passed || e.AbortReason == FalseAspectAbortReason.Reset);
 			if (!risen) { doneSection = w.Section; doneSeed = w.Seed; doneTrain = w.Train; }
 			if (e.Redraw) tails.Add(w);
 		}
@@ -199,7 +199,7 @@ namespace OpenBve.Multiplayer {
 			if (!MayReport(s, w)) return;
 			w.Reported = true;
 			Send(w, new FalseAspectSeenData {
-				TrainId = frame.ClientId, SectionIndex = w.Section, Seed = w.Seed, Kind = FalseAspectSeenKind.Seen,
+				TrainId = frame.ClientId, SectionIndex = w.Section, Seed = w.Seed, Kind = FalseAspectSeenKind.Shown,
 				TrueNumber = w.TrueNumber, FalseNumbers = new[] { f },
 				Spells = ToByte(show.Plan.Spells),
 				FalseMs = Milliseconds(show.Plan.TotalFalseSeconds),

@@ -88,7 +88,7 @@ namespace OpenBve.Multiplayer
 			Program.FileSystem.AppendToLogFile("multiplayer: takeover request " + probe.ProbeId + " of detached consist " + probe.TrainId + " for " + TakeoverRules.ModeWords(probe.Mode) + ": " + (reply.Ok ? "verified -- " + reply.Facts : "not verified -- " + TakeoverRules.Join(reply.Reasons) + (string.IsNullOrEmpty(reply.Facts) ? string.Empty : " (" + reply.Facts + ")")) + ".", true);
 			try
 			{
-				connection.SendData(PacketBuilder.Init().SetType(PacketType.TakeoverVerdict).AddData(reply).Build());
+				connection.SendData(PacketBuilder.Init().SetType(PacketType.CLIENT_TAKEOVER_PROBE).AddData(reply).Build());
 			}
 			catch (Exception ex)
 			{
@@ -339,7 +339,7 @@ namespace OpenBve.Multiplayer
 				("speed", train == null ? double.NaN : train.CurrentSpeed));
 			try
 			{
-				connection.SendData(PacketBuilder.Init().SetType(PacketType.TakeoverVerdict).AddData(new TakeoverProbeData
+				connection.SendData(PacketBuilder.Init().SetType(PacketType.CLIENT_TAKEOVER_PROBE).AddData(new TakeoverProbeData
 				{
 					ProbeId = data.TakeoverSerial,
 					TrainId = data.ClientId,

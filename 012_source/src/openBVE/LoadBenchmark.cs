@@ -29,6 +29,7 @@ using RouteManager2.Stations;
 using TrainManager.Car;
 using TrainManager.Motor;
 using TrainManager.Trains;
+using Path = System.IO.Path;
 
 namespace OpenBve
 {

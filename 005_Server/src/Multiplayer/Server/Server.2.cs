@@ -28,7 +28,7 @@ namespace Server.Multiplayer
 				wanted.PostRoute = RouteFor(wanted.PostRoute, current.RequesterId, wanted.PostControl == RecouplePostControl.TfoArrival ? TakeoverMode.Arrival : TakeoverMode.Tfo);
 			}
 			string refusal = wanted == null ? null : PostCabRefusal(wanted, current.TargetKind);
-			if (refusal == null && wanted != null && wanted.PostCab != current.PostCab && RecoupleRules.Order(current.Status) >= RecoupleRules.Order(RecoupleStatus.EndConditionsValidated))
+			if (refusal == null && wanted != null && wanted.PostCab != current.PostCab && RecoupleRules.Order(current.Status) >= RecoupleRules.Order(RecoupleStatus.ValidatingConsist))
 			{
 				refusal = "The player is being handed the train already: the Post-Coupling Cab can no longer be changed.";
 			}
@@ -47,7 +47,7 @@ namespace Server.Multiplayer
 				Program.Logger.Info($"[Recouple] Refused {by}'s settings for #{serial}: {refusal}");
 				return refusal;
 			}
-			Program.Logger.Info($"[Recouple] #{applied.Serial} SETTINGS by {by}: approach {RecoupleRules.Mph(applied.ApproachMph)}, coupling {RecoupleRules.Mph(applied.CouplingMph)}, signal permission " + RecoupleRules.SignalPermissionText(applied.SignalPermission) + ", post-coupling control " + RecoupleRules.PostControlText(applied.PostControl) + (applied.TargetKind == RecoupleTargetKind.PlayerTrain ? ", Post-Coupling Cab " + PostCabWords(applied) : string.Empty) + ".");
+			Program.Logger.Info($"[Recouple] #{applied.Serial} SETTINGS by {by}: approach {RecoupleRules.Mph(applied.ApproachMph)}, coupling {RecoupleRules.Mph(applied.CouplingMph)}, signal permission " + RecoupleRules.SignalPermissionText(applied.SignalPermission) + ", post-coupling control " + RecoupleRules.PostControlText(applied.PostControl) + (applied.TargetKind == RecoupleTargetKind.Player ? ", Post-Coupling Cab " + PostCabWords(applied) : string.Empty) + ".");
 			AnnounceRecouples();
 			return null;
 		}
@@ -55,11 +55,11 @@ namespace Server.Multiplayer
 		/// <summary>Why the dispatchers' Post-Coupling Cab choice cannot be taken as it stands, or null when it can.</summary>
 		private string PostCabRefusal(RecoupleData r, RecoupleTargetKind targetKind)
 		{
-			if (r == null || r.PostCab != RecouplePostCab.SpecifiedCar)
+			if (r == null || r.PostCab != RecouplePostCab.Selected)
 			{
 				return null;
 			}
-			if (targetKind != RecoupleTargetKind.PlayerTrain)
+			if (targetKind != RecoupleTargetKind.Player)
 			{
 				return "The Post-Coupling Cab is for a recoupling to a player's train: the AI or TFO controller chosen drives any other combined consist.";
 			}
@@ -87,7 +87,7 @@ namespace Server.Multiplayer
 
 		private string PostCabWords(RecoupleData r)
 		{
-			if (r == null || r.PostCab != RecouplePostCab.SpecifiedCar)
+			if (r == null || r.PostCab != RecouplePostCab.Selected)
 			{
 				return "Automatic (the cab leading the way the player's train ran, else theirs)";
 			}
@@ -131,12 +131,12 @@ namespace Server.Multiplayer
 					continue;
 				}
 				RecoupleData held = Recouples.Get(report.Serial);
-				bool endConditionStop = report.Status == RecoupleStatus.ValidatingEndConditions;
-				if (held != null && report.Status == RecoupleStatus.PneumaticallyPrepared && held.Status == RecoupleStatus.Secured)
+				bool endConditionStop = report.Status == RecoupleStatus.ValidatingConsist;
+				if (held != null && report.Status == RecoupleStatus.PreparingCoupling && held.Status == RecoupleStatus.SafetyStop)
 				{
-					report.Status = RecoupleStatus.ValidatingEndConditions;
+					report.Status = RecoupleStatus.ValidatingConsist;
 				}
-				if (held != null && report.Status == RecoupleStatus.ValidatingEndConditions && held.Status == RecoupleStatus.Secured)
+				if (held != null && report.Status == RecoupleStatus.ValidatingConsist && held.Status == RecoupleStatus.SafetyStop)
 				{
 					string wait = HandOffPending(held);
 					if (wait != null)
@@ -179,26 +179,26 @@ namespace Server.Multiplayer
 					else
 					{
 						Program.Logger.Info($"[Recouple] #{changed.Serial} {RecoupleRules.StatusText(changed.Status).ToUpperInvariant()}: {teams}, client {clientId}: {changed.Detail}" + Figures(changed));
-						if (changed.Status == RecoupleStatus.Secured)
+						if (changed.Status == RecoupleStatus.SafetyStop)
 						{
 							HandOffRecouple(changed, now);
 						}
-						else if (changed.Status == RecoupleStatus.EndConditionsValidated)
+						else if (changed.Status == RecoupleStatus.ValidatingConsist)
 						{
 							ApplyRecoupleControl(changed, now);
 						}
-						else if (changed.Status == RecoupleStatus.BrakeConnectionValidated)
+						else if (changed.Status == RecoupleStatus.BrakeValidation)
 						{
 							LogCritical($"[Recouple] #{changed.Serial} BRAKE VALIDATION PASSED: {BrakeWords(changed)}.");
 							BrakeConnectionVerified(changed);
 						}
-						else if (changed.Status == RecoupleStatus.TugValidated)
+						else if (changed.Status == RecoupleStatus.TugTest)
 						{
 							LogCritical($"[Recouple] #{changed.Serial} TUG TEST PASSED: {TugWords(changed)}.");
 						}
 					}
 				}
-				if (statusChanged && changed.Status == RecoupleStatus.ValidatingEndConditions)
+				if (statusChanged && changed.Status == RecoupleStatus.ValidatingConsist)
 				{
 					if (endConditionStop)
 					{
@@ -209,10 +209,10 @@ namespace Server.Multiplayer
 					}
 					this.AdvancePreparation(changed.Serial, now);
 				}
-				if (changed.Status == RecoupleStatus.PneumaticallyPrepared)
+				if (changed.Status == RecoupleStatus.PreparingCoupling)
 				{
 					double gap = changed.Measurements?.ContactGapMetres ?? double.NaN;
-					if (!double.IsNaN(gap) && (changed.Coupling == null || changed.Coupling.Pneumatic == PneumaticCompatibility.NotBrakeConnectable))
+					if (!double.IsNaN(gap) && (changed.Coupling == null || changed.Coupling.Pneumatic == PneumaticCompatibility.Incompatible))
 					{
 						bool firstOpening;
 						lock (recoupleGate) { firstOpening = this.recoupleValvesOpened.Add(changed.Serial); }
@@ -238,7 +238,7 @@ namespace Server.Multiplayer
 			{
 				return ConsistName(r.RequesterId) + " is not hosted by client " + r.CouplingHostId.ToString(CultureInfo.InvariantCulture) + " yet";
 			}
-			if (r.TargetKind != RecoupleTargetKind.PlayerTrain)
+			if (r.TargetKind != RecoupleTargetKind.Player)
 			{
 				HeldTrain target = HeldTrains.Get(r.TargetId);
 				if (target == null || target.HostId != r.CouplingHostId)
@@ -257,9 +257,9 @@ namespace Server.Multiplayer
 		private void HandOffRecouple(RecoupleData r, long now)
 		{
 			HeldTrain requester = HeldTrains.Get(r.RequesterId);
-			HeldTrain target = r.TargetKind == RecoupleTargetKind.PlayerTrain ? null : HeldTrains.Get(r.TargetId);
+			HeldTrain target = r.TargetKind == RecoupleTargetKind.Player ? null : HeldTrains.Get(r.TargetId);
 			int requesterGame = requester?.HostId ?? -1;
-			int targetGame = r.TargetKind == RecoupleTargetKind.PlayerTrain ? r.TargetId : target?.HostId ?? -1;
+			int targetGame = r.TargetKind == RecoupleTargetKind.Player ? r.TargetId : target?.HostId ?? -1;
 			RecoupleHandOff handOff = RecoupleRules.HandOff(r.TargetKind, r.RequesterId, requesterGame, r.TargetId, targetGame);
 			this.AnnounceRecouples();
 			string detail = "both trains are in client " + handOff.CouplingHost.ToString(CultureInfo.InvariantCulture) + "'s game already";
@@ -356,7 +356,7 @@ namespace Server.Multiplayer
 				}
 				return;
 			}
-			change.Authorization = UncouplingAuthorization.ByDispatcher;
+			change.Authorization = UncouplingAuthorization.Authorized;
 			change.AuthorizedBy = recouple.AuthorizedBy;
 			change.AuthorizedUnixMs = recouple.AuthorizedUnixMs;
 			change.AuthorizationReason = "Recoupling #" + recouple.Serial.ToString(CultureInfo.InvariantCulture) + " authorized by " + recouple.AuthorizedBy;
@@ -394,7 +394,7 @@ namespace Server.Multiplayer
 				Program.Logger.Info($"[Separation] {BrakePipeSeparationBook.Describe(part)}: its brake pipe is closed by recoupling #{r?.Serial}; it is no longer held for it.");
 			}
 			int serial = r != null ? r.Serial : 0;
-			CouplingRegistered(trainId, change, CouplingEventKind.Recoupled, "recoupling #" + serial.ToString(CultureInfo.InvariantCulture), valvesOpen, serial, nowMs);
+			CouplingRegistered(trainId, change, CouplingEventKind.Recouple, "recoupling #" + serial.ToString(CultureInfo.InvariantCulture), valvesOpen, serial, nowMs);
 			DisposeHeldTrain(otherId, "coupled to " + PlainName(trainId) + " by recoupling #" + serial.ToString(CultureInfo.InvariantCulture));
 			string combined = ConsistCars.Describe(change.Remaining?.CarMap) + " (" + (change.Remaining?.CarMap?.Length ?? 0).ToString(CultureInfo.InvariantCulture) + " cars)";
 			string absorbed = ConsistCars.Describe(change.Other?.CarMap) + " (" + (change.Other?.CarMap?.Length ?? 0).ToString(CultureInfo.InvariantCulture) + " cars)";
@@ -451,7 +451,7 @@ namespace Server.Multiplayer
 				}
 				return true;
 			}
-			change.Authorization = UncouplingAuthorization.ByDispatcher;
+			change.Authorization = UncouplingAuthorization.Authorized;
 			change.AuthorizedBy = recouple.AuthorizedBy;
 			change.AuthorizedUnixMs = recouple.AuthorizedUnixMs;
 			change.AuthorizationReason = "Recoupling #" + recouple.Serial.ToString(CultureInfo.InvariantCulture) + " authorized by " + recouple.AuthorizedBy;
@@ -464,7 +464,7 @@ namespace Server.Multiplayer
 		{
 			string control;
 			RecoupleData done;
-			if (r.TargetKind == RecoupleTargetKind.PlayerTrain)
+			if (r.TargetKind == RecoupleTargetKind.Player)
 			{
 				control = PlainName(r.TargetId) + " is the player's again, " + (r.Measurements?.CombinedCars ?? 0).ToString(CultureInfo.InvariantCulture) + " pieces, with full controls in their own game; the AI has nothing left to drive";
 			}

@@ -38,7 +38,7 @@ namespace Server.Multiplayer
 			PlayerSectionBook.Override lapsed = otherSection == recouple.RequesterId ? Sections.Reset(playerId) : null;
 
 			string text;
-			if (recouple.Status == RecoupleStatus.HandedOver)
+			if (recouple.Status == RecoupleStatus.Completed)
 			{
 				text = string.Format("Recoupling #{0} is handed over: {1} is the combined train; the section choice resets -- the lock is clear, and any valid cab may be chosen.", recouple.Serial, ConsistName(playerId));
 			}
@@ -78,7 +78,7 @@ namespace Server.Multiplayer
 			if (held == null || !held.Detached)
 			{
 				stamped.OtherSectionId = -1;
-				stamped.SectionLock = recoupling ? SectionLockState.Locked : SectionLockState.None;
+				stamped.SectionLock = recoupling ? SectionLockState.LockedByAiTfo : SectionLockState.None;
 				stamped.SectionLockBy = recoupleLock;
 				stamped.SectionLockUnixMs = 0L;
 				stamped.SectionLockAssignedBy = string.Empty;
@@ -105,14 +105,14 @@ namespace Server.Multiplayer
 				stamped.OtherSectionId = sectionId;
 				if (recoupling || (locks && grant == null))
 				{
-					stamped.SectionLock = SectionLockState.Locked;
+					stamped.SectionLock = SectionLockState.LockedByAiTfo;
 				}
 				else
 				{
-					stamped.SectionLock = locks ? SectionLockState.Overridden : SectionLockState.None;
+					stamped.SectionLock = locks ? SectionLockState.OverrideAuthorized : SectionLockState.None;
 				}
 
-				bool overridden = stamped.SectionLock == SectionLockState.Overridden;
+				bool overridden = stamped.SectionLock == SectionLockState.OverrideAuthorized;
 				if (overridden)
 				{
 					stamped.SectionLockBy = grant.By;
@@ -285,7 +285,7 @@ namespace Server.Multiplayer
 				Notify = command.CrossoverNotify,
 				PlayerId = ahead.Id,
 				PlayerName = ahead.Name ?? string.Empty
-			}, ref refusal);
+			}, out refusal);
 			if (change == null)
 			{
 				if (quiet)

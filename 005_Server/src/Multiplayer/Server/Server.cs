@@ -166,7 +166,7 @@ namespace Server.Multiplayer
             }
 
             Broadcast(PacketBuilder.Init()
-                .SetType(PacketType.AiWorkZone)
+                .SetType(PacketType.DISPATCHER_SET_WORK_ZONE)
                 .AddData(zone)
                 .Build());
         }
@@ -229,7 +229,7 @@ namespace Server.Multiplayer
             // An automatic transfer under way ends too, and the AI keeps the train.
             long now = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
             var transferState = AiOrders.Get(trainId).AutoReclaim;
-            if (transferState == AutoReclaimState.InProgress)
+            if (transferState == AutoReclaimState.Transferring)
             {
                 var orders = AiOrders.FinishAutoReclaim(trainId, AutoReclaimState.Failed,
                     "The player's game could not take the train there: "
@@ -323,7 +323,7 @@ namespace Server.Multiplayer
                 Orders = orders,
                 CrossoverHeld = Reservations.All().Any(r => r.TrainId == orders.TrainId),
                 StationIndex = status != null ? status.StationIndex : -1,
-                AtWorkZone = status != null && status.Cause == AiIdleCause.WorkZone,
+                AtWorkZone = status != null && status.Cause == AiIdleCause.WorkZoneAuthority,
                 PlayerConnected = player != null,
                 PlayerInGame = player != null && TrainTakeOver.InGame(playerState),
                 ViaRails = ViaRailsAt(train)
@@ -349,7 +349,7 @@ namespace Server.Multiplayer
                 switch (step)
                 {
                     case AutoReclaimStep.AwaitDispatcher:
-                        updated = AiOrders.AutoReclaimProgress(trainId, AutoReclaimState.Ready, reading.Met,
+                        updated = AiOrders.AutoReclaimProgress(trainId, AutoReclaimState.AwaitingDispatcher, reading.Met,
                             "Every condition is met: the train waits secured " + AutoReclaim.LocationWords(orders)
                             + " for a dispatcher to transfer control to " + player + ".", nowMs);
                         if (updated != null)
@@ -359,8 +359,8 @@ namespace Server.Multiplayer
                         }
                         break;
 
-                    case AutoReclaimStep.NotReady:
-                        updated = AiOrders.AutoReclaimProgress(trainId, AutoReclaimState.Waiting, reading.Met, reading.Block, nowMs);
+                    case AutoReclaimStep.BackToPending:
+                        updated = AiOrders.AutoReclaimProgress(trainId, AutoReclaimState.Pending, reading.Met, reading.Block, nowMs);
                         if (updated != null)
                         {
                             Program.Logger.Info($"[AutoReclaim] Train ID={trainId}: no longer ready for its transfer -- {reading.Block}");
@@ -368,7 +368,7 @@ namespace Server.Multiplayer
                         break;
 
                     case AutoReclaimStep.Notify:
-                        updated = AiOrders.AutoReclaimProgress(trainId, AutoReclaimState.Notified, reading.Met,
+                        updated = AiOrders.AutoReclaimProgress(trainId, AutoReclaimState.Notifying, reading.Met,
                             "Every condition is met: " + player + " is told, and control is transferred in 10 s.", nowMs);
                         if (updated != null)
                         {
@@ -402,16 +402,16 @@ namespace Server.Multiplayer
                         break;
 
                     default:
-                        if (orders.AutoReclaim == AutoReclaimState.Waiting)
+                        if (orders.AutoReclaim == AutoReclaimState.Pending)
                         {
-                            updated = AiOrders.AutoReclaimProgress(trainId, AutoReclaimState.Waiting, reading.Met, reading.Block, nowMs);
+                            updated = AiOrders.AutoReclaimProgress(trainId, AutoReclaimState.Pending, reading.Met, reading.Block, nowMs);
                             if (updated != null && updated.AutoReclaimMet != orders.AutoReclaimMet)
                             {
                                 Program.Logger.Info($"[AutoReclaim] Train ID={trainId}: conditions {AutoReclaim.MetInWords(reading.Met)}"
                                     + (reading.Block == null ? string.Empty : " -- " + reading.Block));
                             }
                         }
-                        else if (orders.AutoReclaim != AutoReclaimState.InProgress)
+                        else if (orders.AutoReclaim != AutoReclaimState.Transferring)
                         {
                             updated = AiOrders.AutoReclaimProgress(trainId, orders.AutoReclaim, reading.Met, orders.AutoReclaimDetail, nowMs);
                         }
@@ -420,7 +420,7 @@ namespace Server.Multiplayer
 
                 AnnounceAiOrders(updated);
                 var current = updated ?? orders;
-                if (current.AutoReclaim == AutoReclaimState.InProgress)
+                if (current.AutoReclaim == AutoReclaimState.Transferring)
                 {
                     LaunchForAutoReclaim(current);
                 }
@@ -461,7 +461,7 @@ namespace Server.Multiplayer
             }
 
             var launch = PacketBuilder.Init()
-                .SetType(PacketType.LaunchCommand)
+                .SetType(PacketType.DISPATCHER_LAUNCH)
                 .AddData(new LaunchCommandData { TargetClientId = playerId, CountdownSeconds = countdownSeconds })
                 .Build();
             ExecuteForEachConnection((id, connection) =>
@@ -479,7 +479,7 @@ namespace Server.Multiplayer
         /// <summary>Records that a train under automatic transfer of control has reached its player.</summary>
         public void CompleteAutoReclaim(int trainId, HandBackData done)
         {
-            if (AiOrders.Get(trainId).AutoReclaim != AutoReclaimState.InProgress)
+            if (AiOrders.Get(trainId).AutoReclaim != AutoReclaimState.Transferring)
             {
                 return;
             }

@@ -15,8 +15,8 @@ namespace Server.Multiplayer
             {
                 return;
             }
-            if (Connection.Data.ClientData.Type != ClientType.OperatorClient
-                && Connection.Data.ClientData.Type != ClientType.ServerOperatorClient)
+            if (Connection.Data.ClientData.Type != ClientType.Operator
+                && Connection.Data.ClientData.Type != ClientType.AiHost)
             {
                 return;
             }

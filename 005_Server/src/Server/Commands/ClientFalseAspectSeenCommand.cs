@@ -16,7 +16,7 @@ namespace Server.Multiplayer
                 return;
             }
 
-            if (Connection.Data.ClientData.Type != ClientType.OperatorClient)
+            if (Connection.Data.ClientData.Type != ClientType.Operator)
             {
                 return;
             }
@@ -34,7 +34,7 @@ namespace Server.Multiplayer
             }
 
             Connection.Server.BroadcastToDispatchers(PacketBuilder.Init()
-                .SetType(PacketType.FalseAspectSeen)
+                .SetType(PacketType.CLIENT_FALSE_ASPECT_SEEN)
                 .AddData(sighting)
                 .Build());
         }

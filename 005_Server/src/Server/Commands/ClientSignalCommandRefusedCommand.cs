@@ -19,8 +19,8 @@ namespace Server.Multiplayer
 
             switch (Connection.Data.ClientData.Type)
             {
-                case ClientType.OperatorClient:
-                case ClientType.ServerOperatorClient:
+                case ClientType.Operator:
+                case ClientType.AiHost:
                     SignalCommandRefusedData refused = PacketParser.Init(packet).GetData<SignalCommandRefusedData>();
                     if (refused == null)
                     {

@@ -20,8 +20,8 @@ namespace Server.Multiplayer
 
             switch (Connection.Data.ClientData.Type)
             {
-                case ClientType.OperatorClient:
-                case ClientType.ServerOperatorClient:
+                case ClientType.Operator:
+                case ClientType.AiHost:
                     StationJumpResultData result = PacketParser.Init(packet).GetData<StationJumpResultData>();
                     if (result == null)
                     {

@@ -18,8 +18,8 @@ namespace Server.Multiplayer
 
             switch (Connection.Data.ClientData.Type)
             {
-                case ClientType.OperatorClient:
-                case ClientType.ServerOperatorClient:
+                case ClientType.Operator:
+                case ClientType.AiHost:
                     StationVisitData visit = PacketParser.Init(packet).GetData<StationVisitData>();
                     if (visit == null)
                     {
@@ -34,7 +34,7 @@ namespace Server.Multiplayer
                     }
                     Connection.Server.Lateness.Note(visit);
                     Connection.Server.BroadcastToDispatchers(PacketBuilder.Init()
-                        .SetType(PacketType.StationVisit)
+                        .SetType(PacketType.CLIENT_STATION_VISIT)
                         .AddData(visit)
                         .Build());
                     break;

@@ -18,8 +18,8 @@ namespace Server.Multiplayer
 
             switch (Connection.Data.ClientData.Type)
             {
-                case ClientType.OperatorClient:
-                case ClientType.ServerOperatorClient:
+                case ClientType.Operator:
+                case ClientType.AiHost:
                     TakeoverProbeData report = PacketParser.Init(packet).GetData<TakeoverProbeData>();
                     if (report == null)
                     {

@@ -18,7 +18,7 @@ namespace Server.Multiplayer
                 return;
             }
 
-            if (Connection.Data.ClientData.Type != ClientType.DispatcherClient)
+            if (Connection.Data.ClientData.Type != ClientType.Dispatcher)
             {
                 Program.Logger.Info($"Non-dispatcher client (ID={Connection.Data.ClientData.ID}) attempted to immobilize a train. Ignoring.");
                 return;
@@ -33,7 +33,7 @@ namespace Server.Multiplayer
 
             // A train the server drives takes the command as an order, and nothing is relayed.
             Connection.Server.ApplyQuickAction(command.TargetClientId,
-                command.Immobilized ? AiQuickAction.Hold : AiQuickAction.Run, -1,
+                command.Immobilized ? AiQuickAction.Hold : AiQuickAction.Release, -1,
                 QuickActionBy, out bool handled);
             if (handled)
             {

@@ -19,7 +19,7 @@ namespace Server.Multiplayer
                 return;
             }
 
-            if (Connection.Data.ClientData.Type != ClientType.DispatcherClient)
+            if (Connection.Data.ClientData.Type != ClientType.Dispatcher)
             {
                 Program.Logger.Info($"Non-dispatcher client (ID={Connection.Data.ClientData.ID}) attempted to request a station jump. Ignoring.");
                 return;
@@ -41,7 +41,7 @@ namespace Server.Multiplayer
             AiTrainKind jumpKind = Connection.Server.AiTrainKindOf(targetTrainId);
             bool aiTarget = jumpKind == AiTrainKind.AiCrew || jumpKind == AiTrainKind.Aggregate;
             string jumpRefusal = Connection.Server.StationJumps.TryBegin(targetTrainId, Connection.Server.TrainNameOf(targetTrainId), jumpData.StationIndex, jumpData.StationName,
-                fixedTrain: jumpKind == AiTrainKind.Aggregate);
+                aiDriven: jumpKind == AiTrainKind.Aggregate);
             if (jumpRefusal != null)
             {
                 Connection.Server.RefuseStationJump(targetTrainId, jumpData.StationIndex, jumpData.StationName, jumpRefusal);

@@ -18,7 +18,7 @@ namespace Server.Multiplayer
                 return;
             }
 
-            if (Connection.Data.ClientData.Type != ClientType.DispatcherClient)
+            if (Connection.Data.ClientData.Type != ClientType.Dispatcher)
             {
                 Program.Logger.Info($"Non-dispatcher client (ID={Connection.Data.ClientData.ID}) attempted to launch a player. Ignoring.");
                 return;
@@ -34,7 +34,7 @@ namespace Server.Multiplayer
             // Re-send only the launch data (never the dispatcher's own identity) so the target
             // operator never learns who launched it.
             Packet relayed = PacketBuilder.Init()
-                .SetType(PacketType.Launch)
+                .SetType(PacketType.DISPATCHER_LAUNCH)
                 .AddData(new LaunchCommandData
                 {
                     TargetClientId = launch.TargetClientId,

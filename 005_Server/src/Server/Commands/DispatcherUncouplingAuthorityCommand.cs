@@ -16,7 +16,7 @@ namespace Server.Multiplayer
                 return;
             }
 
-            if (Connection.Data.ClientData.Type != ClientType.DispatcherClient)
+            if (Connection.Data.ClientData.Type != ClientType.Dispatcher)
             {
                 Program.Logger.Info($"Non-dispatcher client (ID={Connection.Data.ClientData.ID}) tried to set the uncoupling authorization. Ignoring.");
                 return;

@@ -19,8 +19,8 @@ namespace Server.Multiplayer
                 return;
             }
             // The server's own game reports its lifecycle like any other client.
-            bool self = Connection.Data.ClientData.Type == ClientType.ServerOperatorClient;
-            if (Connection.Data.ClientData.Type != ClientType.OperatorClient && !self)
+            bool self = Connection.Data.ClientData.Type == ClientType.AiHost;
+            if (Connection.Data.ClientData.Type != ClientType.Operator && !self)
             {
                 return;
             }
@@ -43,12 +43,12 @@ namespace Server.Multiplayer
                 }
                 Connection.SendData(Connection.Server.ServerClockPacket());
                 Program.Logger.Info($"[HeldTrain] The server's own game (ID={data.ClientId}) has loaded and will drive the kept trains.");
-                foreach (HeldTrain handed in Connection.Server.HeldTrains.SetAiHost(data.ClientId, Connection.Server.DrivingOperatorIds(excludedConnection: -1)))
+                foreach (HeldTrain handed in Connection.Server.HeldTrains.SetAiHost(data.ClientId, Connection.Server.DrivingOperatorIds(excluding: -1)))
                 {
                     Connection.Server.AnnounceHeldTrain(handed);
                 }
                 Connection.Server.BroadcastToDispatchers(PacketBuilder.Init()
-                    .SetType(PacketType.OperatorLifecycle)
+                    .SetType(PacketType.OPERATOR_LIFECYCLE)
                     .AddData(data)
                     .Build());
                 Program.Logger.Info($"[Lifecycle] The server's own game (ID={data.ClientId}) has loaded.");
@@ -78,13 +78,13 @@ namespace Server.Multiplayer
             }
 
             Packet stamped = PacketBuilder.Init()
-                .SetType(PacketType.OperatorLifecycle)
+                .SetType(PacketType.OPERATOR_LIFECYCLE)
                 .AddData(data)
                 .Build();
 
             Connection.Server.ExecuteForEachConnection((id, conn) =>
             {
-                if (conn.Data.ClientData.Type == ClientType.DispatcherClient)
+                if (conn.Data.ClientData.Type == ClientType.Dispatcher)
                     conn.SendData(stamped);
             });
 

@@ -19,7 +19,7 @@ namespace Server.Multiplayer
                 return;
             }
 
-            if (Connection.Data.ClientData.Type != ClientType.OperatorClient)
+            if (Connection.Data.ClientData.Type != ClientType.Operator)
             {
                 Program.Logger.Info($"Non-operator client (ID={Connection.Data.ClientData.ID}) attempted to request a station jump. Ignoring.");
                 return;
@@ -39,7 +39,7 @@ namespace Server.Multiplayer
             {
                 // Nobody to ask: unless the jump is refused, it is approved on the spot.
                 int opTrainId = Connection.Data.ClientData.ID;
-                string jumpRefusalAuto = Connection.Server.StationJumps.TryBegin(opTrainId, Connection.Server.TrainNameOf(opTrainId), request.StationIndex, request.StationName, fixedTrain: false);
+                string jumpRefusalAuto = Connection.Server.StationJumps.TryBegin(opTrainId, Connection.Server.TrainNameOf(opTrainId), request.StationIndex, request.StationName, aiDriven: false);
                 if (jumpRefusalAuto != null)
                 {
                     Connection.Server.RefuseStationJump(opTrainId, request.StationIndex, request.StationName, jumpRefusalAuto);
@@ -53,7 +53,7 @@ namespace Server.Multiplayer
                     StationName = request.StationName
                 };
                 Connection.SendData(PacketBuilder.Init()
-                    .SetType(PacketType.JumpStation)
+                    .SetType(PacketType.DISPATCHER_JUMP_STATION)
                     .AddData(approval)
                     .Build());
                 Program.Logger.Info($"No dispatcher connected; auto-approved jump for operator ID={Connection.Data.ClientData.ID}.");

@@ -85,7 +85,7 @@ namespace Server.Logging
 				if (entry.IsDispatcherOrder)
 				{
 					Packet packet = PacketBuilder.Init()
-						.SetType(PacketType.DispatcherOrder)
+						.SetType(PacketType.DISPATCHER_ORDER)
 						.AddData(new DispatcherOrderData
 						{
 							TargetClient = new ClientData { ID = target.Data.ClientData.ID, Type = ClientType.Operator },
@@ -97,7 +97,7 @@ namespace Server.Logging
 				else
 				{
 					Packet packet = PacketBuilder.Init()
-						.SetType(PacketType.OperatorChatMessage)
+						.SetType(PacketType.OPERATOR_CHAT_MESSAGE)
 						.AddData(new OperatorChatMessageData
 						{
 							MessageText = entry.Text,

@@ -50,13 +50,13 @@ namespace Server.Multiplayer
 			if (packet.Type == PacketType.DISCONNECT)
 			{
 				var disconnect = PacketParser.Init(packet).GetData<DisconnectData>();
-				if (disconnect != null && disconnect.Kind == DisconnectKind.REJECTED)
+				if (disconnect != null && disconnect.Kind == DisconnectKind.Rejected)
 				{
-					RecordDisconnectReason(DisconnectKind.REJECTED, disconnect.Detail);
+					RecordDisconnectReason(DisconnectKind.Rejected, disconnect.Detail);
 				}
 				else
 				{
-					RecordDisconnectReason(DisconnectKind.REQUESTED, disconnect == null ? null : disconnect.Detail);
+					RecordDisconnectReason(DisconnectKind.Left, disconnect == null ? null : disconnect.Detail);
 				}
 				return;
 			}
@@ -102,12 +102,12 @@ namespace Server.Multiplayer
 
 			Data.ClientData = new global::Multiplayer.ClientData();
 			Data.ClientData.ID = server.NextID();
-			Data.ClientData.Type = ClientType.UNKNOWN;
+			Data.ClientData.Type = ClientType.None;
 
 			OnDisconnect += () =>
 			{
 				HeldTrain abandoned = null;
-				if(Data.ClientData.Type == ClientType.TRAIN)
+				if(Data.ClientData.Type == ClientType.Operator)
 				{
 					if(Data.TrainData != null) Data.TrainData.Horn = 0;
 					if(Data.TrainData != null) Data.TrainData.SignalAckUnmapped = false;

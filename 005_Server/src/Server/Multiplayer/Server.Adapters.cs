@@ -92,7 +92,7 @@ namespace Server.Multiplayer
 
                 changed = true;
 
-                LogAdapterLine("[Adapter] STOPPED: the " + CouplerAdapterRules.ActionText(action) + " of the " + end.AdapterName + " on " + (who == null ? "a car of " + ConsistName(end.TrainId) : AdapterEndWords(end.TrainId, who, end.CarKey, end.CarRearEnd)) + " -- " + ruling + (action == CouplerAdapterAction.Fit ? " The adapter is not fitted." : action == CouplerAdapterAction.Remove ? " It stays fitted." : " Its lock is as it was."));
+                LogAdapterLine("[Adapter] STOPPED: the " + CouplerAdapterRules.ActionText(action) + " of the " + end.AdapterName + " on " + (who == null ? "a car of " + ConsistName(end.TrainId) : AdapterEndWords(end.TrainId, who, end.CarKey, end.CarRearEnd)) + " -- " + ruling + (action == CouplerAdapterAction.Install ? " The adapter is not fitted." : action == CouplerAdapterAction.Remove ? " It stays fitted." : " Its lock is as it was."));
 
                 StoppedRecoupleStep(end.TrainId, end.CarKey, end.CarRearEnd, "the adapter's " + CouplerAdapterRules.ActionText(action) + " was stopped: " + ruling);
             }
@@ -111,7 +111,7 @@ namespace Server.Multiplayer
 
                 var end = who == null ? "a car of " + ConsistName(step.Adapter.TrainId) : AdapterEndWords(step.Adapter.TrainId, who, step.Adapter.CarKey, step.Adapter.CarRearEnd);
 
-                LogAdapterLine("[Adapter] " + CouplerAdapterRules.DoneText(step.Action).ToUpperInvariant() + ": the " + step.Adapter.AdapterName + " on " + end + ", by " + step.Adapter.PendingBy + (step.Action == CouplerAdapterAction.Fit ? " -- fitted locked; unlock it to couple." : step.Action == CouplerAdapterAction.Unlock ? " -- ready to couple." : "."));
+                LogAdapterLine("[Adapter] " + CouplerAdapterRules.DoneText(step.Action).ToUpperInvariant() + ": the " + step.Adapter.AdapterName + " on " + end + ", by " + step.Adapter.PendingBy + (step.Action == CouplerAdapterAction.Install ? " -- fitted locked; unlock it to couple." : step.Action == CouplerAdapterAction.Unlock ? " -- ready to couple." : "."));
             }
 
             foreach (var request in Recouples.InHand().Where(x => RecoupleRules.IsPreparing(x.Status)))
@@ -179,7 +179,7 @@ namespace Server.Multiplayer
         {
             var r = Recouples.Get(serial);
 
-            if (r == null || !RecoupleRules.IsPreparing(r.Status) || r.Status == RecoupleStatus.ValvesOpening) return;
+            if (r == null || !RecoupleRules.IsPreparing(r.Status) || r.Status == RecoupleStatus.OpeningValves) return;
 
             /* Without a report of each train the recoupling fails. */
             if (!MeetingSides(r, out var requester, out var target))
@@ -222,16 +222,16 @@ namespace Server.Multiplayer
 
             var by = "recoupling #" + serial + " (the AI's crew)";
 
-            if (verdict.Mechanical == MechanicalCompatibility.Fitted && !string.IsNullOrEmpty(verdict.Refusal))
+            if (verdict.Mechanical == MechanicalCompatibility.ViaAdapter && !string.IsNullOrEmpty(verdict.Refusal))
             {
-                var fitted = verdict.AdapterOn == CouplingSideKind.Target ? target : requester;
+                var fitted = verdict.AdapterOn == CouplingSideKind.Other ? target : requester;
 
-                BeginRecoupleStep(r, fitted, CouplerAdapterAction.Unlock, null, by, RecoupleStatus.Unlocking, "Unlocking the " + verdict.AdapterName + " on " + CouplerAdapterRules.EndWords(fitted.Car, fitted.CarRearEnd) + " of " + fitted.Name + ".", now);
+                BeginRecoupleStep(r, fitted, CouplerAdapterAction.Unlock, null, by, RecoupleStatus.UnlockingAdapter, "Unlocking the " + verdict.AdapterName + " on " + CouplerAdapterRules.EndWords(fitted.Car, fitted.CarRearEnd) + " of " + fitted.Name + ".", now);
 
                 return;
             }
 
-            if (verdict.Mechanical == MechanicalCompatibility.Arrangeable)
+            if (verdict.Mechanical == MechanicalCompatibility.AdapterRequired)
             {
                 if (requester.Adapter != null)
                 {
@@ -242,14 +242,14 @@ namespace Server.Multiplayer
                 var fit = Adapters.AdapterType(verdict.AdapterKey);
 
                 /* An adapter not yet authorized is asked for once, standing secured. */
-                if (r.AdapterApproval != RecoupleAdapterApproval.Granted)
+                if (r.AdapterApproval != RecoupleAdapterApproval.Approved)
                 {
-                    if (r.Status == RecoupleStatus.AwaitingAdapter) return;
+                    if (r.Status == RecoupleStatus.AwaitingAuthorization) return;
 
                     RecoupleData asked;
 
                     lock (recoupleGate)
-                        asked = Recouples.MoveTo(serial, RecoupleStatus.AwaitingAdapter, RecoupleRules.AdapterRequestText(r.RequesterName, r.TargetName, verdict.AdapterName) + " " + verdict.Warning, now);
+                        asked = Recouples.MoveTo(serial, RecoupleStatus.AwaitingAuthorization, RecoupleRules.AdapterRequestText(r.RequesterName, r.TargetName, verdict.AdapterName) + " " + verdict.Warning, now);
 
                     if (asked == null) return;
 
@@ -260,7 +260,7 @@ namespace Server.Multiplayer
                 }
 
                 /* The crew fits the authorized adapter to the requester's end. */
-                BeginRecoupleStep(r, requester, CouplerAdapterAction.Fit, fit, by, RecoupleStatus.Fitting, "The AI's crew fits the " + verdict.AdapterName + " to " + CouplerAdapterRules.EndWords(requester.Car, requester.CarRearEnd) + " of " + requester.Name + " (adapter authorized by " + r.AdapterApprovedBy + ").", now);
+                BeginRecoupleStep(r, requester, CouplerAdapterAction.Install, fit, by, RecoupleStatus.InstallingAdapter, "The AI's crew fits the " + verdict.AdapterName + " to " + CouplerAdapterRules.EndWords(requester.Car, requester.CarRearEnd) + " of " + requester.Name + " (adapter authorized by " + r.AdapterApprovedBy + ").", now);
 
                 return;
             }
@@ -275,7 +275,7 @@ namespace Server.Multiplayer
 
             var refusal = CouplerAdapterRules.StandRefusal(side.Name, who?.Speed ?? double.NaN, StandsSecuredForAdapter(side.TrainId, who));
 
-            if (refusal == null && action == CouplerAdapterAction.Fit && type == null) refusal = "the adapter is no longer in the catalogue.";
+            if (refusal == null && action == CouplerAdapterAction.Install && type == null) refusal = "the adapter is no longer in the catalogue.";
 
             CouplerAdapterEndData end = null;
 
@@ -349,7 +349,7 @@ namespace Server.Multiplayer
 
             if (stopped == CouplerAdapterAction.None) return;
 
-            LogAdapterLine("[Adapter] STOPPED: recoupling #" + serial + "'s " + CouplerAdapterRules.ActionText(stopped) + " on a car end of " + ConsistName(mark.Item1) + " -- " + why + (stopped == CouplerAdapterAction.Fit ? "; the adapter is not fitted." : "."));
+            LogAdapterLine("[Adapter] STOPPED: recoupling #" + serial + "'s " + CouplerAdapterRules.ActionText(stopped) + " on a car end of " + ConsistName(mark.Item1) + " -- " + why + (stopped == CouplerAdapterAction.Install ? "; the adapter is not fitted." : "."));
 
             RefreshAdapterEnds(force: true);
         }
@@ -363,12 +363,12 @@ namespace Server.Multiplayer
             RecoupleData prepared;
 
             lock (recoupleGate)
-                prepared = Recouples.MoveTo(r.Serial, RecoupleStatus.ValvesOpening, "Compatible (" + CouplerAdapterRules.MechanicalText(v.Mechanical) + "): " + (v.Pneumatic == PneumaticCompatibility.Compatible ? "opening the connecting end valves." : "no pneumatic continuity, the valves stay closed."), now);
+                prepared = Recouples.MoveTo(r.Serial, RecoupleStatus.OpeningValves, "Compatible (" + CouplerAdapterRules.MechanicalText(v.Mechanical) + "): " + (v.Pneumatic == PneumaticCompatibility.Continuous ? "opening the connecting end valves." : "no pneumatic continuity, the valves stay closed."), now);
 
             if (prepared == null) return;
 
             var by = (string.IsNullOrEmpty(r.AuthorizedBy) ? "a dispatcher" : r.AuthorizedBy) + " (recoupling #" + r.Serial + ")";
-            var open = v.Pneumatic == PneumaticCompatibility.Compatible;
+            var open = v.Pneumatic == PneumaticCompatibility.Continuous;
             var sides = new[] { requester, target };
             var done = new List<string>();
 
@@ -403,7 +403,7 @@ namespace Server.Multiplayer
             RecoupleData bracketed;
 
             lock (recoupleGate)
-                bracketed = Recouples.MoveTo(r.Serial, RecoupleStatus.Bracketed, "Prepared: " + CouplerAdapterRules.Describe(v) + ". The final coupling movement to contact at no more than " + RecoupleRules.Mph(r.CouplingMph) + ".", now);
+                bracketed = Recouples.MoveTo(r.Serial, RecoupleStatus.Aligning, "Prepared: " + CouplerAdapterRules.Describe(v) + ". The final coupling movement to contact at no more than " + RecoupleRules.Mph(r.CouplingMph) + ".", now);
 
             if (bracketed != null) AnnounceRecouples();
         }
@@ -427,7 +427,7 @@ namespace Server.Multiplayer
                 return refused;
             }
 
-            LogCritical("[Recouple] #" + serial + " ADAPTER AUTHORIZED by " + by + " at " + Clock(now) + " (" + RecoupleRules.StatusText(r.Status) + "): " + (r.Status == RecoupleStatus.AwaitingAdapter ? "the AI's crew fits it now." : "the AI's crew fits it if step 5 finds it required."));
+            LogCritical("[Recouple] #" + serial + " ADAPTER AUTHORIZED by " + by + " at " + Clock(now) + " (" + RecoupleRules.StatusText(r.Status) + "): " + (r.Status == RecoupleStatus.AwaitingAuthorization ? "the AI's crew fits it now." : "the AI's crew fits it if step 5 finds it required."));
 
             AnnounceRecouples();
 
@@ -472,7 +472,7 @@ namespace Server.Multiplayer
                 read.Blocked = string.Empty;
 
                 // An adapter ready to couple reads locked once coupled.
-                if (read.Adapter == CouplerAdapterDisplay.ReadyToCouple) read.Lock = CouplerAdapterLockDisplay.Locked;
+                if (read.Adapter == CouplerAdapterDisplay.Installed) read.Lock = CouplerAdapterLockDisplay.Locked;
             }
 
             lock (recoupleGate)

@@ -28,7 +28,7 @@ namespace Server.Multiplayer
                     string home = HoldWhereItStands(requester, LatestReportOf(requester), r.AuthorizedBy, "Recoupling #" + r.Serial + ": held");
                     done = name + " is held where it coupled (Hold)";
                     return home;
-                case RecouplePostControl.TFO:
+                case RecouplePostControl.Tfo:
                     AiCommandData plan = RouteFor(r.PostRoute, requester, TakeoverMode.TakeOver);
                     if(plan?.Journey == null)
                     {
@@ -56,7 +56,7 @@ namespace Server.Multiplayer
                     done = name + " runs " + AiJourneys.Describe(applied.Journey) + " as a TFO";
                     return null;
                 case RecouplePostControl.AiTfo:
-                    AiCommandData ai = RouteFor(r.PostRoute, requester, TakeoverMode.AiTakeOver);
+                    AiCommandData ai = RouteFor(r.PostRoute, requester, TakeoverMode.Ai);
                     if(ai?.Journey == null)
                     {
                         done = string.Empty;
@@ -92,7 +92,7 @@ namespace Server.Multiplayer
         /// </summary>
         private void FailedRecouple(RecoupleData failed, long now)
         {
-            bool uncoupling = !RecoupleRules.Coupled(failed.History.Count > 1 ? failed.History[failed.History.Count - 2].Status : RecoupleStatus.UncouplingSatisfactory);
+            bool uncoupling = !RecoupleRules.Coupled(failed.History.Count > 1 ? failed.History[failed.History.Count - 2].Status : RecoupleStatus.Completed);
             if(uncoupling && HeldTrains.Get(failed.RequesterId) != null)
             {
                 string failure = HoldWhereItStands(failed.RequesterId, LatestReportOf(failed.RequesterId), failed.AuthorizedBy, "Recoupling #" + failed.Serial + " failed: held");
@@ -168,7 +168,7 @@ namespace Server.Multiplayer
                     continue;
                 }
                 if(r.TargetKind == RecoupleTargetKind.Player ? PlayerConnection(r.TargetId) == null : HeldTrains.Get(r.TargetId) == null && !finishing) FailRecouple(r.Serial, ConsistName(r.TargetId) + " is no longer in the session" + (r.TargetKind == RecoupleTargetKind.Player ? ": its player left." : "."));
-                else if(RecoupleRules.Before(r.Status, RecoupleStatus.AutomaticBrakeApplication) && held != null && held.HostId >= 0 && held.HostId != r.HostId)
+                else if(RecoupleRules.Before(r.Status, RecoupleStatus.BrakeValidation) && held != null && held.HostId >= 0 && held.HostId != r.HostId)
                 {
                     RecoupleData taken;
                     lock(recoupleGate) taken = Recouples.Rehost(r.Serial, held.HostId, -1);
@@ -188,7 +188,7 @@ namespace Server.Multiplayer
         /// </summary>
         private static string ConditionsWords(RecoupleData r)
         {
-            return string.Join("; ", (r.Conditions ?? new List<RecoupleConditionData>()).Where(c => c != null).Select(c => RecoupleRules.ConditionText(c.Kind) + " " + (c.State == RecoupleConditionState.Fulfilled ? "OK" : c.State == RecoupleConditionState.Failed ? "FAILED" : "?") + (string.IsNullOrEmpty(c.Detail) ? string.Empty : " (" + c.Detail + ")")));
+            return string.Join("; ", (r.Conditions ?? new List<RecoupleConditionData>()).Where(c => c != null).Select(c => RecoupleRules.ConditionText(c.Kind) + " " + (c.State == RecoupleConditionState.Met ? "OK" : c.State == RecoupleConditionState.NotMet ? "FAILED" : "?") + (string.IsNullOrEmpty(c.Detail) ? string.Empty : " (" + c.Detail + ")")));
         }
 
         /// <summary>
@@ -273,11 +273,11 @@ namespace Server.Multiplayer
                 case ConsistOperationAction.Reroute:
                     if(request == null) return "No new plan came with the reroute.";
                     return RerouteOperation(s, request, by);
-                case ConsistOperationAction.GrantRequest:
-                case ConsistOperationAction.RefuseRequest:
-                case ConsistOperationAction.ForceRequest:
+                case ConsistOperationAction.GrantProtection:
+                case ConsistOperationAction.DenyProtection:
+                case ConsistOperationAction.AuthorizeRightOfWay:
                     if(req == null) return "Say which request is answered.";
-                    return AnswerOperation(s, req.Id, command.ConsistOperationAction != ConsistOperationAction.RefuseRequest, command.ConsistOperationAction == ConsistOperationAction.ForceRequest, req.Mode, by);
+                    return AnswerOperation(s, req.Id, command.ConsistOperationAction != ConsistOperationAction.DenyProtection, command.ConsistOperationAction == ConsistOperationAction.AuthorizeRightOfWay, req.Mode, by);
                 default:
                     return "That is not something a consist operation can be asked.";
             }
@@ -368,29 +368,29 @@ namespace Server.Multiplayer
             for(int i = 0; i < request.Steps.Count; i++)
             {
                 ConsistStepData step = request.Steps[i];
-                if(step?.Kind != ConsistStepKind.Couple) continue;
+                if(step?.Kind != ConsistStepKind.Recouple) continue;
                 step.TargetName = step.TargetId >= 0 ? PlainName(step.TargetId) : step.TargetId == -2
                     ? "the cars cut off at step " + request.Steps.Take(i).Select((x, k) => x != null && x.Kind == ConsistStepKind.Uncouple ? k + 1 : 0).DefaultIfEmpty(0).Max()
                     : string.Empty;
             }
             // Every leg's route runs on to its destination.
-            foreach(ConsistLegData everyLeg in request.Steps.Where(s => s?.Legs != null).SelectMany(s => s.Legs).Where(l => l?.Route?.Journey != null)) everyLeg.Route.Journey.End = AiJourneyEnd.ReachDestination;
+            foreach(ConsistLegData everyLeg in request.Steps.Where(s => s?.Legs != null).SelectMany(s => s.Legs).Where(l => l?.Route?.Journey != null)) everyLeg.Route.Journey.End = AiJourneyEnd.HoldForDispatcher;
             string flaw = ConsistOperationRules.CreateRefusal(OperationFactsOf(request));
             if(flaw != null)
             {
                 Program.Logger.Info("[ConsistOp] Refused " + by + "'s " + ConsistOperationRules.KindText(request.Kind) + " for " + ConsistName(trainId) + ": " + flaw);
                 return flaw;
             }
-            if(request.PostRoute != null) request.PostRoute = RouteFor(request.PostRoute, trainId, request.PostControl == RecouplePostControl.AiTfo ? TakeoverMode.AiTakeOver : TakeoverMode.TakeOver);
+            if(request.PostRoute != null) request.PostRoute = RouteFor(request.PostRoute, trainId, request.PostControl == RecouplePostControl.AiTfo ? TakeoverMode.Ai : TakeoverMode.TakeOver);
             // Of the requests the plan carries, only crossover reservations are kept; right of way is added below.
-            request.Requests = (request.Requests ?? new List<ConsistRequestData>()).Where(r => r != null && r.Kind == ConsistRequestKind.CrossoverReservation).ToList();
+            request.Requests = (request.Requests ?? new List<ConsistRequestData>()).Where(r => r != null && r.Kind == ConsistRequestKind.Track0Protection).ToList();
             // Each move of cars is checked against what the other trains claim; the operation's own trains are exempt.
             HashSet<int> exempt = new HashSet<int>(ConsistOperationBook.TrainsOf(request));
             List<ConsistRightOfWayClaim> claims = RightOfWayClaims(exempt);
             for(int s = 0; s < request.Steps.Count; s++)
             {
                 ConsistStepData step = request.Steps[s];
-                if(step?.Kind != ConsistStepKind.MoveCars) continue;
+                if(step?.Kind != ConsistStepKind.Move) continue;
                 for(int l = 0; l < step.Legs.Count; l++)
                 {
                     ConsistLegData leg = step.Legs[l];
@@ -426,7 +426,7 @@ namespace Server.Multiplayer
                 OtherTrainId = claim.TrainId,
                 OtherTrainName = claim.TrainName,
                 Why = ConsistRightOfWay.Words(claim),
-                State = ConsistRequestState.Pending,
+                State = ConsistRequestState.Requested,
             };
         }
 
@@ -447,7 +447,7 @@ namespace Server.Multiplayer
             }
             ExecuteForEachConnection((id, connection) =>
             {
-                if(exempt.Contains(id) || connection.Data?.ClientData?.Type != ClientType.Player || connection.Data.TrainData == null) return;
+                if(exempt.Contains(id) || connection.Data?.ClientData?.Type != ClientType.Operator || connection.Data.TrainData == null) return;
                 claims.AddRange(ConsistRightOfWay.ClaimsOf(id, connection.Data.OperatorData?.UserName ?? "Train " + id, null, connection.Data.TrainData, reservations, connections));
             });
             return claims;

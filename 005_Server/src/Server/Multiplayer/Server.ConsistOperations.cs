@@ -22,11 +22,11 @@ namespace Server.Multiplayer
             {
                 ConsistOperations.Change(op.Serial, o =>
                 {
-                    foreach (ConsistRequestData request in o.Requests.Where(r => r.Kind == ConsistRequestKind.BypassProtection
+                    foreach (ConsistRequestData request in o.Requests.Where(r => r.Kind == ConsistRequestKind.SignalBypass
                         && r.Step == o.StepIndex && ConsistOperationRules.Open(r.State)))
                     {
                         request.State = request.State == ConsistRequestState.Granted
-                            ? ConsistRequestState.Restored : ConsistRequestState.OwnerDropped;
+                            ? ConsistRequestState.Restored : ConsistRequestState.Withdrawn;
                         request.RestoredUnixMs = now;
                     }
                     return null;
@@ -51,7 +51,7 @@ namespace Server.Multiplayer
                     }
                     ConsistRequestData copy = request.Copy();
                     copy.Id = op.Requests.Count == 0 ? 1 : op.Requests.Max(r => r.Id) + 1;
-                    copy.State = ConsistRequestState.Open;
+                    copy.State = ConsistRequestState.Requested;
                     copy.RequestedUnixMs = now;
                     op.Requests.Add(copy);
                     ConsistOperationBook.Note(op, "Asks: " + ConsistOperationRules.RequestWords(copy) + ".", now);
@@ -105,7 +105,7 @@ namespace Server.Multiplayer
             if (AiOrders.Get(op.TrainId) is AiOrdersData held && held.Hold != AiHoldKind.None)
             {
                 AiOrdersData released = AiOrders.Apply(new AiCommandData
-                    { TrainId = op.TrainId, Kind = AiCommandKind.MoveOn, DispatcherName = ActorOf(op) },
+                    { TrainId = op.TrainId, Kind = AiCommandKind.ReleaseHold, DispatcherName = ActorOf(op) },
                     AiTrainKindOf(op.TrainId), now, out string releaseRefusal);
                 if (released != null)
                 {
@@ -135,7 +135,7 @@ namespace Server.Multiplayer
                 x.Detail = "Leg " + (legIndex + 1) + " of " + x.Legs.Count + ": "
                     + (string.IsNullOrEmpty(leg.Label) ? AiJourneys.Describe(route.Journey) : leg.Label) + ".";
             });
-            if (op.Status == ConsistOperationStatus.Blocked)
+            if (op.Status == ConsistOperationStatus.Held)
             {
                 Unwait(op.Serial, "Verified at the moment of the move: leg " + (legIndex + 1) + " of step "
                     + (op.StepIndex + 1) + " given.", now);
@@ -145,7 +145,7 @@ namespace Server.Multiplayer
                 .Select(r => "request " + r.Id + " (" + ConsistOperationRules.RequestKindText(r.Kind).ToLowerInvariant() + ", " + r.By + ")"));
             LogCritical("[ConsistOp] #" + op.Serial + " step " + (op.StepIndex + 1) + " LEG " + (legIndex + 1) + " of "
                 + s.Legs.Count + " GIVEN at " + Clock(now) + ": " + leg.Label + " -- "
-                + (route.Kind == AiCommandKind.Move ? AiPaths.Describe(route.Journey) : AiJourneys.Describe(route.Journey))
+                + (route.Kind == AiCommandKind.SetAiPath ? AiPaths.Describe(route.Journey) : AiJourneys.Describe(route.Journey))
                 + ", from its leading end at " + ConsistOperationRules.Metres(LeadingEnd(report, route.Journey.RunsDown))
                 + " on Track " + report.FrontRail + (leg.Reverses ? ", turning round" : string.Empty) + ". "
                 + "Verified at the moment of the move" + (granted.Length > 0 ? ": " + granted : ": nothing to grant")
@@ -179,8 +179,8 @@ namespace Server.Multiplayer
             route.TrainId = op.TrainId;
             route.CommandId = 0;
             route.DispatcherName = ActorOf(op);
-            route.Kind = continuing ? AiCommandKind.SetJourney : AiCommandKind.Move;
-            route.Journey.End = AiJourneyEnd.Stop;
+            route.Kind = continuing ? AiCommandKind.SetJourney : AiCommandKind.SetAiPath;
+            route.Journey.End = AiJourneyEnd.HoldForDispatcher;
             if (continuing)
             {
                 route.Journey.TfoId = orders.Journey.TfoId;
@@ -246,7 +246,7 @@ namespace Server.Multiplayer
             int added = 900;
             foreach (ConsistRequestData request in op.Requests.Where(r => r.Kind == ConsistRequestKind.Track0Protection
                 && r.Step == step && r.Leg == legIndex && r.State == ConsistRequestState.Granted
-                && r.Mode == ConsistProtectionMode.Protection && r.Signals.Count > 0))
+                && r.Mode == ConsistProtectionMode.Signals && r.Signals.Count > 0))
             {
                 bool down = route.Journey.RunsDown;
                 double trigger = down ? leading - 1d : leading + 1d;
@@ -368,7 +368,7 @@ namespace Server.Multiplayer
         /// Drives a step in its hold: hold where it stands, then -- after its time -- finish the step.
         private void DriveHold(ConsistOperationData op, ConsistStepData s, long now)
         {
-            if (s.Status == ConsistStepStatus.Pending || s.Status == ConsistStepStatus.Resting)
+            if (s.Status == ConsistStepStatus.Pending || s.Status == ConsistStepStatus.Waiting)
             {
                 // First time in: hold the train where it stands and set how long the step lasts.
                 string held = HoldWhereItStands(op.TrainId, LatestReportOf(op.TrainId), ActorOf(op),
@@ -433,7 +433,7 @@ namespace Server.Multiplayer
                     step.Detail = detail;
                     int was = op.StepIndex;
                     op.StepIndex++;
-                    if (op.Status == ConsistOperationStatus.Blocked)
+                    if (op.Status == ConsistOperationStatus.Held)
                     {
                         op.Status = ConsistOperationStatus.Running;
                     }
@@ -471,7 +471,7 @@ namespace Server.Multiplayer
             }
             RecoupleData couple = Recouples.Get(last.RecoupleSerial);
             return couple != null && couple.TargetKind == RecoupleTargetKind.Player
-                && (RecoupleRules.Coupled(couple.Status) || couple.Status == RecoupleStatus.CompletedWaitingGo);
+                && (RecoupleRules.Coupled(couple.Status) || couple.Status == RecoupleStatus.HandingOver);
         }
 
         /// Completes the operation once the control after it is on, and logs its final movement authority.

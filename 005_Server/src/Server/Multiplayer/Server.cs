@@ -108,7 +108,7 @@ namespace Server.Multiplayer
 			});
 
 			command.By = by;
-			game.SendData(PacketBuilder.Init().SetType(PacketType.ConsistControl).AddData(command).Build());
+			game.SendData(PacketBuilder.Init().SetType(PacketType.CONSIST_CONTROL_COMMAND).AddData(command).Build());
 
 			Program.Logger.Info("[Consist] remote: " + who + " asked for " + ConsistName(command.TrainId) + " to be uncoupled between cars "
 				+ CarLabel(command.TrainId, report, command.FrontCar) + " and " + CarLabel(command.TrainId, report, command.RearCar)
@@ -160,7 +160,7 @@ namespace Server.Multiplayer
 				By = by,
 				UnixMs = now,
 			};
-			player.SendData(PacketBuilder.Init().SetType(PacketType.ConsistControl).AddData(order).Build());
+			player.SendData(PacketBuilder.Init().SetType(PacketType.CONSIST_CONTROL_COMMAND).AddData(order).Build());
 
 			Program.Logger.Info("[Consist] remote: " + who + " asked for " + ConsistName(trainId) + " to be connected to "
 				+ (otherId >= 0 ? ConsistName(otherId) : "the cars it stands against")
@@ -199,7 +199,7 @@ namespace Server.Multiplayer
 			if (command.ConsistSequence != report.ConsistSequence)
 				return PlayerLocations.Stale(command.ConsistSequence, report.ConsistSequence);
 
-			if (location.Transfer == CabTransferState.Requested || location.Transfer == CabTransferState.InProgress)
+			if (location.Transfer == CabTransferState.Pending || location.Transfer == CabTransferState.InProgress)
 				return "A cab transfer is already under way on this train: wait for it to finish.";
 
 			ConsistControls.NoteRemote(new ConsistControlsBook.PendingRemote
@@ -212,7 +212,7 @@ namespace Server.Multiplayer
 			});
 
 			command.By = by;
-			player.SendData(PacketBuilder.Init().SetType(PacketType.ConsistControl).AddData(command).Build());
+			player.SendData(PacketBuilder.Init().SetType(PacketType.CONSIST_CONTROL_COMMAND).AddData(command).Build());
 
 			Program.Logger.Info("[Cab] " + who + " selected car " + label + "'s cab (" + (cab.FacesDown ? "looking down" : "looking up")
 				+ " the train) to drive " + ConsistName(command.TrainId) + " from "
@@ -254,12 +254,12 @@ namespace Server.Multiplayer
 					+ ChatLog.OneLine(asker) + "): " + ChatLog.OneLine(command.Refusal) + " It stays on the cab it had, secured.");
 			}
 
-			BroadcastToDispatchers(PacketBuilder.Init().SetType(PacketType.ConsistControl).AddData(command).Build());
+			BroadcastToDispatchers(PacketBuilder.Init().SetType(PacketType.CONSIST_CONTROL_COMMAND).AddData(command).Build());
 		}
 
 		private void RemoteResult(Connection from, ConsistControlCommandData result, long now)
 		{
-			if (result.ResultOf == ConsistControlKind.TransferToSection)
+			if (result.ResultOf == ConsistControlKind.TransferSection)
 			{
 				int playerId = from.Data.ClientData.ID;
 				result.TrainId = playerId;
@@ -275,7 +275,7 @@ namespace Server.Multiplayer
 				Program.Logger.Info("[Section] " + ConsistName(playerId) + "'s game " + (result.Done ? "made" : "could not make")
 					+ " the Transfer Player to Section " + result.By + " asked for " + string.Format("(request {0})", result.RequestId)
 					+ (result.Done ? "." : ": " + result.Refusal));
-				BroadcastToDispatchers(PacketBuilder.Init().SetType(PacketType.ConsistControl).AddData(result).Build());
+				BroadcastToDispatchers(PacketBuilder.Init().SetType(PacketType.CONSIST_CONTROL_COMMAND).AddData(result).Build());
 				return;
 			}
 
@@ -299,7 +299,7 @@ namespace Server.Multiplayer
 			Program.Logger.Info(prefix + " " + ConsistName(trainId) + "'s game " + (result.Done ? "did" : "refused")
 				+ string.Format(" the {0} {1} asked for (request {2})", what, result.By, result.RequestId)
 				+ (result.Done ? (string.IsNullOrEmpty(result.Note) ? "." : ": " + result.Note) : ": " + result.Refusal));
-			BroadcastToDispatchers(PacketBuilder.Init().SetType(PacketType.ConsistControl).AddData(result).Build());
+			BroadcastToDispatchers(PacketBuilder.Init().SetType(PacketType.CONSIST_CONTROL_COMMAND).AddData(result).Build());
 		}
 
 		private UncouplingDecision JudgeConsistUncoupling(int playerId, string playerName, ConsistChangeData change, UncouplingDecision decision, long now)
@@ -376,7 +376,7 @@ namespace Server.Multiplayer
 
 		public Packet UncoupleTrainsPacket()
 		{
-			return PacketBuilder.Init().SetType(PacketType.UncoupleTrains).AddData(UncoupleTrains.ToWire()).Build();
+			return PacketBuilder.Init().SetType(PacketType.UncoupleInstruction).AddData(UncoupleTrains.ToWire()).Build();
 		}
 
 		public void AnnounceUncoupleTrains()
@@ -447,10 +447,10 @@ namespace Server.Multiplayer
 				return refusal;
 			}
 
-			if (request.SeparatedControl == UncoupleControl.ReservePlayer && request.ReservePlayerId >= 0)
+			if (request.SeparatedControl == UncoupleControl.ReserveForPlayer && request.ReservePlayerId >= 0)
 				request.ReservePlayerName = OperatorOf(request.ReservePlayerId, out lifecycle)?.UserName ?? string.Empty;
 
-			if (request.SeparatedControl != UncoupleControl.ReservePlayer)
+			if (request.SeparatedControl != UncoupleControl.ReserveForPlayer)
 				request.ReservePlayerId = -1;
 
 			if (string.IsNullOrEmpty(request.Label))
@@ -518,7 +518,7 @@ namespace Server.Multiplayer
 				UncoupleInstructionData instruction;
 				lock (uncoupleGate)
 				{
-					instruction = UncoupleTrains.Progress(clientId, reported, now, ref outcome);
+					instruction = UncoupleTrains.Progress(clientId, reported, now, out outcome);
 				}
 
 				if (instruction == null)

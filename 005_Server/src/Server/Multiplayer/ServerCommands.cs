@@ -43,12 +43,12 @@ namespace Server.Multiplayer
 
 			var welcomeMessage = PacketParser.Init(packet).GetData<ClientData>();
 			ClientType currentType = Connection.Data.ClientData.Type;
-			if (welcomeMessage != null && welcomeMessage.Type != ClientType.Undefined && welcomeMessage.Type != currentType)
+			if (welcomeMessage != null && welcomeMessage.Type != ClientType.None && welcomeMessage.Type != currentType)
 			{
 				// A client may say in its welcome that it is a dispatcher. It may only choose while its
 				// type is still undefined and before its join has been handled.
 				if (welcomeMessage.Type == ClientType.Dispatcher
-					&& currentType == ClientType.Undefined
+					&& currentType == ClientType.None
 					&& !Connection.JoinHandled)
 				{
 					Connection.Data.ClientData.Type = ClientType.Dispatcher;
@@ -62,7 +62,7 @@ namespace Server.Multiplayer
 			}
 
 			Connection.SendData(PacketBuilder.Init()
-				.SetType(PacketType.ClientWelcome)
+				.SetType(PacketType.CONNECTION_WELCOME)
 				.AddData(Connection.Data.ClientData)
 				.AddData(new ServerLoginInfoData
 				{
@@ -142,7 +142,7 @@ namespace Server.Multiplayer
 					operatorData = decision.Operator;
 					operatorData.UserName = AiHostService.HostName;
 					Connection.Data.OperatorData = operatorData;
-					Connection.Data.ClientData.Type = ClientType.AIClient;
+					Connection.Data.ClientData.Type = ClientType.AiHost;
 					break;
 
 				case JoinDecisionKind.Operator:
@@ -153,7 +153,7 @@ namespace Server.Multiplayer
 					{
 						if (!Connection.Server.TryClaimAccount(decision.AccountId, Connection.Data.ClientData.ID))
 						{
-							Refuse(JoinRefusal.AccountAlreadyJoined, null,
+							Refuse(JoinRefusal.AlreadyConnected, null,
 								$"website account #{decision.AccountId} is already in the session");
 							return;
 						}
@@ -313,7 +313,7 @@ namespace Server.Multiplayer
 					if (connection.Data.TrainData != null)
 					{
 						Connection.SendData(PacketBuilder.Init()
-							.SetType(PacketType.OperatorConnectionUpdatePosition)
+							.SetType(PacketType.CLIENT_UPDATE_POSITION)
 							.AddData(connection.Data.ClientData)
 							.AddData(connection.Data.TrainData)
 							.Build());
@@ -323,7 +323,7 @@ namespace Server.Multiplayer
 				{
 					// The new client learns of the existing dispatcher.
 					Connection.SendData(PacketBuilder.Init()
-						.SetType(PacketType.ConnectedNewClient)
+						.SetType(PacketType.CLIENT_CONNECTED)
 						.AddData(connection.Data.ClientData)
 						.Build());
 				}
@@ -339,7 +339,7 @@ namespace Server.Multiplayer
 				if (held.TrainData != null)
 				{
 					Connection.SendData(PacketBuilder.Init()
-						.SetType(PacketType.OperatorConnectionUpdatePosition)
+						.SetType(PacketType.CLIENT_UPDATE_POSITION)
 						.AddData(held.ClientData)
 						.AddData(held.TrainData)
 						.Build());
@@ -353,7 +353,7 @@ namespace Server.Multiplayer
 
 			// Any held train that stopped being held while it was being announced is named again as departed.
 			if (Connection.Data.ClientData.Type == ClientType.Operator
-				|| Connection.Data.ClientData.Type == ClientType.AIClient)
+				|| Connection.Data.ClientData.Type == ClientType.AiHost)
 			{
 				foreach (var held in heldTrains)
 				{
@@ -367,7 +367,7 @@ namespace Server.Multiplayer
 						$"ID={Connection.Data.ClientData.ID} " +
 						$"was being told of it; its departure is told again.");
 					Connection.SendData(PacketBuilder.Init()
-						.SetType(PacketType.ClientDisconnected)
+						.SetType(PacketType.DISCONNECT)
 						.AddData(held.ClientData)
 						.Build());
 				}
@@ -375,7 +375,7 @@ namespace Server.Multiplayer
 
 			// The server's clock, sent before any order replays below.
 			if (Connection.Data.ClientData.Type == ClientType.Operator
-				|| Connection.Data.ClientData.Type == ClientType.AIClient)
+				|| Connection.Data.ClientData.Type == ClientType.AiHost)
 			{
 				Connection.SendData(Connection.Server.ServerClockPacket());
 
@@ -412,7 +412,7 @@ namespace Server.Multiplayer
 			foreach (TrainTimetableData known in knownTimetables)
 			{
 				Connection.SendData(PacketBuilder.Init()
-					.SetType(PacketType.TrainTimetable)
+					.SetType(PacketType.DISPATCHER_SET_TIMETABLE)
 					.AddData(known)
 					.Build());
 			}
@@ -422,7 +422,7 @@ namespace Server.Multiplayer
 			foreach (AiWorkZoneData zone in existingZones)
 			{
 				Connection.SendData(PacketBuilder.Init()
-					.SetType(PacketType.AiWorkZone)
+					.SetType(PacketType.DISPATCHER_SET_WORK_ZONE)
 					.AddData(zone)
 					.Build());
 			}
@@ -439,12 +439,12 @@ namespace Server.Multiplayer
 
 			// A train client is told the lifecycle stages that concern it.
 			if (Connection.Data.ClientData.Type == ClientType.Operator
-				|| Connection.Data.ClientData.Type == ClientType.AIClient)
+				|| Connection.Data.ClientData.Type == ClientType.AiHost)
 			{
 				foreach (OperatorLifecycleData stage in Connection.Server.OperatorStages(Connection.Data.ClientData.ID))
 				{
 					Connection.SendData(PacketBuilder.Init()
-						.SetType(PacketType.OperatorLifecycle)
+						.SetType(PacketType.OPERATOR_LIFECYCLE)
 						.AddData(stage)
 						.Build());
 				}
@@ -466,7 +466,7 @@ namespace Server.Multiplayer
 				{
 					Connection.Server.AnnounceAiOrders(Connection.Server.AiOrders.PlayerReconnected(
 						wasTakenOver.ClientData.ID, clientId, joinerName,
-						Connection.Data.AccountId > 0 ? AiClaimBasis.Website : AiClaimBasis.TrainName,
+						Connection.Data.AccountId > 0 ? AiClaimBasis.Account : AiClaimBasis.Name,
 						now, eventsToLog));
 					Connection.Server.DenyReclaimIfOffTrack0(wasTakenOver.ClientData.ID,
 						$"{joinerName}'s reconnection (client {clientId}): the claim is kept pending");
@@ -503,7 +503,7 @@ namespace Server.Multiplayer
 					}
 					Connection.SendData(
 						PacketBuilder.Init()
-							.SetType(PacketType.OperatorLifecycle)
+							.SetType(PacketType.OPERATOR_LIFECYCLE)
 							.AddData(conn.Data.Lifecycle)
 							.Build());
 				});
@@ -571,7 +571,7 @@ namespace Server.Multiplayer
 				$"[Login] Refused client ID={Connection.Data.ClientData.ID} from " +
 				$"{Connection.RemoteAddress?.ToString() ?? "an unknown address"}: {code}" +
 				(string.IsNullOrEmpty(detail) ? "." : $" ({detail})."));
-			Connection.Disconnect(DisconnectKind.Remote, sentReason);
+			Connection.Disconnect(DisconnectKind.Rejected, sentReason);
 		}
 
 		private void RejectClientVersion(OperatorData operatorData, string required, bool predatesLogin,
@@ -598,7 +598,7 @@ namespace Server.Multiplayer
 			try
 			{
 				Connection.SendData(PacketBuilder.Init()
-					.SetType(PacketType.ClientVersionRejection)
+					.SetType(PacketType.VersionRejected)
 					.AddData(new VersionRejectionData
 					{
 						RequiredVersion = required ?? string.Empty,
@@ -624,7 +624,7 @@ namespace Server.Multiplayer
 				return;
 			}
 
-			Connection.Disconnect(DisconnectKind.Remote, predatesLogin
+			Connection.Disconnect(DisconnectKind.Rejected, predatesLogin
 				? "Their game cannot sign in, which this server requires."
 				: "Their game is not the version this server requires.");
 		}
@@ -666,7 +666,7 @@ namespace Server.Multiplayer
 
 			ClientType type = Connection.Data.ClientData.Type;
 
-			if (type == ClientType.Operator || type == ClientType.AIClient)
+			if (type == ClientType.Operator || type == ClientType.AiHost)
 			{
 				TrainData train = PacketParser.Init(packet).GetData<TrainData>();
 
@@ -725,7 +725,7 @@ namespace Server.Multiplayer
 				if (rebuild)
 				{
 					packet = PacketBuilder.Init()
-						.SetType(PacketType.OperatorConnectionUpdatePosition)
+						.SetType(PacketType.CLIENT_UPDATE_POSITION)
 						.AddData(carriedClient != null && carriedClient.ID != Connection.Data.ClientData.ID
 							? carriedClient
 							: Connection.Data.ClientData)

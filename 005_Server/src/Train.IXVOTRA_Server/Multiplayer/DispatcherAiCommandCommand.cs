@@ -1,4 +1,5 @@
 using System.Linq;
+using Data = Multiplayer.Data;
 
 namespace Server.Multiplayer
 {
@@ -41,19 +42,19 @@ namespace Server.Multiplayer
             // Whether Automatic Reclaim was active on this train before the order, so that an order ending it can be logged.
             bool autoReclaimBefore = command.TrainId >= 0 && global::Multiplayer.Data.AutoReclaim.IsActive(Connection.Server.AiOrders.Get(command.TrainId));
 
-            if (command.Kind == global::Multiplayer.Data.AiCommandKind.SpawnRequest || command.Kind == global::Multiplayer.Data.AiCommandKind.TfoRequest)
+            if (command.Kind == global::Multiplayer.Data.AiCommandKind.SpawnTrain || command.Kind == global::Multiplayer.Data.AiCommandKind.SpawnTfo)
             {
                 refusal = RequestSpawn(command, out spawnRequestId);
             }
-            else if (command.Kind == global::Multiplayer.Data.AiCommandKind.TrainLaunchRequest)
+            else if (command.Kind == global::Multiplayer.Data.AiCommandKind.LaunchPlayer)
             {
                 refusal = RequestLaunch(command, out spawnRequestId);
             }
-            else if (command.Kind == global::Multiplayer.Data.AiCommandKind.SpawnCancel)
+            else if (command.Kind == global::Multiplayer.Data.AiCommandKind.CancelSpawn)
             {
                 Connection.Server.CancelSpawn(command.SpawnRequestId, command.DispatcherName, out refusal);
             }
-            else if (command.Kind == global::Multiplayer.Data.AiCommandKind.ConsistOperationCommand)
+            else if (command.Kind == global::Multiplayer.Data.AiCommandKind.ConsistOperation)
             {
                 refusal = Connection.Server.ConsistOperationCommand(command);
             }
@@ -61,11 +62,11 @@ namespace Server.Multiplayer
             {
                 refusal = lockedOut;
             }
-            else if (command.Kind == global::Multiplayer.Data.AiCommandKind.UncoupleTrainCommand)
+            else if (command.Kind == global::Multiplayer.Data.AiCommandKind.UncoupleTrain)
             {
                 refusal = Connection.Server.UncoupleTrainCommand(command);
             }
-            else if (command.Kind == global::Multiplayer.Data.AiCommandKind.RecoupleCommand)
+            else if (command.Kind == global::Multiplayer.Data.AiCommandKind.RecoupleTrain)
             {
                 refusal = Connection.Server.RecoupleCommand(command);
             }
@@ -77,11 +78,11 @@ namespace Server.Multiplayer
             {
                 refusal = notWhileSeparating;
             }
-            else if (command.Kind == global::Multiplayer.Data.AiCommandKind.TakeOverTrainCommand)
+            else if (command.Kind == global::Multiplayer.Data.AiCommandKind.RequestTakeover)
             {
                 refusal = Connection.Server.RequestTakeover(command);
             }
-            else if (command.Kind == global::Multiplayer.Data.AiCommandKind.CrossoverOverrideCommand)
+            else if (command.Kind == global::Multiplayer.Data.AiCommandKind.CrossoverOverride)
             {
                 refusal = Connection.Server.CrossoverOverrideCommand(command, false);
             }
@@ -95,28 +96,28 @@ namespace Server.Multiplayer
                 // Player control cannot be restored on a train that is not wholly on Track 0.
                 refusal = "Reclaim Denied – Unsupported Track: The AI train is not fully positioned on Track 0. The entire train must return to Track 0 before player control can be restored.";
                 Connection.Server.DenyReclaimIfOffTrack0(command.TrainId,
-                    (command.Kind == global::Multiplayer.Data.AiCommandKind.ReclaimControl ? "Force Control to Player" : "Return Control to Player")
+                    (command.Kind == global::Multiplayer.Data.AiCommandKind.ReturnControlToPlayer ? "Force Control to Player" : "Return Control to Player")
                     + " by " + (string.IsNullOrEmpty(command.DispatcherName) ? "a dispatcher" : command.DispatcherName));
             }
-            else if (command.Kind == global::Multiplayer.Data.AiCommandKind.AssignTrackPath
+            else if (command.Kind == global::Multiplayer.Data.AiCommandKind.SetAiPath
                 && Connection.Server.AiPathRefusal(command.TrainId, command.Journey) is string pathRefusal)
             {
                 refusal = pathRefusal;
             }
-            else if (command.Kind == global::Multiplayer.Data.AiCommandKind.SetAutoReclaim && command.Flag
+            else if (command.Kind == global::Multiplayer.Data.AiCommandKind.QueueAutoReclaim && command.Flag
                 && trainKind == global::Multiplayer.Data.AiTrainKind.Held
                 && Connection.Server.AutoReclaimRefusal(command) is string autoReclaimRefusal)
             {
                 refusal = autoReclaimRefusal;
             }
-            else if (command.Kind == global::Multiplayer.Data.AiCommandKind.SetAi && command.Flag
+            else if (command.Kind == global::Multiplayer.Data.AiCommandKind.SetEnabled && command.Flag
                 && Connection.Server.Separations.RefuseAiEnable(
                     command.TrainId, Connection.Server.LatestReportOf(command.TrainId)?.SeparationHold
                         ?? global::Multiplayer.Data.SeparationHoldState.None) is string busyShunting)
             {
                 refusal = busyShunting;
             }
-            else if (command.Kind == global::Multiplayer.Data.AiCommandKind.DisposalRequest)
+            else if (command.Kind == global::Multiplayer.Data.AiCommandKind.Dispose)
             {
                 refusal = trainKind == global::Multiplayer.Data.AiTrainKind.Held || trainKind == global::Multiplayer.Data.AiTrainKind.Ownerless
                     ? null : "Only a train whose player has left can be disposed of.";
@@ -125,7 +126,7 @@ namespace Server.Multiplayer
                     Connection.Server.DisposeHeldTrain(command.TrainId, command.DispatcherName);
                 }
             }
-            else if (command.Kind == global::Multiplayer.Data.AiCommandKind.RenameHeldTrain)
+            else if (command.Kind == global::Multiplayer.Data.AiCommandKind.SetHeldTrainName)
             {
                 refusal = RenameHeldTrain(command);
             }
@@ -136,7 +137,7 @@ namespace Server.Multiplayer
             else
             {
                 global::Multiplayer.Data.AiWorkZoneData zone = command.WorkZoneId > 0 ? Connection.Server.WorkZones.Get(command.WorkZoneId) : null;
-                global::Multiplayer.SignalViolationStage violationStage = command.Kind == global::Multiplayer.Data.AiCommandKind.AnswerRequest
+                global::Multiplayer.SignalViolationStage violationStage = command.Kind == global::Multiplayer.Data.AiCommandKind.AnswerAiRequest
                     ? Connection.Server.SignalViolationStageOf(command.TrainId) : global::Multiplayer.SignalViolationStage.None;
                 long now = System.DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
                 orders = Connection.Server.AiOrders.Apply(
@@ -147,12 +148,12 @@ namespace Server.Multiplayer
                 {
                     Connection.Server.RequestWatch.Rearm(command.TrainId);
                 }
-                if (orders != null && (command.Kind == global::Multiplayer.Data.AiCommandKind.AiIdle
+                if (orders != null && (command.Kind == global::Multiplayer.Data.AiCommandKind.AcknowledgeIdle
                     || global::Multiplayer.Data.AiIdle.IsMovementInstruction(command)))
                 {
                     // The dispatcher is answering the train, whether it closed the request or gave it work.
                     Connection.Server.AnsweredAiIdle(command.TrainId,
-                        command.Kind == global::Multiplayer.Data.AiCommandKind.AiIdle
+                        command.Kind == global::Multiplayer.Data.AiCommandKind.AcknowledgeIdle
                             ? "closed by " + (string.IsNullOrEmpty(command.DispatcherName) ? "a dispatcher" : command.DispatcherName)
                             : command.Kind.ToString());
                 }
@@ -166,7 +167,7 @@ namespace Server.Multiplayer
                     LogWorkZone(command, workZoneChange, zone, orders);
                 }
                 if (orders != null && command.Flag && orders.ReturningPlayerId >= 0
-                    && (command.Kind == global::Multiplayer.Data.AiCommandKind.AiTakeOver || command.Kind == global::Multiplayer.Data.AiCommandKind.ChooseClaimant))
+                    && (command.Kind == global::Multiplayer.Data.AiCommandKind.AllowTakeOver || command.Kind == global::Multiplayer.Data.AiCommandKind.ChooseReturningPlayer))
                 {
                     // A candidate chosen for this train gives up its claims on any other.
                     foreach (var cleared in Connection.Server.AiOrders.ForgetCandidateElsewhere(orders.ReturningPlayerId, orders.TrainId, now, claimEvents))
@@ -177,26 +178,26 @@ namespace Server.Multiplayer
                 {
                     // A train must be wholly on Track 0 before player control can be restored.
                     Connection.Server.DenyReclaimIfOffTrack0(command.TrainId,
-                        (command.Kind == global::Multiplayer.Data.AiCommandKind.AiTakeOver ? "Allow Take Over" : "Choose Returning Player")
+                        (command.Kind == global::Multiplayer.Data.AiCommandKind.AllowTakeOver ? "Allow Take Over" : "Choose Returning Player")
                         + " by " + (string.IsNullOrEmpty(command.DispatcherName) ? "a dispatcher" : command.DispatcherName)
                         + ": the claim is kept pending");
                 }
             }
 
-            if (command.Kind != global::Multiplayer.Data.AiCommandKind.SpawnRequest && command.Kind != global::Multiplayer.Data.AiCommandKind.SpawnCancel
-                && command.Kind != global::Multiplayer.Data.AiCommandKind.TrainLaunchRequest && command.Kind != global::Multiplayer.Data.AiCommandKind.TfoRequest)
+            if (command.Kind != global::Multiplayer.Data.AiCommandKind.SpawnTrain && command.Kind != global::Multiplayer.Data.AiCommandKind.CancelSpawn
+                && command.Kind != global::Multiplayer.Data.AiCommandKind.LaunchPlayer && command.Kind != global::Multiplayer.Data.AiCommandKind.SpawnTfo)
             {
                 if (refusal != null)
                     Program.Logger.Info($"[AiOrders] Refused {command.Kind} for train ID={command.TrainId} from {command.DispatcherName}: {refusal}");
-                else if (command.Kind == global::Multiplayer.Data.AiCommandKind.AiAlert)
+                else if (command.Kind == global::Multiplayer.Data.AiCommandKind.AcknowledgeAlert)
                     Program.Logger.Info($"[AiOrders] Alert for train ID={command.TrainId} acknowledged by {command.DispatcherName}");
-                else if (command.Kind == global::Multiplayer.Data.AiCommandKind.AiIdle)
+                else if (command.Kind == global::Multiplayer.Data.AiCommandKind.AcknowledgeIdle)
                     Program.Logger.Info($"[AiIdle] Request for instructions from train ID={command.TrainId} closed by {command.DispatcherName}");
-                else if (command.Kind == global::Multiplayer.Data.AiCommandKind.AiTakeOver)
+                else if (command.Kind == global::Multiplayer.Data.AiCommandKind.AllowTakeOver)
                     Program.Logger.Info(command.Flag
                         ? $"[AiOrders] {command.DispatcherName} allowed client {command.PlayerId} ({command.Label}) to take over train ID={command.TrainId}"
                         : $"[AiOrders] {command.DispatcherName} withdrew the take-over of train ID={command.TrainId}");
-                else if (command.Kind == global::Multiplayer.Data.AiCommandKind.ReclaimControl)
+                else if (command.Kind == global::Multiplayer.Data.AiCommandKind.ReturnControlToPlayer)
                 {
                     if (command.Flag)
                         Server.LogCritical($"[AiOrders] {command.DispatcherName} FORCED CONTROL of train ID={command.TrainId} to its player: "
@@ -204,7 +205,7 @@ namespace Server.Multiplayer
                     else
                         Program.Logger.Info($"[AiOrders] {command.DispatcherName} released Force Control of train ID={command.TrainId}: the AI carries on");
                     if (requestChange != null && requestChange.Ended == global::Multiplayer.Data.AiRequestEnd.OptOut)
-                        Program.Logger.Info($"[AiRequest] Train ID={command.TrainId}'s request about {global::Multiplayer.Data.AiRequests.InWords(requestChange.EndedKind)} "
+                        Program.Logger.Info($"[AiRequest] Train ID={command.TrainId}'s request about {Data.AiRequests.InWords(requestChange.EndedKind)} "
                             + $"(request {requestChange.EndedSerial}) is taken down: Force Control to Player is on. It is raised again if "
                             + "the situation still stands when Force Control is released.");
                     if (requestChange != null && requestChange.AuthorityWithdrawn)
@@ -212,49 +213,49 @@ namespace Server.Multiplayer
                             + (requestChange.WithdrawnSection >= 0 ? $"signal section {requestChange.WithdrawnSection}" : "a signal")
                             + " is withdrawn: Force Control to Player is on. A train that meets the signal again stops short of it and asks.");
                 }
-                else if (command.Kind == global::Multiplayer.Data.AiCommandKind.AnswerRequest)
+                else if (command.Kind == global::Multiplayer.Data.AiCommandKind.AnswerAiRequest)
                 {
                     LogAnswer(command, orders, requestChange);
                     if (orders != null && requestChange != null && requestChange.Answered
                         && requestChange.AnsweredKind == global::Multiplayer.Data.AiRequestKind.CrossoverConflict)
                         Connection.Server.AnswerCrossoverConflict(command.TrainId, command.Instruction, command.DispatcherName);
                 }
-                else if (command.Kind == global::Multiplayer.Data.AiCommandKind.RecoverTrain)
+                else if (command.Kind == global::Multiplayer.Data.AiCommandKind.RecoverAi)
                     LogRecovery(command, orders, recoveryChange);
                 else if (command.Kind == global::Multiplayer.Data.AiCommandKind.SkipJourneyStep && orders != null)
                 {
                     Program.Logger.Info($"[AiOrders] {(string.IsNullOrEmpty(command.DispatcherName) ? "A dispatcher" : command.DispatcherName)} skipped "
-                        + $"step {command.JourneyStep + 1} of train ID={command.TrainId}'s journey ({global::Multiplayer.Data.AiJourneys.Describe(orders.Journey)}); it is now on "
+                        + $"step {command.JourneyStep + 1} of train ID={command.TrainId}'s journey ({Data.AiJourneys.Describe(orders.Journey)}); it is now on "
                         + global::Multiplayer.Data.AiJourneys.Progress(orders));
                     Connection.Server.ApplyJourneyActions(command.TrainId);
                 }
                 else if (command.Kind == global::Multiplayer.Data.AiCommandKind.SetJourney && orders != null)
                 {
                     Program.Logger.Info($"[AiOrders] {(string.IsNullOrEmpty(command.DispatcherName) ? "A dispatcher" : command.DispatcherName)} gave "
-                        + $"train ID={command.TrainId} a new route from the Route Planner: {global::Multiplayer.Data.AiJourneys.Describe(orders.Journey)}"
+                        + $"train ID={command.TrainId} a new route from the Route Planner: {Data.AiJourneys.Describe(orders.Journey)}"
                         + (orders.Journey.Actions.Count > 0 ? $", carrying {orders.Journey.Actions.Count} AI command(s)" : string.Empty)
                         + "; it is now on " + global::Multiplayer.Data.AiJourneys.Progress(orders));
                     Connection.Server.ApplyJourneyActions(command.TrainId);
                 }
-                else if (command.Kind == global::Multiplayer.Data.AiCommandKind.AssignTrackPath && orders != null)
+                else if (command.Kind == global::Multiplayer.Data.AiCommandKind.SetAiPath && orders != null)
                 {
                     Program.Logger.Info($"[AiOrders] {(string.IsNullOrEmpty(command.DispatcherName) ? "A dispatcher" : command.DispatcherName)} "
                         + (orders.AiPath == null ? $"cancelled train ID={command.TrainId}'s track path; it runs its timetable on Track 0"
-                            : $"gave train ID={command.TrainId} a {global::Multiplayer.Data.AiPaths.Describe(orders.AiPath)}"
+                            : $"gave train ID={command.TrainId} a {Data.AiPaths.Describe(orders.AiPath)}"
                                 + (orders.AiPath.Actions.Count > 0 ? $", carrying {orders.AiPath.Actions.Count} AI command(s)" : string.Empty)
                                 + (double.IsNaN(orders.ReclaimPosition) ? string.Empty : "; designated Track 0 reclaim position " + global::Multiplayer.Data.AiReclaim.PositionWords(orders.ReclaimPosition))));
                     Connection.Server.ApplyJourneyActions(command.TrainId);
                 }
-                else if (command.Kind == global::Multiplayer.Data.AiCommandKind.SetAutoReclaim && orders != null)
+                else if (command.Kind == global::Multiplayer.Data.AiCommandKind.QueueAutoReclaim && orders != null)
                     Program.Logger.Info(command.Flag
                         ? $"[AutoReclaim] {(string.IsNullOrEmpty(command.DispatcherName) ? "A dispatcher" : command.DispatcherName)} queued an automatic reclaim of train ID={command.TrainId} "
                           + $"by '{orders.ReturningPlayerName}' (client {orders.ReturningPlayerId}): "
-                          + $"{global::Multiplayer.Data.AutoReclaim.Describe(orders)}. {global::Multiplayer.Data.AutoReclaim.PendingMessage(orders)}"
+                          + $"{Data.AutoReclaim.Describe(orders)}. {Data.AutoReclaim.PendingMessage(orders)}"
                         : $"[AutoReclaim] Train ID={command.TrainId}: {orders.AutoReclaimDetail}");
-                else if (command.Kind == global::Multiplayer.Data.AiCommandKind.RemoveJourney && orders != null)
+                else if (command.Kind == global::Multiplayer.Data.AiCommandKind.ClearJourney && orders != null)
                     Program.Logger.Info($"[AiOrders] {(string.IsNullOrEmpty(command.DispatcherName) ? "A dispatcher" : command.DispatcherName)} cleared "
-                        + $"train ID={command.TrainId}'s journey; it stays {global::Multiplayer.Data.AiJourneys.Describe(orders.Journey)}, under its other orders");
-                else if (command.Kind == global::Multiplayer.Data.AiCommandKind.AssignSpecialInstructions && orders != null)
+                        + $"train ID={command.TrainId}'s journey; it stays {Data.AiJourneys.Describe(orders.Journey)}, under its other orders");
+                else if (command.Kind == global::Multiplayer.Data.AiCommandKind.SetSpecialInstructions && orders != null)
                     Program.Logger.Info($"[SpecialInstruction] {(string.IsNullOrEmpty(command.DispatcherName) ? "A dispatcher" : command.DispatcherName)} assigned "
                         + $"train ID={command.TrainId} "
                         + (orders.SpecialInstructions.Count == 0
@@ -266,9 +267,9 @@ namespace Server.Multiplayer
             }
             // An order that ends Automatic Reclaim on a train is logged.
             if (autoReclaimBefore && orders != null
-                && command.Kind != global::Multiplayer.Data.AiCommandKind.SetAutoReclaim
+                && command.Kind != global::Multiplayer.Data.AiCommandKind.QueueAutoReclaim
                 && !global::Multiplayer.Data.AutoReclaim.IsActive(orders))
-                Program.Logger.Info($"[AutoReclaim] Train ID={command.TrainId}: {global::Multiplayer.Data.AutoReclaim.InWords(orders.AutoReclaim)} -- {orders.AutoReclaimDetail}");
+                Program.Logger.Info($"[AutoReclaim] Train ID={command.TrainId}: {Data.AutoReclaim.InWords(orders.AutoReclaim)} -- {orders.AutoReclaimDetail}");
             Connection.Server.BroadcastToDispatchers(global::Multiplayer.Data.PacketBuilder.Init().SetType(global::Multiplayer.Data.PacketType.AiCommandResult)
                 .AddData(new global::Multiplayer.Data.AiCommandResultData
                 {
@@ -284,7 +285,7 @@ namespace Server.Multiplayer
         {
             if (orders == null || change == null || !change.Accepted) return;
             string dispatcher = string.IsNullOrEmpty(command.DispatcherName) ? "a dispatcher" : command.DispatcherName;
-            Program.Logger.Info($"[AiOrders] {dispatcher} reset the AI of train ID={command.TrainId}: {global::Multiplayer.Data.AiRecovery.InWords(orders.RecoveryMode)} "
+            Program.Logger.Info($"[AiOrders] {dispatcher} reset the AI of train ID={command.TrainId}: {Data.AiRecovery.InWords(orders.RecoveryMode)} "
                 + $"(recovery {orders.RecoverySerial}, reset {orders.RecoveryCount} this session); the train keeps its place, its run "
                 + "and every instruction it was given"
                 + (change.Replaced ? "; it replaces a recovery the driving game never carried out" : string.Empty));
@@ -301,20 +302,20 @@ namespace Server.Multiplayer
                 orders.AnswerStopSeconds, orders.AnswerMaxHoldSeconds);
             string about = change.AnsweredKind == global::Multiplayer.Data.AiRequestKind.StationOvershoot
                 ? $"station {orders.RequestStationIndex}, {orders.RequestOvershootMetres:0} m past its stop"
-                : $"signal section {orders.RequestSection} ({global::Multiplayer.Data.AiRequests.InWords(orders.RequestIndication)}, "
+                : $"signal section {orders.RequestSection} ({Data.AiRequests.InWords(orders.RequestIndication)}, "
                   + "section device " + (orders.RequestSectionDeviceActive ? "Active" : "Inactive") + ")";
             switch (orders.AnswerInstruction)
             {
-                case global::Multiplayer.Data.AiRequestInstruction.DoorsOutsideStoppingZone:
+                case global::Multiplayer.Data.AiRequestInstruction.OvershootOpenDoors:
                     Server.LogCritical($"[AiRequest] {dispatcher} AUTHORISED OPENING THE DOORS OUTSIDE THE STOPPING ZONE of train ID={command.TrainId} "
                         + $"at {about}, with {orders.RequestCarsAtPlatform} car(s) beside the platform (request {change.AnsweredSerial})");
                     break;
-                case global::Multiplayer.Data.AiRequestInstruction.PassNormalSpeed:
+                case global::Multiplayer.Data.AiRequestInstruction.SignalProceedNormal:
                     Server.LogCritical($"[AiRequest] {dispatcher} AUTHORISED train ID={command.TrainId} TO PASS {about} AT NORMAL SPEED, "
                         + $"confirmed (request {change.AnsweredSerial}); it is to stop short of the next signal and report in");
                     break;
                 default:
-                    Program.Logger.Info($"[AiRequest] {dispatcher} answered train ID={command.TrainId} about {global::Multiplayer.Data.AiRequests.InWords(change.AnsweredKind)} "
+                    Program.Logger.Info($"[AiRequest] {dispatcher} answered train ID={command.TrainId} about {Data.AiRequests.InWords(change.AnsweredKind)} "
                         + $"at {about} (request {change.AnsweredSerial}): {instruction}"
                         + (change.Held ? orders.RequestHoldUntilUnixMs > 0
                             ? $"; held until {System.DateTimeOffset.FromUnixTimeMilliseconds(orders.RequestHoldUntilUnixMs):HH:mm:ss} UTC, when the request opens again"
@@ -338,11 +339,11 @@ namespace Server.Multiplayer
             requestId = command.SpawnRequestId;
             string refusal = SpawnRefusal(command, out string displayName);
             // Only a TFO carries a journey; a spawn request never does.
-            global::Multiplayer.Data.AiJourneyData journey = command.Kind == global::Multiplayer.Data.AiCommandKind.TfoRequest ? command.Journey : null;
-            if (refusal == null && command.Kind == global::Multiplayer.Data.AiCommandKind.TfoRequest)
+            global::Multiplayer.Data.AiJourneyData journey = command.Kind == global::Multiplayer.Data.AiCommandKind.SpawnTfo ? command.Journey : null;
+            if (refusal == null && command.Kind == global::Multiplayer.Data.AiCommandKind.SpawnTfo)
                 refusal = global::Multiplayer.Data.AiJourneys.Refusal(journey);
             // Special Instructions attach only to a brought-in train; a spawn request carries none.
-            var specialInstructions = command.Kind == global::Multiplayer.Data.AiCommandKind.TfoRequest
+            var specialInstructions = command.Kind == global::Multiplayer.Data.AiCommandKind.SpawnTfo
                 ? (command.SpecialInstructions ?? new System.Collections.Generic.List<global::Multiplayer.Data.SpecialInstructionData>())
                 : new System.Collections.Generic.List<global::Multiplayer.Data.SpecialInstructionData>();
             if (refusal == null && specialInstructions.Count > 0)
@@ -362,7 +363,7 @@ namespace Server.Multiplayer
             if (refusal != null)
             {
                 string dispatcher = string.IsNullOrEmpty(command.DispatcherName) ? "a dispatcher" : command.DispatcherName;
-                Program.Logger.Info($"[HeldTrain] A {(command.Kind == global::Multiplayer.Data.AiCommandKind.TfoRequest ? "TFO" : "spawn")} request from {dispatcher} was not taken: {refusal}");
+                Program.Logger.Info($"[HeldTrain] A {(command.Kind == global::Multiplayer.Data.AiCommandKind.SpawnTfo ? "TFO" : "spawn")} request from {dispatcher} was not taken: {refusal}");
                 return refusal;
             }
 
@@ -374,7 +375,7 @@ namespace Server.Multiplayer
                 DisplayName = displayName,
                 RequestedBy = command.DispatcherName ?? string.Empty, RunId = command.RunId, CallSign = command.CallSign, Timetable = command.Timetable,
                 Journey = journey, SpecialInstructions = specialInstructions,
-                SpecialJourneys = command.Kind == global::Multiplayer.Data.AiCommandKind.TfoRequest ? (command.SpecialJourneys ?? new System.Collections.Generic.List<global::Multiplayer.Data.SpecialJourneyData>()) : new System.Collections.Generic.List<global::Multiplayer.Data.SpecialJourneyData>(),
+                SpecialJourneys = command.Kind == global::Multiplayer.Data.AiCommandKind.SpawnTfo ? (command.SpecialJourneys ?? new System.Collections.Generic.List<global::Multiplayer.Data.SpecialJourneyData>()) : new System.Collections.Generic.List<global::Multiplayer.Data.SpecialJourneyData>(),
                 RunsDown = journey != null && journey.RunsDown
             }, out refusal);
             if (request != null)
@@ -393,7 +394,7 @@ namespace Server.Multiplayer
             });
             string dispatcher = string.IsNullOrEmpty(command.DispatcherName) ? "a dispatcher" : command.DispatcherName;
             string refusal = null;
-            if (target == null || !(target.Data?.ClientData?.Type == global::Multiplayer.ClientType.Player) || !target.Announced)
+            if (target == null || !(target.Data?.ClientData?.Type == global::Multiplayer.ClientType.Operator) || !target.Announced)
                 refusal = "That player is not connected.";
             else
             {
@@ -447,7 +448,7 @@ namespace Server.Multiplayer
             string dispatcher = string.IsNullOrEmpty(command.DispatcherName) ? "a dispatcher" : command.DispatcherName;
             switch (command.Kind)
             {
-                case global::Multiplayer.Data.AiCommandKind.AiMaxSpeed:
+                case global::Multiplayer.Data.AiCommandKind.SetSpeedControl:
                     if (change.Added == null)
                     {
                         Program.Logger.Info($"[AiOrders] {dispatcher} set train ID={after.TrainId} to {after.SpeedLimitKph:0.#} km/h until cancelled");
@@ -455,23 +456,23 @@ namespace Server.Multiplayer
                     }
                     Program.Logger.Info($"[AiOrders] {dispatcher} set speed control {change.Added.Id} on train ID={after.TrainId}: "
                         + $"{change.Added.SpeedKph:0.#} km/h from {change.Added.FromPosition:0.#} m to {change.Added.ToPosition:0.#} m "
-                        + (change.Added.Unit == global::Multiplayer.Data.AiSpeedUnit.MilesPerHour ? $"(typed as {change.Added.SpeedKph / 1.609344:0.#} mph) " : string.Empty)
+                        + (change.Added.Unit == global::Multiplayer.Data.AiSpeedUnit.Mph ? $"(typed as {change.Added.SpeedKph / 1.609344:0.#} mph) " : string.Empty)
                         + $"({after.SpeedControls.Count} now on the train)");
                     return change.Added.Id;
-                case global::Multiplayer.Data.AiCommandKind.EditMaxSpeed:
+                case global::Multiplayer.Data.AiCommandKind.EditSpeedControl:
                     if (change.EditedTo == null)
                         break;
                     Program.Logger.Info($"[AiOrders] {dispatcher} changed speed control {change.EditedTo.Id} on train ID={after.TrainId} "
                         + $"from {(change.EditedFrom == null ? "?" : change.EditedFrom.ToString())}, to {change.EditedTo}");
                     return change.EditedTo.Id;
-                case global::Multiplayer.Data.AiCommandKind.SetSpeedControlEnabled:
+                case global::Multiplayer.Data.AiCommandKind.EnableSpeedControl:
                     if (change.EditedTo == null)
                         break;
                     Program.Logger.Info($"[AiOrders] {dispatcher} switched speed control {change.EditedTo.Id} on train ID={after.TrainId} "
                         + (change.EditedTo.Enabled ? "on" : "off: kept on the train, holding it to nothing")
                         + $": {change.EditedTo}");
                     return change.EditedTo.Id;
-                case global::Multiplayer.Data.AiCommandKind.RemoveMaxSpeed:
+                case global::Multiplayer.Data.AiCommandKind.CancelSpeedControl:
                     foreach (var removed in change.Removed)
                         Program.Logger.Info($"[AiOrders] {dispatcher} cancelled speed control {removed.Id} on train ID={after.TrainId}: "
                             + $"{removed.SpeedKph:0.#} km/h from {removed.FromPosition:0.#} m to {removed.ToPosition:0.#} m");
@@ -479,7 +480,7 @@ namespace Server.Multiplayer
                         Program.Logger.Info($"[AiOrders] {dispatcher} cancelled the speed control of train ID={after.TrainId}");
                     break;
                 case global::Multiplayer.Data.AiCommandKind.ResumeTimetable:
-                case global::Multiplayer.Data.AiCommandKind.AiAuthorityLimitNormal:
+                case global::Multiplayer.Data.AiCommandKind.SetAuthority:
                 {
                     if (change.Removed.Count == 0)
                         break;
@@ -501,19 +502,19 @@ namespace Server.Multiplayer
             string dispatcher = string.IsNullOrEmpty(command.DispatcherName) ? "a dispatcher" : command.DispatcherName;
             switch (command.Kind)
             {
-                case global::Multiplayer.Data.AiCommandKind.SetHorn:
+                case global::Multiplayer.Data.AiCommandKind.SetHornEvent:
                     if (horns.Added == null)
                         break;
                     Program.Logger.Info($"[AiOrders] {dispatcher} set horn event {horns.Added.Id} on train ID={after.TrainId}: "
                         + $"{horns.Added} ({after.HornEvents.Count} now on the train)");
                     return horns.Added.Id;
-                case global::Multiplayer.Data.AiCommandKind.EditHorn:
+                case global::Multiplayer.Data.AiCommandKind.EditHornEvent:
                     if (horns.EditedTo == null)
                         break;
                     Program.Logger.Info($"[AiOrders] {dispatcher} changed horn event {horns.EditedTo.Id} on train ID={after.TrainId} "
                         + $"from {(horns.EditedFrom == null ? "?" : horns.EditedFrom.ToString())}, to {horns.EditedTo}");
                     return horns.EditedTo.Id;
-                case global::Multiplayer.Data.AiCommandKind.SetHornEnabled:
+                case global::Multiplayer.Data.AiCommandKind.EnableHornEvent:
                     if (horns.EditedTo == null)
                         break;
                     bool rearmed = horns.EditedFrom != null && horns.EditedFrom.Fired && !horns.EditedTo.Fired;
@@ -522,7 +523,7 @@ namespace Server.Multiplayer
                         + (rearmed ? ", arming it again after it had sounded" : string.Empty)
                         + $": {horns.EditedTo}");
                     return horns.EditedTo.Id;
-                case global::Multiplayer.Data.AiCommandKind.RemoveHorn:
+                case global::Multiplayer.Data.AiCommandKind.CancelHornEvent:
                     foreach (var removed in horns.Removed)
                         Program.Logger.Info($"[AiOrders] {dispatcher} cancelled horn event {removed.Id} on train ID={after.TrainId}: {removed}");
                     if (command.HornEventId <= 0)
@@ -539,7 +540,7 @@ namespace Server.Multiplayer
             string dispatcher = string.IsNullOrEmpty(command.DispatcherName) ? "a dispatcher" : command.DispatcherName;
             switch (command.Kind)
             {
-                case global::Multiplayer.Data.AiCommandKind.SetDoorHold:
+                case global::Multiplayer.Data.AiCommandKind.SetHoldDoorsOpen:
                     Program.Logger.Info($"[AiOrders] {dispatcher} switched Hold Doors Open " + (after.HoldDoorsOpen ? "on" : "off")
                         + $" for train ID={after.TrainId}: doors already open at a station "
                         + (after.HoldDoorsOpen ? "now stay open while a hold is in force" : "now shut for departure as usual"));
@@ -548,13 +549,13 @@ namespace Server.Multiplayer
                     Program.Logger.Info($"[AiOrders] {dispatcher} set the door reopen threshold on train ID={after.TrainId} to "
                         + global::Multiplayer.Data.AiDoors.InWords(after.DoorReopenSeconds));
                     break;
-                case global::Multiplayer.Data.AiCommandKind.CloseDoors:
+                case global::Multiplayer.Data.AiCommandKind.CloseDoorsNow:
                     Program.Logger.Info($"[AiOrders] {dispatcher} told train ID={after.TrainId} to close its doors now "
                         + $"(closing {after.CloseDoorsSerial}, {after.CloseDoorsConsumedSerial} carried out so far); "
                         + "the AI will not reopen them by itself at this stop");
                     break;
                 case global::Multiplayer.Data.AiCommandKind.ResumeTimetable:
-                case global::Multiplayer.Data.AiCommandKind.AiAuthorityLimitNormal:
+                case global::Multiplayer.Data.AiCommandKind.SetAuthority:
                 {
                     if (!doors.HoldDoorsOpenCleared)
                         break;
@@ -571,13 +572,13 @@ namespace Server.Multiplayer
         /// <summary>Logs a change of an AI train's programmed boarding dwell: set, or put back on the default.</summary>
         private void LogDwell(global::Multiplayer.Data.AiCommandData command, global::Multiplayer.Data.AiOrdersData after)
         {
-            if (command.Kind != global::Multiplayer.Data.AiCommandKind.SetDwell) return;
+            if (command.Kind != global::Multiplayer.Data.AiCommandKind.SetDwellTime) return;
             string dispatcher = string.IsNullOrEmpty(command.DispatcherName) ? "a dispatcher" : command.DispatcherName;
             Program.Logger.Info(after.DwellSeconds == 0
                 ? $"[AiDwell] {dispatcher} put train ID={after.TrainId} back on the default boarding time "
                     + $"({Connection.Server.DwellSettings.DefaultSeconds} s)"
                 : $"[AiDwell] {dispatcher} set the boarding time of train ID={after.TrainId} to "
-                    + $"{global::Multiplayer.Data.AiDwell.InWords(after.DwellSeconds)} "
+                    + $"{Data.AiDwell.InWords(after.DwellSeconds)} "
                     + $"(dispatcher override; the default is {Connection.Server.DwellSettings.DefaultSeconds} s): "
                     + "a timetable's departure still comes first where it is later");
         }
@@ -600,7 +601,7 @@ namespace Server.Multiplayer
                             + $"emergency override {after.WorkZoneBypassSerial}, the train will pass without obeying the zone");
                         break;
                     }
-                    string detail = after.WorkZoneInstruction == global::Multiplayer.Data.AiWorkZoneInstruction.SpeedRestricted
+                    string detail = after.WorkZoneInstruction == global::Multiplayer.Data.AiWorkZoneInstruction.Proceed
                         ? " " + after.WorkZoneSpeedKph.ToString("0.#") + " km/h at the boundary" : string.Empty;
                     string horn = after.WorkZoneSoundHorn ? "on at " + after.WorkZoneHornMetres.ToString("0.#") + " m" : "off";
                     Program.Logger.Info($"[AiOrders] {dispatcher} told train ID={after.TrainId} at {named}: "
@@ -609,24 +610,24 @@ namespace Server.Multiplayer
                         + ", resume after " + OnOff(after.WorkZoneResumeAfter) + ")"
                         + (zones.Asked ? ", ask " + after.WorkZoneAskSerial : string.Empty));
                     break;
-                case global::Multiplayer.Data.AiCommandKind.ReleaseWorkZone:
+                case global::Multiplayer.Data.AiCommandKind.ReleaseWorkZoneHold:
                     Program.Logger.Info($"[AiOrders] {dispatcher} released train ID={after.TrainId} at {named} "
                         + $"(ask {after.WorkZoneAskSerial}, release {after.WorkZoneReleaseSerial})");
                     break;
-                case global::Multiplayer.Data.AiCommandKind.RemoveWorkZoneInstruction:
+                case global::Multiplayer.Data.AiCommandKind.ClearWorkZoneInstruction:
                     if (zones.Before == null) break;
                     Program.Logger.Info($"[AiOrders] {dispatcher} took the work-zone instruction off train ID={after.TrainId}: "
-                        + $"it was {global::Multiplayer.Data.AiWorkZones.InWords(zones.Before.Instruction)} at work zone {zones.Before.ZoneId}, "
+                        + $"it was {Data.AiWorkZones.InWords(zones.Before.Instruction)} at work zone {zones.Before.ZoneId}, "
                         + "and the train now obeys that zone's own limit");
                     break;
                 case global::Multiplayer.Data.AiCommandKind.ResumeTimetable:
-                case global::Multiplayer.Data.AiCommandKind.AiAuthorityLimitNormal:
+                case global::Multiplayer.Data.AiCommandKind.SetAuthority:
                 {
                     if (zones.Before == null) break;
                     string removing = command.Kind == global::Multiplayer.Data.AiCommandKind.ResumeTimetable
                         ? "Resume Timetable" : "Authority Normal";
                     Program.Logger.Info($"[AiOrders] {dispatcher}'s {removing} took the work-zone instruction off train "
-                        + $"ID={after.TrainId}: it was {global::Multiplayer.Data.AiWorkZones.InWords(zones.Before.Instruction)} at work zone "
+                        + $"ID={after.TrainId}: it was {Data.AiWorkZones.InWords(zones.Before.Instruction)} at work zone "
                         + $"{zones.Before.ZoneId}, and the train now obeys that zone's own limit");
                     break;
                 }
@@ -660,7 +661,7 @@ namespace Server.Multiplayer
                 return null;
             var heldTrain = Connection.Server.HeldTrains.Get(command.TrainId);
             int clientId;
-            if (command.Kind == global::Multiplayer.Data.AiCommandKind.AiTakeOver)
+            if (command.Kind == global::Multiplayer.Data.AiCommandKind.AllowTakeOver)
             {
                 clientId = command.PlayerId;
                 if (clientId < 0)
@@ -672,7 +673,7 @@ namespace Server.Multiplayer
                 if (clientId < 0)
                     return null;
             }
-            else if (command.Kind == global::Multiplayer.Data.AiCommandKind.ChooseClaimant)
+            else if (command.Kind == global::Multiplayer.Data.AiCommandKind.ChooseReturningPlayer)
             {
                 clientId = command.PlayerId;
                 if (clientId < 0)
@@ -690,7 +691,7 @@ namespace Server.Multiplayer
             }
             var requestingName = Connection.Server.OperatorOf(clientId, out global::Multiplayer.OperatorLifecycleState requestingState);
             string refusal = global::Multiplayer.Data.TrainTakeOver.Refuse(heldTrain, requestingName, requestingState, Connection.Server.AiOrders.ClaimedBy(clientId));
-            if (refusal == null && command.Kind == global::Multiplayer.Data.AiCommandKind.AiTakeOver)
+            if (refusal == null && command.Kind == global::Multiplayer.Data.AiCommandKind.AllowTakeOver)
                 command.Label = requestingName.UserName ?? string.Empty;
             return refusal;
         }

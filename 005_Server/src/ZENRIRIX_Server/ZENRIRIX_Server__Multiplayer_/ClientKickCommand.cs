@@ -58,7 +58,7 @@ namespace Server.Multiplayer
 						Program.Logger.Info(string.Format("Dispatcher (ID={0}) kicked client (ID={1}, Type={2})", Connection.Data.ClientData.ID, kickCommand.TargetClient.ID, targetConnection.Data.ClientData.Type));
 
 					// Send KickCommand to target
-					targetConnection.SendData(PacketBuilder.Init().SetType(PacketType.KickCommand).AddData(new KickCommandData
+					targetConnection.SendData(PacketBuilder.Init().SetType(PacketType.CLIENT_KICK).AddData(new KickCommandData
 					{
 						TargetClient = kickCommand.TargetClient,
 						Reason = reason,
@@ -66,7 +66,7 @@ namespace Server.Multiplayer
 						ByDispatcher = byDispatcher,
 						ExpiresAtUnixMs = kickCommand.ExpiresAtUnixMs
 					}).Build());
-					targetConnection.Disconnect(DisconnectKind.Kick, reason);
+					targetConnection.Disconnect(DisconnectKind.Kicked, reason);
 				}
 			});
 

@@ -17,7 +17,7 @@ namespace Server.Multiplayer
 			switch (Connection.Data.ClientData.Type)
 			{
 				case ClientType.Operator:
-				case ClientType.Trainsim:
+				case ClientType.AiHost:
 					Connection.Server.ExecuteForEachConnection((id, connection) =>
 					{
 						if (id == Connection.Data.ClientData.ID)

@@ -22,7 +22,7 @@ namespace Server.Multiplayer
 			switch (Connection.Data.ClientData.Type)
 			{
 				case ClientType.Operator:
-				case ClientType.Trainsim:
+				case ClientType.AiHost:
 					var violation = PacketParser.Init(packet).GetData<SignalViolationData>();
 					var sender = PacketParser.Init(packet).GetData<ClientData>();
 

@@ -54,7 +54,7 @@ namespace Server.Multiplayer
 				return;
 			}
 
-			if (ack.Step != ViolationAcknowledgmentStep.Permit && ack.Step != ViolationAcknowledgmentStep.OperatorAcknowledgmentOverride)
+			if (ack.Step != ViolationAcknowledgmentStep.PermitReset && ack.Step != ViolationAcknowledgmentStep.OperatorAcknowledgmentOverride)
 			{
 				Program.Logger.Info(string.Format("{0} sent signal violation acknowledgment step {1} for operator (ID={2}), ", by, (byte)ack.Step, ack.TargetClient.ID) + "which no game carries out. Ignoring.");
 				return;
@@ -87,7 +87,7 @@ namespace Server.Multiplayer
 
 				//The Operator Acknowledgment Override is only handed over once a Permit is waiting on
 				//the operator
-				if (overriding && stage != SignalViolationStage.PermissionSoughtFromOperator && stage != SignalViolationStage.SafeOperatorAcknowledgmentSought)
+				if (overriding && stage != SignalViolationStage.AwaitingOperatorAcknowledgment && stage != SignalViolationStage.AcknowledgedAwaitingSafeBrake)
 					return;
 
 				targetConnection.SendData(packet);
@@ -114,7 +114,7 @@ namespace Server.Multiplayer
 			}
 
 			//Refuse an Operator Acknowledgment Override while no Permit is waiting on the operator
-			if (stage != SignalViolationStage.PermissionSoughtFromOperator && stage != SignalViolationStage.SafeOperatorAcknowledgmentSought)
+			if (stage != SignalViolationStage.AwaitingOperatorAcknowledgment && stage != SignalViolationStage.AcknowledgedAwaitingSafeBrake)
 			{
 				Program.Logger.Info(by + " tried to acknowledge on the operator's behalf after the signal violation of " + understanding + string.Format(", whose game reports {0}: refused, as the Operator Acknowledgment Override is given only once a Permit is waiting on the operator.", stage));
 				return;
@@ -157,7 +157,7 @@ namespace Server.Multiplayer
 
 			bool left = part != null ? part.Detached : held != null && held.Detached;
 
-			var forward = PacketBuilder.Init().SetType(PacketType.AcknowledgeViolation).AddData(ack).Build();
+			var forward = PacketBuilder.Init().SetType(PacketType.DISPATCHER_ACKNOWLEDGE_VIOLATION).AddData(ack).Build();
 
 			Connection.Server.ExecuteForEachConnection((id, target) =>
 			{
@@ -173,7 +173,7 @@ namespace Server.Multiplayer
 		private void Answer(AcknowledgeViolationData ack, string refusal)
 		{
 			ack.Refusal = refusal ?? string.Empty;
-			Connection.SendData(PacketBuilder.Init().SetType(PacketType.AcknowledgeViolation).AddData(ack).Build());
+			Connection.SendData(PacketBuilder.Init().SetType(PacketType.DISPATCHER_ACKNOWLEDGE_VIOLATION).AddData(ack).Build());
 		}
 
 		/// <summary>The designed word of a hand, for the refusal log.</summary>
@@ -181,7 +181,7 @@ namespace Server.Multiplayer
 		{
 			switch (step)
 			{
-				case ViolationAcknowledgmentStep.Permit:
+				case ViolationAcknowledgmentStep.PermitReset:
 					return "Permit EB Reset";
 
 				case ViolationAcknowledgmentStep.OperatorAcknowledgmentOverride:

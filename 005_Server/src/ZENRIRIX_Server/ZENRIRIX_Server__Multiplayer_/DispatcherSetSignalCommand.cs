@@ -26,7 +26,7 @@ namespace Server.Multiplayer
 
 			signalCommand.DispatcherName = PlayerName.Attribution(signalCommand.DispatcherName);
 
-			Program.Logger.Info(string.Format("Dispatcher '{0}' set signal section {1}: ", signalCommand.DispatcherName, signalCommand.SectionIndex) + string.Format("{0}{1}", signalCommand.Mode, signalCommand.Mode == SignalControlMode.Aspects ? (" " + signalCommand.Colour) : string.Empty) + (signalCommand.Mode == SignalControlMode.Aspects && signalCommand.Colour == SignalColour.Clear && signalCommand.ExtendedRed ? ", extended red" : string.Empty) + (signalCommand.Locked ? ", locked" : string.Empty) + (!signalCommand.BlockProtection ? ", no block protection" : string.Empty) + ".");
+			Program.Logger.Info(string.Format("Dispatcher '{0}' set signal section {1}: ", signalCommand.DispatcherName, signalCommand.SectionIndex) + string.Format("{0}{1}", signalCommand.Mode, signalCommand.Mode == SignalControlMode.Aspect ? (" " + signalCommand.Colour) : string.Empty) + (signalCommand.Mode == SignalControlMode.Aspect && signalCommand.Colour == SignalColour.Clear && signalCommand.ExtendedRed ? ", extended red" : string.Empty) + (signalCommand.Locked ? ", locked" : string.Empty) + (!signalCommand.BlockProtection ? ", no block protection" : string.Empty) + ".");
 
 			Connection.Server.BroadcastToGames(packet);
 		}

@@ -88,7 +88,7 @@ namespace Server.Multiplayer
 				+ "The operator's alert names no cause.");
 
 			if (recouple != null && RecoupleRules.IsActive(recouple.Status)
-				&& recouple.Status != RecoupleStatus.Meeting)
+				&& recouple.Status != RecoupleStatus.Coupling)
 			{
 				FailRecouple(recouple.Serial, $"{title} {CouplerRules.JointText(joint.FrontCar, joint.RearCar)}: "
 					+ "both sections stopped and secured.");
@@ -169,19 +169,19 @@ namespace Server.Multiplayer
 				string actor = PlayerName.Attribution(command.By);
 				string who = string.IsNullOrEmpty(actor) ? "a dispatcher" : "dispatcher '" + ChatLog.OneLine(actor) + "'";
 				/* a profile is the world's: any dispatcher sets it, every client is told */
-				if (command.Kind == CouplerAdapterCommandKind.SetProfiles)
+				if (command.Kind == CouplerAdapterCommandKind.Profiles)
 				{
 					this.AdapterProfiles(from, command, string.IsNullOrEmpty(actor) ? "a dispatcher" : actor, who);
 					return;
 				}
 				/* an answer is the server's own: none is taken from a client */
-				if (command.Kind == CouplerAdapterCommandKind.Answer) return;
+				if (command.Kind == CouplerAdapterCommandKind.Result) return;
 				this.AdapterStep(from, command, string.IsNullOrEmpty(actor) ? "a dispatcher" : "dispatcher " + actor,
 					who, true, now);
 				return;
 			}
-			if (from_type != ClientType.Driver) return;
-			if (command.Kind == CouplerAdapterCommandKind.SetProfiles || command.Kind == CouplerAdapterCommandKind.Answer) return;
+			if (from_type != ClientType.Operator) return;
+			if (command.Kind == CouplerAdapterCommandKind.Profiles || command.Kind == CouplerAdapterCommandKind.Result) return;
 			string userName = from.Data.OperatorData?.UserName ?? string.Empty;
 			this.AdapterStep(from, command, string.IsNullOrEmpty(userName) ? "client " + from.Data.ClientData.ID : userName,
 				$"'{ChatLog.OneLine(userName)}' (ID={from.Data.ClientData.ID})", false, now);
@@ -190,10 +190,10 @@ namespace Server.Multiplayer
 		/// <summary>Answers the asking client with a refusal or with the note of what began.</summary>
 		static void AnswerAdapter(Connection to, CouplerAdapterCommandData asked, string refusal, string note, string by)
 		{
-			to?.SendData(PacketBuilder.Init().SetType(PacketType.CouplerAdapterAnswer)
+			to?.SendData(PacketBuilder.Init().SetType(PacketType.COUPLER_ADAPTER_COMMAND)
 				.AddData(new CouplerAdapterCommandData
 				{
-					Kind = CouplerAdapterCommandKind.Answer, ResultOf = asked.Kind, RequestId = asked.RequestId,
+					Kind = CouplerAdapterCommandKind.Result, ResultOf = asked.Kind, RequestId = asked.RequestId,
 					TrainId = asked.TrainId, End = asked.End, AdapterKey = asked.AdapterKey ?? string.Empty,
 					By = by ?? string.Empty, UnixMs = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(),
 					Done = refusal == null, Refusal = refusal ?? string.Empty, Note = note ?? string.Empty
@@ -276,10 +276,10 @@ namespace Server.Multiplayer
 						string after;
 						switch (action)
 						{
-							case CouplerAdapterAction.Unlocking:
+							case CouplerAdapterAction.Unlock:
 								after = "; it stays fitted.";
 								break;
-							case CouplerAdapterAction.Fitting:
+							case CouplerAdapterAction.Install:
 								after = "; the adapter is not fitted.";
 								break;
 							default:
@@ -299,7 +299,7 @@ namespace Server.Multiplayer
 						this.StandsSecuredForAdapter(trainId, report));
 					CouplerAdapterTypeData adapter = null;
 					CouplerProfileData profile = this.Adapters.ProfileOf(this.FolderOf(trainId));
-					if (refusal == null && action == CouplerAdapterAction.Fitting)
+					if (refusal == null && action == CouplerAdapterAction.Install)
 					{
 						/* with no adapter named, the one between this train and the train facing the end */
 						adapter = string.IsNullOrWhiteSpace(command.AdapterKey)
@@ -345,10 +345,10 @@ namespace Server.Multiplayer
 		{
 			switch (kind)
 			{
-				case CouplerAdapterCommandKind.Attach: return CouplerAdapterAction.Fitting;
-				case CouplerAdapterCommandKind.Unlock: return CouplerAdapterAction.Unlocking;
-				case CouplerAdapterCommandKind.Uncouple: return CouplerAdapterAction.Uncoupling;
-				case CouplerAdapterCommandKind.Detach: return CouplerAdapterAction.Detaching;
+				case CouplerAdapterCommandKind.Install: return CouplerAdapterAction.Install;
+				case CouplerAdapterCommandKind.Unlock: return CouplerAdapterAction.Unlock;
+				case CouplerAdapterCommandKind.Lock: return CouplerAdapterAction.Lock;
+				case CouplerAdapterCommandKind.Remove: return CouplerAdapterAction.Remove;
 				default: return CouplerAdapterAction.None;
 			}
 		}
@@ -428,7 +428,7 @@ namespace Server.Multiplayer
 			}
 			this.ExecuteForEachConnection((int id, Connection connection) =>
 			{
-				if (connection.Data?.ClientData?.Type != ClientType.Driver
+				if (connection.Data?.ClientData?.Type != ClientType.Operator
 					|| connection.Data.TrainData?.CarMap == null || connection.Data.TrainData.CarMap.Length == 0
 					|| trains.Any(t => t.Id == id)) return;
 				trains.Add(new ReportedTrain { Id = id, Report = connection.Data.TrainData });

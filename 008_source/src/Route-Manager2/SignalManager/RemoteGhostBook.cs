@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using Rail0Extent = Multiplayer.Data.TrainRail0Part;
 using OpenBveApi.Trains;
 
 namespace RouteManager2.SignalManager

@@ -30,7 +30,7 @@ namespace Multiplayer.Data
         {
             if (status == null)
                 return;
-            bool timing = status.ConditionKind != AiRequestKind.None && status.ConditionSection >= 0;
+            bool timing = status.ConditionKind != AiSignalCondition.None && status.ConditionSection >= 0;
             lock (lockObject)
             {
                 Entry entry;

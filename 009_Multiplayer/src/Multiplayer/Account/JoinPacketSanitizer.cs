@@ -13,7 +13,7 @@ namespace Multiplayer.Account
             packet.Data.Remove(PayloadId.JoinHandoffData);
             packet.Data.Remove(PayloadId.SessionStatusData);
             // A ClientConnected packet keeps its session reference and join ticket so they can be read later.
-            if (packet.Type != PacketType.ClientConnected)
+            if (packet.Type != PacketType.CLIENT_CONNECTED)
             {
                 packet.Data.Remove(PayloadId.SessionReferenceData);
                 packet.Data.Remove(PayloadId.JoinTicket);
@@ -51,7 +51,7 @@ namespace Multiplayer.Account
                 throw new System.ArgumentNullException("op");
 
             Packet packet = CopyWithoutServerSections(received);
-            packet.Type = PacketType.ClientConnected;
+            packet.Type = PacketType.CLIENT_CONNECTED;
 
             PacketBuilder builder = PacketBuilder.Init(packet)
                 .AddData(server)
@@ -71,7 +71,7 @@ namespace Multiplayer.Account
                 throw new System.ArgumentNullException("server");
 
             Packet packet = CopyWithoutServerSections(received);
-            packet.Type = PacketType.ClientConnected;
+            packet.Type = PacketType.CLIENT_CONNECTED;
             packet.Data.Remove(PayloadId.SessionReferenceData);
             return PacketBuilder.Init(packet).AddData(server).Build();
         }

@@ -115,7 +115,7 @@ public AiStatusData Copy() => (AiStatusData)MemberwiseClone();
 
         public static bool IsMovementInstruction(
             AiCommandKind kind, bool flag, AiAuthority authority, AiWorkZoneInstruction workZone)
-            => IsMovementInstruction(kind, flag, authority, workZone, AiRequestInstruction.Unspecified);
+            => IsMovementInstruction(kind, flag, authority, workZone, AiRequestInstruction.None);
 
         public static bool IsMovementInstruction(
             AiCommandKind kind, bool flag, AiAuthority authority, AiWorkZoneInstruction workZone,

@@ -357,7 +357,7 @@ namespace Multiplayer.Data
 				case CrossoverOverrideOutcome.Cleared: return "cleared: the protection released, the signal back to automatic";
 				case CrossoverOverrideOutcome.Cancelled: return "cancelled";
 				case CrossoverOverrideOutcome.AutoCancelled: return "cancelled automatically: the AI had not begun to cross in time";
-				case CrossoverOverrideOutcome.Released: return "released by a dispatcher";
+				case CrossoverOverrideOutcome.DispatcherReleased: return "released by a dispatcher";
 				case CrossoverOverrideOutcome.Withdrawn: return "withdrawn by the game driving the AI";
 				default: return "none";
 			}
@@ -368,7 +368,7 @@ namespace Multiplayer.Data
 		/// connection, and not already cancelled or auto-cancelled.</summary>
 		public static bool StandingOrder(CrossoverReservationData r, AiStatusData status, System.Collections.Generic.IEnumerable<CrossoverOverrideEndedData> ended)
 		{
-			if (r == null || status == null || r.Kind != CrossoverReservationKind.AiWaiting || r.Override) { return false; }
+			if (r == null || status == null || r.Kind != CrossoverReservationKind.Crossover || r.Override) { return false; }
 			if (!CrossoverProtection.Authorises(r.State) || r.State == CrossoverReservationState.Releasing) { return false; }
 			if (r.Signals == null || !r.Signals.Exists(s => s != null && s.Role == ProtectionRole.Protecting && s.Aspect == ProtectionAspect.Red && s.Extended)) { return false; }
 			if (status.OverrideOffer != CrossoverOverrideOffer.Offered || status.CrossoverConnectionId != r.ConnectionId) { return false; }

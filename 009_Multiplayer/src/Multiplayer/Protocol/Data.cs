@@ -191,14 +191,6 @@ namespace Multiplayer
 		public long ExpiresAtUnixMs;
 	}
 
-	public enum SignalFailureEffect
-	{
-		LongTimeDelay = 0,
-		LightFlicker = 1,
-		FalseAspects = 2,
-		NoEffect = 3
-	}
-
 	public class SignalFailureData
 	{
 		public int SectionIndex;

@@ -183,7 +183,7 @@ namespace Multiplayer.Data
         /// </summary>
         public static bool UnplacedPlayerHolds(OperatorLifecycleState? state)
         {
-            return state != OperatorLifecycleState.Driving
+            return state != OperatorLifecycleState.Initialized
                 && state != OperatorLifecycleState.Dead
                 && state != OperatorLifecycleState.Departed;
         }

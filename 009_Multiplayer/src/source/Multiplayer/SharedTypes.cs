@@ -34,7 +34,8 @@ namespace Multiplayer
 		Closed = 0,
 		Opening = 1,
 		Open = 2,
-		Closing = 3
+		Closing = 3,
+		Unavailable
 	}
 
 	public enum EmergencyBrakeCause : byte
@@ -42,7 +43,17 @@ namespace Multiplayer
 		Unknown = 0,
 		DriverHandle = 1,
 		Uncoupling = 2,
-		Other = 3
+		Other = 3,
+		Client,
+		Spawning,
+		CabTransfer,
+		HandleReset,
+		AiHandBack,
+		Separation,
+		BrakePipeSeparation,
+		NoCreditInCab,
+		VoltageLost,
+		Unrecorded
 	}
 
 	public enum FalseAspectSeenKind : byte
@@ -59,7 +70,22 @@ namespace Multiplayer
 		Ready = 3,
 		Launching = 4,
 		Loading = 5,
-		Initialized = 6
+		Initialized = 6,
+		Departed = 7,
+		Dead = 8,
+		Connected,
+		Accepted,
+		InSession,
+		InGame,
+		Driving,
+		OnlineAi,
+		TakingControl,
+		TookControl,
+		ACCEPTED,
+		Countdown,
+		Queued,
+		// Failed stays last: the wire clamps to it.
+		Failed
 	}
 
 	public enum RemovalKind : byte
@@ -92,7 +118,10 @@ namespace Multiplayer
 	{
 		Route = 0,
 		Aspect = 1,
-		Dark = 2
+		Dark = 2,
+		Dispatcher,
+		Protection,
+		Restrictive
 	}
 
 	public enum SignalFailureEffect : byte
@@ -128,7 +157,11 @@ namespace Multiplayer
 		AwaitingDispatcher = 2,
 		ResetAuthorized = 3,
 		AwaitingOperatorAcknowledgment = 4,
-		AcknowledgedAwaitingSafeBrake = 5
+		AcknowledgedAwaitingSafeBrake = 5,
+		Normal,
+		Holding,
+		DispatcherPermitted,
+		ResetPending
 	}
 
 	public enum TrainViolationKind : byte
@@ -142,6 +175,7 @@ namespace Multiplayer
 	{
 		PermitReset = 0,
 		OperatorAcknowledgmentOverride = 1,
-		BrakePipeRecovery = 3
+		BrakePipeRecovery = 3,
+		Halt
 	}
 }

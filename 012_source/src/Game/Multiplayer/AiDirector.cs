@@ -1,6 +1,6 @@
 using System;
 using System.Globalization;
-using Game;
+using static OpenBve.Game;
 using Multiplayer.Data;
 using Multiplayer.Diagnostics;
 using OpenBveApi.Trains;
@@ -43,7 +43,7 @@ namespace OpenBve.Multiplayer
                 ("arrivedUnixMs", plan.ArrivedUnixMs), ("departureDueUnixMs", plan.DepartureDueUnixMs), ("scheduledDepartureUnixMs", plan.ScheduledDepartureUnixMs),
                 ("stockDwellSeconds", reason == "arrived" ? stockSeconds : double.NaN),
                 ("routeStopTime", arrivedAt.StopTime),
-                ("routeLatenessSeconds", spare), ("speedFactor", (train.AI as global::Game.SimpleHumanDriverAI)?.SpeedFactor ?? double.NaN));
+                ("routeLatenessSeconds", spare), ("speedFactor", (train.AI as Game.SimpleHumanDriverAI)?.SpeedFactor ?? double.NaN));
         }
 
         /// <summary>Where, against the timetable, a train is due away from the station it is waiting at — the timetable's time, when it has one, else the dwell's.</summary>
@@ -149,7 +149,7 @@ namespace OpenBve.Multiplayer
                         return Logged(trainId, driven, order);
                     }
                     // Past its peace of mind it stays secured where it stands, and stopped: nothing steers a train that has none out of its stop at the end of the line.
-                    order.Step = ReturnHandOverStep.Secured;
+                    order.Step = ReturnHandOverStep.SecureHere;
                     order.Reason = away.Reason;
                     order.StopNow = true;
                     order.Secure = true;
@@ -221,15 +221,15 @@ namespace OpenBve.Multiplayer
             bool atSwitch = AcrossASwitch(train);
             bool refusedHere = ReturnHandOver.RefusedHere(driven.RefusedAt, leadingEnd);
             ReturnHandOverReason reason = ReturnHandOverReason.None;
-            ReturnHandOverStep step = ReturnHandOver.Decide(AnyStationAhead(train, runsReverse, driven), speed, driven.StandingFor, atSwitch, refusedHere, ref reason);
+            ReturnHandOverStep step = ReturnHandOver.Decide(AnyStationAhead(train, runsReverse, driven), speed, driven.StandingFor, atSwitch, refusedHere, out reason);
             // A train standing in a held violation — running in reverse against its orders, or a headlong start the
             // solver objected to — waits for that violation to clear rather than handing over: the host parks it stopped
             // behind its own barrier, and the brake speaks of lawlessness, not of a hand-over. A train with no station
             // left ahead is stopped where it is; any other waits.
             if (step == ReturnHandOverStep.Away && (violationHeld || train.Derailed))
             {
-                step = reason == ReturnHandOverReason.NoStationLeft ? ReturnHandOverStep.StopNow : ReturnHandOverStep.Wait;
-                if (step == ReturnHandOverStep.Wait)
+                step = reason == ReturnHandOverReason.NoStationLeft ? ReturnHandOverStep.StopHere : ReturnHandOverStep.StandHere;
+                if (step == ReturnHandOverStep.StandHere)
                 {
                     reason = ReturnHandOverReason.None;
                 }
@@ -239,7 +239,7 @@ namespace OpenBve.Multiplayer
             string name = PlayerName(orders);
             switch (step)
             {
-                case ReturnHandOverStep.StopNow:
+                case ReturnHandOverStep.StopHere:
                     order.StopNow = true;
                     order.Status = AiStatus.Pending;
                     order.Detail = ReturnHandOver.StoppingDetail(name);
@@ -248,7 +248,7 @@ namespace OpenBve.Multiplayer
                     order.Status = AiStatus.Pending;
                     order.Detail = ReturnHandOver.DrawForwardDetail(name);
                     break;
-                case ReturnHandOverStep.Secured:
+                case ReturnHandOverStep.SecureHere:
                     order.StopNow = true;
                     order.Secure = ReturnHandOver.Standing(speed);
                     order.Status = AiStatus.Yielding;

@@ -10,6 +10,7 @@ using OpenBveApi.FileSystem;
 using OpenBveApi.Routes;
 using OpenBveApi.Trains;
 using OpenBveApi.World;
+using TrainManager;
 using TrainManager.Car;
 using TrainManager.Handles;
 using TrainManager.SafetySystems;
@@ -55,7 +56,7 @@ namespace OpenBve.Multiplayer {
 			driven.WorkZoneHorn = null;
 			double front = train.FrontCarTrackPosition;
 			double rear = train.RearCarTrackPosition;
-			bool forward = train.CurrentDirection != Direction.Backward;
+			bool forward = train.CurrentDirection != TrackDirection.Reverse;
 			AiWorkZoneData assigned = orders.HasWorkZoneInstruction ? WorkZones.Find(orders.WorkZoneId) : null;
 			// A stale zone sets nobody's train down.
 			if (AiWorkZones.IsStale(assigned)) assigned = null;
@@ -135,7 +136,7 @@ namespace OpenBve.Multiplayer {
 				Horn = AiHornType.Passing,
 				DurationSeconds = 2d,
 				Pattern = string.Empty,
-				Direction = forward ? AiHornDirection.Forward : AiHornDirection.Backward,
+				Direction = forward ? AiHornDirection.Forward : AiHornDirection.Reverse,
 				Enabled = true
 			};
 			if (Usable(zoneHorn)) driven.WorkZoneHorn = zoneHorn;
@@ -170,14 +171,14 @@ namespace OpenBve.Multiplayer {
 			if (!orders.Enabled || status.ReadyForHandBack || status.RunComplete ||
 			    holdPlace != null && !double.IsNaN(direction.StopPosition) &&
 			    Game.DispatcherDirection.DistanceAhead(direction.StopPosition, front,
-			                                           train.CurrentDirection == Direction.Backward) <= 10d ||
+			                                           train.CurrentDirection == TrackDirection.Reverse) <= 10d ||
 			    atStation && (stationHold == "hold" || stationHold == ReclaimStationHold) ||
 			    orders.Authority == AiAuthority.Hold && direction.StopNow ||
 			    zone.AtBoundary && zone.Status == AiWorkZoneStatus.Blocked) return AiIdleCause.PlannedHold;
 			// Why this tick's own request was not acted on.
 			if (requestCause != null) return requestCause.Value;
 			// A dwell the departure gate holds past its time for the crew's authorisation.
-			if (atStation && stationHold == "authorisation") return AiIdleCause.StationAuthorisation;
+			if (atStation && stationHold == "authorisation") return AiIdleCause.AwaitingAuthorisation;
 			if (zone.AtBoundary && zone.Status == AiWorkZoneStatus.Yielding) return AiIdleCause.WorkZoneYield;
 			if (atRedSignal) return AiIdleCause.SignalAspect;
 			return AiIdleCause.UnreportableReason;
@@ -303,7 +304,7 @@ namespace OpenBve.Multiplayer {
 			HeldTrains.Forget(handBack.TrainId, "taken back by this game's player");
 			RemoteGhosts.Depart(handBack.TrainId, "held-train-taken-back");
 			if (connection.DoesClientExist(handBack.TrainId)) {
-				connection.RemoveOperator(new ClientData { ID = handBack.TrainId, Type = ClientType.Ai }, false);
+				connection.RemoveOperator(new ClientData { ID = handBack.TrainId, Type = ClientType.AiHost }, false);
 			}
 			bool aiWasOn = train.AI != null;
 			train.AI = null;
@@ -350,13 +351,13 @@ namespace OpenBve.Multiplayer {
 			                            ("emergencyBrake", train.Handles.EmergencyBrake.Driver),
 			                            ("reverser", train.Handles.Reverser.Driver.ToString()),
 			                            ("stationState", train.StationState.ToString()),
-			                            ("doorsOpen", (train.GetDoorsState(true, true) & (DoorState.Closed | DoorState.Mixed)) != 0),
+			                            ("doorsOpen", (train.GetDoorsState(true, true) & (TrainDoorState.Closed | TrainDoorState.Mixed)) != 0),
 			                            ("doorsCommandedOpen", AnyDoorCommandedOpen(train)),
 			                            ("aiModeWasOn", aiWasOn),
 			                            ("aiCopyGone", !connection.DoesClientExist(handBack.TrainId)),
 			                            ("autoReclaim", autoReclaimed),
 			                            ("routeTime", Program.CurrentRoute.SecondsSinceMidnight));
-			connection.SendData(PacketBuilder.Init().SetType(PacketType.HandBackTrain).AddData(new HandBackData {
+			connection.SendData(PacketBuilder.Init().SetType(PacketType.CLIENT_HAND_BACK_DONE).AddData(new HandBackData {
 				TrainId = handBack.TrainId,
 				PlayerId = connection.Data.ID,
 				StationIndex = stationIndex,
@@ -373,7 +374,7 @@ namespace OpenBve.Multiplayer {
 			                         MessageColor.Orange);
 			MultiplayerTestMetrics.Emit("ai_hand_back_refused", ("trainId", handBack.TrainId),
 			                            ("stationIndex", handBack.StationIndex), ("why", why));
-			connection.SendData(PacketBuilder.Init().SetType(PacketType.HandBackRefused).AddData(new HandBackData {
+			connection.SendData(PacketBuilder.Init().SetType(PacketType.CLIENT_HAND_BACK_FAILED).AddData(new HandBackData {
 				TrainId = handBack.TrainId,
 				PlayerId = connection.Data.ID,
 				StationIndex = handBack.StationIndex,

@@ -4,7 +4,7 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Threading;
-using Game;
+using static OpenBve.Game;
 using Multiplayer;
 using Multiplayer.Data;
 using Multiplayer.Diagnostics;
@@ -647,7 +647,7 @@ namespace OpenBve.Multiplayer
         {
             TrainBase own = TrainManagerBase.PlayerTrain;
             StepElapsed += Math.Max(realElapsed, 1.0e-6);
-            ConsistControls.Facing facing = own == null ? null : ConsistControls.FindFacing(own);
+            ConsistControls.Facing facing = own == null ? null : ConsistControls.FindFacing(own, -1);
             double level = 0.1388888888888889;
             if (facing != null && facing.Gap <= 1.0 && Math.Abs(own.CurrentSpeed) < level && Math.Abs(facing.Train.CurrentSpeed) < level)
             {

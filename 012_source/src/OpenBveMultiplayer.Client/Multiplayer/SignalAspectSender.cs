@@ -7,7 +7,7 @@ using RouteManager2.SignalManager;
 namespace OpenBve.Multiplayer {
 
 	/// <summary>
-	/// Sends a signalling host's signal aspects to the server (<see cref="PacketType.SignalAspects"/>).
+	/// Sends a signalling host's signal aspects to the server (<see cref="PacketType.CLIENT_SIGNAL_ASPECTS"/>).
 	/// Only the designated reporter sends, and only at a limited rate; on becoming the reporter it sends
 	/// the full state, afterwards only the signals that changed.
 	///
@@ -60,7 +60,7 @@ namespace OpenBve.Multiplayer {
 
 		private static bool IsPlayerInTheWorld(AllData other) {
 			if (other == null || other.ClientData == null) return false;
-			if (other.ClientData.Type != ClientType.Player) return false;
+			if (other.ClientData.Type != ClientType.Operator) return false;
 			if (other.TrainData == null) return false;                             // no train in the world
 			return !HeldTrains.IsHeld(other.ClientData.ID);
 		}
@@ -79,13 +79,13 @@ namespace OpenBve.Multiplayer {
 		private static SignalProtectionFlags ProtectionOf(Section section) {
 			SignalProtectionFlags p = SignalProtectionFlags.None;
 			if (section.HasProtectionHold) {
-				p |= SignalProtectionFlags.Hold;
-				if (section.ProtectionHoldsRed) p |= SignalProtectionFlags.RedHolding;
-				if (section.ProtectionExtendsRed) p |= SignalProtectionFlags.RedExtending;
+				p |= SignalProtectionFlags.Held;
+				if (section.ProtectionHoldsRed) p |= SignalProtectionFlags.Red;
+				if (section.ProtectionExtendsRed) p |= SignalProtectionFlags.Extended;
 			}
 			// Shunt overlap
 			Section over = section.ExtendedRedAhead;
-			if (over != null && over.ProtectionExtendsRed) p |= SignalProtectionFlags.ShuntOverlap;
+			if (over != null && over.ProtectionExtendsRed) p |= SignalProtectionFlags.HeldByExtendedRedAhead;
 			return p;
 		}
 
@@ -152,7 +152,7 @@ namespace OpenBve.Multiplayer {
 				IsFullState = sendAll,
 				Entries = entries.ToArray()
 			};
-			conn.SendData(PacketBuilder.Init().SetType(PacketType.SignalAspects).AddData(data).Build());
+			conn.SendData(PacketBuilder.Init().SetType(PacketType.CLIENT_SIGNAL_ASPECTS).AddData(data).Build());
 		}
 	}
 }

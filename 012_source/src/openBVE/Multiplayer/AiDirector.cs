@@ -17,7 +17,7 @@ namespace OpenBve.Multiplayer {
 			}
 			global::Multiplayer.Data.JunctionSpeedWindow kept = default(global::Multiplayer.Data.JunctionSpeedWindow);
 			foreach (string connectionId in driven.JunctionZones.Keys) {
-				if (!windows.ContainsKey(connectionId) && global::Multiplayer.Data.JunctionSpeedZones.TryGetWindow(TrackConnectionsBook.Find(connectionId), ref kept) && global::Multiplayer.Data.JunctionSpeedZones.Holds(kept, front, rear)) {
+				if (!windows.ContainsKey(connectionId) && global::Multiplayer.Data.JunctionSpeedZones.TryGetWindow(TrackConnectionsBook.Find(connectionId), out kept) && global::Multiplayer.Data.JunctionSpeedZones.Holds(kept, front, rear)) {
 					windows[connectionId] = kept;
 				}
 			}
@@ -55,12 +55,12 @@ namespace OpenBve.Multiplayer {
 			}
 			if (!hasAhead || driven.JunctionApproachId != ahead.ConnectionId) {
 				driven.JunctionApproachId = hasAhead ? ahead.ConnectionId : null;
-				driven.JunctionApproachLevel = global::Multiplayer.Data.JunctionBrakingLevel.None;
+				driven.JunctionApproachLevel = global::Multiplayer.Data.JunctionBrakingLevel.Normal;
 			}
 			if (hasAhead && direction.JunctionWindowId == aheadId && direction.JunctionLevel > driven.JunctionApproachLevel) {
 				driven.JunctionApproachLevel = direction.JunctionLevel;
 			}
-			if (driven.JunctionStopShortId == null && hasAhead && direction.JunctionWindowId == aheadId && direction.JunctionLevel == global::Multiplayer.Data.JunctionBrakingLevel.BeyondEmergency && !stopped) {
+			if (driven.JunctionStopShortId == null && hasAhead && direction.JunctionWindowId == aheadId && direction.JunctionLevel == global::Multiplayer.Data.JunctionBrakingLevel.StopShort && !stopped) {
 				driven.JunctionStopShortId = ahead.ConnectionId;
 				driven.JunctionStopShortWindow = ahead;
 				driven.JunctionStoppedText = null;
@@ -78,7 +78,7 @@ namespace OpenBve.Multiplayer {
 			global::Multiplayer.Data.JunctionSpeedWindow current = default(global::Multiplayer.Data.JunctionSpeedWindow);
 			if (driven.JunctionStopShortId != null) {
 				global::Multiplayer.Data.JunctionSpeedWindow stopWindow = driven.JunctionStopShortWindow;
-				bool present = global::Multiplayer.Data.JunctionSpeedZones.TryGetWindow(TrackConnectionsBook.Find(driven.JunctionStopShortId), ref current);
+				bool present = global::Multiplayer.Data.JunctionSpeedZones.TryGetWindow(TrackConnectionsBook.Find(driven.JunctionStopShortId), out current);
 				if (!stopped && !present) {
 					Program.FileSystem.AppendToLogFile("multiplayer: AI train " + trainId.ToString() + " no longer stops for the junction speed zone of " + stopWindow.Name + ": it has been taken away or disabled.", true);
 					driven.JunctionStopShortId = null;

@@ -131,7 +131,7 @@ namespace OpenBve.Multiplayer
 					if (train == null) {
 						continue;
 					}
-					string by = valveShown.Override != (valveRecorded?.Override ?? false)
+					string by = valveShown.Override != (valveRecorded?.Override ?? EndValveOverride.None)
 						? "dispatcher " + valveShown.OverrideBy
 						: valveShown.By;
 					CouplerSounds.PlayValve(train, end == ConsistEnd.Front, valveShown.IsOpen,

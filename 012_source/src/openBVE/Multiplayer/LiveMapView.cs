@@ -268,7 +268,7 @@ namespace OpenBve.Multiplayer
                 Vector2 nameSize = font.MeasureString(names[i]);
                 double bw = Math.Max(1.0, nameSize.X);
                 double bh = Math.Max(lineH, nameSize.Y);
-                VectorMapHelpers.ComputeLiveMapLabelPad(1.0, ref labelPadX[i], ref labelPadY[i]);
+                VectorMapHelpers.ComputeLiveMapLabelPad(1.0, out labelPadX[i], out labelPadY[i]);
                 VectorMapHelpers.StationLabelCorner corner = VectorMapHelpers.CornerFromDotAndText(
                     st.DotX,
                     st.DotY,
@@ -285,10 +285,10 @@ namespace OpenBve.Multiplayer
                     labelPadX[i],
                     labelPadY[i],
                     clearGap,
-                    ref boxX[i],
-                    ref boxY[i],
-                    ref boxW[i],
-                    ref boxH[i]);
+                    out boxX[i],
+                    out boxY[i],
+                    out boxW[i],
+                    out boxH[i]);
                 VectorMapHelpers.ClampLabelBoxToRect(
                     ref boxX[i],
                     ref boxY[i],
@@ -319,8 +319,8 @@ namespace OpenBve.Multiplayer
                     boxH[i],
                     stopX[i],
                     stopY[i],
-                    ref anchorX,
-                    ref anchorY);
+                    out anchorX,
+                    out anchorY);
                 DrawLabelBox(
                     font,
                     new[] { names[i] },
@@ -435,7 +435,7 @@ namespace OpenBve.Multiplayer
                     continue;
                 }
                 Color128 color = info.ShowLabel ? info.Color : AiDot;
-                bool isAi = info.Kind == MapTrainKind.Ai;
+                bool isAi = info.Kind == MapTrainKind.AiTrain;
                 bool isDetached = info.Kind == MapTrainKind.Detached;
                 if (!TrainMapRenderer.DrawTrainCars(train, color, mapAt, out double cx, out double cy, isAi, isDetached))
                 {
@@ -486,7 +486,7 @@ namespace OpenBve.Multiplayer
                 {
                     lw = Math.Max(lw, font.MeasureString(labelLines[i][ln]).X);
                 }
-                VectorMapHelpers.ComputeLiveMapLabelPad(1.0, ref padX[i], ref padY[i]);
+                VectorMapHelpers.ComputeLiveMapLabelPad(1.0, out padX[i], out padY[i]);
                 boxW[i] = lw + padX[i] * 2.0;
                 boxH[i] = lineH * labelLines[i].Length + padY[i] * 2.0;
                 boxX[i] = dots[i].X + 28.0 - padX[i];
@@ -508,8 +508,8 @@ namespace OpenBve.Multiplayer
                     boxH[i],
                     dots[i].X,
                     dots[i].Y,
-                    ref labelAnchorX,
-                    ref labelAnchorY);
+                    out labelAnchorX,
+                    out labelAnchorY);
                 DrawLabelBox(
                     font,
                     labelLines[i],
@@ -743,8 +743,8 @@ namespace OpenBve.Multiplayer
                     sideMapX,
                     sideMapY,
                     sideOffsets[n],
-                    ref cX,
-                    ref cY);
+                    out cX,
+                    out cY);
 
                 MapViewportHelpers.MapToScreen(cX, cY, zoom, panX, panY, out sx, out sy);
                 if (sx < -cullPad || sy < -cullPad || sx > screenW + cullPad || sy > screenH + cullPad)
@@ -795,11 +795,11 @@ namespace OpenBve.Multiplayer
         {
             switch (kind)
             {
-                case SignalMarkerKind.Clear:
+                case SignalMarkerKind.Green:
                     return SignalMarkerGreen;
-                case SignalMarkerKind.Caution:
+                case SignalMarkerKind.Yellow:
                     return SignalMarkerYellow;
-                case SignalMarkerKind.Stop:
+                case SignalMarkerKind.Red:
                     return SignalMarkerRed;
                 case SignalMarkerKind.Off:
                     return SignalMarkerOff;
@@ -941,7 +941,7 @@ namespace OpenBve.Multiplayer
 
         private static unsafe void WithOrtho(Action draw)
         {
-            OpenBve.Graphics.NewRenderer r = Program.Renderer;
+            LibRender2.BaseRenderer r = Program.Renderer;
             GL.MatrixMode(MatrixMode.Projection);
             GL.PushMatrix();
             fixed (double* proj = &r.CurrentProjectionMatrix.Row0.X)

@@ -197,7 +197,7 @@ namespace OpenBve.Multiplayer
                 TrainData Data = DescribeOwn(LastTimeElapsed, violationStage);
                 if (Program.Connection != null)
                 {
-                    Program.Connection.SendData(global::Multiplayer.Data.PacketBuilder.Init().SetType(global::Multiplayer.Data.PacketType.TrainInfo).AddData(Data).Build());
+                    Program.Connection.SendData(global::Multiplayer.Data.PacketBuilder.Init().SetType(global::Multiplayer.Data.PacketType.CLIENT_UPDATE_POSITION).AddData(Data).Build());
                     MultiplayerMotionTrace.Sent(Program.Connection.Data?.ID ?? -1, Data);
 
                     // The packet has been handed to the connection, so only now is the horn state retired.

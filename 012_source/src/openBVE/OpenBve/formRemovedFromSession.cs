@@ -56,7 +56,7 @@ namespace OpenBve
 		internal formRemovedFromSession(MultiplayerRemovalNotice removal)
 		{
 			this.notice  = removal ?? new MultiplayerRemovalNotice();
-			this.isBan   = this.notice.Kind == RemovalKind.Banned;
+			this.isBan   = this.notice.Kind == RemovalKind.Ban;
 			this.palette = this.isBan ? BanPalette : KickPalette;
 
 			this.Text                = this.isBan ? "Banned" : "Warning!";

@@ -86,7 +86,7 @@ namespace OpenBve.Multiplayer
 						order.Explains = true;
 						order.StandStatus = AiStatus.AgainstBlock;
                         order.StandDetail = which + ": stopped at " + name + ".";
-						order.Cause = AiIdleCause.StationStop;
+						order.Cause = AiIdleCause.StationDwell;
                     }
                     else if (ahead <= -30.0)
 					{
@@ -116,7 +116,7 @@ namespace OpenBve.Multiplayer
 					{
 						order.StandStatus = AiStatus.AgainstBlock;
 order.StandDetail = which + ": calling at " + StationName(train.Station) + " (" + name + ").";
-						order.Cause = AiIdleCause.StationStop;
+						order.Cause = AiIdleCause.StationDwell;
 						if (train.StationState == TrainStopState.Completed)
 						{
 							EndDwell(trainId, train, journey, driven, step, "the station stop is completed");
@@ -127,7 +127,7 @@ order.StandDetail = which + ": calling at " + StationName(train.Station) + " (" 
 					long releaseAt = driven.JourneyArrivedUnixMs + (long)Math.Round(step.DwellSeconds * 1000.0);
 					order.StandStatus = AiStatus.AgainstBlock;
 					order.StandDetail = which + ": stopped at " + name + DoorWords(step.Doors) + ", for " + AiDwell.InWords(step.DwellSeconds) + ".";
-					order.Cause = AiIdleCause.StationStop;
+					order.Cause = AiIdleCause.StationDwell;
 					if (MultiplayerClock.NowUnixMs >= releaseAt && driven.JourneyDoorsOpened)
 					{
 						EndDwell(trainId, train, journey, driven, step, "its dwell is over");
@@ -137,7 +137,7 @@ order.StandDetail = which + ": calling at " + StationName(train.Station) + " (" 
                     order.Explains = true;
 					order.StandStatus = AiStatus.AgainstBlock;
                     order.StandDetail = which + ": shutting the doors at " + name + ".";
-					order.Cause = AiIdleCause.StationStop;
+					order.Cause = AiIdleCause.StationDwell;
 					if (driven.OwnedDoors && HeldAtStop(orders))
 						{
 							direction.KeepDoors = true;
@@ -170,7 +170,7 @@ order.StandDetail = which + ": calling at " + StationName(train.Station) + " (" 
                     order.AwaitingDeparture = true;
                     order.StandStatus = AiStatus.TrackTrouble;
 					order.StandDetail = which + ": at " + name + ", waiting for a dispatcher to authorize departure.";
-					order.Cause = AiIdleCause.AwaitingDeparture;
+					order.Cause = AiIdleCause.WaitingForDeparture;
 					if (HeldAtStop(orders))
 					{
 						HoldAtStop(trainId, driven, which, name, ref order);
@@ -208,7 +208,7 @@ order.StandDetail = which + ": calling at " + StationName(train.Station) + " (" 
             AiJourneyStepData current = journey.Steps[step];
             if (current == null || current.Kind != AiJourneyStepKind.Station)
                 return none;
-            bool final = driven.JourneyPhase == AiJourneyPhase.Done;
+            bool final = driven.JourneyPhase == AiJourneyPhase.Finished;
             if (final)
             {
                 double aim = Game.DispatcherDirection.DistanceAhead(AiJourneys.StopAim(current, journey.RunsDown), train.FrontCarTrackPosition, journey.RunsDown);
@@ -286,16 +286,16 @@ order.StandDetail = which + ": calling at " + StationName(train.Station) + " (" 
     {
 			AiJourneyStepData last = journey.Steps[journey.Steps.Count - 1];
             string name = AiJourneys.Name(last);
-            driven.JourneyPhase = AiJourneyPhase.Done;
+            driven.JourneyPhase = AiJourneyPhase.Finished;
             order.StopAt = HeldWhereItEnded(train, AiJourneys.StopAim(last, journey.RunsDown), journey.RunsDown);
             order.Explains = true;
-            if (journey.End == AiJourneyEnd.Hold && HeldAtStop(orders))
+            if (journey.End == AiJourneyEnd.HoldForDispatcher && HeldAtStop(orders))
             {
                 order.StandStatus = AiStatus.TrackTrouble;
                 order.StandDetail = "Journey complete at " + name + "; holding there for a dispatcher's hold. Released, the train is taken out of service.";
                 order.Cause = AiIdleCause.HeldFromGone;
             }
-            else if (journey.End == AiJourneyEnd.Hold)
+            else if (journey.End == AiJourneyEnd.HoldForDispatcher)
             {
                 order.Disposes = true;
                 order.StandStatus = AiStatus.AgainstBlock;
@@ -312,7 +312,7 @@ order.StandDetail = which + ": calling at " + StationName(train.Station) + " (" 
         private static void FinishPath(int trainId, TrainBase train, AiJourneyData journey, Driven driven, ref JourneyOrder order)
     {
             AiJourneyStepData last = journey.Steps[journey.Steps.Count - 1];
-            driven.JourneyPhase = AiJourneyPhase.Done;
+            driven.JourneyPhase = AiJourneyPhase.Finished;
             if (last.RailIndex == 0) return;
             order.StopAt = HeldWhereItEnded(train, AiJourneys.StopAim(last, false), false);
             order.Explains = true;

@@ -165,9 +165,9 @@ namespace OpenBve.Multiplayer
 			{
 				Section = guard,
 				Position = sections[guard].TrackPosition,
-				Aspect = ProtectionAspect.Danger,
+				Aspect = ProtectionAspect.Red,
 				Extended = extended,
-				Role = ProtectionRole.Guard
+				Role = ProtectionRole.Protecting
 			});
 			if (routeSignal >= 0)
 			{
@@ -212,20 +212,20 @@ namespace OpenBve.Multiplayer
 					return needed + " is not held for the protection yet.";
 				}
 
-				if (data.Aspect == ProtectionAspect.Danger && !section.DispatcherBlockProtection)
+				if (data.Aspect == ProtectionAspect.Red && !section.DispatcherBlockProtection)
 				{
 					return needed + " has its block protection off: its red would stop nobody.";
 				}
 
 				int set = section.CurrentAspect;
-				int wanted = section.AspectIndexForColour(data.Aspect == ProtectionAspect.Danger ? 0 : 1);
+				int wanted = section.AspectIndexForColour(data.Aspect == ProtectionAspect.Red ? 0 : 1);
 				if (set < 0 || set >= section.Aspects.Length || wanted < 0 || section.Aspects[set].Number > section.Aspects[wanted].Number)
 				{
-					return needed + " does not enforce " + (data.Aspect == ProtectionAspect.Danger ? "danger" : "caution") + " yet.";
+					return needed + " does not enforce " + (data.Aspect == ProtectionAspect.Red ? "danger" : "caution") + " yet.";
 				}
 
 				// A danger signal that is dark or does not show red protects nobody.
-				if (data.Aspect == ProtectionAspect.Danger)
+				if (data.Aspect == ProtectionAspect.Red)
 				{
 					AiSignalFacts facts = AiSignalReading.Read(section, time, self);
 					if (facts.Rule.LampDark)

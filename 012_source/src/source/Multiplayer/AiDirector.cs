@@ -12,7 +12,7 @@ namespace OpenBve.Multiplayer {
 
         /// <summary>What this train has been asked to do, worked out from its own state: a hold where the signal says the game will hold it unless something lets it go, a starter for the ladder to run, an answer to a request to open a door, and a report once it is standing where it was asked to, either way.</summary>
         private static RequestOrder Requests(int trainId, TrainBase train, AiOrdersData orders, Driven driven, AiStatusData status, bool kept, double front, bool runsReverse, double speed, bool stopped, double elapsed, bool violationHeld) {
-            AiSignalCondition condition = AiSignalCondition.Nothing, application = AiSignalCondition.Nothing;
+            AiSignalCondition condition = AiSignalCondition.None, application = AiSignalCondition.None;
             RequestOrder instructions = RequestOrder.Nothing;
             Section[] sections = Program.CurrentRoute.Sections;
             bool forceControl = kept && orders.ForceControl;
@@ -60,7 +60,7 @@ namespace OpenBve.Multiplayer {
                 instructions.Say(RequestRung.Asking, heldAtNoInstruction ? AiStatus.Holding : AiStatus.Waiting, heldAtNoInstruction ? "Opening the doors at " + StationName(orders.RequestStationIndex) + " on " + Named(orders.AnswerBy) + "'s instruction, outside the stopping zone, once the train is at a stand with its brakes on." : OvershootDetail(orders, driven, stopped, status));
             }
 
-            if (orders.HasRequest && !forceControl && !playerDrives && instructions.Rung == RequestRung.Silent && (orders.RequestKind == AiRequestKind.ShuntingMove || orders.RequestKind == AiRequestKind.ShuntingStop)) {
+            if (orders.HasRequest && !forceControl && !playerDrives && instructions.Rung == RequestRung.None && (orders.RequestKind == AiRequestKind.ShuntingMove || orders.RequestKind == AiRequestKind.ShuntingStop)) {
                 instructions.HoldDeparture = true;
                 instructions.Explains = true;
                 instructions.Cause = AiIdleCause.HoldingAtTheLine;
@@ -76,7 +76,7 @@ namespace OpenBve.Multiplayer {
                 } else if (!forceControl) {
                     instructions.LimitKph = Math.Min(instructions.LimitKph, orders.AnswerSpeedKph > 0.0 ? orders.AnswerSpeedKph : double.PositiveInfinity);
                     instructions.InForce = true;
-                    if (!stopped && instructions.Rung == RequestRung.Silent) instructions.Say(RequestRung.Running, AiStatus.Proceeding, "Leaving " + StationName(orders.RequestStationIndex) + " at restricted speed " + Kph(orders.AnswerSpeedKph) + " until clear of " + HandBackBoundaryName(area) + ".");
+                    if (!stopped && instructions.Rung == RequestRung.None) instructions.Say(RequestRung.Running, AiStatus.Proceeding, "Leaving " + StationName(orders.RequestStationIndex) + " at restricted speed " + Kph(orders.AnswerSpeedKph) + " until clear of " + HandBackBoundaryName(area) + ".");
                 }
             }
 
@@ -141,7 +141,7 @@ namespace OpenBve.Multiplayer {
 
             AiRequestInstruction stopInstruction = orders.AnswerInstruction;
             bool approachingToStop = AiSafetyStop.StopsFirst(stopInstruction) && orders.AnswerSerial > 0 && driven.AnswerDone >= orders.AnswerSerial;
-            bool safetyStop = approachingToStop && stopInstruction == AiRequestInstruction.SafetyStop;
+            bool safetyStop = approachingToStop && stopInstruction == AiRequestInstruction.SignalSafetyStop;
             if (approachingToStop) {
                 if (driven.PhaseSerial != orders.AnswerSerial) {
                     driven.PhaseSerial = orders.AnswerSerial;
@@ -174,8 +174,8 @@ namespace OpenBve.Multiplayer {
                     if (driven.Phase == AiSafetyStopPhase.AtTheSignal || (driven.Phase == AiSafetyStopPhase.Stopping && stopped)) {
                         instructions.Explains = true;
                         instructions.Cause = AiIdleCause.AtPassingOccasion;
-                        if (instructions.Rung == RequestRung.Silent) instructions.Say(RequestRung.AtSignal, AiStatus.Holding, safetyStop ? "Safety stop short of the signal at " + Metres(passedLineAt) + ": standing " + Seconds(orders.AnswerStopSeconds) + ", then passing at " + Kph(orders.PassLimitKph) + "." : "Stopped short of the signal at " + Metres(passedLineAt) + " before passing it " + PassingWords(orders) + ".");
-                    } else if (!stopped && instructions.Rung == RequestRung.Silent) {
+                        if (instructions.Rung == RequestRung.None) instructions.Say(RequestRung.AtSignal, AiStatus.Holding, safetyStop ? "Safety stop short of the signal at " + Metres(passedLineAt) + ": standing " + Seconds(orders.AnswerStopSeconds) + ", then passing at " + Kph(orders.PassLimitKph) + "." : "Stopped short of the signal at " + Metres(passedLineAt) + " before passing it " + PassingWords(orders) + ".");
+                    } else if (!stopped && instructions.Rung == RequestRung.None) {
                         if (driven.Phase == AiSafetyStopPhase.Departing) instructions.Say(RequestRung.Running, orders.PassLimitKph > 0.0 ? AiStatus.Proceeding : AiStatus.Running, safetyStop ? "Passing the signal at " + Metres(passedLineAt) + " at " + Kph(orders.PassLimitKph) + " after its safety stop, on " + Named(orders.PassBy) + "'s authority." : PassingDetail(orders, passedLineAt));
                         else {
                             AiStatus rolling = stopInstruction == AiRequestInstruction.StationStop ? AiStatus.Running : AiStatus.Proceeding;
@@ -185,7 +185,7 @@ namespace OpenBve.Multiplayer {
                 }
             } else if (passedLine >= 0 && !forceControl) {
                 if (orders.PassLimitKph > 0.0) instructions.LimitKph = Math.Min(instructions.LimitKph, orders.PassLimitKph);
-                if (!stopped && instructions.Rung == RequestRung.Silent) instructions.Say(RequestRung.Running, orders.PassLimitKph > 0.0 ? AiStatus.Proceeding : AiStatus.Running, PassingDetail(orders, passedLineAt));
+                if (!stopped && instructions.Rung == RequestRung.None) instructions.Say(RequestRung.Running, orders.PassLimitKph > 0.0 ? AiStatus.Proceeding : AiStatus.Running, PassingDetail(orders, passedLineAt));
             }
 
             if (orders.FollowUpArmed && passedLine >= 0 && orders.PassSection == passedLine && lineBeyond >= 0 && !forceControl) {
@@ -195,7 +195,7 @@ namespace OpenBve.Multiplayer {
                 AiSignalFacts facts = AiSignalReading.Read(sections[lineBeyond], secondsSinceMidnight, train);
                 bool metIt = AiSignalStand.AtFollowUp(stopped, driven.PassedDone >= orders.PassSerial, AiSignalReading.NearestAhead(sections, front, runsReverse) == lineBeyond, AiSignalStand.Ahead(stopNear, front, runsReverse), facts.Rule.EnforcedDanger, AiSignalStand.Ahead(lineBeyondAt, front, runsReverse), RedSignalWaitingWithin);
                 if (metIt) {
-                    UnknownSignalRule.Verdict(facts.Rule, ref condition);
+                    UnknownSignalRule.Verdict(facts.Rule, out condition);
                     status.FollowUpArrivedSection = lineBeyond;
                     Describe(status, sections, lineBeyond, facts, condition, front, runsReverse, secondsSinceMidnight);
                     instructions.Explains = true;
@@ -221,7 +221,7 @@ namespace OpenBve.Multiplayer {
             }
             if (watched >= 0) {
                 AiSignalFacts facts = AiSignalReading.Read(sections[watched], secondsSinceMidnight, train);
-                UnknownSignalVerdict verdict = UnknownSignalRule.Verdict(facts.Rule, ref application);
+                UnknownSignalVerdict verdict = UnknownSignalRule.Verdict(facts.Rule, out application);
                 double at = sections[watched].TrackPosition;
                 double whereItStands = AiSignalStand.StandShortOf(at, runsReverse, StationStopBefore(train, at, front, runsReverse));
                 bool stateUnknown = UnknownSignalRule.Reports(verdict);
@@ -244,20 +244,20 @@ namespace OpenBve.Multiplayer {
                     NoteCondition(trainId, driven, watched, application, facts, at, front, runsReverse);
                 } else {
                     driven.ConditionNotedSection = -1;
-                    driven.ConditionNoted = AiSignalCondition.Nothing;
+                    driven.ConditionNoted = AiSignalCondition.None;
                 }
                 bool atAnUnmannedStop = train.Station >= 0 && train.StationState == TrainStopState.Boarding;
-                if (!asked && !atAnUnmannedStop && (stateUnknown || verdict == UnknownSignalVerdict.MeansStopInactiveProtection) && instructions.Rung == RequestRung.Silent) {
+                if (!asked && !atAnUnmannedStop && (stateUnknown || verdict == UnknownSignalVerdict.MeansStopInactiveProtection) && instructions.Rung == RequestRung.None) {
                     string why = verdict == UnknownSignalVerdict.MeansStopInactiveProtection ? "showing stop over a section device that is Inactive" : "indication " + AiRequests.InWords(facts.Indication) + ", section device " + (facts.Rule.ProtectionActive ? "Active" : "Inactive");
                     if (stopped) {
                         instructions.Explains = true;
-                        instructions.Cause = AiIdleCause.SignalAtDanger;
+                        instructions.Cause = AiIdleCause.RedSignal;
                         instructions.Say(RequestRung.AtSignal, AiStatus.Warning, "Stopped short of the signal at " + Metres(at) + ": " + why + ".");
                     } else if (UnknownSignalRule.StopsShort(verdict)) instructions.Say(RequestRung.AtSignal, AiStatus.Running, "Stopping short of the signal at " + Metres(at) + ": " + why + ".");
                 }
             } else {
                 driven.ConditionNotedSection = -1;
-                driven.ConditionNoted = AiSignalCondition.Nothing;
+                driven.ConditionNoted = AiSignalCondition.None;
             }
 
             status.PassedSerial = driven.PassedDone;

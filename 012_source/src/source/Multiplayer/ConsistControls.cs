@@ -186,7 +186,7 @@ namespace OpenBve.Multiplayer
             bool frontIsTruck = IsTruck(layout, front), rearIsTruck = IsTruck(layout, rear);
             if (frontIsTruck || rearIsTruck)
             {
-                ConsistCutLayout map = ConsistCutLayout.Of(ConsistChanges.MapOf(train), heads, null, i => CarLabel(train, i));
+                ConsistCutLayout map = ConsistCutLayout.Of(ConsistChanges.MapOf(train), heads, null, i => CarLabel(train, i), null);
                 int car = map.CarAt(frontIndex);
                 if (car >= 0)
                 {
@@ -250,7 +250,7 @@ namespace OpenBve.Multiplayer
             if (!InSession || train?.Cars == null || carIndex < 0 || carIndex >= train.Cars.Length) return carIndex;
             int[] heads = HeadsOf(train);
             if (!CarGrouping.IsGrouped(heads)) return carIndex;
-            ConsistCutLayout map = ConsistCutLayout.Of(ConsistChanges.MapOf(train), heads, null, null);
+            ConsistCutLayout map = ConsistCutLayout.Of(ConsistChanges.MapOf(train), heads, null, null, null);
             int car = map.CarAt(carIndex);
             if (car < 0) return carIndex;
             return front ? map.Cars[car].FirstIndex : map.Cars[car].LastIndex;
@@ -273,7 +273,7 @@ namespace OpenBve.Multiplayer
             Connection connection = Program.Connection;
             if (connection?.Data == null) return 0;
             command.RequestId = ++nextRequest;
-            connection.SendData(PacketBuilder.Init().SetType(PacketType.ConsistControl).AddData(command).Build());
+            connection.SendData(PacketBuilder.Init().SetType(PacketType.CONSIST_CONTROL_COMMAND).AddData(command).Build());
             return command.RequestId;
         }
 
@@ -282,7 +282,7 @@ namespace OpenBve.Multiplayer
         internal static int RequestOwnValve(ConsistEnd end, bool open)
         {
             if (!InSession) return 0;
-            int id = Send(new ConsistControlCommandData { Kind = ConsistControlKind.RequestValve, TrainId = Program.Connection.Data.ID, End = end, Value = open ? (byte)1 : (byte)0 });
+            int id = Send(new ConsistControlCommandData { Kind = ConsistControlKind.SetValve, TrainId = Program.Connection.Data.ID, End = end, Value = open ? (byte)1 : (byte)0 });
             Program.FileSystem.AppendToLogFile("multiplayer: asked to " + (open ? "open" : "close") + " the " + ConsistControlRules.ValveName(end).ToLowerInvariant() + " of the player's train (request " + id + ").", true);
             return id;
         }
@@ -304,7 +304,7 @@ namespace OpenBve.Multiplayer
                 global::Multiplayer.Diagnostics.MultiplayerTestMetrics.Emit("valve_refused", new System.ValueTuple<string,object>("reason", refusal), new System.ValueTuple<string,object>("facing", true));
                 return 0;
             }
-            int id = Send(new ConsistControlCommandData { Kind = ConsistControlKind.RequestValve, TrainId = facing.Id, End = facing.OtherEnd, Value = open ? (byte)1 : (byte)0 });
+            int id = Send(new ConsistControlCommandData { Kind = ConsistControlKind.SetValve, TrainId = facing.Id, End = facing.OtherEnd, Value = open ? (byte)1 : (byte)0 });
             Program.FileSystem.AppendToLogFile("multiplayer: asked to " + (open ? "open" : "close") + " the " + ConsistControlRules.ValveName(facing.OtherEnd).ToLowerInvariant() + " of " + facing.Name + ", " + facing.Gap.ToString("0.0", CultureInfo.InvariantCulture) + " m beyond the " + (ownEnd == ConsistEnd.Front ? "front" : "rear") + " of the player's train (request " + id + ").", true);
             return id;
         }
@@ -415,7 +415,7 @@ namespace OpenBve.Multiplayer
             bool ahead = facing.OwnEnd == ConsistEnd.Front;
             string withTrain = facing.Name;
             int ownCars = own.Cars.Length;
-            Acting = byDispatcher ? new ConsistControlCommandData { Kind = ConsistControlKind.Connect, RequestId = requestId, By = dispatcher } : null;
+            Acting = byDispatcher ? new ConsistControlCommandData { Kind = ConsistControlKind.RemoteConnect, RequestId = requestId, By = dispatcher } : null;
             ConnectingAhead = ahead;
             try
             {
@@ -450,21 +450,21 @@ namespace OpenBve.Multiplayer
         internal static void Command(Connection connection, ConsistControlCommandData command)
         {
             if (command == null || connection?.Data == null) return;
-            if (Program.MultiplayerAiHostMode && command.Kind != ConsistControlKind.Uncouple) return;
+            if (Program.MultiplayerAiHostMode && command.Kind != ConsistControlKind.RemoteUncouple) return;
             switch (command.Kind)
             {
-                case ConsistControlKind.Answer:
+                case ConsistControlKind.Result:
                     Answers[command.RequestId] = command;
-                    if (!command.Done && command.ResultOf == ConsistControlKind.RequestValve) MultiplayerMessages.Show(command.Refusal, OpenBveApi.Colors.MessageColor.Orange);
-                    if (command.ResultOf == ConsistControlKind.SectionGrant) CabSwitching.SectionAnswered(command);
+                    if (!command.Done && command.ResultOf == ConsistControlKind.SetValve) MultiplayerMessages.Show(command.Refusal, OpenBveApi.Colors.MessageColor.Orange);
+                    if (command.ResultOf == ConsistControlKind.AuthorizeControlTransfer) CabSwitching.SectionAnswered(command);
                     Program.FileSystem.AppendToLogFile("multiplayer: the server " + (command.Done ? "took" : "refused") + " request " + command.RequestId + " (" + command.ResultOf + ")" + (command.Done ? "." : ": " + command.Refusal), true);
                     global::Multiplayer.Diagnostics.MultiplayerTestMetrics.Emit("consist_control_result", new System.ValueTuple<string,object>("request", command.RequestId), new System.ValueTuple<string,object>("of", command.ResultOf.ToString()), new System.ValueTuple<string,object>("done", command.Done), new System.ValueTuple<string,object>("reason", command.Refusal), new System.ValueTuple<string,object>("trainId", command.TrainId), new System.ValueTuple<string,object>("end", command.End.ToString()));
                     break;
-                case ConsistControlKind.Uncouple:
+                case ConsistControlKind.RemoteUncouple:
                     if (command.TrainId != connection.Data.ID || Program.MultiplayerAiHostMode) RemoteUncoupleHosted(connection, command);
                     else RemoteUncouple(connection, command);
                     break;
-                case ConsistControlKind.Connect:
+                case ConsistControlKind.RemoteConnect:
                     {
                         string refusal = Connect(PlayerName.Attribution(command.By) ?? string.Empty, command.RequestId, command.OtherId);
                         Answer(connection, command, refusal, refusal == null ? "connected" : null);
@@ -473,24 +473,24 @@ namespace OpenBve.Multiplayer
                 case ConsistControlKind.CabEnd:
                     CabSwitching.RemoteSelect(connection, command);
                     break;
-                case ConsistControlKind.SectionGrant:
+                case ConsistControlKind.AuthorizeControlTransfer:
                     CabSwitching.SectionGranted(connection, command);
                     break;
                 case ConsistControlKind.SectionNotice:
                     CabSwitching.SectionNoticed(connection, command);
                     break;
-                case ConsistControlKind.Group:
+                case ConsistControlKind.SetGrouping:
                 case ConsistControlKind.Capacity:
                 case ConsistControlKind.Intentional:
                 case ConsistControlKind.CouplingFailures:
-                case ConsistControlKind.Number:
+                case ConsistControlKind.SetCarNumbers:
                     break;
             }
         }
 
         static void Answer(Connection connection, ConsistControlCommandData asked, string refusal, string note)
         {
-            connection.SendData(PacketBuilder.Init().SetType(PacketType.ConsistControl).AddData(new ConsistControlCommandData { Kind = ConsistControlKind.Answer, ResultOf = asked.Kind, RequestId = asked.RequestId, TrainId = asked.TrainId, OtherId = asked.OtherId, FrontCar = asked.FrontCar, RearCar = asked.RearCar, By = asked.By, Done = refusal == null, Refusal = refusal ?? string.Empty, Note = note ?? string.Empty }).Build());
+            connection.SendData(PacketBuilder.Init().SetType(PacketType.CONSIST_CONTROL_COMMAND).AddData(new ConsistControlCommandData { Kind = ConsistControlKind.Result, ResultOf = asked.Kind, RequestId = asked.RequestId, TrainId = asked.TrainId, OtherId = asked.OtherId, FrontCar = asked.FrontCar, RearCar = asked.RearCar, By = asked.By, Done = refusal == null, Refusal = refusal ?? string.Empty, Note = note ?? string.Empty }).Build());
         }
 
         /// <summary>Performs a dispatcher's request to cut the player's standing train between two of its cars:
@@ -837,7 +837,7 @@ namespace OpenBve.Multiplayer
             if (layout == null || layout.AutoPiecesPerCar < 2) return;
             string folder = CarGrouping.ModelOf(own.HomeFolder);
             if (Book.GroupingFor(folder) != null || !Offered.Add(folder)) return;
-            Send(new ConsistControlCommandData { Kind = ConsistControlKind.Group, TrainId = Program.Connection.Data.ID, TrainModel = folder, PiecesPerCar = layout.AutoPiecesPerCar });
+            Send(new ConsistControlCommandData { Kind = ConsistControlKind.SetGrouping, TrainId = Program.Connection.Data.ID, TrainModel = folder, PiecesPerCar = layout.AutoPiecesPerCar });
             Program.FileSystem.AppendToLogFile("multiplayer: offered the server '" + folder + "' grouped automatically, " + layout.AutoPiecesPerCar + " pieces per car: its truck pieces with their bodies.", true);
             global::Multiplayer.Diagnostics.MultiplayerTestMetrics.Emit("auto_grouping_offered", new System.ValueTuple<string,object>("model", folder), new System.ValueTuple<string,object>("piecesPerCar", layout.AutoPiecesPerCar));
         }

@@ -211,7 +211,7 @@ namespace OpenBve.Multiplayer {
 		}
 
 		private static Tone AdapterTone(CouplerEndStatusData status) {
-			if (status == null || status.FacingId < 0 && status.Pending == CouplerAdapterAction.None && status.Adapter == CouplerAdapterDisplay.None) return Tone.Muted;
+			if (status == null || status.FacingId < 0 && status.Pending == CouplerAdapterAction.None && status.Adapter == CouplerAdapterDisplay.NotInstalled) return Tone.Muted;
 			if (status.Pending != CouplerAdapterAction.None || status.Connection == EndConnectionStatus.NoAdapter) return Tone.Warning;
 			return status.Connection == EndConnectionStatus.Air ? Tone.Good : Tone.Muted;
 		}
@@ -507,7 +507,7 @@ namespace OpenBve.Multiplayer {
 				chosenCab = -1;
 				return true;
 			}
-			string accepted = CabSwitching.Request(TrainManagerBase.PlayerTrain, chosen.CarIndex, CabTransferTrigger.Panel, ConsistControls.OwnName());
+			string accepted = CabSwitching.Request(TrainManagerBase.PlayerTrain, chosen.CarIndex, CabTransferTrigger.Panel, ConsistControls.OwnName(), null, null);
 			Say(accepted ?? "Changing to car " + chosen.Label + "'s cab (" + chosen.Model + ").", accepted == null ? Tone.Good : Tone.Warning);
 			chosenCab = -1;
 			return true;
@@ -553,7 +553,7 @@ namespace OpenBve.Multiplayer {
 		/// <summary>en: The key bound to a command, punctuation keys shown as their characters,
 		/// or the fallback when none is bound.</summary>
 		internal static string KeyName(Command command, string fallback) {
-			string name = OperatingTimetableScreen.KeyName(command);
+			string name = OperatingTimetableScreen.KeyName(command, null);
 			if (string.IsNullOrEmpty(name)) return fallback;
 			int plus = name.LastIndexOf('+');
 			return name.Substring(0, plus + 1) + ShortKey(name.Substring(plus + 1));

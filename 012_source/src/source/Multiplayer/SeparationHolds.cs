@@ -223,7 +223,7 @@ namespace OpenBve.Multiplayer
 			if (train == null || !train.MultiplayerSeparationHold) return SeparationHoldState.None;
 			Held held = Parts.FirstOrDefault(p => ReferenceEquals(p.Train, train));
 			if (held == null) return BrakePipeSeparation.StateAt(train.CurrentSpeed);
-			return held.Stopped ? SeparationHoldState.AtStandstill : SeparationHoldState.Held;
+			return held.Stopped ? SeparationHoldState.Stopped : SeparationHoldState.Braking;
 		}
 
 		/// <summary>True while <paramref name="train"/> is under a brake pipe separation hold.</summary>

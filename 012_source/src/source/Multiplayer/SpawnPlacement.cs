@@ -86,7 +86,7 @@ namespace OpenBve.Multiplayer
 						: (result.Impossible ? "impossible -- " : "refused -- ") + result.Reason)
 					+ " (" + result.Seen.Count + " train(s) measured, " + result.Unloadable.Count + " this game cannot load)", true);
 
-				connection.SendData(PacketBuilder.Init().SetType(PacketType.PlatformCheckResult).AddData(result).Build());
+				connection.SendData(PacketBuilder.Init().SetType(PacketType.CLIENT_SPAWN_PROBE_RESULT).AddData(result).Build());
 			}
 			catch (Exception ex)
 			{
@@ -138,7 +138,7 @@ namespace OpenBve.Multiplayer
 			reportedSetDown = data;
 			Program.FileSystem.AppendToLogFile("OBND_MP_AI_HOST: reporting " + data.Folders.Count + " installed train(s) to the server" + (skipped == 0 ? "" : "; " + skipped + " folder(s) no train plugin can load were left out") + (data.SetDownStationIndex >= 0 ? ", and that players join at station " + data.SetDownStationIndex + " (" + data.SetDownStationName + ")." : "."), true);
 
-			connection.SendData(PacketBuilder.Init().SetType(PacketType.TrainCatalogue).AddData(data).Build());
+			connection.SendData(PacketBuilder.Init().SetType(PacketType.CLIENT_TRAIN_CATALOGUE).AddData(data).Build());
 		}
 
 		/// <summary>
@@ -196,7 +196,7 @@ namespace OpenBve.Multiplayer
 
 			try
 			{
-				connection.SendData(PacketBuilder.Init().SetType(PacketType.TrainCatalogue).AddData(data).Build());
+				connection.SendData(PacketBuilder.Init().SetType(PacketType.CLIENT_TRAIN_CATALOGUE).AddData(data).Build());
 			}
 			catch (Exception ex)
 			{
@@ -438,7 +438,7 @@ namespace OpenBve.Multiplayer
 						stops.Add(stop.TrackPosition);
 					}
 					SpawnFootprint zone = default(SpawnFootprint);
-					if (SpawnRules.TrySetDownZone(stops, track.Buffers, ref zone))
+					if (SpawnRules.TrySetDownZone(stops, track.Buffers, out zone))
 					{
 						track.SetDownZone = zone;
 						track.SetDownStationName = route.Stations[line].Name;

@@ -73,7 +73,7 @@ namespace OpenBve.Multiplayer
                 ("trains", string.Join(",", report.Trains.Select(t => t.TrainId))));
             try
             {
-                SendData(PacketBuilder.Init().SetType(PacketType.UnloadableTrains).AddData(report).Build());
+                SendData(PacketBuilder.Init().SetType(PacketType.CLIENT_UNLOADABLE_TRAINS).AddData(report).Build());
             }
             catch (Exception ex)
             {
@@ -92,7 +92,7 @@ namespace OpenBve.Multiplayer
             {
                 return;
             }
-            double retryInSeconds = OperatorLoadFailures.Failed(clientData.ID, TrainLoadFailureKind.Unsupported, reason, LoadClockSeconds);
+            double retryInSeconds = OperatorLoadFailures.Failed(clientData.ID, TrainLoadFailureKind.CannotLoad, reason, LoadClockSeconds);
             // The full join payload is kept, so the retry can add the operator again.
             FailedOperators[clientData.ID] = new AllData { ClientData = clientData, OperatorData = operatorData };
             Program.FileSystem.AppendToLogFile("multiplayer: operator " + clientData.ID + "'s train failed to load; trying again in " + retryInSeconds.ToString("0", CultureInfo.InvariantCulture) + " s");
@@ -157,49 +157,49 @@ namespace OpenBve.Multiplayer
                 Program.TrainManager.StopUpdateThreads();
             }
             //Register all the packets this client expects to receive
-                RegisterPacketCommand(PacketType.ConnectionWelcome, new ConnectionWelcomeCommand(this));
-                RegisterPacketCommand(PacketType.ClientConnected, new ClientConnectedCommand(this));
-                RegisterPacketCommand(PacketType.ClientDisconnected, new ClientDisconnectedCommand(this));
-                RegisterPacketCommand(PacketType.OperatorStageData, new OperatorStageCommand(this));
-                RegisterPacketCommand(PacketType.PositionUpdate, new ClientUpdatePositionCommand(this));
-                RegisterPacketCommand(PacketType.Violation, new DispatcherAcknowledgeViolationCommand(this));
-                RegisterPacketCommand(PacketType.JumpStation, new DispatcherJumpStationCommand(this));
-                RegisterPacketCommand(PacketType.StationJumpResult, new StationJumpResultCommand(this));
-                RegisterPacketCommand(PacketType.StationJumpClaim, new StationJumpClaimCommand(this));
-                RegisterPacketCommand(PacketType.Order, new DispatcherOrderCommand(this));
-                RegisterPacketCommand(PacketType.Immobilize, new DispatcherImmobilizeCommand(this));
-                RegisterPacketCommand(PacketType.SetSignal, new DispatcherSetSignalCommand(this));
-                RegisterPacketCommand(PacketType.SetSignalFailure, new DispatcherSetSignalFailureCommand(this));
+                RegisterPacketCommand(PacketType.CONNECTION_WELCOME, new ConnectionWelcomeCommand(this));
+                RegisterPacketCommand(PacketType.CLIENT_CONNECTED, new ClientConnectedCommand(this));
+                RegisterPacketCommand(PacketType.DISCONNECT, new ClientDisconnectedCommand(this));
+                RegisterPacketCommand(PacketType.OPERATOR_LIFECYCLE, new OperatorStageCommand(this));
+                RegisterPacketCommand(PacketType.CLIENT_UPDATE_POSITION, new ClientUpdatePositionCommand(this));
+                RegisterPacketCommand(PacketType.DISPATCHER_ACKNOWLEDGE_VIOLATION, new DispatcherAcknowledgeViolationCommand(this));
+                RegisterPacketCommand(PacketType.DISPATCHER_JUMP_STATION, new DispatcherJumpStationCommand(this));
+                RegisterPacketCommand(PacketType.CLIENT_STATION_JUMP_RESULT, new StationJumpResultCommand(this));
+                RegisterPacketCommand(PacketType.CLIENT_STATION_JUMP_CLAIM, new StationJumpClaimCommand(this));
+                RegisterPacketCommand(PacketType.DISPATCHER_ORDER, new DispatcherOrderCommand(this));
+                RegisterPacketCommand(PacketType.DISPATCHER_IMMOBILIZE, new DispatcherImmobilizeCommand(this));
+                RegisterPacketCommand(PacketType.DISPATCHER_SET_SIGNAL, new DispatcherSetSignalCommand(this));
+                RegisterPacketCommand(PacketType.DISPATCHER_SET_SIGNAL_FAILURE, new DispatcherSetSignalFailureCommand(this));
                 RegisterPacketCommand(PacketType.HeldTrain, new ServerHeldTrainCommand(this));
                 RegisterPacketCommand(PacketType.AiOrders, new ServerAiOrdersCommand(this));
                 RegisterPacketCommand(PacketType.HandBack, new ServerHandBackCommand(this));
                 RegisterPacketCommand(PacketType.SpawnProbe, new ServerSpawnProbeCommand(this));
                 RegisterPacketCommand(PacketType.RosterCensus, new ServerRosterCensusCommand(this));
-                RegisterPacketCommand(PacketType.SetTimetable, new DispatcherSetTimetableCommand(this));
-                RegisterPacketCommand(PacketType.SetWorkZone, new DispatcherSetWorkZoneCommand(this));
+                RegisterPacketCommand(PacketType.DISPATCHER_SET_TIMETABLE, new DispatcherSetTimetableCommand(this));
+                RegisterPacketCommand(PacketType.DISPATCHER_SET_WORK_ZONE, new DispatcherSetWorkZoneCommand(this));
                 RegisterPacketCommand(PacketType.SetServerClock, new ServerClockCommand(this));
-                RegisterPacketCommand(PacketType.SetAiSettings, new DispatcherAiSettingsCommand(this));
-                RegisterPacketCommand(PacketType.TrackConnections, new TrackConnectionsCommand(this));
-                RegisterPacketCommand(PacketType.CrossoverProtect, new CrossoverProtectionCommand(this));
-                RegisterPacketCommand(PacketType.Launch, new DispatcherLaunchCommand(this));
-                RegisterPacketCommand(PacketType.SetAIMode, new DispatcherSetAiModeCommand(this));
-                RegisterPacketCommand(PacketType.SetTimeFactor, new DispatcherSetTimeFactorCommand(this));
-                RegisterPacketCommand(PacketType.SetPlayerColour, new DispatcherSetPlayerColourCommand(this));
-                RegisterPacketCommand(PacketType.Kick, new ClientKickedCommand(this));
-                RegisterPacketCommand(PacketType.ChatMessage, new OperatorChatMessageCommand(this));
+                RegisterPacketCommand(PacketType.DISPATCHER_AI_SETTINGS, new DispatcherAiSettingsCommand(this));
+                RegisterPacketCommand(PacketType.DISPATCHER_TRACK_CONNECTIONS, new TrackConnectionsCommand(this));
+                RegisterPacketCommand(PacketType.CrossoverProtection, new CrossoverProtectionCommand(this));
+                RegisterPacketCommand(PacketType.DISPATCHER_LAUNCH, new DispatcherLaunchCommand(this));
+                RegisterPacketCommand(PacketType.DISPATCHER_SET_AI_MODE, new DispatcherSetAiModeCommand(this));
+                RegisterPacketCommand(PacketType.DISPATCHER_SET_TIME_FACTOR, new DispatcherSetTimeFactorCommand(this));
+                RegisterPacketCommand(PacketType.DISPATCHER_SET_PLAYER_COLOUR, new DispatcherSetPlayerColourCommand(this));
+                RegisterPacketCommand(PacketType.CLIENT_KICK, new ClientKickedCommand(this));
+                RegisterPacketCommand(PacketType.OPERATOR_CHAT_MESSAGE, new OperatorChatMessageCommand(this));
                 RegisterPacketCommand(PacketType.ChatMessageRejected, new ChatMessageRejectedCommand(this));
                 RegisterPacketCommand(PacketType.JoinResult, new ServerJoinResultCommand(this));
-                RegisterPacketCommand(PacketType.ConsistChangeAnswered, new ConsistChangeAnsweredCommand(this));
-                RegisterPacketCommand(PacketType.UncouplingAuthority, new UncouplingAuthorityCommand(this));
-                RegisterPacketCommand(PacketType.TakeoverProbe, new TakeoverProbeCommand(this));
+                RegisterPacketCommand(PacketType.CLIENT_CONSIST_CHANGE, new ConsistChangeAnsweredCommand(this));
+                RegisterPacketCommand(PacketType.DISPATCHER_UNCOUPLING_AUTHORITY, new UncouplingAuthorityCommand(this));
+                RegisterPacketCommand(PacketType.CLIENT_TAKEOVER_PROBE, new TakeoverProbeCommand(this));
                 RegisterPacketCommand(PacketType.ConsistControls, new ConsistControlsCommand(this));
-                RegisterPacketCommand(PacketType.ConsistControlCommand, new ConsistControlCommandCommand(this));
+                RegisterPacketCommand(PacketType.CONSIST_CONTROL_COMMAND, new ConsistControlCommandCommand(this));
                 RegisterPacketCommand(PacketType.UncoupleInstruction, new UncoupleInstructionsCommand(this));
                 RegisterPacketCommand(PacketType.RecoupleTrains, new RecoupleTrainsCommand(this));
                 RegisterPacketCommand(PacketType.CouplerJoints, new CouplerJointsCommand(this));
-                RegisterPacketCommand(PacketType.CouplerCommand, new CouplerCommandCommand(this));
+                RegisterPacketCommand(PacketType.COUPLER_COMMAND, new CouplerCommandCommand(this));
                 RegisterPacketCommand(PacketType.CouplerAdapters, new CouplerAdaptersCommand(this));
-                RegisterPacketCommand(PacketType.CouplerAdapterCommand, new CouplerAdapterCommandCommand(this));
+                RegisterPacketCommand(PacketType.COUPLER_ADAPTER_COMMAND, new CouplerAdapterCommandCommand(this));
                 MultiplayerTrainCache.IsTrainActive = IsActiveOperatorTrain;
                 TrainManagerBase.ArrivalLateness = OperatingTimetableScreen.ArrivalLateness;
                 TrainBase.MultiplayerConsistChanged = ConsistChanges.Changed;
@@ -274,9 +274,9 @@ namespace OpenBve.Multiplayer
 	                ClearRoster();
 	                MultiplayerTrainCache.DisposeCached();
 	                RadioOverlay.DisconnectVoice();
-	                SendData(PacketBuilder.Init().SetType(PacketType.ClientDisconnected).AddData(new DisconnectData
+	                SendData(PacketBuilder.Init().SetType(PacketType.DISCONNECT).AddData(new DisconnectData
 	                {
-		                Kind = DisconnectKind == DisconnectKind.Kicked ? DisconnectKind.Kicked : DisconnectKind.DisconnectRequest,
+		                Kind = DisconnectKind == DisconnectKind.Kicked ? DisconnectKind.Kicked : DisconnectKind.Left,
 		                Detail = DisconnectKind == DisconnectKind.Kicked ? DisconnectDetail : null
 	                }).Build());
 	                var hasWindow = Program.Renderer != null && Program.Renderer.GameWindow != null;
@@ -305,7 +305,7 @@ namespace OpenBve.Multiplayer
 		                Thread.Sleep(50);
 	                }
                 };
-            SendData(PacketBuilder.Init().SetType(PacketType.ConnectionWelcome).Build());
+            SendData(PacketBuilder.Init().SetType(PacketType.CONNECTION_WELCOME).Build());
 			
 		}   
 		/// <summary>Called when a packet arrives from the server</summary>
@@ -317,7 +317,7 @@ namespace OpenBve.Multiplayer
 			{
 				switch (packet.Type)
 				{
-					case PacketType.ConnectionWelcome:
+					case PacketType.CONNECTION_WELCOME:
 						{
 							var data = PacketParser.Init(packet).GetData<ServerLoginInfoData>();
 							ServerKnowsSignIn = data != null;

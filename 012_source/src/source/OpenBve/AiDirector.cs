@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics.CodeAnalysis;
-using Game;
+using static OpenBve.Game;
 using Multiplayer;
 using Multiplayer.Data;
 using Multiplayer.Diagnostics;
@@ -435,7 +435,7 @@ namespace OpenBve.Multiplayer
                 return "Waiting before " + scene.Zone.ZoneName + " for a dispatcher to release it into the zone.";
             }
 
-            if (scene.Request.Hold || scene.Request.Cause == AiIdleCause.NoPath)
+            if (scene.Request.Hold || scene.Request.Cause == AiIdleCause.OutOfPath)
             {
                 if (!string.IsNullOrEmpty(scene.Request.RungDetail))
                 {

@@ -287,11 +287,11 @@ namespace OpenBve.Multiplayer
                     }
                     driven.LastSent = status;
                     driven.SinceSent = 0.0;
-                    connection.SendData(PacketBuilder.Init().SetType(PacketType.AiStatus).AddData(status).Build());
+                    connection.SendData(PacketBuilder.Init().SetType(PacketType.CLIENT_AI_STATUS).AddData(status).Build());
                 }
                 if (driven.JumpAnswer != null)
                 {
-                    connection.SendData(PacketBuilder.Init().SetType(PacketType.JumpAnswer).AddData(driven.JumpAnswer).Build());
+                    connection.SendData(PacketBuilder.Init().SetType(PacketType.CLIENT_STATION_JUMP_RESULT).AddData(driven.JumpAnswer).Build());
                     driven.JumpAnswer = null;
                 }
             }

@@ -185,10 +185,10 @@ namespace OpenBve.Multiplayer
 			switch (w.Passes.Look(section, train.CurrentSectionLimit, trainMovingBackwards, authorised)) {
 				default:
 					return;
-				case SignalPassVerdict.Authorised:
+				case SignalPassVerdict.PassedOnAuthority:
 					Program.FileSystem.AppendToLogFile("multiplayer: " + (w.Kept ? "AI train " + w.TrainId : "the AI") + " passed signal section " + section + " at danger on a dispatcher's authority; no signal violation.");
 					return;
-				case SignalPassVerdict.Violation:
+				case SignalPassVerdict.PassedAtDanger:
 					ReportViolation(w, train, section);
 					return;
 				case SignalPassVerdict.BlankSignalTrip:
@@ -257,20 +257,20 @@ namespace OpenBve.Multiplayer
 		/// <summary>Lets a kept AI train make its reset, on a dispatcher's word.</summary>
 		public static SignalViolationOutcome Permit(int trainId, string dispatcherName)
 		{
-			return KeptWatches.TryGetValue(trainId, out SignalViolationMonitor.Watch w) ? Permit(w, HeldTrains.DrivenTrain(trainId), dispatcherName) : SignalViolationOutcome.Ignored;
+			return KeptWatches.TryGetValue(trainId, out SignalViolationMonitor.Watch w) ? Permit(w, HeldTrains.DrivenTrain(trainId), dispatcherName) : SignalViolationOutcome.Unchanged;
 		}
 
 		private static SignalViolationOutcome Permit(SignalViolationMonitor.Watch w, TrainBase train, string dispatcherName)
 		{
 			if (train == null || train.Cars == null || train.Cars.Length == 0)
 			{
-				return SignalViolationOutcome.Ignored;
+				return SignalViolationOutcome.Unchanged;
 			}
 			string actor = PlayerName.Attribution(dispatcherName);
 			SignalViolationOutcome outcome = w.Violation.Permit(actor, BrakeSafe(train));
 			Program.FileSystem.AppendToLogFile("multiplayer: signal violation reset" + (w.Kept ? " of " + Of(w) : string.Empty) + " permitted by " + Named(actor) + ": " + outcome + ", now " + w.Violation.Stage + ".");
 			MultiplayerTestMetrics.Emit("signal_violation_permitted", ("dispatcher", actor), ("outcome", outcome.ToString()), ("stage", w.Violation.Stage.ToString()), ("trainId", IdOf(w)));
-			if (outcome == SignalViolationOutcome.Permitted && !w.Kept && train.AI == null)
+			if (outcome == SignalViolationOutcome.Authorized && !w.Kept && train.AI == null)
 			{
 				MultiplayerMessages.ShowUntilMoving(SignalViolationText.Authorized(actor, OperatingTimetableScreen.KeyName(Command.EmergencyStopToggle, null), !AcknowledgeMapped()), MessageColor.Orange);
 			}
@@ -287,14 +287,14 @@ namespace OpenBve.Multiplayer
 		/// <summary>Acknowledges a kept AI train's held signal violation on a dispatcher's behalf: OAO.</summary>
 		public static SignalViolationOutcome Override(int trainId, string dispatcherName)
 		{
-			return KeptWatches.TryGetValue(trainId, out SignalViolationMonitor.Watch w) ? Override(w, HeldTrains.DrivenTrain(trainId), dispatcherName) : SignalViolationOutcome.Ignored;
+			return KeptWatches.TryGetValue(trainId, out SignalViolationMonitor.Watch w) ? Override(w, HeldTrains.DrivenTrain(trainId), dispatcherName) : SignalViolationOutcome.Unchanged;
 		}
 
 		private static SignalViolationOutcome Override(SignalViolationMonitor.Watch w, TrainBase train, string dispatcherName)
 		{
 			if (train == null || train.Cars == null || train.Cars.Length == 0)
 			{
-				return SignalViolationOutcome.Ignored;
+				return SignalViolationOutcome.Unchanged;
 			}
 			string actor = PlayerName.Attribution(dispatcherName);
 			SignalViolationOutcome outcome = w.Violation.Override(actor, BrakeSafe(train));
@@ -305,7 +305,7 @@ namespace OpenBve.Multiplayer
 				Release(w, train, SignalViolationText.OverriddenReleased(actor));
 				return outcome;
 			}
-			if (outcome == SignalViolationOutcome.AwaitingSafeBrake && !w.Kept)
+			if (outcome == SignalViolationOutcome.AcknowledgedPendingSafeBrake && !w.Kept)
 			{
 				MultiplayerMessages.ShowUntilMoving(SignalViolationText.OverriddenPendingSafeBrake(actor), MessageColor.Orange);
 			}
@@ -319,7 +319,7 @@ namespace OpenBve.Multiplayer
 			TrainBase train = TrainManagerBase.PlayerTrain;
 			if (Program.Connection == null || train == null || train.Cars == null || train.Cars.Length == 0)
 			{
-				return SignalViolationOutcome.Ignored;
+				return SignalViolationOutcome.Unchanged;
 			}
 
 			SignalViolationOutcome outcome = Own.Violation.OperatorAcknowledge(BrakeSafe(train));
@@ -500,13 +500,13 @@ namespace OpenBve.Multiplayer
 			};
 			if (Program.Connection != null)
 			{
-				PacketBuilder builder = PacketBuilder.Init().SetType(PacketType.SignalViolationReport);
+				PacketBuilder builder = PacketBuilder.Init().SetType(PacketType.CLIENT_SIGNAL_VIOLATION);
 				if (w.Kept)
 				{
 					Program.Connection.Clients.TryGetValue(w.TrainId, out AllData kept);
 					builder.AddData(kept?.ClientData ?? new ClientData {
 						ID = w.TrainId,
-						Type = ClientType.Train,
+						Type = ClientType.Operator,
 					});
 				}
 				Program.Connection.SendData(builder.AddData(packet).Build());

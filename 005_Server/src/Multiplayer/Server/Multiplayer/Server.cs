@@ -88,7 +88,7 @@ namespace Server.Multiplayer
                 int sentTo = 0;
                 ExecuteForEachConnection((id, connection) =>
                 {
-                    if (connection.Data?.ClientData?.Type != ClientType.Host) return;
+                    if (connection.Data?.ClientData?.Type != ClientType.AiHost) return;
                     try { connection.SendData(packet); sentTo++; }
                     catch (Exception e) { Program.Logger.Error($"[HeldTrain] Spawn probe {probe.ProbeId} could not be sent to client {id}: {e.Message}"); }
                 });
@@ -117,8 +117,8 @@ namespace Server.Multiplayer
             HashSet<int> waiting = new HashSet<int>();
             ExecuteForEachConnection((id, connection) =>
             {
-                if (connection.Data?.ClientData?.Type != ClientType.Player || !connection.Announced) return;
-                if (connection.Data.Lifecycle?.State == OperatorLifecycleState.WaitingForLaunch) waiting.Add(id);
+                if (connection.Data?.ClientData?.Type != ClientType.Operator || !connection.Announced) return;
+                if (connection.Data.Lifecycle?.State == OperatorLifecycleState.Ready) waiting.Add(id);
             });
             return waiting;
         }
@@ -199,8 +199,8 @@ namespace Server.Multiplayer
                     SpawnRequestsData report = SpawnReport();
                     PayloadId payloadId = default(PayloadId);
                     byte[] encoded = null;
-                    if (!PayloadRegistry.TryEncode(report, ref payloadId,
-                        ref encoded)) return;
+                    if (!PayloadRegistry.TryEncode(report, out payloadId,
+                        out encoded)) return;
                     if (lastSpawnReport != null && encoded.SequenceEqual(lastSpawnReport)) return;
                     lastSpawnReport = encoded;
                     BroadcastToDispatchers(PacketBuilder.Init()
@@ -377,8 +377,8 @@ namespace Server.Multiplayer
         {
             Connection target = null;
             ExecuteForEachConnection((id, connection) => { if (id == request.PlayerId) target = connection; });
-            if (target?.Data?.ClientData?.Type != ClientType.Player) return "the player has left.";
-            if (target.Data.Lifecycle?.State != OperatorLifecycleState.WaitingForLaunch)
+            if (target?.Data?.ClientData?.Type != ClientType.Operator) return "the player has left.";
+            if (target.Data.Lifecycle?.State != OperatorLifecycleState.Ready)
                 return "the player is no longer waiting in the Queue.";
 
             LaunchCommandData command = new LaunchCommandData
@@ -402,7 +402,7 @@ namespace Server.Multiplayer
                 Front = answer.Front,
                 LaunchedUnixMs = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds()
             };
-            target.SendData(PacketBuilder.Init().SetType(PacketType.Launch).AddData(command).Build());
+            target.SendData(PacketBuilder.Init().SetType(PacketType.DISPATCHER_LAUNCH).AddData(command).Build());
             Program.Logger.Info($"[Lifecycle] {Requester(request.RequestedBy)} launched operator '{request.DisplayName}' (ID={request.PlayerId}) "
                 + $"with a {command.CountdownSeconds}s countdown to start at {SpawnPlaces.Describe(request)}, front at {answer.Front:0.0} m "
                 + $"(spawn request {request.Id}), the place having been confirmed clear for train '{request.TrainFolder}', "
@@ -462,7 +462,7 @@ namespace Server.Multiplayer
             {
                 // Only a train that is actually being moved by a client that is actually there:
                 // a client that has not announced itself is not.
-                if (!connection.Announced || connection.Data?.ClientData?.Type != ClientType.Player) return;
+                if (!connection.Announced || connection.Data?.ClientData?.Type != ClientType.Operator) return;
                 TrainData position = connection.Data.TrainData;
                 if (position == null && !IsBeingLaunchedToAPlace(connection.Data.ClientData.ID)) return;
                 trains.Add(new SpawnCensusTrain
@@ -514,7 +514,7 @@ namespace Server.Multiplayer
             ExecuteForEachConnection((id, connection) =>
             {
                 ClientData data = connection.Data?.ClientData;
-                if (data != null && data.Type == ClientType.Player) ids.Add(data.ID);
+                if (data != null && data.Type == ClientType.Operator) ids.Add(data.ID);
             });
             foreach (HeldTrain held in HeldTrains.All())
                 if (held.ClientData != null) ids.Add(held.ClientData.ID);
@@ -530,7 +530,7 @@ namespace Server.Multiplayer
             ExecuteForEachConnection((id, connection) =>
             {
                 ClientType? type = connection.Data?.ClientData?.Type;
-                if (type == ClientType.Host || (type == ClientType.Player && connection.Announced))
+                if (type == ClientType.AiHost || (type == ClientType.Operator && connection.Announced))
                     try { connection.SendData(packet); } catch { }
             });
             return census;

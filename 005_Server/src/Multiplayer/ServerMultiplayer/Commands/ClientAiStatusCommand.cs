@@ -16,8 +16,8 @@ namespace Server.Multiplayer {
 
 			ClientType type = Connection.Data.ClientData.Type;
 			switch (type) {
-				case ClientType.Train:
-				case ClientType.SpawnWatcher:
+				case ClientType.Operator:
+				case ClientType.AiHost:
 					AiStatusData status = PacketParser.Init(packet).GetData<AiStatusData>();
 					if (status == null) {
 						return;
@@ -39,10 +39,10 @@ namespace Server.Multiplayer {
 					AiRecoveryChange recovery = null;
 					List<AiHornEventData> completed = null;
 					AiOrdersData reported = Connection.Server.AiOrders.ApplyStatus(status,
-						DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(), ref expired,
-						ref sounded, ref cleared, ref doors,
-						ref requests, ref recovery,
-						ref completed);
+						DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(), out expired,
+						out sounded, out cleared, out doors,
+						out requests, out recovery,
+						out completed);
 					if (reported != null) {
 						LogRequest(status, reported, requests);
 					}
@@ -105,7 +105,7 @@ namespace Server.Multiplayer {
 						status.HandBackPosition = double.NaN;
 					}
 					Connection.Server.BroadcastToDispatchers(PacketBuilder.Init()
-						.SetType(PacketType.Settings_AiTrainStatus).AddData(status).Build());
+						.SetType(PacketType.CLIENT_AI_STATUS).AddData(status).Build());
 					if (held) {
 						Connection.Server.NoteTakeoverAiStatus(reporter, status);
 					}
@@ -165,7 +165,7 @@ namespace Server.Multiplayer {
 					return "right-hand";
 				case AiPlatformSide.Both:
 					return "left- and right-hand";
-				case AiPlatformSide.Neither:
+				case AiPlatformSide.None:
 					return "platform-side";
 				default:
 					return $"platform-side ({(int)side})";
@@ -193,11 +193,11 @@ namespace Server.Multiplayer {
 			string detail = string.IsNullOrEmpty(orders.RecoveryDetail) ? string.Empty : $" -- {orders.RecoveryDetail}";
 
 			switch (orders.RecoveryOutcome) {
-				case AiRecoveryOutcome.Succeeded:
+				case AiRecoveryOutcome.Resumed:
 					Program.Logger.Info($"[AiOrders] Train ID={status.TrainId}'s {act}: " +
 						$"AI reset successful, resuming operation{detail}");
 					break;
-				case AiRecoveryOutcome.Restarted:
+				case AiRecoveryOutcome.Unable:
 					Program.Logger.Info($"[AiOrders] Train ID={status.TrainId}'s {act}: " +
 						$"AI reset complete, unable to proceed: {AiRecovery.InWords(orders.RecoveryBlock)}{detail}");
 					break;
@@ -219,7 +219,7 @@ namespace Server.Multiplayer {
 					$"(request {orders.RequestSerial}): {orders.RequestReason}");
 			}
 
-			if (change.Ended == AiRequestEnd.Cleared) {
+			if (change.Ended == AiRequestEnd.ConditionCleared) {
 				Program.Logger.Info($"[AiRequest] Train ID={status.TrainId}'s request about signal section " +
 					$"{change.EndedSection} (request {change.EndedSerial}) is closed: condition cleared: " +
 					$"signal now shows {AiRequests.InWords(change.NowShows)}.");
@@ -242,7 +242,7 @@ namespace Server.Multiplayer {
 			}
 
 			if (change.PhaseChanged) {
-				string act = orders.AnswerInstruction == AiRequestInstruction.SafetyStop ? "safety stop" : "stop before passing";
+				string act = orders.AnswerInstruction == AiRequestInstruction.SignalSafetyStop ? "safety stop" : "stop before passing";
 				Program.Logger.Info($"[AiRequest] Train ID={status.TrainId} {act}: {orders.SafetyStopPhase}.");
 			}
 		}

@@ -14,7 +14,7 @@ namespace Server.Multiplayer {
 				return;
 			}
 
-			if (Connection.Data?.ClientData?.Type != ClientType.SpawnWatcher) {
+			if (Connection.Data?.ClientData?.Type != ClientType.AiHost) {
 				return;
 			}
 

@@ -15,7 +15,7 @@ namespace Server.Multiplayer {
 				return;
 			}
 
-			if (Connection.Data.ClientData.Type != ClientType.Train) {
+			if (Connection.Data.ClientData.Type != ClientType.Operator) {
 				Program.Logger.Info($"Non-operator client (ID={Connection.Data.ClientData.ID}) reported a train violation. Ignoring.");
 				return;
 			}
@@ -28,7 +28,7 @@ namespace Server.Multiplayer {
 
 			Program.Logger.Info($"Train violation {violation.Kind} by operator (ID={Connection.Data.ClientData.ID}) at {violation.TrackPosition:0.0}m.");
 
-			packet = PacketBuilder.Init().SetType(PacketType.TrainViolation)
+			packet = PacketBuilder.Init().SetType(PacketType.CLIENT_TRAIN_VIOLATION)
 				.AddData(violation)
 				.AddData(Connection.Data.ClientData)
 				.Build();
@@ -38,7 +38,7 @@ namespace Server.Multiplayer {
 					return;
 				}
 
-				if (connection.Data.ClientData.Type != ClientType.TrainDispatcher) {
+				if (connection.Data.ClientData.Type != ClientType.Dispatcher) {
 					return;
 				}
 

@@ -15,7 +15,7 @@ namespace Server.Multiplayer {
 			}
 
 			ClientType? type = Connection.Data?.ClientData?.Type;
-			if (type != ClientType.Train && type != ClientType.SpawnWatcher) {
+			if (type != ClientType.Operator && type != ClientType.AiHost) {
 				return;
 			}
 

@@ -14,7 +14,7 @@ namespace Server.Multiplayer {
 				return;
 			}
 
-			if (Connection.Data.ClientData.Type != ClientType.TrainDispatcher) {
+			if (Connection.Data.ClientData.Type != ClientType.Dispatcher) {
 				Program.Logger.Info($"Non-dispatcher client (ID={Connection.Data.ClientData.ID}) tried to set the AI request settings. Ignoring.");
 				return;
 			}

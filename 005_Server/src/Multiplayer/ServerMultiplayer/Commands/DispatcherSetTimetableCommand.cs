@@ -15,7 +15,7 @@ namespace Server.Multiplayer {
 				return;
 			}
 
-			if (Connection.Data.ClientData.Type != ClientType.TrainDispatcher) {
+			if (Connection.Data.ClientData.Type != ClientType.Dispatcher) {
 				Program.Logger.Info($"Non-dispatcher client (ID={Connection.Data.ClientData.ID}) tried to set a timetable. Ignoring.");
 				return;
 			}
@@ -42,7 +42,7 @@ namespace Server.Multiplayer {
 				$"passing {data.Passes?.Count ?? 0}");
 
 			Connection.Server.Broadcast(PacketBuilder.Init()
-				.SetType(PacketType.Settings_SetTrainTimetable).AddData(data).Build());
+				.SetType(PacketType.DISPATCHER_SET_TIMETABLE).AddData(data).Build());
 		}
 	}
 }

@@ -15,7 +15,6 @@ using OpenBveApi;
 using OpenBveApi.Interface;
 using OpenBveApi.Routes;
 using OpenBveApi.Runtime;
-using Server.FileUpdate;
 using Server.Logging;
 
 namespace Server.Multiplayer
@@ -60,7 +59,7 @@ namespace Server.Multiplayer
         /// <summary>
         /// The crossover protection reservations held at junctions between tracks.
         /// </summary>
-        public readonly CrossoverReservationBook Reservations = new CrossoverReservationBook();
+        public readonly CrossoverReservationBook Reservations = new CrossoverReservationBook(() => DateTimeOffset.UtcNow.ToUnixTimeMilliseconds());
 
         /// <summary>How late each TFO train is running, from its timetable and the game's own clock.</summary>
         public readonly TimetableLatenessBook Lateness = new TimetableLatenessBook();
@@ -71,7 +70,7 @@ namespace Server.Multiplayer
         private readonly object crossoverDecisionGate = new object();
 
         /// <summary>What a driver or a dispatcher told each TFO train, and how each train did it.</summary>
-        public readonly UncouplingAuthorityBook Uncoupling = new UncouplingAuthorityBook();
+        public readonly UncouplingAuthorityBook Uncoupling = new UncouplingAuthorityBook(DateTimeOffset.UtcNow.ToUnixTimeMilliseconds());
 
         /// <summary>
         /// The name the TFO server gives as the origin of orders from its route plan.
@@ -89,7 +88,7 @@ namespace Server.Multiplayer
         private readonly HashSet<int> handBacksSent = new HashSet<int>();
 
         /// <summary>Station jump requests still announced, by every game and every dispatcher's list.</summary>
-        public readonly StationJumpBook StationJumps = new StationJumpBook();
+        public readonly StationJumpBook StationJumps = new StationJumpBook(() => DateTimeOffset.UtcNow.ToUnixTimeMilliseconds());
 
         public const long ServerClockPeriodMs = 60000L;
         private long lastServerClockMs;
@@ -111,10 +110,10 @@ namespace Server.Multiplayer
         private readonly SpawnProbeBook probes = new SpawnProbeBook();
 
         /// <summary>Where players last chose to have their train appear, and when each last changed it.</summary>
-        public readonly PendingSpawnBook PendingSpawns = new PendingSpawnBook();
+        public readonly PendingSpawnBook PendingSpawns = new PendingSpawnBook(() => DateTimeOffset.UtcNow.ToUnixTimeMilliseconds());
         private readonly object spawnCommitGate = new object();
 
-        public readonly TrainMotionWatch TrainMotion = new TrainMotionWatch();
+        public readonly TrainMotionWatch TrainMotion = new TrainMotionWatch(() => DateTimeOffset.UtcNow.ToUnixTimeMilliseconds());
 
         /// <summary>The spawn-test train published last, so a returning game is sent it once more.</summary>
         private byte[] lastSpawnReport;
@@ -165,10 +164,10 @@ namespace Server.Multiplayer
         private const int DefaultRejectionHoldSeconds = 600;
         private const int PingIntervalMs = 5000;
         /// <summary>Who operates what on the shared route, and what nobody is to touch at all.</summary>
-        public readonly ConsistControlsBook ConsistControls = new ConsistControlsBook();
+        public readonly ConsistControlsBook ConsistControls = new ConsistControlsBook(DateTimeOffset.UtcNow.ToUnixTimeMilliseconds());
 
         /// <summary>Trains told to split from their consist, by train id.</summary>
-        public readonly UncoupleTrainBook UncoupleTrains = new UncoupleTrainBook();
+        public readonly UncoupleTrainBook UncoupleTrains = new UncoupleTrainBook(DateTimeOffset.UtcNow.ToUnixTimeMilliseconds());
 
         /// <summary>
         /// Dependents a leg may leave standing behind: leg train id -> dependent train ids.
@@ -194,14 +193,14 @@ namespace Server.Multiplayer
         private readonly object uncoupleGate = new object();
 
         /// <summary>Layout reconfigurations still announced, by every game.</summary>
-        public readonly RecoupleBook Recouples = new RecoupleBook();
+        public readonly RecoupleBook Recouples = new RecoupleBook(DateTimeOffset.UtcNow.ToUnixTimeMilliseconds());
         private readonly object recoupleGate = new object();
         private readonly Dictionary<int, KeyValuePair<int, int>> recoupleMoves = new Dictionary<int, KeyValuePair<int, int>>();
         private readonly HashSet<int> recoupleValvesOpened = new HashSet<int>();
         private bool testRequesterMoved;
 
         /// <summary>Train operations still announced, by every game.</summary>
-        public readonly ConsistOperationBook ConsistOperations = new ConsistOperationBook();
+        public readonly ConsistOperationBook ConsistOperations = new ConsistOperationBook(DateTimeOffset.UtcNow.ToUnixTimeMilliseconds());
         private readonly object operationGate = new object();
         private readonly Dictionary<int, long> legStoodSince = new Dictionary<int, long>();
         private readonly Dictionary<int, long> holdStepUntil = new Dictionary<int, long>();
@@ -216,11 +215,11 @@ namespace Server.Multiplayer
         private readonly Dictionary<int, long> recoupleFailingSince = new Dictionary<int, long>();
 
         /// <summary>Couplers still announced broken, by every game and any that asks.</summary>
-        public readonly CouplerFailureBook Couplers = new CouplerFailureBook();
+        public readonly CouplerFailureBook Couplers = NewCouplerBook();
         private readonly object couplerGate = new object();
 
         /// <summary>The standing adapter stock, each end's roman numeral and which track it is on.</summary>
-        public readonly CouplerAdapterBook Adapters = new CouplerAdapterBook();
+        public readonly CouplerAdapterBook Adapters = NewAdapterBook();
 
         /// <summary>
         /// The open coupler ends, sorted by track and then roman numeral, in the shape the route
@@ -326,9 +325,9 @@ namespace Server.Multiplayer
             List<int> ids = new List<int>();
             ExecuteForEachConnection((id, connection) =>
             {
-                if (id == excluding || connection.Data == null || connection.Data.ClientData == null || connection.Data.ClientData.Type != ClientType.Game) return;
+                if (id == excluding || connection.Data == null || connection.Data.ClientData == null || connection.Data.ClientData.Type != ClientType.Operator) return;
                 OperatorLifecycleData lifecycle = connection.Data.Lifecycle;
-                if (lifecycle == null || lifecycle.State != OperatorLifecycleState.Driving) return;
+                if (lifecycle == null || lifecycle.State != OperatorLifecycleState.Initialized) return;
                 ids.Add(id);
             });
             return ids;
@@ -361,7 +360,7 @@ namespace Server.Multiplayer
         {
             int trainId = train.ClientData?.ID ?? -1;
             if (trainId < 0) return;
-            bool stranded = (train.State == HeldTrainState.AwaitingDecision || train.State == HeldTrainState.Standing)
+            bool stranded = (train.State == HeldTrainState.Awaiting || train.State == HeldTrainState.Standing)
                             && train.HostId < 0 && train.NobodyCanLoad;
             lock (unloadableEverywhere)
             {
@@ -511,7 +510,7 @@ namespace Server.Multiplayer
             TrackConnectionsData set = TrackConnectionSet;
             return set == null
                 ? null
-                : PacketBuilder.Init().SetType(PacketType.TrackConnections).AddData(set).Build();
+                : PacketBuilder.Init().SetType(PacketType.DISPATCHER_TRACK_CONNECTIONS).AddData(set).Build();
         }
 
         /// <summary>The packet that sends the reservations: every game drives its train against it.</summary>
@@ -551,9 +550,9 @@ namespace Server.Multiplayer
             if (request == null || from == null || from.Data?.ClientData == null) return;
             ClientType type = from.Data.ClientData.Type;
             int connectionId = from.Data.ClientData.ID;
-            if (type == ClientType.DispatcherConsole)
+            if (type == ClientType.Dispatcher)
             {
-                if (request.Action == CrossoverReservationAction.Inspect)
+                if (request.Action == CrossoverReservationAction.Resend)
                 {
                     from.SendData(CrossoverProtectionPacket());
                     return;
@@ -573,7 +572,7 @@ namespace Server.Multiplayer
                 BroadcastCrossoverProtection();
                 return;
             }
-            if (type != ClientType.Game && type != ClientType.Freecam) return;
+            if (type != ClientType.Operator && type != ClientType.AiHost) return;
             if (HeldTrains.IsHeld(request.TrainId)
                     ? !HeldTrains.AcceptsPosition(connectionId, request.TrainId)
                     : connectionId != request.TrainId)
@@ -585,7 +584,7 @@ namespace Server.Multiplayer
             {
                 string refusal = null;
                 bool releaseNow = false;
-                CrossoverReservationData taken = Reservations.Request(request, TrainNameOf(request.TrainId), ref refusal, ref releaseNow);
+                CrossoverReservationData taken = Reservations.Request(request, TrainNameOf(request.TrainId), out refusal, out releaseNow);
                 if (taken == null)
                 {
                     Program.Logger.Info($"[Protection] Train ID={request.TrainId} asked for protection of '{request.ConnectionId}', refused: {refusal}");
@@ -606,7 +605,7 @@ namespace Server.Multiplayer
                 case CrossoverReservationAction.Unconfirm:
                     change = Reservations.Unconfirm(request.TrainId, request.ReservationId, request.Detail);
                     break;
-                case CrossoverReservationAction.Entered:
+                case CrossoverReservationAction.Crossing:
                     change = Reservations.Crossing(request.TrainId, request.ReservationId);
                     break;
                 case CrossoverReservationAction.Release:
@@ -630,7 +629,7 @@ namespace Server.Multiplayer
         private void AfterChange(CrossoverReservationChange change)
         {
             CrossoverReservationData reservation = change?.Reservation;
-            if (reservation == null || reservation.Kind != CrossoverReservationKind.Protection) return;
+            if (reservation == null || reservation.Kind != CrossoverReservationKind.Crossover) return;
             CrossoverOverrideEnded(change);
             long nowMs = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
             if (change.AskDispatchers)
@@ -646,7 +645,7 @@ namespace Server.Multiplayer
                 }
                 return;
             }
-            if (!change.Released && reservation.State == CrossoverReservationState.Standing) return;
+            if (!change.Released && reservation.State == CrossoverReservationState.Waiting) return;
             AiOrdersData closed = AiOrders.CloseCrossoverConflict(reservation.TrainId, nowMs);
             if (closed != null)
             {
@@ -662,11 +661,11 @@ namespace Server.Multiplayer
         /// </summary>
         public void AnswerCrossoverConflict(int trainId, AiRequestInstruction instruction, string by)
         {
-            CrossoverDispatcherAnswer answer = instruction == AiRequestInstruction.HoldUntilPathClear
-                ? CrossoverDispatcherAnswer.WaitingForTheOtherToPass
-                : instruction == AiRequestInstruction.TakeThePath
-                    ? CrossoverDispatcherAnswer.TakingThePath
-                    : CrossoverDispatcherAnswer.TakingThePathAcrossTheJunction;
+            CrossoverDispatcherAnswer answer = instruction == AiRequestInstruction.CrossoverPlayerFirst
+                ? CrossoverDispatcherAnswer.PlayerFirst
+                : instruction == AiRequestInstruction.CrossoverGrantTfo
+                    ? CrossoverDispatcherAnswer.GrantTfo
+                    : CrossoverDispatcherAnswer.GrantTfo;
             CrossoverReservationData decided = Reservations.Answer(trainId, answer, by);
             Program.Logger.Info($"[Protection] {(string.IsNullOrEmpty(by) ? "A dispatcher" : by)} answered the crossover conflict "
                                 + $"of train ID={trainId}: {AiRequests.InWords(instruction, 0, 0, 0, 0)}"
@@ -683,8 +682,8 @@ namespace Server.Multiplayer
             List<CrossoverPriorityTrain> trains = new List<CrossoverPriorityTrain>();
             ExecuteForEachConnection((id, connection) =>
             {
-                if (connection.Data == null || connection.Data.ClientData == null || connection.Data.ClientData.Type != ClientType.Game) return;
-                Add(id, PlayerName.AttributionFromParts(connection.Data.PlayerData?.PlayerName,
+                if (connection.Data == null || connection.Data.ClientData == null || connection.Data.ClientData.Type != ClientType.Operator) return;
+                Add(id, PlayerName.Attribution(
                     connection.Data.OperatorData?.UserName) ?? id.ToString(),
                     connection.Data.TrainData);
             });
@@ -699,12 +698,10 @@ namespace Server.Multiplayer
             {
                 trains.Add(new CrossoverPriorityTrain
                 {
-                    TrainId = trainId,
-                    Name = train?.CurrentTrainState == TrainState.Disposed
-                        ? name + " (" + TrainState.Pending + ")"
-                        : name,
-                    Speed = train == null ? double.NaN : train.CurrentSpeed,
-                    TrackPosition = train == null ? double.NaN : train.FrontCarTrackPosition()
+                    Id = trainId,
+                    Name = name,
+                    Speed = train == null ? double.NaN : train.Speed,
+                    Front = train == null ? double.NaN : train.Position
                 });
             }
         }
@@ -750,7 +747,7 @@ namespace Server.Multiplayer
                                             + $"{CrossoverProtection.InWords(change.Was)} -> {change.What}; "
                                             + (decision.OtherTrainId >= 0 ? $"the other train is ID={decision.OtherTrainId} ({decision.OtherTrainName}). " : string.Empty)
                                             + (decision.Reason ?? string.Empty)
-                                            + (change.Reservation.State == CrossoverReservationState.HoldingAtRed ? " Signals held: " + CrossoverProtection.SignalsInWords(change.Reservation.Signals) + "." : string.Empty));
+                                            + (change.Reservation.State == CrossoverReservationState.Protecting ? " Signals held: " + CrossoverProtection.SignalsInWords(change.Reservation.Signals) + "." : string.Empty));
                         AfterChange(change);
                         all = Reservations.All();
                     }

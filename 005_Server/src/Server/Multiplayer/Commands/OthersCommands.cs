@@ -42,7 +42,7 @@ namespace Server.Multiplayer
 				$"OPERATOR #{order.TargetClient.ID}", order.OrderType);
 
 			bool isChat = DispatcherText.IsChat(order.OrderType);
-			ChatMessageKind kind = isChat ? ChatMessageKind.OperatorToOperator : ChatMessageKind.DispatcherOther;
+			ChatMessageKind kind = isChat ? ChatMessageKind.Direct : ChatMessageKind.Order;
 
 			// A chat to a train the AI is driving would reach no player, so it is refused and the sender told.
 			if (isChat && Connection.Server.HeldTrains.IsHeld(order.TargetClient.ID)
@@ -64,8 +64,8 @@ namespace Server.Multiplayer
 			AiQuickAction? replayed = order.OrderType switch
 			{
 				"caution" => AiQuickAction.Caution,
-				"stop" => AiQuickAction.Stop,
-				"hold" => AiQuickAction.HoldStop,
+				"stop" => AiQuickAction.StopAtNextSignal,
+				"hold" => AiQuickAction.Hold,
 				_ => (AiQuickAction?)null
 			};
 
@@ -90,7 +90,7 @@ namespace Server.Multiplayer
 				targetFound = true;
 
 				if (!ChatDeliveryGate.IsDeliverable(ChatDeliveryGate.From(targetConnection.Data.OperatorData),
-				                                    kind, ref refusal))
+				                                    kind, out refusal))
 					return;
 
 				targetConnection.SendData(packet);
@@ -141,7 +141,7 @@ namespace Server.Multiplayer
 				if (conn.Data.ClientData.Type != ClientType.Dispatcher)
 					return;
 
-				conn.SendData(PacketBuilder.Init().SetType(PacketType.ChatPreferencesUpdate)
+				conn.SendData(PacketBuilder.Init().SetType(PacketType.CHAT_PREFERENCES_UPDATE)
 					.AddData(preferences).AddData(Connection.Data.ClientData).Build());
 			});
 		}
@@ -363,7 +363,7 @@ namespace Server.Multiplayer
 		{
 			try
 			{
-				sender.SendData(PacketBuilder.Init().SetType(PacketType.ChatRejection)
+				sender.SendData(PacketBuilder.Init().SetType(PacketType.ChatMessageRejected)
 					.AddData(new ChatRejectionData
 					{
 						Reason = reason,
@@ -430,7 +430,7 @@ namespace Server.Multiplayer
 					targetFound = true;
 
 					if (!ChatDeliveryGate.IsDeliverable(ChatDeliveryGate.From(conn.Data.OperatorData),
-					                                    ChatMessageKind.OperatorToOperator, ref refusal))
+					                                    ChatMessageKind.Direct, out refusal))
 						return;
 
 					conn.SendData(packet);

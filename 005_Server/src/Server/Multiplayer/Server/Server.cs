@@ -28,7 +28,7 @@ namespace Server.Multiplayer
                                     result.Reason);
                 BroadcastToDispatchers(PacketBuilder
                     .Init()
-                    .SetType(PacketType.StationJumpResult)
+                    .SetType(PacketType.CLIENT_STATION_JUMP_RESULT)
                     .AddData(result)
                     .Build());
                 return;
@@ -43,7 +43,7 @@ namespace Server.Multiplayer
                                 " station #" + result.StationIndex + " '" + result.StationName + "'" + hold);
             BroadcastToDispatchers(PacketBuilder
                 .Init()
-                .SetType(PacketType.StationJumpResult)
+                .SetType(PacketType.CLIENT_STATION_JUMP_RESULT)
                 .AddData(result)
                 .Build());
         }
@@ -63,7 +63,7 @@ namespace Server.Multiplayer
                                 (refusal == null ? "granted" : "refused: " + refusal));
             game.SendData(PacketBuilder
                 .Init()
-                .SetType(PacketType.StationJumpClaim)
+                .SetType(PacketType.CLIENT_STATION_JUMP_CLAIM)
                 .AddData(new StationJumpClaimData
                 {
                     TrainId = claim.TrainId,
@@ -170,7 +170,7 @@ namespace Server.Multiplayer
             ExecuteForEachConnection((id, connection) =>
             {
                 var type = connection.Data?.ClientData?.Type;
-                if (type == ClientType.Player || type == ClientType.AiHost)
+                if (type == ClientType.Operator || type == ClientType.AiHost)
                     connection.SendData(packet);
             });
         }
@@ -181,7 +181,7 @@ namespace Server.Multiplayer
             var now = DateTimeOffset.Now;
             return PacketBuilder
                 .Init()
-                .SetType(PacketType.ServerClock)
+                .SetType(PacketType.SetServerClock)
                 .AddData(new ServerClockData
                 {
                     UnixMs = now.ToUnixTimeMilliseconds(),
@@ -271,7 +271,7 @@ namespace Server.Multiplayer
             ExecuteForEachConnection((id, connection) =>
             {
                 var type = connection.Data?.ClientData?.Type;
-                if (type != ClientType.Player && type != ClientType.AiHost)
+                if (type != ClientType.Operator && type != ClientType.AiHost)
                     return;
                 string userName = connection.Data.OperatorData?.UserName;
                 if (!string.IsNullOrWhiteSpace(userName))
@@ -321,7 +321,7 @@ namespace Server.Multiplayer
             }
             // A held train presenting under the name keeps it, which holds over a
             // restart that has dropped its owner's socket.
-            if (HeldTrains.PresentingAs(trimmed, ownerHostId: 0) != null)
+            if (HeldTrains.PresentingAs(trimmed, accountId: 0) != null)
                 return dispatcher;
             return trimmed;
         }
@@ -339,7 +339,7 @@ namespace Server.Multiplayer
         {
             if (at == null)
                 return null;
-            var synthetic = new ClientData { ID = NextID(), Type = ClientType.Player };
+            var synthetic = new ClientData { ID = NextID(), Type = ClientType.Operator };
             var held = HeldTrains.Spawn(synthetic, trainFolder, at, DrivingOperatorIds(-1),
                                         runId: runId, callSign: callSign);
             if (held == null)
@@ -405,7 +405,7 @@ namespace Server.Multiplayer
             Broadcast(RosterAnnouncement(held.ClientData, held.OperatorData, held.AccountId));
             Broadcast(PacketBuilder
                 .Init()
-                .SetType(PacketType.TrainData)
+                .SetType(PacketType.CLIENT_UPDATE_POSITION)
                 .AddData(held.ClientData)
                 .AddData(held.TrainData)
                 .Build());
@@ -440,7 +440,7 @@ namespace Server.Multiplayer
                 }
                 int hostId = from.Data.ClientData.ID;
                 string userName = from.Data.OperatorData?.UserName ?? string.Empty;
-                if (change.Kind == ConsistChangeKind.BrakePipeSeparation)
+                if (change.Kind == ConsistChangeKind.Transferred)
                 {
                     SectionTransferred(from, change, nowMs);
                     return;
@@ -519,7 +519,7 @@ namespace Server.Multiplayer
                             AnnounceConsistControls();
                             break;
                         }
-                        var detached = new ClientData { ID = NextID(), Type = ClientType.Player };
+                        var detached = new ClientData { ID = NextID(), Type = ClientType.Operator };
                         var consist = HeldTrains.Detach(detached,
                                                         DetachedFolder(change,
                                                                        from.Data.OperatorData?.TrainFolder),
@@ -572,7 +572,7 @@ namespace Server.Multiplayer
                                                      consist.AccountId));
                         Broadcast(PacketBuilder
                             .Init()
-                            .SetType(PacketType.TrainData)
+                            .SetType(PacketType.CLIENT_UPDATE_POSITION)
                             .AddData(consist.ClientData)
                             .AddData(consist.TrainData)
                             .Build());
@@ -654,8 +654,8 @@ namespace Server.Multiplayer
                             }
                             CouplingRegistered(hostId, change,
                                 change.RemoteBy.Length > 0
-                                    ? CouplingEventKind.DispatcherRemoteUnlock
-                                    : CouplingEventKind.LocalConnect,
+                                    ? CouplingEventKind.RemoteConnect
+                                    : CouplingEventKind.Connect,
                                 change.RemoteBy.Length > 0
                                     ? "dispatcher " + change.RemoteBy
                                     : "Connect by " + (userName.Length > 0 ? userName : "client " + hostId),
@@ -681,7 +681,7 @@ namespace Server.Multiplayer
         {
             return PacketBuilder
                 .Init()
-                .SetType(PacketType.ConsistChange)
+                .SetType(PacketType.CLIENT_CONSIST_CHANGE)
                 .AddData(change)
                 .Build();
         }
@@ -696,7 +696,7 @@ namespace Server.Multiplayer
                 return;
             var packet = PacketBuilder
                 .Init()
-                .SetType(PacketType.TrainData)
+                .SetType(PacketType.CLIENT_UPDATE_POSITION)
                 .AddData(from.Data.ClientData)
                 .AddData(report)
                 .Build();

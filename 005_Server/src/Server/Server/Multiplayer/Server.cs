@@ -6,7 +6,6 @@ using Multiplayer;
 using Multiplayer.Data;
 using Newtonsoft.Json;
 using OpenBveApi.Trains;
-using Server.Configuration;
 using Server.Logging;
 using static Server.Multiplayer.Connection;
 
@@ -79,7 +78,7 @@ namespace Server.Multiplayer
 		/// </summary>
 		public Packet UncouplingAuthorityPacket()
 		{
-			return PacketBuilder.Init().SetType(PacketType.UncouplingAuthority).AddData(Uncoupling.ToWire(PlayerTrainId)).Build();
+			return PacketBuilder.Init().SetType(PacketType.DISPATCHER_UNCOUPLING_AUTHORITY).AddData(Uncoupling.ToWire(PlayerTrainId)).Build();
 		}
 
 		private int PlayerTrainId(string userName)
@@ -88,7 +87,7 @@ namespace Server.Multiplayer
 
 			ExecuteForEachConnection((id, connection) =>
 			{
-				if (found >= 0 || connection.Data?.ClientData?.Type != ClientType.Player || !string.Equals(connection.Data.OperatorData?.UserName, userName, StringComparison.OrdinalIgnoreCase))
+				if (found >= 0 || connection.Data?.ClientData?.Type != ClientType.Operator || !string.Equals(connection.Data.OperatorData?.UserName, userName, StringComparison.OrdinalIgnoreCase))
 				{
 					return;
 				}
@@ -106,7 +105,7 @@ namespace Server.Multiplayer
 		{
 			AiRequestSettings request = RequestWatch.Settings;
 			AiDwellSettings dwell = DwellSettings;
-			return PacketBuilder.Init().SetType(PacketType.AiSettings).AddData(new DispatcherAiSettingsData() { UnknownSignalSeconds = request.UnknownSignalSeconds, By = request.SetBy, UnixMs = request.SetUnixMs, DefaultDwellSeconds = dwell.DefaultSeconds, DefaultDwellBy = dwell.SetBy, DefaultDwellUnixMs = dwell.SetUnixMs }).Build();
+			return PacketBuilder.Init().SetType(PacketType.DISPATCHER_AI_SETTINGS).AddData(new DispatcherAiSettingsData() { UnknownSignalSeconds = request.UnknownSignalSeconds, By = request.SetBy, UnixMs = request.SetUnixMs, DefaultDwellSeconds = dwell.DefaultSeconds, DefaultDwellBy = dwell.SetBy, DefaultDwellUnixMs = dwell.SetUnixMs }).Build();
 		}
 
 		/// <summary>
@@ -124,7 +123,7 @@ namespace Server.Multiplayer
 					continue;
 				}
 
-				AiOrdersData crossover = CrossoverWatch.Publish(due, notice => AiOrders.RaiseRequest(notice.TrainId, AiRequestKind.CrossoverGap, notice.Facts, notice.SinceUnixMs, nowMs));
+				AiOrdersData crossover = CrossoverWatch.Publish(due, notice => AiOrders.RaiseRequest(notice.TrainId, AiRequestKind.CrossoverHold, notice.Facts, notice.SinceUnixMs, nowMs));
 				if (crossover != null)
 				{
 					Program.Logger.Info(
@@ -144,7 +143,7 @@ namespace Server.Multiplayer
 					continue;
 				}
 
-				AiOrdersData raised = RequestWatch.Publish(due, notice => AiOrders.RaiseRequest(notice.TrainId, AiRequestKind.SignalFault, notice.Facts, notice.SinceUnixMs, nowMs));
+				AiOrdersData raised = RequestWatch.Publish(due, notice => AiOrders.RaiseRequest(notice.TrainId, AiRequestKind.UnknownSignal, notice.Facts, notice.SinceUnixMs, nowMs));
 				if (raised != null)
 				{
 					Program.Logger.Info("[AiRequest] Train ID=" + raised.TrainId + " has stood at signal section " + raised.RequestSection + " with its " +
@@ -179,7 +178,7 @@ namespace Server.Multiplayer
 			{
 				if (AiTrainKindOf(trainId) == AiTrainKind.None)
 				{
-					AiOrdersData orders = AiOrders.CloseRequest(trainId, AiRequestEnd.Reclaimed, nowMs, ref wasRequest, ref withdrawnSection);
+					AiOrdersData orders = AiOrders.CloseRequest(trainId, AiRequestEnd.HandedBack, nowMs, out wasRequest, out withdrawnSection);
 
 					if (orders != null)
 					{
@@ -206,7 +205,7 @@ namespace Server.Multiplayer
 		{
 			foreach (AiJourneyActionData produced in AiOrders.TakeJourneyActionsDue(trainId))
 			{
-				ApplyJourneyCommand(trainId, produced.Command, produced.When == AiJourneyActionWhen.Completing ? "as it made step " + (produced.Step + 1) + " of its journey" : "as it set off for step " + (produced.Step + 1) + " of its journey");
+				ApplyJourneyCommand(trainId, produced.Command, produced.When == AiJourneyActionWhen.Reach ? "as it made step " + (produced.Step + 1) + " of its journey" : "as it set off for step " + (produced.Step + 1) + " of its journey");
 			}
 		}
 
@@ -230,7 +229,7 @@ namespace Server.Multiplayer
 
 			AiWorkZoneData step = command.WorkZoneId > 0 ? WorkZones.Get(command.WorkZoneId) : null;
 
-			SignalViolationStage violation = command.Kind == AiCommandKind.SignalAspect ? SignalViolationStageOf(trainId) : SignalViolationStage.Normal;
+			SignalViolationStage violation = command.Kind == AiCommandKind.ProceedRestricted ? SignalViolationStageOf(trainId) : SignalViolationStage.None;
 
 			AiOrdersData applied = AiOrders.Apply(command, AiTrainKindOf(trainId), DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(), step, violation, out string reason, out _, out _, out _, out _, out _, out _, out _);
 
@@ -419,7 +418,7 @@ namespace Server.Multiplayer
 				return "The server has no position for the train to give it a track path from.";
 			}
 
-			if (report.FrontRail != report.RearRail || AiReclaim.Where(report) == ReclaimTrack.OnCrossing)
+			if (report.FrontRail != report.RearRail || AiReclaim.Where(report) == ReclaimTrack.Crossing)
 			{
 				return "The train is part-way across a connection between tracks: give it its new path once it is wholly on one track.";
 			}
@@ -494,7 +493,7 @@ namespace Server.Multiplayer
 			SpecialProgram program = SpecialProgram.Of(recorded.Instruction);
 			SpecialInstructionBlockData block = program.Blocks[fired.Block];
 
-			Program.Logger.Info("[SpecialInstruction] Train ID=" + fired.TrainId + " '" + name + "' (" + recorded.Instruction.Id + ") at '" + fired.InstanceKey + "': row " + (fired.Block + 1) + " " + SpecialInstructions.TypeWords(block.Type) + (fired.Exit ? " ends" : string.Empty) + (block.Type == SpecialBlockType.Ordinary ? " " + SpecialInstructions.ActionWords(block) : string.Empty)
+			Program.Logger.Info("[SpecialInstruction] Train ID=" + fired.TrainId + " '" + name + "' (" + recorded.Instruction.Id + ") at '" + fired.InstanceKey + "': row " + (fired.Block + 1) + " " + SpecialInstructions.TypeWords(block.Type) + (fired.Exit ? " ends" : string.Empty) + (block.Type == SpecialBlockType.Then ? " " + SpecialInstructions.ActionWords(block) : string.Empty)
 				+ " -- " + fired.Detail + " (front " + fired.FrontPosition.ToString("0.0", CultureInfo.InvariantCulture) + " m" + (SpecialInstructions.IsFinite(fired.TriggerPosition) ? ", trigger " + fired.TriggerPosition.ToString("0.0", CultureInfo.InvariantCulture) + " m" : string.Empty) + ")" + (recorded.After.State == SpecialRunState.Done ? "; the run there is done" : string.Empty));
 
 			List<string> reactions = new List<string>();
@@ -519,7 +518,7 @@ namespace Server.Multiplayer
 						outcome = note != null ? "reported to the dispatchers (AI alert: the train was already asking about something else)" : "not reported: the train already has a request and an alert open";
 					}
 				}
-				else if (work.Command != null && work.Command.Kind == AiCommandKind.Uncouple)
+				else if (work.Command != null && work.Command.Kind == AiCommandKind.UncoupleTrain)
 				{
 					outcome = SpecialUncouple(fired.TrainId, recorded, program.Blocks[work.Block], work.Block, work.Command);
 				}
@@ -548,7 +547,7 @@ namespace Server.Multiplayer
 					else
 					{
 						AiWorkZoneData zone = work.Command.WorkZoneId > 0 ? WorkZones.Get(work.Command.WorkZoneId) : null;
-						AiOrdersData applied = AiOrders.ApplySpecialWork(fired.TrainId, AiTrainKindOf(fired.TrainId), recorded, work, zone, at, ref outcome);
+						AiOrdersData applied = AiOrders.ApplySpecialWork(fired.TrainId, AiTrainKindOf(fired.TrainId), recorded, work, zone, at, out outcome);
 
 						if (applied != null)
 						{
@@ -590,19 +589,19 @@ namespace Server.Multiplayer
 
 			if (held != null)
 			{
-				return held.TrainData?.SignalViolationStage ?? SignalViolationStage.Normal;
+				return held.TrainData?.SignalViolationStage ?? SignalViolationStage.None;
 			}
 
-			SignalViolationStage stage = SignalViolationStage.Normal;
+			SignalViolationStage stage = SignalViolationStage.None;
 
 			ExecuteForEachConnection((id, connection) =>
 			{
-				if (id != trainId || connection.Data?.ClientData?.Type != ClientType.Player)
+				if (id != trainId || connection.Data?.ClientData?.Type != ClientType.Operator)
 				{
 					return;
 				}
 
-				stage = connection.Data.TrainData?.SignalViolationStage ?? SignalViolationStage.Normal;
+				stage = connection.Data.TrainData?.SignalViolationStage ?? SignalViolationStage.None;
 			});
 
 			return stage;
@@ -621,7 +620,7 @@ namespace Server.Multiplayer
 
 			ExecuteForEachConnection((id, connection) =>
 			{
-				if (id != trainId || connection.Data?.ClientData?.Type != ClientType.Player)
+				if (id != trainId || connection.Data?.ClientData?.Type != ClientType.Operator)
 				{
 					return;
 				}

@@ -1,6 +1,4 @@
 using Multiplayer;
-using Server.Client;
-using Server.Commands;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -84,7 +82,7 @@ namespace Server.Multiplayer {
                 return false;
             global::Multiplayer.Data.UncoupleControl control = sectionId == u.SeparatedId
                 ? u.RemainingControl : u.SeparatedControl;
-            if (control == global::Multiplayer.Data.UncoupleControl.Secure
+            if (control == global::Multiplayer.Data.UncoupleControl.Hold
                 || (sectionId == u.TrainId
                     && global::Multiplayer.Data.UncoupleRules.TakeoverModeFor(control) == global::Multiplayer.Data.TakeoverMode.UntilRequested))
                 // A section held Secured leaves nowhere to ask for, and a parting of the train itself
@@ -156,7 +154,7 @@ namespace Server.Multiplayer {
             lock (uncoupleGate) if (!reservations.TryGetValue(id, out u)) return null;
             global::Multiplayer.Data.AiOrdersData cleared = AiOrders.Apply(new global::Multiplayer.Data.AiCommandData
             {
-                TrainId = id, Kind = global::Multiplayer.Data.AiCommandKind.SetTrainForceControl, Flag = true, DispatcherName = u.By
+                TrainId = id, Kind = global::Multiplayer.Data.AiCommandKind.ForceControlToPlayer, Flag = true, DispatcherName = u.By
             }, global::Multiplayer.Data.AiTrainKind.Section, now, out string refusal);
             if (cleared == null) {
                 Program.Logger.Info("[UncoupleTrain] #" + u.Serial + ": Force Control to Player for " + ConsistName(id)
@@ -191,7 +189,7 @@ namespace Server.Multiplayer {
         private string SpecialUncouple(int trainId, global::Multiplayer.Data.SpecialFiring firing, global::Multiplayer.Data.SpecialInstructionBlockData row, int block, global::Multiplayer.Data.AiCommandData command) {
             global::Multiplayer.Data.HeldTrain held = HeldTrains.Get(trainId);
             if (held?.TrainData?.CarMap == null) return "nothing to do: Nothing has been heard of where that train stands yet.";
-            string conflict = ConsistOperationConflict(new global::Multiplayer.Data.AiCommandData { TrainId = trainId, Kind = global::Multiplayer.Data.AiCommandKind.SpecialUncouple });
+            string conflict = ConsistOperationConflict(new global::Multiplayer.Data.AiCommandData { TrainId = trainId, Kind = global::Multiplayer.Data.AiCommandKind.UncoupleTrain });
             if (conflict != null) return "refused: " + conflict;
             int[] heads = HeadsOf(trainId, held.TrainData);
             if (!global::Multiplayer.Data.UncoupleRules.JointAfterCar(held.TrainData.CarMap, heads, row.Number, out int frontCar, out int rearCar))
@@ -207,7 +205,7 @@ namespace Server.Multiplayer {
             uncouple.FrontCar = frontCar;
             uncouple.RearCar = rearCar;
             uncouple.ConsistSequence = held.TrainData.ConsistSequence;
-            uncouple.Separate = row.Subject == global::Multiplayer.Data.SpecialSubject.RearTrain ? global::Multiplayer.Data.UncoupleSide.Rear : global::Multiplayer.Data.UncoupleSide.Front;
+            uncouple.Separate = row.Subject == global::Multiplayer.Data.SpecialSubject.Rear ? global::Multiplayer.Data.UncoupleSide.Behind : global::Multiplayer.Data.UncoupleSide.Ahead;
             uncouple.RemainingControl = global::Multiplayer.Data.UncoupleRules.ControlOf(row.Value);
             uncouple.SeparatedControl = global::Multiplayer.Data.UncoupleRules.ControlOf(row.Value2);
             uncouple.RemainingRoute = TemplateRoute(remainingAction, journeys, firing, block);
@@ -225,7 +223,7 @@ namespace Server.Multiplayer {
         // -- Recouplings ---------------------------------------------------------------------------
         /// <summary>The active recouplings to every client (the Recouplings page's source).</summary>
         public global::Multiplayer.Data.Packet RecouplesPacket() =>
-            global::Multiplayer.Data.PacketBuilder.Init().SetType(global::Multiplayer.Data.PacketType.Recouples)
+            global::Multiplayer.Data.PacketBuilder.Init().SetType(global::Multiplayer.Data.PacketType.RecoupleTrains)
                 .AddData(Recouples.ToWire()).Build();
 
         /// <summary>Sends the active recouplings to every connected client (a recoupling's every turn).</summary>
@@ -261,7 +259,7 @@ namespace Server.Multiplayer {
             Connection targetPlayer = targetHeld == null ? PlayerConnection(target) : null;
             global::Multiplayer.Data.RecoupleTargetKind targetKind = targetHeld != null
                 ? (targetHeld.Detached && global::Multiplayer.Data.DetachedConsists.StandsSecured(targetHeld.DetachedStatus)
-                    ? global::Multiplayer.Data.RecoupleTargetKind.Parked : global::Multiplayer.Data.RecoupleTargetKind.Running)
+                    ? global::Multiplayer.Data.RecoupleTargetKind.Standing : global::Multiplayer.Data.RecoupleTargetKind.Driven)
                 : targetPlayer != null ? global::Multiplayer.Data.RecoupleTargetKind.Player
                 : global::Multiplayer.Data.RecoupleTargetKind.NotFound;
             bool requesterDriven = requesterHeld != null && requesterHeld.State == global::Multiplayer.Data.HeldTrainState.Travelling
@@ -319,8 +317,8 @@ namespace Server.Multiplayer {
                 ? 3.0 : request.CouplingMph;
             global::Multiplayer.Data.RecoupleRequestFacts facts = RecoupleFactsOf(request);
             request.TargetKind = facts.TargetKind; // pinned on the record: the approach's target does not move under it
-            if (request.TargetKind == global::Multiplayer.Data.RecoupleTargetKind.Player && request.PostControl == global::Multiplayer.Data.RecouplePostControl.Unset)
-                request.PostControl = global::Multiplayer.Data.RecouplePostControl.HoldWithSignal;
+            if (request.TargetKind == global::Multiplayer.Data.RecoupleTargetKind.Player && request.PostControl == global::Multiplayer.Data.RecouplePostControl.None)
+                request.PostControl = global::Multiplayer.Data.RecouplePostControl.Hold;
             string refusal = global::Multiplayer.Data.RecoupleRules.AssignRefusal(facts) ?? PostCabRefusal(request, request.TargetKind);
             if (refusal != null) {
                 Program.Logger.Info("[Recouple] Refused " + by + "'s recoupling of " + ConsistName(requesterId)
@@ -346,14 +344,14 @@ namespace Server.Multiplayer {
             request.TargetName = facts.TargetName;
             request.Model = global::Multiplayer.Data.CarGrouping.ModelOf(facts.RequesterFolder);
             if (request.PostRoute != null)
-                request.PostRoute = RouteFor(request.PostRoute, requesterId, request.PostControl == global::Multiplayer.Data.RecouplePostControl.PowerOn
+                request.PostRoute = RouteFor(request.PostRoute, requesterId, request.PostControl == global::Multiplayer.Data.RecouplePostControl.Continue
                     ? global::Multiplayer.Data.TakeoverMode.Permission : global::Multiplayer.Data.TakeoverMode.Signal);
             now = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
             global::Multiplayer.Data.RecoupleData begun;
             lock (recoupleGate) {
                 begun = Recouples.Begin(request, requesterHeld.HostId, now);
                 if (begun == null) return "One of the two trains is in a recoupling already: cancel it first.";
-                bool standards = facts.Coupling == null || facts.Coupling.Mechanical == global::Multiplayer.Data.MechanicalCompatibility.MatchingStandards;
+                bool standards = facts.Coupling == null || facts.Coupling.Mechanical == global::Multiplayer.Data.MechanicalCompatibility.Compatible;
                 begun = Recouples.SetCondition(begun.Serial, new global::Multiplayer.Data.RecoupleConditionData {
                     Kind = global::Multiplayer.Data.RecoupleConditionKind.Couplers,
                     State = global::Multiplayer.Data.RecoupleConditionState.Met,
@@ -425,7 +423,7 @@ namespace Server.Multiplayer {
             bool wasRunning;
             lock (recoupleGate) {
                 global::Multiplayer.Data.RecoupleData asked = Recouples.Get(serial);
-                wasRunning = asked != null && asked.Status == global::Multiplayer.Data.RecoupleStatus.Moving;
+                wasRunning = asked != null && asked.Status == global::Multiplayer.Data.RecoupleStatus.Approaching;
                 cancelled = Recouples.Cancel(serial, by, now, out refusal);
             }
             if (cancelled == null) { Program.Logger.Info("[Recouple] Refused " + by + "'s Cancel for #" + serial + ": " + refusal); return refusal; }

@@ -37,7 +37,7 @@ namespace Server.Multiplayer
                 if (train.HostId != waiting.HostId && train.HostId >= 0)
                 {
                     // An instruction whose cars were already cut but whose separated section was never formed cannot be carried on.
-                    if (waiting.Status == UncoupleStatus.Detached && waiting.SeparatedId < 0)
+                    if (waiting.Status == UncoupleStatus.Completed && waiting.SeparatedId < 0)
                     {
                         FailUncouple(waiting.Serial, "The game hosting the train changed (client " + waiting.HostId + " to " +
                             train.HostId + ") while its cars were being uncoupled.");
@@ -104,7 +104,7 @@ namespace Server.Multiplayer
             if (instruction == null) change.InstructionSerial = 0;
 
             ConsistControlsBook.PendingRemote grant = failure == null
-                ? ConsistControls.TakeRemote(trainId, change.RemoteRequestId, ConsistControlKind.Uncouple, nowMs)
+                ? ConsistControls.TakeRemote(trainId, change.RemoteRequestId, ConsistControlKind.RemoteUncouple, nowMs)
                 : null;
             change.RemoteBy = grant?.By ?? string.Empty;
             change.RemoteRequestId = grant?.RequestId ?? 0;
@@ -114,7 +114,7 @@ namespace Server.Multiplayer
             string dispatcher = instruction?.By ?? grant?.By;
             change.Authorization = failure != null
                 ? UncouplingAuthorization.MechanicalError
-                : dispatcher != null ? UncouplingAuthorization.ByDispatcher : UncouplingAuthorization.Unauthorized;
+                : dispatcher != null ? UncouplingAuthorization.Authorized : UncouplingAuthorization.Unauthorized;
             change.AuthorizedBy = dispatcher ?? string.Empty;
             change.AuthorizedUnixMs = instruction != null ? instruction.CreatedUnixMs :
                 grant != null ? grant.UnixMs : 0;
@@ -126,7 +126,7 @@ namespace Server.Multiplayer
             HeldTrains.UpdatePosition(clientId, trainId, change.Remaining);
             TrainMotion.Note(trainId, change.Remaining.Position, change.Remaining.Speed);
 
-            ServerClientData identity = new ServerClientData { ID = NextID(), Type = ClientType.MultiPlayer };
+            ServerClientData identity = new ServerClientData { ID = NextID(), Type = ClientType.Operator };
             HeldTrain formed = HeldTrains.Detach(identity,
                 DetachedFolder(change, train.OperatorData?.TrainFolder),
                 change.Other, trainId, train.DisplayName, change.Sequence, clientId,
@@ -166,7 +166,7 @@ namespace Server.Multiplayer
             from.SendData(accepted);
             BroadcastToDispatchers(accepted);
             Broadcast(RosterAnnouncement(formed.ClientData, formed.OperatorData, formed.AccountId));
-            Broadcast(PacketBuilder.Init().SetType(ServerPacketType.TrainData)
+            Broadcast(PacketBuilder.Init().SetType(ServerPacketType.CLIENT_UPDATE_POSITION)
                 .AddData(formed.ClientData).AddData(formed.TrainData).Build());
             AnnounceHeldTrain(formed);
             RelayHostedReport(clientId, train.ClientData, change.Remaining);
@@ -180,7 +180,7 @@ namespace Server.Multiplayer
                 DetachedConsists.StatusText(formed.DetachedStatus, formed.TakeoverMode) + ", hosted by client " +
                 formed.HostId + ", standing secured with no controller. " +
                 (failure != null ? "Mechanical Failure – Separation of Coupled cars."
-                    : change.Authorization == UncouplingAuthorization.ByDispatcher
+                    : change.Authorization == UncouplingAuthorization.Authorized
                         ? "Authorized by " + change.AuthorizedBy + ": " + change.AuthorizationReason + "."
                         : "UNAUTHORIZED: " + change.AuthorizationReason + ".") + endNote);
             VerifyUncoupling(trainId, train.OperatorData?.TrainFolder, change, nowMs);
@@ -218,7 +218,7 @@ namespace Server.Multiplayer
             ExecuteForEachConnection((id, connection) =>
             {
                 ClientType type = connection.Data?.ClientData?.Type ?? ClientType.Dispatcher;
-                if (id == clientId && (type == ClientType.MultiPlayer || type == ClientType.Railway))
+                if (id == clientId && (type == ClientType.Operator || type == ClientType.AiHost))
                     found = connection;
             });
             return found;
@@ -229,7 +229,7 @@ namespace Server.Multiplayer
         private void RelayHostedReport(int hostId, ServerClientData train, TrainData report)
         {
             if (report == null || train == null) return;
-            Packet relay = PacketBuilder.Init().SetType(ServerPacketType.TrainData).AddData(train).AddData(report).Build();
+            Packet relay = PacketBuilder.Init().SetType(ServerPacketType.CLIENT_UPDATE_POSITION).AddData(train).AddData(report).Build();
             ExecuteForEachConnection((id, connection) =>
             {
                 if (id != hostId) connection.SendData(relay);
@@ -294,7 +294,7 @@ namespace Server.Multiplayer
             AiOrdersData orders = AiOrders.Apply(new AiCommandData
             {
                 TrainId = trainId,
-                Kind = AiCommandKind.HoldAt,
+                Kind = AiCommandKind.HoldAtLocation,
                 Position = front,
                 Label = label.Length > 60 ? label.Substring(0, 60) : label,
                 DispatcherName = by
@@ -504,7 +504,7 @@ namespace Server.Multiplayer
         private string Takeover(int id, TakeoverMode mode, AiCommandData route, UncoupleInstructionData instruction,
             HashSet<int> waits, List<string> done, string what)
         {
-            AiCommandData command = new AiCommandData { TrainId = id, Kind = AiCommandKind.Takeover, TakeoverMode = mode };
+            AiCommandData command = new AiCommandData { TrainId = id, Kind = AiCommandKind.RequestTakeover, TakeoverMode = mode };
             command.Journey = route?.Journey;
             command.Label = route?.Label ?? string.Empty;
             command.DispatcherName = instruction.By;

@@ -200,12 +200,12 @@ namespace Server
 					}
 					break;
 
-				case ProbeOutcome.Unauthorized:
+				case ProbeOutcome.TokenRefused:
 					Program.Logger.Error("[Login] BRIDGE_TOKEN was refused by the website (" + result +
 						"). Every player join will be refused until it is fixed.");
 					break;
 
-				case ProbeOutcome.Forbidden:
+				case ProbeOutcome.NotEnabled:
 					Program.Logger.Error("[Login] The website has join tickets or the bridge token switched off (" +
 						result + "). Every player join will be refused until it is fixed.");
 					break;
@@ -215,7 +215,7 @@ namespace Server
 						"). Every player join will be refused until it is fixed.");
 					break;
 
-				case ProbeOutcome.Unreachable:
+				case ProbeOutcome.Unavailable:
 					Program.Logger.Info("[Login] WARNING: the website is not reachable yet (" + result +
 						"); joins will be refused until it is.");
 					break;
@@ -296,7 +296,7 @@ namespace Server
 				if (holdsKey && calledFromHere)
 					return JoinDecision.AiHost(operatorData);
 
-				return JoinDecision.Refuse(JoinRefusal.NotPlayer, null,
+				return JoinDecision.Refuse(JoinRefusal.NotAllowedHere, null,
 					!holdsKey
 						? "it claimed to be the server's own game without the server's key"
 						: "it claimed to be the server's own game from another machine");
@@ -317,7 +317,7 @@ namespace Server
 				return JoinDecision.RejectVersion(operatorData, Server.Multiplayer.Server.LoginMinClientVersion,
 					true, true);
 			if (string.IsNullOrEmpty(ticket.Ticket))
-				return JoinDecision.Refuse(JoinRefusal.MissingTicket, null, "no join ticket");
+				return JoinDecision.Refuse(JoinRefusal.LoginRequired, null, "no join ticket");
 
 			IPAddress remote = connection.RemoteAddress;
 			if (!JoinTicketFormat.IsWellFormed(ticket.Ticket))
@@ -325,11 +325,11 @@ namespace Server
 				// Counted against the address (so a flood of malformed tickets is stopped before any network work),
 				// but never against the website's budget: nothing reaches it.
 				throttle.NoteFailure(remote);
-				return JoinDecision.Refuse(JoinRefusal.InvalidTicket, null, "the ticket is malformed");
+				return JoinDecision.Refuse(JoinRefusal.TicketInvalid, null, "the ticket is malformed");
 			}
 
 			if (throttle.IsBlocked(remote))
-				return JoinDecision.Refuse(JoinRefusal.RateLimited, null,
+				return JoinDecision.Refuse(JoinRefusal.Busy, null,
 					"this address has presented too many bad tickets recently");
 
 			if (outages.IsBlocked(remote))
@@ -337,7 +337,7 @@ namespace Server
 					"the website failed this address's recent checks; not asking it again yet");
 
 			if (!throttle.TryEnter(remote))
-				return JoinDecision.Refuse(JoinRefusal.RateLimited, null,
+				return JoinDecision.Refuse(JoinRefusal.Busy, null,
 					"too many joins are being checked at once");
 
 			VerifyResult result;
@@ -352,12 +352,12 @@ namespace Server
 
 			switch (result.Kind)
 			{
-				case VerifyOutcome.Admit:
+				case VerifyOutcome.Verified:
 					return JoinDecision.Admit(operatorData, result.AccountId, result.UserName);
 
-				case VerifyOutcome.Refuse:
+				case VerifyOutcome.Refused:
 					// Only an invalid ticket is counted against the address it came from.
-					if (result.Code == JoinRefusal.InvalidTicket)
+					if (result.Code == JoinRefusal.TicketInvalid)
 						throttle.NoteFailure(remote);
 
 					return JoinDecision.Refuse(result.Code, result.Reason, Describe(result));

@@ -231,12 +231,12 @@ namespace Server
 		{
 			switch (result.Kind)
 			{
-				case ServerConfigOutcome.Unauthorized:
+				case ServerConfigOutcome.TokenRefused:
 					Program.Logger.Error("[Site] BRIDGE_TOKEN was refused by the website (" + result +
 						"). The route and the server's own game follow the first player to join.");
 					break;
 
-				case ServerConfigOutcome.Forbidden:
+				case ServerConfigOutcome.NotEnabled:
 					Program.Logger.Error("[Site] The website has bridge access switched off (" + result +
 						"). The route and the server's own game follow the first player to join.");
 					break;
@@ -246,7 +246,7 @@ namespace Server
 						"). The route and the server's own game follow the first player to join.");
 					break;
 
-				case ServerConfigOutcome.Unreachable:
+				case ServerConfigOutcome.Unavailable:
 					Program.Logger.Error("[Site] The website could not be reached for this server's listing (" + result +
 						"). The route and the server's own game follow the first player to join. It is asked " +
 						"again when the server next starts.");

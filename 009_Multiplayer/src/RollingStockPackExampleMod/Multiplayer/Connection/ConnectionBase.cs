@@ -314,7 +314,7 @@ namespace Multiplayer.Connection
         {
             lock (LockObject)
             {
-                if (DisconnectKind != DisconnectKind.None || IsDisconnecting)
+                if (DisconnectKind != DisconnectKind.Unknown || IsDisconnecting)
                     return;
 
                 DisconnectKind = kind;

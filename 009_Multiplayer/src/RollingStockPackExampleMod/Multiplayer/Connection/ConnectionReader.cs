@@ -109,7 +109,7 @@ namespace Multiplayer.Connection
                 if (size == 0)
                 {
                     //Zero bytes means the other end sent a FIN and has closed the connection.
-                    connection.Disconnect(DisconnectKind.RemoteClosed, null);
+                    connection.Disconnect(DisconnectKind.ConnectionClosed, null);
                     return;
                 }
 

@@ -254,7 +254,7 @@ namespace Multiplayer.Data
 					+ "): cancel it first.";
 			if (facts.ForceControl)
 				return "Control of " + facts.Name + " is forced to its player: release Force Control first.";
-			if (facts.SeparationOpen || facts.Report.SeparationHold != SeparationHold.None)
+			if (facts.SeparationOpen || facts.Report.SeparationHold != SeparationHoldState.None)
 				return "Brake pipe separated — EMG held: " + facts.Name
 					+ " is held for its brake pipe separation; recover or recouple it first.";
 			if (ConsistControlRules.JointIndex(facts.Report.CarMap, facts.Request.FrontCar, facts.Request.RearCar) < 0)

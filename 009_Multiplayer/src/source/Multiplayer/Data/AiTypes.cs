@@ -7,7 +7,11 @@ namespace Multiplayer.Data
 		Normal = 0,
 		Restricted = 1,
 		Supervised = 2,
-		Hold = 3
+		Hold = 3,
+		ByProcedure,
+		NextStation,
+		Passing,
+		Secure
 	}
 
 	public struct AiBrakingJudgement
@@ -103,7 +107,13 @@ namespace Multiplayer.Data
 		RecoupleTrain = 49,
 		ConsistOperation = 50,
 		EnableSpeedControl = 51,
-		CrossoverOverride = 52
+		CrossoverOverride = 52,
+		CutStateOnly,
+		Reposition,
+		InitiateNewHost,
+		CeaseDispatchingDeadTraction,
+		AssignTrainToPlayer,
+		AiReclaimRequest
 	}
 
 	public enum AiDoorBlock : byte
@@ -112,7 +122,8 @@ namespace Multiplayer.Data
 		Moving = 1,
 		OutsideStoppingZone = 2,
 		BrakesReleased = 3,
-		Interlock = 4
+		Interlock = 4,
+		ATO
 	}
 
 	public struct AiDwellPlan
@@ -138,14 +149,18 @@ namespace Multiplayer.Data
 		None = 0,
 		NextStation = 1,
 		Location = 2,
-		NextSignal = 3
+		NextSignal = 3,
+		House,
+		StopToBoardOrHand
 	}
 
 	public enum AiHornDirection : byte
 	{
 		Both = 0,
 		Forward = 1,
-		Reverse = 2
+		Reverse = 2,
+		Up,
+		Down
 	}
 
 	public enum AiHornType : byte
@@ -153,7 +168,9 @@ namespace Multiplayer.Data
 		None = 0,
 		Primary = 1,
 		Secondary = 2,
-		Music = 3
+		Music = 3,
+		AutomaticChimeWarning,
+		Passing
 	}
 
 	public enum AiIdleCause : byte
@@ -166,7 +183,26 @@ namespace Multiplayer.Data
 		Immobilized = 5,
 		NoInstruction = 6,
 		AwaitingRelease = 7,
-		AwaitingInstruction = 8
+		AwaitingInstruction = 8,
+		HandOver = 9,
+		AtJourneyEnd = 10,
+		Ready = 11,
+		WaitingForDeparture = 12,
+		OutOfPath = 13,
+		BraesNoFahrstrasse = 14,
+		WorkZoneAuthority = 15,
+		None,
+		AtPassingOccasion,
+		HardwareProtection,
+		HeldFromGone,
+		HoldingAtTheLine,
+		Junction,
+		PlannedHold,
+		SignalAspect,
+		StartHold,
+		TimetableWait,
+		UnreportableReason,
+		WorkZoneYield
 	}
 
 	public enum AiIdleLevel : byte
@@ -182,7 +218,8 @@ namespace Multiplayer.Data
 	{
 		Approach = 0,
 		Reach = 1,
-		SignalFault = 2
+		SignalFault = 2,
+		Pass = 3
 	}
 
 	public enum AiJourneyDoors : byte
@@ -206,13 +243,20 @@ namespace Multiplayer.Data
 		Dwelling = 2,
 		ClosingDoors = 3,
 		WaitingForDispatcher = 4,
-		Finished = 5
+		Finished = 5,
+		Arrived,
+		AtStep,
+		Completed,
+		Departing,
+		Stopped,
+		WaitingForDeparture
 	}
 
 	public enum AiJourneyStepKind : byte
 	{
 		Pass = 0,
-		Stop = 1
+		Stop = 1,
+		Station
 	}
 
 	public enum AiPassOccasion : byte
@@ -221,7 +265,11 @@ namespace Multiplayer.Data
 		Crossing = 1,
 		Beyond = 2,
 		CrossedEarlier = 3,
-		Stale = 4
+		Stale = 4,
+		Crossed,
+		CrossedUncounted,
+		WaitsForTheSection,
+		Withdrawn
 	}
 
 	[Flags]
@@ -276,7 +324,8 @@ namespace Multiplayer.Data
 		None = 0,
 		RestartLogic = 1,
 		ResumeNormal = 2,
-		ForceRecovery = 3
+		ForceRecovery = 3,
+		ReleaseBrake
 	}
 
 	public enum AiRecoveryOutcome : byte
@@ -285,7 +334,8 @@ namespace Multiplayer.Data
 		Recovering = 1,
 		Resumed = 2,
 		Unable = 3,
-		Failed = 4
+		Failed = 4,
+		Judging
 	}
 
 	public enum AiRequestEnd : byte
@@ -294,7 +344,9 @@ namespace Multiplayer.Data
 		Answered = 1,
 		ConditionCleared = 2,
 		HandedBack = 3,
-		ForceControl = 4
+		ForceControl = 4,
+		Departure,
+		OptOut
 	}
 
 	public enum AiRequestInstruction : byte
@@ -310,7 +362,12 @@ namespace Multiplayer.Data
 		CrossoverGrantTfo = 8,
 		CrossoverPlayerFirst = 9,
 		ReportAcknowledge = 10,
-		ReportProceed = 11
+		ReportProceed = 11,
+		HonourTimetable,
+		ProceedPassingSignal,
+		ProceedWithoutStopping,
+		Restriction,
+		StationStop
 	}
 
 	public enum AiRequestKind : byte
@@ -322,7 +379,15 @@ namespace Multiplayer.Data
 		CrossoverHold = 4,
 		CrossoverConflict = 5,
 		SpecialInstructionReport = 6,
-		RouteComplete = 7
+		RouteComplete = 7,
+		BoardTrainCrew,
+		Boarding,
+		FollowUpSignalCheck,
+		OvershootNoted,
+		ShuntingMove,
+		ShuntingStop,
+		SignalAspectAtPosition,
+		SignalSoundAtPosition
 	}
 
 	public enum AiRequestState : byte
@@ -339,7 +404,12 @@ namespace Multiplayer.Data
 		Stopped = 2,
 		Waiting = 3,
 		Passing = 4,
-		Done = 5
+		Done = 5,
+		NotStopped,
+		Stopping,
+		AtTheSignal,
+		Departing,
+		Resumed
 	}
 
 	public enum AiSignalCondition : byte
@@ -374,7 +444,24 @@ namespace Multiplayer.Data
 		PlayerReconnecting = 5,
 		UnableToProceed = 6,
 		EmergencySafeState = 7,
-		AwaitingDispatcher = 8
+		AwaitingDispatcher = 8,
+		Idle,
+		Pending,
+		Running,
+		Proceeding,
+		Stopping,
+		Stopped,
+		Waiting,
+		Warning,
+		Yielding,
+		Working,
+		Enroute,
+		Parked,
+		Completed,
+		Stuck,
+		Fault,
+		TrackTrouble,
+		AgainstBlock
 	}
 
 	public enum AiTrainKind : byte
@@ -382,7 +469,17 @@ namespace Multiplayer.Data
 		None = 0,
 		AwaitingTrain = 1,
 		KeptTrain = 2,
-		PlayerAi = 3
+		PlayerAi = 3,
+		Aggregate = 4,
+		Ai = 5,
+		AiCrew = 6,
+		Glass = 7,
+		HandedBack = 8,
+		Held = 9,
+		Ownerless = 10,
+		Section = 11,
+		Unrelated = 12,
+		Unsupported = 13
 	}
 
 	public enum AiWorkZoneInstruction : byte
@@ -401,7 +498,13 @@ namespace Multiplayer.Data
 		Holding = 2,
 		AwaitingRelease = 3,
 		Proceeding = 4,
-		Cleared = 5
+		Cleared = 5,
+		Requested,
+		InEntryQueue,
+		StoppedAwaitingEntry,
+		Blocked,
+		Working,
+		Yielding
 	}
 
 	[Flags]
@@ -423,7 +526,8 @@ namespace Multiplayer.Data
 		None = 0,
 		NextStation = 1,
 		Signal = 2,
-		Position = 3
+		Position = 3,
+		Depot
 	}
 
 	public enum AutoReclaimState : byte
@@ -435,7 +539,9 @@ namespace Multiplayer.Data
 		Transferring = 4,
 		Completed = 5,
 		Cancelled = 6,
-		Failed = 7
+		Failed = 7,
+		Noticed,
+		Granted
 	}
 
 	public enum AutoReclaimStep : byte

@@ -26,7 +26,11 @@ namespace Multiplayer.Data
 		Pending = 1,
 		InProgress = 2,
 		Completed = 3,
-		Failed = 4
+		Failed = 4,
+		Preparing,
+		Refused,
+		// Resyncing stays last: the wire clamps to it.
+		Resyncing
 	}
 
 	public enum CabTransferTrigger : byte
@@ -35,7 +39,11 @@ namespace Multiplayer.Data
 		Player = 1,
 		Dispatcher = 2,
 		Recouple = 3,
-		Automatic = 4
+		Automatic = 4,
+		Requested,
+		Panel,
+		// Change stays last: the wire clamps to it.
+		Change
 	}
 
 	public enum ConsistChangeKind : byte
@@ -64,7 +72,12 @@ namespace Multiplayer.Data
 		CabTransfer = 13,
 		TransferSection = 14,
 		AuthorizeControlTransfer = 15,
-		SectionNotice = 16
+		SectionNotice = 16,
+		CabEnd,
+		Capacity,
+		Couple,
+		CouplingFailures,
+		Intentional
 	}
 
 	public enum ConsistEnd : byte
@@ -189,7 +202,8 @@ namespace Multiplayer.Data
 		Required = 1,
 		Installing = 2,
 		Installed = 3,
-		Removing = 4
+		Removing = 4,
+		Unknown
 	}
 
 	public enum CouplerAdapterLockDisplay : byte
@@ -217,7 +231,8 @@ namespace Multiplayer.Data
 		TugTest = 3,
 		Separate = 4,
 		Separated = 5,
-		Result = 6
+		Result = 6,
+		Proposal
 	}
 
 	public enum CouplerFailureType : byte
@@ -272,7 +287,8 @@ namespace Multiplayer.Data
 	{
 		DispatcherOnly = 0,
 		AuthorizedPlayers = 1,
-		Open = 2
+		Open = 2,
+		NotNeeded
 	}
 
 	public enum CouplingSideKind : byte

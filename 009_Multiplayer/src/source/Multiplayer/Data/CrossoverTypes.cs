@@ -17,7 +17,10 @@ namespace Multiplayer.Data
 		AreaOccupied = 4,
 		WithinReach = 5,
 		Reservation = 6,
-		ProtectionUnconfirmed = 7
+		ProtectionUnconfirmed = 7,
+		AwaitingDispatcher,
+		AwaitingProtection,
+		NoProtectingSignal
 	}
 
 	public enum CrossoverOverrideAfter : byte
@@ -52,7 +55,7 @@ namespace Multiplayer.Data
 		Cleared = 1,
 		Cancelled = 2,
 		AutoCancelled = 3,
-		Released = 4,
+		DispatcherReleased = 4,
 		Withdrawn = 5
 	}
 
@@ -124,13 +127,19 @@ namespace Multiplayer.Data
 		Release = 5,
 		Cancel = 6,
 		DispatcherRelease = 7,
-		Resend = 8
+		Resend = 8,
+		Abandon,
+		Occupy,
+		WorkComplete
 	}
 
 	public enum CrossoverReservationKind : byte
 	{
 		Crossover = 0,
-		Custom = 1
+		Custom = 1,
+		Junction,
+		Protection,
+		Repeat
 	}
 
 	public enum CrossoverReservationState : byte
@@ -141,7 +150,9 @@ namespace Multiplayer.Data
 		Protecting = 3,
 		Granted = 4,
 		Confirmed = 5,
-		Releasing = 6
+		Releasing = 6,
+		InRange,
+		Working
 	}
 
 	public struct CrossoverSignal
@@ -158,7 +169,9 @@ namespace Multiplayer.Data
 		Holding = 2,
 		Crossing = 3,
 		Stopping = 4,
-		Emergency = 5
+		Emergency = 5,
+		Clear,
+		HoldingShort
 	}
 
 	public struct CrossoverStretch

@@ -295,7 +295,7 @@ namespace OpenBve.Multiplayer
 				{
 					run = new Running { Serial = data.Serial, Status = data.Status };
 					InHand[data.Serial] = run;
-					if (RecoupleRules.Order(data.Status) > RecoupleRules.Order(RecoupleStatus.Requested))
+					if (RecoupleRules.Order(data.Status) > RecoupleRules.Order(RecoupleStatus.AwaitingAuthorization))
 					{
 						Program.FileSystem.AppendToLogFile("multiplayer: recoupling #" + data.Serial + " is taken up here at " + RecoupleRules.StatusText(data.Status) + ".", true);
 					}
@@ -346,7 +346,7 @@ namespace OpenBve.Multiplayer
 			}
 			switch (run.Status)
 			{
-				case RecoupleStatus.Requested:
+				case RecoupleStatus.AwaitingAuthorization:
 				case RecoupleStatus.Approaching:
 				case RecoupleStatus.Holding:
 				case RecoupleStatus.FinalApproach:
@@ -358,7 +358,7 @@ namespace OpenBve.Multiplayer
 				case RecoupleStatus.PreparingCoupling:
 				case RecoupleStatus.AdapterReady:
 				case RecoupleStatus.CouplerVerified:
-				case RecoupleStatus.ConnectingEndValves:
+				case RecoupleStatus.OpeningValves:
 				case RecoupleStatus.ReadyForConnection:
 					Prepare(data, run);
 					break;
@@ -366,7 +366,7 @@ namespace OpenBve.Multiplayer
 					Couple(connection, data, run, elapsed);
 					break;
 				case RecoupleStatus.Connected:
-				case RecoupleStatus.PipeValidation:
+				case RecoupleStatus.BrakeValidation:
 					ValidateBrakes(connection, data, run, elapsed);
 					break;
 				case RecoupleStatus.TugTest:
@@ -392,7 +392,7 @@ namespace OpenBve.Multiplayer
 			{
 				return;
 			}
-			bool runsReverse = requester.CurrentDirection == TrainDirection.Reverse;
+			bool runsReverse = requester.CurrentDirection == TrackDirection.Reverse;
 			Measure(requester, target, run, runsReverse);
 			double requesterSpeed = Math.Abs(requester.CurrentSpeed);
 			// the reverser the train last moved under, which the creep and the tug test go by
@@ -406,7 +406,7 @@ namespace OpenBve.Multiplayer
 				run.SinceConditions = 0.0;
 				run.Conditions = Conditions(connection, data, run, requester, target, runsReverse);
 			}
-			if (run.Status == RecoupleStatus.Requested)
+			if (run.Status == RecoupleStatus.AwaitingAuthorization)
 			{
 				// taken up here, and the step list says so before driving
 				if (run.SinceReport >= ConditionSeconds)
@@ -598,10 +598,10 @@ namespace OpenBve.Multiplayer
 		private static List<RecoupleConditionData> Conditions(Connection connection, RecoupleData data, Running run, TrainBase requester, TrainBase target, bool runsReverse)
 		{
 			List<RecoupleConditionData> conditions = new List<RecoupleConditionData>();
-			RecoupleConditionData model = data.Conditions?.FirstOrDefault(x => x != null && x.Kind == RecoupleConditionKind.Model);
+			RecoupleConditionData model = data.Conditions?.FirstOrDefault(x => x != null && x.Kind == RecoupleConditionKind.CompatibleModels);
 			conditions.Add(model?.Copy() ?? new RecoupleConditionData
 			{
-				Kind = RecoupleConditionKind.Model,
+				Kind = RecoupleConditionKind.CompatibleModels,
 				State = RecoupleConditionState.Met,
 				Detail = data.Model
 			});
@@ -822,7 +822,7 @@ namespace OpenBve.Multiplayer
 				// player is told once why
 				HoldPlayer(data, run, target);
 			}
-			bool runsReverse = requester.CurrentDirection == TrainDirection.Reverse;
+			bool runsReverse = requester.CurrentDirection == TrackDirection.Reverse;
 			Measure(requester, target, run, runsReverse);
 			// the two are measured standing still for two seconds before the alignment is judged
 			run.StandFor = Math.Abs(requester.CurrentSpeed) < 0.05 && Math.Abs(target.CurrentSpeed) < 0.05 ? run.StandFor + elapsed : 0.0;
@@ -868,7 +868,7 @@ namespace OpenBve.Multiplayer
 			}
 			if (target?.Cars != null)
 			{
-				Measure(requester, target, run, requester.CurrentDirection == TrainDirection.Reverse);
+				Measure(requester, target, run, requester.CurrentDirection == TrackDirection.Reverse);
 			}
 		}
 
@@ -914,7 +914,7 @@ namespace OpenBve.Multiplayer
 			{
 				HoldPlayer(data, run, target);
 			}
-			bool runsReverse = requester.CurrentDirection == TrainDirection.Reverse;
+			bool runsReverse = requester.CurrentDirection == TrackDirection.Reverse;
 			Measure(requester, target, run, runsReverse);
 			double requesterSpeed = Math.Abs(requester.CurrentSpeed);
 			if (Math.Abs(target.CurrentSpeed) >= 0.5 / 3.6)
@@ -1026,7 +1026,7 @@ namespace OpenBve.Multiplayer
 							run.M.PipeRequesterBeforeKpa = (requesterCar.CarBrake?.BrakePipe?.CurrentPressure ?? double.NaN) / 1000.0;
 							run.M.PipeTargetBeforeKpa = (targetCar.CarBrake?.BrakePipe?.CurrentPressure ?? double.NaN) / 1000.0;
 							Report(connection, data, run, run.Status,
-							"Contact with " + data.TargetName + " at " + Kph(run.M.ContactSpeedKph / 3.6) + ", standing " + Metres(run.Gap) + (data.Coupling == null || data.Coupling.Pneumatic == PneumaticCompatibility.Compatible ? " apart: opening the meeting valves." : " apart: the meeting valves stay closed, no pneumatic continuity; connecting mechanically."), null);
+							"Contact with " + data.TargetName + " at " + Kph(run.M.ContactSpeedKph / 3.6) + ", standing " + Metres(run.Gap) + (data.Coupling == null || data.Coupling.Pneumatic == PneumaticCompatibility.Continuous ? " apart: opening the meeting valves." : " apart: the meeting valves stay closed, no pneumatic continuity; connecting mechanically."), null);
 							MultiplayerTestMetrics.Emit("recouple_contact", new (string, object)[]
 							{
 								("serial", data.Serial),
@@ -1046,7 +1046,7 @@ namespace OpenBve.Multiplayer
 					// continuity is connected mechanically without waiting for them
 					EndValveState here_ = ConsistControls.RecordOf(data.RequesterId).Valve(run.M.RequesterEnd).Effective;
 					EndValveState there = ConsistControls.RecordOf(data.TargetId).Valve(run.M.TargetEnd).Effective;
-					bool pneumatic = data.Coupling == null || data.Coupling.Pneumatic == PneumaticCompatibility.Compatible;
+					bool pneumatic = data.Coupling == null || data.Coupling.Pneumatic == PneumaticCompatibility.Continuous;
 					if (!run.CouplingAsked && (!pneumatic || here_ == EndValveState.Open && there == EndValveState.Open))
 					{
 						string refusal = Connect(connection, data, run, requester, target);
@@ -1219,7 +1219,7 @@ namespace OpenBve.Multiplayer
 					return; // the host has not taken up the connection yet
 				}
 				run.CheckSeconds = 0.0;
-				Report(connection, data, run, RecoupleStatus.PipeValidation, "Validating the brakes: the service brake on, the brake pipe across the joint read from the engine.", null);
+				Report(connection, data, run, RecoupleStatus.BrakeValidation, "Validating the brakes: the service brake on, the brake pipe across the joint read from the engine.", null);
 				return;
 			}
 			// the service brake on
@@ -1232,7 +1232,7 @@ namespace OpenBve.Multiplayer
 				CylinderPa = train.Cars.Select(c => c.CarBrake?.BrakeCylinder?.CurrentPressure ?? 0.0).ToArray(),
 				CylinderServiceMaximumPa = train.Cars.Select(c => c.CarBrake?.BrakeCylinder?.ServiceMaximumPressure ?? 0.0).ToArray(),
 				JointIndex = joint,
-				ValvesOpen = (data.Coupling == null || data.Coupling.Pneumatic == PneumaticCompatibility.Compatible) && (joint < 0 || train.PipeConnectedAfter(joint)),
+				ValvesOpen = (data.Coupling == null || data.Coupling.Pneumatic == PneumaticCompatibility.Continuous) && (joint < 0 || train.PipeConnectedAfter(joint)),
 				CouplerConnected = joint >= 0 && train.Cars[joint].Coupler?.ConnectedCar == train.Cars[joint + 1],
 				Seconds = run.CheckSeconds
 			};
@@ -1524,7 +1524,7 @@ namespace OpenBve.Multiplayer
 				return true;
 			}
 			run.CabAsked = true;
-			string strong = CabSwitching.Request(train, index, CabTransferTrigger.Recoupling,
+			string strong = CabSwitching.Request(train, index, CabTransferTrigger.Recouple,
 				"recoupling #" + data.Serial, (done, text) => { run.CabDone = done; run.CabFailure = done ? null : text ?? "no reason given"; }, null);
 			if (strong != null)
 			{
@@ -1658,7 +1658,7 @@ namespace OpenBve.Multiplayer
 				PostCabFittedKey = run.CabDone ? run.CabKey : -1,
 				PostCabWords = run.CabDone ? run.CabWords ?? string.Empty : string.Empty
 			};
-			connection.SendData(PacketBuilder.Init().SetType(PacketType.Recouple).AddData(new RecoupleBookData
+			connection.SendData(PacketBuilder.Init().SetType(PacketType.CLIENT_RECOUPLE_PROGRESS).AddData(new RecoupleBookData
 			{
 				SessionUnixMs = book.SessionUnixMs,
 				Recouples = new List<RecoupleData> { copy }

@@ -80,7 +80,7 @@ namespace OpenBve.Multiplayer
             MultiplayerTestMetrics.Emit("emergency_brake_reported", ("cause", cause.ToString()), ("speed", data.Speed), ("position", data.TrackPosition));
             if (Program.Connection != null)
             {
-                Program.Connection.SendData(Data.PacketBuilder.Init().SetType(Data.PacketType.EmergencyBrake).AddData(data).Build());
+                Program.Connection.SendData(Data.PacketBuilder.Init().SetType(Data.PacketType.CLIENT_EMERGENCY_BRAKE_APPLICATION).AddData(data).Build());
             }
             MultiplayerMessages.Show("Emergency brake applied - reported to dispatcher.", MessageColor.Red);
         }

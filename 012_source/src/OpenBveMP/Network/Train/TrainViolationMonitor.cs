@@ -128,7 +128,7 @@ namespace OpenBve.Multiplayer
 			{
 				return;
 			}
-			Report(train, TrainViolationKind.PassedStation, lastStation, 0.0, 0.0, PassSpeedAt(lastStation, Math.Abs(speed)));
+			Report(train, TrainViolationKind.BypassedStation, lastStation, 0.0, 0.0, PassSpeedAt(lastStation, Math.Abs(speed)));
 			MultiplayerMessages.Show("Station " + station.Name + " passed - reported to dispatcher.", MessageColor.Orange);
 		}
 
@@ -243,7 +243,7 @@ namespace OpenBve.Multiplayer
 				return;
 			}
 			var stations = Program.CurrentRoute.Stations;
-			Program.Connection.SendData(Data.PacketBuilder.Init().SetType(Data.PacketType.TrainViolation).AddData(new TrainViolationData
+			Program.Connection.SendData(Data.PacketBuilder.Init().SetType(Data.PacketType.CLIENT_TRAIN_VIOLATION).AddData(new TrainViolationData
 			{
 				Kind = kind,
 				StationIndex = stationIndex,

@@ -5,7 +5,7 @@ using System.Linq;
 using Multiplayer;
 using Multiplayer.Data;
 using Multiplayer.Diagnostics;
-using OpenBve.Game;
+using static OpenBve.Game;
 using OpenBveApi;
 using OpenBveApi.Colors;
 using OpenBveApi.FileSystem;
@@ -97,7 +97,7 @@ namespace OpenBve.Multiplayer
 			MultiplayerTestMetrics.Emit("held_train_noted",
 				("operatorId", data.ClientId), ("state", data.State.ToString()), ("hostId", data.HostId),
 				("securing", data.Securing), ("revision", data.Revision));
-			if (data.State == HeldTrainState.DISPOSED)
+			if (data.State == HeldTrainState.Disposed)
 				Known.Remove(data.ClientId);
 			else
 				Known[data.ClientId] = data;
@@ -141,14 +141,14 @@ namespace OpenBve.Multiplayer
 			int myId = connection.Data?.ID ?? -1;
 			switch (data.State)
 			{
-				case HeldTrainState.SECURING:
+				case HeldTrainState.Securing:
 					MultiplayerMessages.ShowBriefly(
 						data.Securing
 							? NameOf(data) + " left their train moving. The emergency brake is on until it stops."
 							: NameOf(data) + "'s train is stopped, waiting for a dispatcher.",
 						MessageColor.Orange);
 					break;
-				case HeldTrainState.HELD:
+				case HeldTrainState.Kept:
 					/* Another client hosts the train now: whatever this process was doing with it stops. */
 					if (data.HostId != myId)
 					{
@@ -159,7 +159,7 @@ namespace OpenBve.Multiplayer
 							ReleaseSecuring(data.ClientId, true, "another client hosts it");
 					}
 					break;
-				case HeldTrainState.DISPOSED:
+				case HeldTrainState.Disposed:
 					/* The driver is gone for good: retire their ghost, stop anything this process
 					   was doing with their train, and remove them from the roster. */
 					RemoteGhosts.Depart(data.ClientId, "held-train-disposed");
@@ -167,7 +167,7 @@ namespace OpenBve.Multiplayer
 					LetGoOfDetached(data.ClientId);
 					ReleaseSecuring(data.ClientId, false, "disposed of");
 					if (connection.DoesClientExist(data.ClientId))
-						connection.RemoveOperator(new ClientData { ID = data.ClientId, Type = ClientType.OperatorClient }, true);
+						connection.RemoveOperator(new ClientData { ID = data.ClientId, Type = ClientType.Operator }, true);
 					break;
 			}
 		}
@@ -219,7 +219,7 @@ namespace OpenBve.Multiplayer
 			List<int> notInTime = new List<int>();
 			foreach (HeldTrainData data in Known.Values)
 			{
-				if (data.State != HeldTrainState.HELD)
+				if (data.State != HeldTrainState.Kept)
 					continue;
 				kept++;
 				if (Program.Connection.UnloadableTrains.ContainsKey(data.ClientId))
@@ -282,7 +282,7 @@ namespace OpenBve.Multiplayer
 				if (data.Securing && !SecuringTrains.ContainsKey(data.ClientId) && connection.IsOperatorTrainLiveInSimulation(train) && HandlesReady(train))
 					StartSecuring(data.ClientId, train);
 
-				if (data.State == HeldTrainState.HELD
+				if (data.State == HeldTrainState.Kept
 					&& !Driving.ContainsKey(data.ClientId)
 					&& StartDriving(connection, data.ClientId, train, data.Securing))
 					MultiplayerMessages.ShowBriefly(
@@ -802,7 +802,7 @@ namespace OpenBve.Multiplayer
 				}
 			if (!left && !right)
 				return;
-			CarBase frontCar = train.Cars[train.CurrentDirection == Direction.Reverse ? train.Cars.Length - 1 : 0];
+			CarBase frontCar = train.Cars[train.CurrentDirection == TrackDirection.Reverse ? train.Cars.Length - 1 : 0];
 			if (frontCar?.FrontAxle?.Follower == null)
 				return;
 			double worldPosition = frontCar.FrontAxle.Follower.TrackPosition - frontCar.FrontAxle.Position + 0.5 * frontCar.Length;
@@ -885,8 +885,8 @@ namespace OpenBve.Multiplayer
 			ConsistChanges.Reported(clientId, data);
 			RemoteGhosts.Sample(connection, clientId, data);
 			connection.SendData(PacketBuilder.Init()
-				.SetType(PacketType.OperatorInformation)
-				.AddData(client?.ClientData ?? new ClientData { ID = clientId, Type = ClientType.OperatorClient })
+				.SetType(PacketType.CLIENT_UPDATE_POSITION)
+				.AddData(client?.ClientData ?? new ClientData { ID = clientId, Type = ClientType.Operator })
 				.AddData(data)
 				.Build());
 			MultiplayerMotionTrace.Sent(clientId, data);

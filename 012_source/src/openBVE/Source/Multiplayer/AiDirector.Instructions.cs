@@ -122,7 +122,7 @@ namespace OpenBve.Multiplayer {
 				}
 				foreach (SpecialInstructionFiredData transition in fired) {
 					transition.TrainId = trainId;
-					connection.SendData(PacketBuilder.Init().SetType(PacketType.SpecialInstructionFired).AddData(transition).Build());
+					connection.SendData(PacketBuilder.Init().SetType(PacketType.CLIENT_SPECIAL_INSTRUCTION_FIRED).AddData(transition).Build());
 					if (runs.TryGetValue(transition.InstanceKey, out SpecialInstructionProgressData written)) {
 						driven.InstructionsPending[instruction.Id + "|" + transition.InstanceKey] = new PendingRun { Run = written.Copy() };
 					}
@@ -166,7 +166,7 @@ namespace OpenBve.Multiplayer {
 		/// <summary>The train's state and role as Special Conditions read it.</summary>
 		private static SpecialSituation InstructionSituation(int trainId, TrainBase train, AiOrdersData orders, Driven driven, AiStatusData status) {
 			double front = train.FrontCarTrackPosition;
-			bool runsDown = train.CurrentDirection == TrainDirection.Backward;
+			bool runsDown = train.CurrentDirection == TrackDirection.Reverse;
 			SpecialSituation situation = new SpecialSituation {
 				Front = front,
 				Length = System.Math.Abs(front - train.RearCarTrackPosition),

@@ -185,7 +185,7 @@ namespace OpenBve.Multiplayer
 			RouteManager2.SignalManager.Section[] sections = Program.CurrentRoute?.Sections;
 			if (sections == null || !OnRail0(train)) return double.PositiveInfinity;
 			double nose = train.FrontCarTrackPosition;
-			bool reverse = train.CurrentDirection == TrainDirection.Reverse;
+			bool reverse = train.CurrentDirection == TrackDirection.Reverse;
 			double nearest = double.PositiveInfinity;
 			for (int i = 0; i < sections.Length; i++)
 			{
@@ -205,7 +205,7 @@ namespace OpenBve.Multiplayer
 		{
 			if (!OnRail0(train)) return double.NaN;
 			RouteManager2.SignalManager.Section[] sections = Program.CurrentRoute.Sections;
-			int index = AiSignalReading.NearestAhead(sections, train.FrontCarTrackPosition, train.CurrentDirection == TrainDirection.Reverse, beyond, double.PositiveInfinity);
+			int index = AiSignalReading.NearestAhead(sections, train.FrontCarTrackPosition, train.CurrentDirection == TrackDirection.Reverse, beyond, double.PositiveInfinity);
 			return AiSignalReading.PositionOf(sections, index);
 		}
 

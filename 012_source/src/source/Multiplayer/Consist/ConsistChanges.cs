@@ -212,7 +212,7 @@ namespace OpenBve.Multiplayer
 			detached.Colour = remaining.Colour;
 			bool ahead = detached.Position > remaining.Position;
 			AwaitingIds[sequence] = cut;
-			ConsistControlCommandData request = ConsistControls.Acting?.Kind == ConsistControlKind.Uncouple
+			ConsistControlCommandData request = ConsistControls.Acting?.Kind == ConsistControlKind.RemoteUncouple
 				? ConsistControls.Acting
 				: null;
 			/* A coupler failure that came with the separation goes with the report. */
@@ -221,7 +221,7 @@ namespace OpenBve.Multiplayer
 				: null;
 			Send(connection, new ConsistChangeData
 			{
-				Kind = ConsistChangeKind.Split,
+				Kind = ConsistChangeKind.Uncoupled,
 				Sequence = sequence,
 				OtherAhead = ahead,
 				Remaining = remaining,
@@ -307,7 +307,7 @@ namespace OpenBve.Multiplayer
 			LastHostedCut = c;
 			Send(connection, new ConsistChangeData
 			{
-				Kind = ConsistChangeKind.Split,
+				Kind = ConsistChangeKind.Uncoupled,
 				Sequence = changeSequence,
 				TrainId = c.TrainId,
 				Hosted = true,
@@ -380,7 +380,7 @@ namespace OpenBve.Multiplayer
 				Program.FileSystem.AppendToLogFile("multiplayer: consist change " + change.Sequence + " was not taken as reported: " + change.Refusal, true);
 				MultiplayerTestMetrics.Emit("consist_change_refused", ("sequence", change.Sequence), ("reason", change.Refusal));
 			}
-			if (change.Kind != ConsistChangeKind.Split || !AwaitingIds.TryGetValue(change.Sequence, out TrainBase cars))
+			if (change.Kind != ConsistChangeKind.Uncoupled || !AwaitingIds.TryGetValue(change.Sequence, out TrainBase cars))
 			{
 				return;
 			}
@@ -509,7 +509,7 @@ namespace OpenBve.Multiplayer
 		/// <param name="cut">The train they were cut off into.</param>
 		private static string OwnFolderOfCut(TrainBase train, TrainBase cut)
 		{
-			if (train == null || cut == null || ConsistUnit.SameFolder(cut.TrainFolder, train.HomeFolder))
+			if (train == null || cut == null || RecoupleRules.SameFolder(cut.TrainFolder, train.HomeFolder))
 			{
 				return string.Empty;
 			}
@@ -518,7 +518,7 @@ namespace OpenBve.Multiplayer
 
 		private static void Send(Connection connection, ConsistChangeData change)
 		{
-			connection.SendData(PacketBuilder.Init().SetType(PacketType.ConsistChange).AddData(change).Build());
+			connection.SendData(PacketBuilder.Init().SetType(PacketType.CLIENT_CONSIST_CHANGE).AddData(change).Build());
 		}
 
 		/// <summary>Takes the server's answer to a change of a hosted train.</summary>
@@ -536,7 +536,7 @@ namespace OpenBve.Multiplayer
 				Program.FileSystem.AppendToLogFile("multiplayer: consist change " + change.Sequence + " of hosted train " + change.TrainId + " was not taken as reported: " + change.Refusal, true);
 				MultiplayerTestMetrics.Emit("consist_change_refused", ("sequence", change.Sequence), ("reason", change.Refusal), ("trainId", change.TrainId));
 			}
-			if (change.Kind != ConsistChangeKind.Split || change.OtherId < 0
+			if (change.Kind != ConsistChangeKind.Uncoupled || change.OtherId < 0
 				|| operatorsTrain.State == TrainState.Disposed || operatorsTrain.State == TrainState.Bogus)
 			{
 				return;
@@ -1081,7 +1081,7 @@ namespace OpenBve.Multiplayer
 			{
 				return null;
 			}
-			bool ownFolder = ConsistUnit.SameFolder(trainFolder, train.TrainFolder);
+			bool ownFolder = RecoupleRules.SameFolder(trainFolder, train.TrainFolder);
 			string model = CarGrouping.ModelOf(ownFolder ? train.TrainFolder : trainFolder);
 			int folderCars = ownFolder ? ConsistControls.FolderCarsOf(train) : 0;
 			CarBase spare = TakeSpare(model, place, folderCars);

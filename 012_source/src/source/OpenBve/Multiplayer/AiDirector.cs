@@ -8,6 +8,7 @@ using OpenBveApi.Routes;
 using OpenBveApi.Trains;
 using RouteManager2.SignalManager;
 using RouteManager2.Stations;
+using TrainManager.Handles;
 using TrainManager.Trains;
 
 namespace OpenBve.Multiplayer {
@@ -164,7 +165,7 @@ namespace OpenBve.Multiplayer {
 			}
 			double holdAt = double.NaN;
 			string holdLabel = null;
-			if (orders.Hold == AiHoldKind.Position)
+			if (orders.Hold == AiHoldKind.Location)
 			{
 				holdAt = orders.HoldPosition;
 				holdLabel = (string.IsNullOrEmpty(orders.HoldLabel) ? AiDirector.Metres(orders.HoldPosition) : orders.HoldLabel);
@@ -625,7 +626,7 @@ namespace OpenBve.Multiplayer {
 			}
 			if (stopped && holdNowhere && aiStatusData.Cause == AiIdleCause.None)
 			{
-				aiStatusData.Cause = AiIdleCause.Hold;
+				aiStatusData.Cause = AiIdleCause.HoldOrder;
 			}
 			double frontPosition = train.FrontCarTrackPosition;
 			double rearPosition = train.RearCarTrackPosition;

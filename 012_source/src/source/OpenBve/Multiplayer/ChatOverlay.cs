@@ -144,7 +144,7 @@ namespace OpenBve.Multiplayer
 			Interface.CurrentOptions.ChatAllowPrivateMessages = allowPrivateMessages;
 			if (Program.Connection == null) return;
 			var packet = PacketBuilder.Init()
-				.SetType(PacketType.ChatPreferences)
+				.SetType(PacketType.CHAT_PREFERENCES_UPDATE)
 				.AddData(new ChatPreferencesData
 				{
 					AllowChat            = chatEnabled,
@@ -621,7 +621,7 @@ namespace OpenBve.Multiplayer
 				TargetOperatorClientId     = TargetOperatorClientId
 			};
 			var packet = PacketBuilder.Init()
-				.SetType(PacketType.OperatorChatMessage)
+				.SetType(PacketType.OPERATOR_CHAT_MESSAGE)
 				.AddData(chatData)
 				.Build();
 			Program.Connection.SendData(packet);

@@ -175,7 +175,7 @@ namespace OpenBve.Multiplayer {
 					("trainId", command.TrainId),
 					("reason", reason)
 				});
-				connection.SendData(PacketBuilder.Init().SetType(PacketType.CouplerCommand).AddData(new CouplerCommandData {
+				connection.SendData(PacketBuilder.Init().SetType(PacketType.COUPLER_COMMAND).AddData(new CouplerCommandData {
 					Kind = CouplerCommandKind.Separated, RequestId = command.RequestId, TrainId = command.TrainId,
 					JointSerial = command.JointSerial, Done = false, Refusal = reason
 				}).Build());
@@ -219,7 +219,7 @@ namespace OpenBve.Multiplayer {
 					fragment = carAhead.baseTrain;
 				} else {
 					/* a hosted train: cut through the same path a driver's cut takes */
-					bool aheadSeparate = UncoupleRules.SeparatedAhead(UncoupleSide.Front, i, train.DriverCar);
+					bool aheadSeparate = UncoupleRules.SeparatedAhead(UncoupleSide.Ahead, i, train.DriverCar);
 					cut = new ConsistChanges.HostedCut {
 						TrainId = command.TrainId, Train = train, Ahead = aheadSeparate, By = "mechanical failure",
 						CouplerFailureSerial = command.RequestId, CouplerPipeCharged = charged,
@@ -357,7 +357,7 @@ namespace OpenBve.Multiplayer {
 						pull += a * car.CurrentMass;
 					}
 				}
-				connection.SendData(PacketBuilder.Init().SetType(PacketType.CouplerCommand).AddData(new CouplerCommandData {
+				connection.SendData(PacketBuilder.Init().SetType(PacketType.COUPLER_COMMAND).AddData(new CouplerCommandData {
 					Kind = CouplerCommandKind.Proposal, TrainId = trainId,
 					Speed = train.CurrentSpeed,
 					Acceleration = train.Specs.CurrentAverageAcceleration,
@@ -615,7 +615,7 @@ namespace OpenBve.Multiplayer {
 		}
 
 		private static void SendTug(Connection connection, Tug t, int joint, TugTestPhase phase, string verdict) {
-			connection.SendData(PacketBuilder.Init().SetType(PacketType.CouplerCommand).AddData(new CouplerCommandData {
+			connection.SendData(PacketBuilder.Init().SetType(PacketType.COUPLER_COMMAND).AddData(new CouplerCommandData {
 				Kind = CouplerCommandKind.TugTest,
 				TrainId = t.TrainId, JointSerial = joint, Phase = phase, Source = t.Source,
 				Verdict = verdict ?? string.Empty,

@@ -80,7 +80,7 @@ namespace OpenBve.Multiplayer
 				return;
 			}
 
-			connection.SendData(PacketBuilder.Init().SetType(PacketType.FalseAspectSeen).AddData(report).Build());
+			connection.SendData(PacketBuilder.Init().SetType(PacketType.CLIENT_FALSE_ASPECT_SEEN).AddData(report).Build());
 		}
 
 		private static void Note(string kind, (string, object)[] fields)

@@ -46,7 +46,7 @@ namespace OpenBve.Multiplayer
 
 			if (gamepad)
 			{
-				Current = ControlInputMethod.Gamepad;
+				Current = ControlInputMethod.Joystick;
 				return;
 			}
 

@@ -17,7 +17,7 @@ namespace OpenBve.Multiplayer
 		private const int ProgressReportStep = 2;
 
 		private static readonly object Sync = new object();
-		private static OperatorLifecycleState reportedState = OperatorLifecycleState.None;
+		private static OperatorLifecycleState reportedState = OperatorLifecycleState.Unknown;
 		private static byte reportedProgress;
 		private static uint colour = DefaultColour;
 
@@ -53,7 +53,7 @@ namespace OpenBve.Multiplayer
 					progress = reportedProgress;
 				}
 
-				if (state != OperatorLifecycleState.None)
+				if (state != OperatorLifecycleState.Unknown)
 				{
 					Send(state, progress, null);
 				}
@@ -97,7 +97,7 @@ namespace OpenBve.Multiplayer
 		{
 			lock (Sync)
 			{
-				reportedState = OperatorLifecycleState.None;
+				reportedState = OperatorLifecycleState.Unknown;
 				reportedProgress = 0;
 			}
 		}
@@ -113,7 +113,7 @@ namespace OpenBve.Multiplayer
 		/// <param name="countdownSeconds">Remaining seconds advertised by the approval.</param>
 		internal static void OnLaunchApproved(int countdownSeconds)
 		{
-			Report(OperatorLifecycleState.ReadyForLaunch);
+			Report(OperatorLifecycleState.Ready);
 			LaunchApproved?.Invoke(countdownSeconds);
 		}
 
@@ -129,7 +129,7 @@ namespace OpenBve.Multiplayer
 			try
 			{
 				connection.SendData(PacketBuilder.Init()
-					.SetType(PacketType.OperatorLifecycle)
+					.SetType(PacketType.OPERATOR_LIFECYCLE)
 					.AddData(new OperatorLifecycleData
 					{
 						ClientId = 0,

@@ -39,7 +39,7 @@ namespace OpenBve.Multiplayer
 		/// <param name="login">The result of the website login.</param>
 		internal static void SignIn(LoginResult login)
 		{
-			if (login == null || login.Status != WebsiteAccountStatus.Logged || string.IsNullOrEmpty(login.Token))
+			if (login == null || login.Status != WebsiteAccountStatus.Ok || string.IsNullOrEmpty(login.Token))
 			{
 				return;
 			}
@@ -66,7 +66,7 @@ namespace OpenBve.Multiplayer
 		/// <returns>True when something was written, so the caller knows the Options file wants saving.</returns>
 		internal static bool Update(WebsiteAccountResult answer)
 		{
-			if (answer == null || answer.Status != WebsiteAccountStatus.Logged)
+			if (answer == null || answer.Status != WebsiteAccountStatus.Ok)
 			{
 				return false;
 			}

@@ -32,14 +32,14 @@ namespace OpenBve.Multiplayer
 
 			if (connection == null)
 			{
-				return PlayerPingDisplay.Describe(host: false, connected: false, roundTripMs: -1, pendingMs: -1);
+				return PlayerPingDisplay.Describe(inSession: false, linkUp: false, roundTripMs: -1, pendingAgeMs: -1);
 			}
 
 			return PlayerPingDisplay.Describe(
-				host: true,
-				connected: connection.IsConnected && !connection.IsDisconnectRequested,
+				inSession: true,
+				linkUp: connection.IsConnected && !connection.IsDisconnectRequested,
 				roundTripMs: connection.RoundTripMs,
-				pendingMs: connection.PendingConnectionCheckAgeMs);
+				pendingAgeMs: connection.PendingConnectionCheckAgeMs);
 		}
 
 		/// <summary>Drops the last-known reading as session teardown hands over the connection.</summary>

@@ -281,7 +281,7 @@ namespace OpenBve.Multiplayer
 				return;
 			}
 			connection.SendData(PacketBuilder.Init()
-				.SetType(PacketType.StationJumpResult)
+				.SetType(PacketType.CLIENT_STATION_JUMP_RESULT)
 				.AddData(StationJumpResultData.For(connection.Data.ID, stationIndex, RouteStationName(stationIndex) ?? StationJumpText.PlainName(stationName), false, reason))
 				.Build());
 		}
@@ -300,7 +300,7 @@ namespace OpenBve.Multiplayer
 				return;
 			}
 			PendingAnswer = null;
-			connection.SendData(PacketBuilder.Init().SetType(PacketType.StationJumpResult).AddData(answer).Build());
+			connection.SendData(PacketBuilder.Init().SetType(PacketType.CLIENT_STATION_JUMP_RESULT).AddData(answer).Build());
 		}
 
 		/// <summary>Asks the dispatcher to move the player's train to a station.</summary>
@@ -329,7 +329,7 @@ namespace OpenBve.Multiplayer
 				NotifyRefused(stationIndex, reason, "request");
 				StationJumpResultData refusal = StationJumpResultData.For(Program.Connection.Data?.ID ?? -1, stationIndex, RouteStationName(stationIndex), false, reason);
 				refusal.OwnRequest = true;
-				Program.Connection.SendData(PacketBuilder.Init().SetType(PacketType.StationJumpResult).AddData(refusal).Build());
+				Program.Connection.SendData(PacketBuilder.Init().SetType(PacketType.CLIENT_STATION_JUMP_RESULT).AddData(refusal).Build());
 				return;
 			}
 			RequestJumpData request = new RequestJumpData()
@@ -337,7 +337,7 @@ namespace OpenBve.Multiplayer
 				StationIndex = stationIndex,
 				StationName = stationName
 			};
-			Program.Connection.SendData(PacketBuilder.Init().SetType(PacketType.RequestJump).AddData(request).Build());
+			Program.Connection.SendData(PacketBuilder.Init().SetType(PacketType.OPERATOR_REQUEST_JUMP).AddData(request).Build());
 			MultiplayerMessages.Show("Jump request sent for " + stationName + ". Awaiting dispatcher approval.", MessageColor.Orange);
 		}
 	}

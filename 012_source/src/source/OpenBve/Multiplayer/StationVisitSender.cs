@@ -25,7 +25,7 @@ namespace OpenBve.Multiplayer
 			var route = Program.CurrentRoute?.Stations;
 			string name = route != null && stationIndex < route.Length ? route[stationIndex].Name ?? string.Empty : string.Empty;
 
-			connection.SendData(PacketBuilder.Init().SetType(PacketType.StationVisit).AddData(new StationVisitData
+			connection.SendData(PacketBuilder.Init().SetType(PacketType.CLIENT_STATION_VISIT).AddData(new StationVisitData
 			{
 				TrainId = trainId,
 				StationIndex = stationIndex,

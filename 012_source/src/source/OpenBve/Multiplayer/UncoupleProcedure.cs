@@ -386,7 +386,7 @@ namespace OpenBve.Multiplayer
 
             switch (i.LocationKind)
             {
-                case global::Multiplayer.Data.UncoupleLocationKind.Here:
+                case global::Multiplayer.Data.UncoupleLocationKind.Current:
                     r.StopAt = front;
                     r.StopRail = -1;
                     r.Place = "where it stands";
@@ -479,7 +479,7 @@ namespace OpenBve.Multiplayer
             r.SinceReport = 0.0;
 
             connection.SendData(global::Multiplayer.Data.PacketBuilder.Init()
-                .SetType(global::Multiplayer.Data.PacketType.UncoupleInstructionsUpdate)
+                .SetType(global::Multiplayer.Data.PacketType.CLIENT_UNCOUPLE_PROGRESS)
                 .AddData(new global::Multiplayer.Data.UncoupleInstructionsData
                 {
                     SessionUnixMs = book.SessionUnixMs,

@@ -5,6 +5,7 @@ using Multiplayer.Data;
 
 namespace OpenBve.Multiplayer
 {
+	using TrainManager = global::TrainManager;
 	/// <summary>Cache ready-to-use train models keyed by the bound host train folder.</summary>
     internal static class MultiplayerTrainCache
     {

@@ -162,7 +162,7 @@ namespace OpenBve.Multiplayer
         /// </summary>
         private static bool CarryOut(int trainId, TrainBase train, global::Multiplayer.Data.AiOrdersData orders, Driven driven, bool kept, bool stopped, double elapsed)
         {
-            if (orders.AnswerInstruction != global::Multiplayer.Data.AiRequestInstruction.OpenDoors)
+            if (orders.AnswerInstruction != global::Multiplayer.Data.AiRequestInstruction.OvershootOpenDoors)
             {
                 driven.DoorsInterlocked = -1;
             }
@@ -185,7 +185,7 @@ namespace OpenBve.Multiplayer
                     driven.Overshoot = -1;
                     driven.OvershootAnswered = signalled;
                     break;
-                case global::Multiplayer.Data.AiRequestInstruction.OpenDoors:
+                case global::Multiplayer.Data.AiRequestInstruction.OvershootOpenDoors:
                     if (!OpenDoorsOnAuthority(trainId, train, orders, driven, stopped, elapsed))
                     {
                         return false;
@@ -446,10 +446,10 @@ namespace OpenBve.Multiplayer
             status.ConditionDistance = global::Multiplayer.Data.AiSignalStand.Ahead(at, front, runsReverse);
             int passed = AiSignalReading.LastPassed(sections, front, runsReverse);
             status.LastSignalSection = passed;
-            status.LastSignalIndication = passed >= 0 ? AiSignalReading.IndicationOf(sections[passed], routeTime) : global::Multiplayer.Data.AiSignalIndication.Stop;
+            status.LastSignalIndication = passed >= 0 ? AiSignalReading.IndicationOf(sections[passed], routeTime) : global::Multiplayer.Data.AiSignalIndication.Red;
             int beyond = AiSignalReading.Beyond(sections, index, runsReverse);
             status.NextSignalSection = beyond;
-            status.NextSignalIndication = beyond >= 0 ? AiSignalReading.IndicationOf(sections[beyond], routeTime) : global::Multiplayer.Data.AiSignalIndication.Stop;
+            status.NextSignalIndication = beyond >= 0 ? AiSignalReading.IndicationOf(sections[beyond], routeTime) : global::Multiplayer.Data.AiSignalIndication.Red;
         }
 
         private static void NoteCondition(int trainId, Driven driven, int section, global::Multiplayer.Data.AiSignalCondition condition, AiSignalFacts facts, double signalAt, double front, bool runsReverse)

@@ -100,10 +100,10 @@ namespace OpenBve.Multiplayer {
 			if (train == null) {
 				MultiplayerTestMetrics.Emit("test_hold_refused", ("arg", arg ?? string.Empty), ("reason", "no such train here")); return;
 			}
-			ReverserPosition? reverser = words.Any(w => string.Equals(w, "reverse", StringComparison.OrdinalIgnoreCase)) ? ReverserPosition.Reverse : words.Any(w => string.Equals(w, "forward", StringComparison.OrdinalIgnoreCase)) ? ReverserPosition.Forward : (ReverserPosition?)null;
+			ReverserPosition? reverser = words.Any(w => string.Equals(w, "reverse", StringComparison.OrdinalIgnoreCase)) ? ReverserPosition.Reverse : words.Any(w => string.Equals(w, "forward", StringComparison.OrdinalIgnoreCase)) ? ReverserPosition.Forwards : (ReverserPosition?)null;
 			switch (kind) {
 				case "power":
-					train.MultiplayerRecoupleHold = new MultiplayerHandleHold { Power = notch, Brake = 0, Emergency = false, Reverser = reverser ?? ReverserPosition.Forward };
+					train.MultiplayerRecoupleHold = new MultiplayerHandleHold { Power = notch, Brake = 0, Emergency = false, Reverser = reverser ?? ReverserPosition.Forwards };
 					break; case "brake":
 					train.MultiplayerRecoupleHold = new MultiplayerHandleHold { Power = 0, Brake = notch > 0 ? notch : train.Handles.Brake.MaximumNotch, Emergency = false, Reverser = reverser };
 					break; case "emergency":

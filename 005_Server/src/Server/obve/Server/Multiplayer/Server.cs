@@ -36,16 +36,16 @@ namespace Server.Multiplayer
 					// Hand the consist back to AI: if it is held by a hold order, release it (and say so).
 					if (orders != null && orders.Hold != AiHoldKind.None)
 					{
-						var cleared = AiOrders.Apply(new AiCommandData { TrainId = trainId, Kind = AiCommandKind.ContinueToOwnPost, DispatcherName = ActorOf(op) }, AiTrainKindOf(trainId), now, out _);
+						var cleared = AiOrders.Apply(new AiCommandData { TrainId = trainId, Kind = AiCommandKind.ResumeTimetable, DispatcherName = ActorOf(op) }, AiTrainKindOf(trainId), now, out _);
 						if (cleared != null) AnnounceAiOrders(cleared);
 					}
 					done = who + " goes on under its own orders (AI, continue)";
 					return null;
 
-				case RecouplePostControl.TFO:
-				case RecouplePostControl.AI_TFO:
-					var asAi = op.PostControl == RecouplePostControl.AI_TFO;
-					var command = RouteFor(op.PostRoute, trainId, asAi ? TakeoverMode.AI_TFO : TakeoverMode.TFO);
+				case RecouplePostControl.Tfo:
+				case RecouplePostControl.AiTfo:
+					var asAi = op.PostControl == RecouplePostControl.AiTfo;
+					var command = RouteFor(op.PostRoute, trainId, asAi ? TakeoverMode.AiTfo : TakeoverMode.Tfo);
 					if (command?.Journey == null)
 					{
 						done = string.Empty;
@@ -61,7 +61,7 @@ namespace Server.Multiplayer
 					}
 
 					// The route is checked in full first, so that the train is never controlled only to be refused a route later.
-					var refusal = asAi ? (AiPaths.Refusal(command.Journey) ?? AiPathRefusal(trainId, command.Journey)) : JourneyRefusal(trainId, command.Journey, scheduled: true);
+					var refusal = asAi ? (AiPaths.Refusal(command.Journey) ?? AiPathRefusal(trainId, command.Journey)) : JourneyRefusal(trainId, command.Journey, fromWhereItIs: true);
 					if (refusal != null)
 					{
 						done = string.Empty;
@@ -71,7 +71,7 @@ namespace Server.Multiplayer
 					// A hold the train stands under is ended before the new orders are applied.
 					if (orders != null && orders.Hold != AiHoldKind.None)
 					{
-						var cleared = AiOrders.Apply(new AiCommandData { TrainId = trainId, Kind = AiCommandKind.ContinueToOwnPost, DispatcherName = ActorOf(op) }, AiTrainKindOf(trainId), now, out _);
+						var cleared = AiOrders.Apply(new AiCommandData { TrainId = trainId, Kind = AiCommandKind.ResumeTimetable, DispatcherName = ActorOf(op) }, AiTrainKindOf(trainId), now, out _);
 						if (cleared != null) AnnounceAiOrders(cleared);
 					}
 					var result = AiOrders.Apply(command, AiTrainKindOf(trainId), now, out var reason);
@@ -115,7 +115,7 @@ namespace Server.Multiplayer
 		private string RestoreOperationProtection(ConsistOperationData op, string by)
 		{
 			var signals = ReleaseOperationReservations(op, by, -1, -1);
-			var returned = op.Requests.Count(r => r.State == ConsistRequestState.Acted && r.Kind != ConsistRequestKind.CrossoverProtection);
+			var returned = op.Requests.Count(r => r.State == ConsistRequestState.Granted && r.Kind != ConsistRequestKind.Track0Protection);
 			if (returned > 0 || signals > 0)
 				return " PROTECTION RESTORED: " + returned + " protection request(s) given back" + (signals > 0 ? ", " + signals + " held signal reservation(s) released" : string.Empty) + ".";
 			return string.Empty;
@@ -209,24 +209,24 @@ namespace Server.Multiplayer
 			var now = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
 
 			// An observer's client may only change the settings
-			if (type == ClientType.Observer)
+			if (type == ClientType.Dispatcher)
 			{
 				if (command.Kind == CouplerCommandKind.Settings) CouplerSettings(from, command, now);
 				return;
 			}
 
-			if (type != ClientType.Player && type != ClientType.ServerPlayer) return;
+			if (type != ClientType.Operator && type != ClientType.AiHost) return;
 			var fromId = from.Data.ClientData.ID;
 			if (!CouplerHostOf(command.TrainId, fromId)) return;
 			switch (command.Kind)
 			{
-				case CouplerCommandKind.Sample:
+				case CouplerCommandKind.Telemetry:
 					CouplerSample(command, now);
 					break;
 				case CouplerCommandKind.TugTest:
 					CouplerTugTest(from, command, now);
 					break;
-				case CouplerCommandKind.Performed:
+				case CouplerCommandKind.Separated:
 					if (!command.Done)
 					{
 						// The client could not make it: the order is withdrawn
@@ -264,7 +264,7 @@ namespace Server.Multiplayer
 				requested.Role = command.Role;
 				lock (couplerGate) refusal = Couplers.SetSettings(requested);
 			}
-			from.SendData(PacketBuilder.Init().SetType(PacketType.CouplerCommand).AddData(
+			from.SendData(PacketBuilder.Init().SetType(PacketType.COUPLER_COMMAND).AddData(
 				new CouplerCommandData { Kind = CouplerCommandKind.Result, ResultOf = CouplerCommandKind.Settings, RequestId = command.RequestId, Done = refusal == null, Refusal = refusal ?? string.Empty, By = by, UnixMs = now, Role = command.Role, Settings = Couplers.Settings }).Build());
 
 			if (refusal != null) { Program.Logger.Info($"[Coupler] Refused {by}'s coupler failure settings: {refusal}"); return; }
@@ -286,8 +286,8 @@ namespace Server.Multiplayer
 		/// <summary>Reads a tug test's start and its result into the log, and sends any orders it ordered</summary>
 		private void CouplerTugTest(Connection from, CouplerCommandData command, long now)
 		{
-			var by = command.Source == TugTestSource.Driven ? "recoupling " + (string.IsNullOrEmpty(command.By) ? ConsistName(command.TrainId) : command.By)
-				: command.Source == TugTestSource.Operator ? "a pull by " + (string.IsNullOrEmpty(command.By) ? ConsistName(command.TrainId) : command.By)
+			var by = command.Source == TugTestSource.Recouple ? "recoupling " + (string.IsNullOrEmpty(command.By) ? ConsistName(command.TrainId) : command.By)
+				: command.Source == TugTestSource.Player ? "a pull by " + (string.IsNullOrEmpty(command.By) ? ConsistName(command.TrainId) : command.By)
 				: "a tug test by " + (string.IsNullOrEmpty(command.By) ? ConsistName(command.TrainId) : command.By);
 			List<CouplerFailureBook.Order> orders;
 			bool changed;
@@ -295,7 +295,7 @@ namespace Server.Multiplayer
 			var motion = double.IsNaN(command.MovementMetres) ? string.Empty : " (moved " + RecoupleRules.Metres(command.MovementMetres) + ", the joint " + RecoupleRules.Metres(command.GapMinMetres) + " to " + RecoupleRules.Metres(command.GapMaxMetres) + ", " + (double.IsNaN(command.PullSeconds) ? "?" : command.PullSeconds.ToString("0.0", CultureInfo.InvariantCulture)) + " s of pull)";
 			switch (command.Phase)
 			{
-				case TugTestPhase.Started:
+				case TugTestPhase.Pulling:
 					Program.Logger.Info($"[Coupler] TUG TEST pulling at {JointWords(command.TrainId, command.JointSerial)}, {by}.");
 					break;
 				case TugTestPhase.Passed:
@@ -328,14 +328,14 @@ namespace Server.Multiplayer
 			var joint = order.Joint;
 			var held = HeldTrains.Get(joint.TrainId);
 			var host = held != null ? held.HostId >= 0 ? GameConnection(held.HostId) : null : PlayerConnection(joint.TrainId);
-			var rule = order.Type == CouplerFailureType.Hazard ? "hazard " + order.Hazard.ToString("0.0000", CultureInfo.InvariantCulture) + " past its threshold " + order.Roll.HazardThreshold.ToString("0.0000", CultureInfo.InvariantCulture)
-				: order.Type == CouplerFailureType.Tug ? "the coupler the roll made weak, under the tug test's pull"
+			var rule = order.Type == CouplerFailureType.DelayedWithoutTugTest ? "hazard " + order.Hazard.ToString("0.0000", CultureInfo.InvariantCulture) + " past its threshold " + order.Roll.HazardThreshold.ToString("0.0000", CultureInfo.InvariantCulture)
+				: order.Type == CouplerFailureType.DuringTugTest ? "the coupler the roll made weak, under the tug test's pull"
 				: "the hidden delayed failure at " + order.Roll.TriggerMph.ToString("0.00", CultureInfo.InvariantCulture) + " mph, the train at " + (Math.Abs(sample.Speed) / 0.44704).ToString("0.00", CultureInfo.InvariantCulture) + " mph";
 			LogCritical($"[Coupler] MECHANICAL FAILURE #{order.Serial} ORDERED for joint #{joint.Serial} of {ConsistName(joint.TrainId)} {CouplerRules.JointText(joint.FrontCar, joint.RearCar)} ({why}): internal type {CouplerRules.TypeText(order.Type)}; {rule}; roll {order.Roll}. "
 				+ (host == null ? "No game hosts it now: the order waits for its host." : "Sent to client " + host.Data.ClientData.ID + "."));
 			if (host != null)
-				host.SendData(PacketBuilder.Init().SetType(PacketType.CouplerCommand).AddData(
-					new CouplerCommandData { Kind = CouplerCommandKind.Fail, RequestId = order.Serial, TrainId = joint.TrainId, JointSerial = joint.Serial, FrontKey = joint.FrontKey, RearKey = joint.RearKey, ValvesOpen = joint.ValvesOpen, UnixMs = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() }).Build());
+				host.SendData(PacketBuilder.Init().SetType(PacketType.COUPLER_COMMAND).AddData(
+					new CouplerCommandData { Kind = CouplerCommandKind.Separate, RequestId = order.Serial, TrainId = joint.TrainId, JointSerial = joint.Serial, FrontKey = joint.FrontKey, RearKey = joint.RearKey, ValvesOpen = joint.ValvesOpen, UnixMs = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() }).Build());
 		}
 
 		/// <summary>Sends again the orders that no consist change has answered yet</summary>
@@ -442,7 +442,7 @@ namespace Server.Multiplayer
 		/// </summary>
 		private static UncouplingDecision MechanicalDecision(ConsistChangeData change) => new UncouplingDecision
 		{
-			Authorization = UncouplingAuthorization.None, Reason = "Mechanical Failure – Separation of Coupled cars", Restricted = false,
+			Authorization = UncouplingAuthorization.NotEvaluated, Reason = "Mechanical Failure – Separation of Coupled cars", Restricted = false,
 			AllowUncouple = false, FeatureEnabled = true, Moving = BrakePipeSeparation.IsMoving(change.SpeedAtSeparation),
 		};
 

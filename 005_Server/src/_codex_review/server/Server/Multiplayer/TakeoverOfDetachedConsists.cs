@@ -25,7 +25,7 @@ namespace Server.Multiplayer
 			TakeoverMode mode = command.TakeoverMode;
 			if (mode == TakeoverMode.Cancel) return CancelTakeover(trainId, by);
 			if (!TakeoverRules.IsController(mode)) return "Say who is to take it over: Assign to AI, Assign to TFO or Assign to AI-TFO -- or Cancel Request.";
-			if (mode == TakeoverMode.PathFollowingControllingAi && !AiJourneys.HasSteps(command.Journey)) return "An AI-TFO follows the tracks of a route: choose a Route Planner template or a TFO library definition for it. For the AI on Track 0 alone, Assign to AI.";
+			if (mode == TakeoverMode.AiTfo && !AiJourneys.HasSteps(command.Journey)) return "An AI-TFO follows the tracks of a route: choose a Route Planner template or a TFO library definition for it. For the AI on Track 0 alone, Assign to AI.";
 			long now = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
 			lock (takeoverGate)
 			{
@@ -65,13 +65,13 @@ namespace Server.Multiplayer
 					return "No game in the session is hosting it now, so nothing could take it over until one joins.";
 				}
 				Takeovers.ProbeSent(trainId, request.Serial, requested.HostId, now);
-				host.SendData(PacketBuilder.Init().SetType(PacketType.TakeoverProbe).AddData(new TakeoverProbeData
+				host.SendData(PacketBuilder.Init().SetType(PacketType.CLIENT_TAKEOVER_PROBE).AddData(new TakeoverProbeData
 				{
 					ProbeId = request.Serial,
 					TrainId = trainId,
 					Mode = mode,
 					RailIndex = route!=null?route.RailIndex:0,
-					RunsDown = mode == TakeoverMode.PathFollowing && route!=null && route.RunsDown
+					RunsDown = mode == TakeoverMode.Tfo && route!=null && route.RunsDown
 				}).Build());
 				Program.Logger.Info($"[Takeover] REQUEST {request.Serial}: the server's checks passed; asking the game hosting it (client {requested.HostId}) to verify it.");
 				return null;
@@ -189,10 +189,10 @@ namespace Server.Multiplayer
 				String standsNow = wasTakenOver ? TakeoverRules.Controller(held.TakeoverMode) + " control cancelled by " + by + ": it stops on its emergency brake where it is and stands secured." :
 					TakeoverRules.IsRequestOpen(previous) ? "Takeover request cancelled by " + by + "." :
 					DetachedConsists.StatusText(previous, held.TakeoverMode) + " cleared by " + by + ".";
-				HeldTrain released = HeldTrains.SetTakeover(trainId, DetachedConsistStatus.Detached, TakeoverMode.None, by, now, standsNow, held.TakeoverSerial); // back to Unassigned, free to be adopted again
+				HeldTrain released = HeldTrains.SetTakeover(trainId, DetachedConsistStatus.Unassigned, TakeoverMode.None, by, now, standsNow, held.TakeoverSerial); // back to Unassigned, free to be adopted again
 				if (wasTakenOver) AnnounceAiOrders(AiOrders.ResetForTakeover(trainId, by, now));
 				AnnounceHeldTrain(released);
-				if (released != null) NoteUncoupleTakeover(trainId, DetachedConsistStatus.Detached, standsNow); // back to Unassigned
+				if (released != null) NoteUncoupleTakeover(trainId, DetachedConsistStatus.Unassigned, standsNow); // back to Unassigned
 				Program.Logger.Info($"[Takeover] CANCELLED by {by} at {Clock(now)}: {DescribeConsist(released)} was " + $"{DetachedConsists.StatusText(previous, held.TakeoverMode)}; it is Detached — Unassigned again, standing " + $"secured where it is, and may be coupled to once it stands.");
 				return null;
 			}
@@ -232,11 +232,11 @@ namespace Server.Multiplayer
 				HostCanLoad = held.HostId < 0 || HeldTrains.CanLoad(held.HostId, detachedId),
 				NobodyCanLoad = held.NobodyCanLoad,
 				Securing = held.Securing,
-				JourneyRefusal = mode == TakeoverMode.PathFollowingControllingAi ? AiPaths.Refusal(journey) ?? AiPathRefusal(detachedId, journey) : mode == TakeoverMode.PathFollowing ? (AiJourneys.Refusal(journey) ?? JourneyRefusal(detachedId, journey, true)) : null
+				JourneyRefusal = mode == TakeoverMode.AiTfo ? AiPaths.Refusal(journey) ?? AiPathRefusal(detachedId, journey) : mode == TakeoverMode.Tfo ? (AiJourneys.Refusal(journey) ?? JourneyRefusal(detachedId, journey, true)) : null
 			};
 		}
 
-		private static String RouteWords(TakeoverMode mode, AiJourneyData route) => mode == TakeoverMode.PathFollowingControllingAi ? AiPaths.Describe(route) : "journey " + AiJourneys.Describe(route);
+		private static String RouteWords(TakeoverMode mode, AiJourneyData route) => mode == TakeoverMode.AiTfo ? AiPaths.Describe(route) : "journey " + AiJourneys.Describe(route);
 
 		private void DenyTakeover(TakeoverBook.Request request, List<String> reasons, string by, long now)
 		{
@@ -259,7 +259,7 @@ namespace Server.Multiplayer
 		{
 			TakeoverMode mode = request.Mode;
 			int trainId = request.TrainId;
-			if (Separations.IsOpen(trainId) || held.TrainData?.SeparationHold == 1)
+			if (Separations.IsOpen(trainId) || held.TrainData?.SeparationHold == SeparationHoldState.Braking)
 			{
 				BrakePipeSeparationBook.Part resolved = null;
 				string settleRefusal = Separations.Recover(trainId, discardInHand: true, held.TrainData, out resolved);
@@ -274,11 +274,11 @@ namespace Server.Multiplayer
 			HeldTrain approved = HeldTrains.SetTakeover(trainId, DetachedConsistStatus.TakeoverPending, mode, request.By, now, String.Empty, request.Serial);
 			if (approved == null) return;
 			AiOrdersData standing = AiOrders.ResetForTakeover(trainId, request.By, now);
-			standing = AiOrders.Apply(new AiCommandData { TrainId = trainId, Kind = AiCommandKind.StandingCommand, Flag = true, DispatcherName = request.By }, AiTrainKind.Ai, now, out _) ?? standing;
-			if (mode == TakeoverMode.PathFollowing) standing = AiOrders.SeedJourney(trainId, request.Journey, request.By, now) ?? standing;
-			if (mode == TakeoverMode.PathFollowingControllingAi)
+			standing = AiOrders.Apply(new AiCommandData { TrainId = trainId, Kind = AiCommandKind.SetEnabled, Flag = true, DispatcherName = request.By }, AiTrainKind.Ai, now, out _) ?? standing;
+			if (mode == TakeoverMode.Tfo) standing = AiOrders.SeedJourney(trainId, request.Journey, request.By, now) ?? standing;
+			if (mode == TakeoverMode.AiTfo)
 			{
-				standing = AiOrders.Apply(new AiCommandData { TrainId = trainId, Kind = AiCommandKind.AiPath, Journey = request.Journey, DispatcherName = request.By }, AiTrainKind.Ai, now, out string routeRefusal) ?? standing;
+				standing = AiOrders.Apply(new AiCommandData { TrainId = trainId, Kind = AiCommandKind.SetAiPath, Journey = request.Journey, DispatcherName = request.By }, AiTrainKind.Ai, now, out string routeRefusal) ?? standing;
 				if (routeRefusal != null) Program.Logger.Info($"[Takeover] APPROVED, request {request.Serial}: the AI-TFO's track path was refused by the orders book: {routeRefusal}");
 			}
 			standing = ReserveForPlayer(trainId, now) ?? standing;
@@ -366,7 +366,7 @@ namespace Server.Multiplayer
 			bool aiDriving = false;
 			ExecuteForEachConnection((id, connection) =>
 			{
-				if (id != trainId || connection.Data == null || connection.Data.ClientData?.Type != ClientType.Ai) return;
+				if (id != trainId || connection.Data == null || connection.Data.ClientData?.Type != ClientType.Operator) return;
 				aiDriving = connection.Data.TrainData?.AiDriving == true;
 			});
 			return aiDriving ? global::Multiplayer.Data.AiTrainKind.Unsupported : global::Multiplayer.Data.AiTrainKind.Unrelated;
@@ -380,7 +380,7 @@ namespace Server.Multiplayer
 			List<OperatorLifecycleData> stages = new List<OperatorLifecycleData>();
 			ExecuteForEachConnection((id, connection) =>
 			{
-				if (id == exceptClientId || connection.Data == null || connection.Data.ClientData?.Type != ClientType.Ai || connection.Data.Lifecycle == null) return;
+				if (id == exceptClientId || connection.Data == null || connection.Data.ClientData?.Type != ClientType.Operator || connection.Data.Lifecycle == null) return;
 				stages.Add(connection.Data.Lifecycle);
 			});
 			return stages;
@@ -452,12 +452,12 @@ namespace Server.Multiplayer
 		public void RefuseStationJump(int trainId, int stationIndex, string stationName, string reason)
 		{
 			Program.Logger.Info($"[Jump] Jump of train ID={trainId} to station #{stationIndex} '{stationName}' refused: {reason}");
-			Packet refused = PacketBuilder.Init().SetType(PacketType.StationJump)
+			Packet refused = PacketBuilder.Init().SetType(PacketType.CLIENT_STATION_JUMP_RESULT)
 				.AddData(new StationJumpResultData { TrainId = trainId, StationIndex = stationIndex, StationName = stationName, Jumped = false, Reason = reason }).Build();
 			ExecuteForEachConnection((id, connection) =>
 			{
 				ClientType? type = connection.Data?.ClientData?.Type;
-				if (type == ClientType.Dispatcher || (id == trainId && type == ClientType.Ai)) connection.SendData(refused);
+				if (type == ClientType.Dispatcher || (id == trainId && type == ClientType.Operator)) connection.SendData(refused);
 			});
 		}
 		#endregion

@@ -31,7 +31,7 @@ namespace Server.Multiplayer
                 SectionOfPlayer = half != null && (Sections.PlayerOf(sectionId) == playerId || half.ParentId == playerId),
                 // The player's game hosts the section.
                 HostedByPlayer = half != null && half.HostId == playerId,
-                Controller = half == null ? SectionController.Nobody : SectionRules.ControllerOf(half.DetachedStatus, half.TakeoverMode),
+                Controller = half == null ? SectionController.None : SectionRules.ControllerOf(half.DetachedStatus, half.TakeoverMode),
                 Mode = half != null ? half.TakeoverMode : TakeoverMode.Automatic,
                 AssignedBy = half?.TakeoverBy ?? string.Empty,
                 // A dispatcher's authorization into the section stands.
@@ -115,7 +115,7 @@ namespace Server.Multiplayer
         {
             var notice = new ConsistControlCommandData
             {
-                Kind = ConsistControlKind.Section,
+                Kind = ConsistControlKind.SectionNotice,
                 TrainId = playerId,
                 OtherId = sectionId,
                 Value = (byte)what,
@@ -124,8 +124,8 @@ namespace Server.Multiplayer
                 Refusal = reason ?? string.Empty,
                 UnixMs = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds()
             };
-            BroadcastToDispatchers(PacketBuilder.Init().SetType(EventType.ConsistControl).AddData(notice).Build());
-            PlayerConnection(playerId)?.SendData(PacketBuilder.Init().SetType(EventType.ConsistControl).AddData(notice).Build());
+            BroadcastToDispatchers(PacketBuilder.Init().SetType(EventType.CONSIST_CONTROL_COMMAND).AddData(notice).Build());
+            PlayerConnection(playerId)?.SendData(PacketBuilder.Init().SetType(EventType.CONSIST_CONTROL_COMMAND).AddData(notice).Build());
         }
 
         /// <summary>
@@ -142,7 +142,7 @@ namespace Server.Multiplayer
             int otherId = otherData.ID;
             Sections.Split(playerId, otherId, now);
             SectionLockState known = default(SectionLockState);
-            Sections.Told(playerId, otherId, SectionLockState.Free, SectionController.Player, ref known);
+            Sections.Told(playerId, otherId, SectionLockState.None, SectionController.Player, out known);
             string note = string.Format("{0} was split: {1} ({2}, {3} pieces) stands secured as the other section; ", ConsistName(playerId), detached.DisplayName, ModelsOf(detached), detached.CarMap?.Length ?? 0) + "the player may choose either section while both stand secured.";
             Program.Logger.Info("[Section] SPLIT at " + Clock(now) + ": " + note);
             TellSection(SectionEvent.Split, playerId, otherId, string.Empty, note);
@@ -200,7 +200,7 @@ namespace Server.Multiplayer
                 By = by ?? string.Empty,
                 Dispatcher = dispatcher,
                 UsesOverride = usesOverride,
-                Trigger = dispatcher ? CabTransferTrigger.DispatcherCommand : CabTransferTrigger.Player,
+                Trigger = dispatcher ? CabTransferTrigger.Dispatcher : CabTransferTrigger.Player,
                 UnixMs = now
             };
             refusal = Sections.Grant(playerId, grant);
@@ -213,9 +213,9 @@ namespace Server.Multiplayer
             {
                 EndSectionControl(playerId, sectionId, facts, now);
             }
-            PlayerConnection(playerId)?.SendData(PacketBuilder.Init().SetType(EventType.ConsistControl).AddData(new ConsistControlCommandData
+            PlayerConnection(playerId)?.SendData(PacketBuilder.Init().SetType(EventType.CONSIST_CONTROL_COMMAND).AddData(new ConsistControlCommandData
             {
-                Kind = ConsistControlKind.Available,
+                Kind = ConsistControlKind.Result,
                 RequestId = command.RequestId,
                 TrainId = playerId,
                 OtherId = sectionId,
@@ -301,7 +301,7 @@ namespace Server.Multiplayer
             BroadcastToDispatchers(packet);
             AnnounceHeldTrain(transferred);
             // Everyone gets the exchanged section under its new record.
-            Broadcast(PacketBuilder.Init().SetType(EventType.TrainDetails).AddData(transferred.ClientData).AddData(transferred.TrainData).Build());
+            Broadcast(PacketBuilder.Init().SetType(EventType.CLIENT_UPDATE_POSITION).AddData(transferred.ClientData).AddData(transferred.TrainData).Build());
             StampSection(playerId, change.Remaining);
             RelayConsistReport(from, change.Remaining);
             AnnounceConsistControls();
@@ -318,7 +318,7 @@ namespace Server.Multiplayer
             LogCritical(string.Format("[Section] TRANSFERRED at {0}, change {1}: {2}", Clock(now), change.Sequence, note));
             TellSection(SectionEvent.Transferred, playerId, sectionId, asked?.By ?? byName, note);
             SectionLockState known = default(SectionLockState);
-            Sections.Told(playerId, sectionId, SectionLockState.Free, SectionRules.ControllerOf(transferred.DetachedStatus, transferred.TakeoverMode), ref known);
+            Sections.Told(playerId, sectionId, SectionLockState.None, SectionRules.ControllerOf(transferred.DetachedStatus, transferred.TakeoverMode), out known);
         }
 
         /// <summary>
@@ -395,8 +395,8 @@ namespace Server.Multiplayer
                 SectionController controller;
                 bool locked = SectionLocked(entry.PlayerId, sectionId, out controller);
                 HeldTrain section = sectionId >= 0 ? HeldTrains.Get(sectionId) : null;
-                SectionLockState state = locked ? (Sections.OverrideStands(entry.PlayerId, sectionId, now) ? SectionLockState.Overridden : SectionLockState.Locked) : SectionLockState.Free;
-                if (Sections.Told(entry.PlayerId, sectionId, state, controller, ref known) && section != null && state != SectionLockState.Overridden && state != known)
+                SectionLockState state = locked ? (Sections.OverrideStands(entry.PlayerId, sectionId, now) ? SectionLockState.OverrideAuthorized : SectionLockState.LockedByAiTfo) : SectionLockState.None;
+                if (Sections.Told(entry.PlayerId, sectionId, state, controller, out known) && section != null && state != SectionLockState.OverrideAuthorized && state != known)
                 {
                     if (locked)
                     {
@@ -417,7 +417,7 @@ namespace Server.Multiplayer
         private bool SectionLocked(int playerId, int sectionId, out SectionController controller)
         {
             HeldTrain section = sectionId >= 0 ? HeldTrains.Get(sectionId) : null;
-            controller = section == null ? SectionController.Nobody : SectionRules.ControllerOf(section.DetachedStatus, section.TakeoverMode);
+            controller = section == null ? SectionController.None : SectionRules.ControllerOf(section.DetachedStatus, section.TakeoverMode);
             return section != null && SectionRules.Locks(controller);
         }
 

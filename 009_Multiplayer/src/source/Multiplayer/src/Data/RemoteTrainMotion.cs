@@ -27,7 +27,8 @@ namespace Multiplayer.Data
 			/// <summary>Kept, but the train was too far from where it should have been: start again from there</summary>
 			Jump,
 			/// <summary>Older than the last one: ignored</summary>
-			Old
+			Old,
+			Continues
 		}
 
 		private readonly List<Report> reports = new List<Report>();

@@ -246,7 +246,7 @@ namespace OpenBve.Multiplayer
             {
                 refused = "A cab transfer is already under way on this train: wait for it to finish.";
             }
-            else if (trigger != CabTransferTrigger.Recoupling && (recoupling = RecouplingInHand(train)) != null)
+            else if (trigger != CabTransferTrigger.Recouple && (recoupling = RecouplingInHand(train)) != null)
             {
                 refused = recoupling;
             }
@@ -291,7 +291,7 @@ namespace OpenBve.Multiplayer
                 StartedTicks = DateTime.UtcNow.Ticks
             };
             train.MultiplayerCabHold = MultiplayerHandleHold.Secured();
-            Note(current, CabTransferState.Changing,
+            Note(current, CabTransferState.InProgress,
                 "Changing to car " + label + "'s cab (" + CarGrouping.ModelOf(current.Folder) + ").");
             Log("cab transfer #" + serial + " (" + trigger + ", " + (by ?? "?") + ") to car " + label + " ("
                 + CarGrouping.ModelOf(current.Folder) + ", " + target.Cab + ") pending: the train held secured.");
@@ -387,7 +387,7 @@ namespace OpenBve.Multiplayer
                 }
                 switch (t.State)
                 {
-                    case CabTransferState.Changing:
+                    case CabTransferState.InProgress:
                         // A section transfer cannot read the target cab until the other train stands.
                         if (t.Section != null && !SectionReady(t))
                         {
@@ -673,7 +673,7 @@ namespace OpenBve.Multiplayer
                 + CarGrouping.ModelOf(t.Folder) + " in " + ms.ToString("0", CultureInfo.InvariantCulture)
                 + " ms: " + fitting.PanelFile + ", " + fitting.Handles.Power.MaximumNotch + " power / "
                 + fitting.Handles.Brake.MaximumNotch + " brake notches (" + fitting.Handles.HandleType + ").");
-            if (ConsistUnit.SameFolder(t.Folder, train.PluginFolder))
+            if (RecoupleRules.SameFolder(t.Folder, train.PluginFolder))
             {
                 // The train's own plugin folder: the plugin already running is kept.
                 fitting.Plugin = null;
@@ -977,7 +977,7 @@ namespace OpenBve.Multiplayer
             }
             double ms = (DateTime.UtcNow.Ticks - t.StartedTicks) / 10000.0;
             current = null;
-            Note(t, CabTransferState.Applied, note);
+            Note(t, CabTransferState.Completed, note);
             Log("cab transfer #" + t.Serial + " completed in " + ms.ToString("0", CultureInfo.InvariantCulture) + " ms: " + note);
             MultiplayerTestMetrics.Emit("cab_transfer",
                 ("serial", t.Serial), ("state", "completed"), ("trigger", t.Trigger.ToString()), ("by", t.By),
@@ -1150,9 +1150,9 @@ namespace OpenBve.Multiplayer
                 return refused;
             }
             asking = new Asked { RequestId = ++lastAsking, SectionId = sectionId, CarKey = carKey, At = DateTime.UtcNow };
-            connection.SendData(PacketBuilder.Init().SetType(PacketType.ConsistControl).AddData(new ConsistControlCommandData
+            connection.SendData(PacketBuilder.Init().SetType(PacketType.CONSIST_CONTROL_COMMAND).AddData(new ConsistControlCommandData
                 {
-                    Kind = ConsistControlKind.SectionTransfer, RequestId = asking.RequestId,
+                    Kind = ConsistControlKind.TransferSection, RequestId = asking.RequestId,
                     TrainId = connection.Data.ID, OtherId = sectionId, FrontCar = carKey,
                     By = by ?? string.Empty, ConsistSequence = train.MultiplayerConsistSequence,
                     Value = 1, UnixMs = MultiplayerClock.NowUnixMs
@@ -1265,7 +1265,7 @@ namespace OpenBve.Multiplayer
                 StartedTicks = DateTime.UtcNow.Ticks
             };
             train.MultiplayerCabHold = MultiplayerHandleHold.Secured();
-            Note(current, CabTransferState.Changing, "Moving into " + sectionName + ": both sections held secured.");
+            Note(current, CabTransferState.InProgress, "Moving into " + sectionName + ": both sections held secured.");
             Log("section transfer #" + serial + " (" + trigger + ", " + by + ") into " + sectionName + " (train "
                 + granted.OtherId + ", " + ConsistChanges.FoldersOf(other)
                 + ") pending: both sections held secured.");
@@ -1324,9 +1324,9 @@ namespace OpenBve.Multiplayer
         /// <summary>What the server hears back of its grant.</summary>
         private static void AnswerSection(ConsistControlCommandData granted, string refusal, string note)
         {
-            Program.Connection?.SendData(PacketBuilder.Init().SetType(PacketType.ConsistControl).AddData(new ConsistControlCommandData
+            Program.Connection?.SendData(PacketBuilder.Init().SetType(PacketType.CONSIST_CONTROL_COMMAND).AddData(new ConsistControlCommandData
             {
-                Kind = ConsistControlKind.Answer, ResultOf = ConsistControlKind.SectionTransfer,
+                Kind = ConsistControlKind.Result, ResultOf = ConsistControlKind.TransferSection,
                 RequestId = granted.RequestId, TrainId = granted.TrainId, OtherId = granted.OtherId,
                 FrontCar = granted.FrontCar, Value = granted.Value, By = granted.By, Done = refusal == null,
                 Refusal = refusal ?? string.Empty, Note = note ?? string.Empty
@@ -1346,7 +1346,7 @@ namespace OpenBve.Multiplayer
             SectionEvent eventKind = (SectionEvent)notice.Value;
             switch (eventKind)
             {
-                case SectionEvent.Lock:
+                case SectionEvent.OverrideGiven:
                     sectionOverride = new Override
                     {
                         SectionId = notice.OtherId,
@@ -1361,18 +1361,18 @@ namespace OpenBve.Multiplayer
                     break;
                 case SectionEvent.CabLock:
                 case SectionEvent.PlayerCabLock:
-                case SectionEvent.Arrived:
+                case SectionEvent.Transferred:
                     sectionOverride = null;
                     break;
             }
-            if (eventKind == SectionEvent.Arrived)
+            if (eventKind == SectionEvent.Transferred)
             {
                 leftByTransfer = false;
                 leftUnixMs = 0;
             }
             if (eventKind == SectionEvent.Taking || eventKind == SectionEvent.CarLock
-                || eventKind == SectionEvent.Lock || eventKind == SectionEvent.CabLock
-                || eventKind == SectionEvent.PlayerCabLock || eventKind == SectionEvent.Arrived)
+                || eventKind == SectionEvent.OverrideGiven || eventKind == SectionEvent.CabLock
+                || eventKind == SectionEvent.PlayerCabLock || eventKind == SectionEvent.Transferred)
             {
                 MultiplayerMessages.Show(notice.Note, eventKind == SectionEvent.Taking
                     || eventKind == SectionEvent.PlayerCabLock
@@ -1481,7 +1481,7 @@ namespace OpenBve.Multiplayer
                     SectionController.Nobody, RecouplingInHand(train) != null, null);
                 if (RecouplingInHand(train) != null)
                 {
-                    d.SectionLock = SectionLockState.Locked;
+                    d.SectionLock = SectionLockState.LockedByAiTfo;
                 }
                 return;
             }
@@ -1492,13 +1492,13 @@ namespace OpenBve.Multiplayer
             bool recoupling = recoupleData != null && RecoupleRules.IsActive(recoupleData.Status);
             if (recoupling)
             {
-                d.SectionLock = SectionLockState.Locked;
+                d.SectionLock = SectionLockState.LockedByAiTfo;
             }
             else if (SectionRules.Locks(holder))
             {
                 bool overridden = sectionOverride != null && sectionOverride.SectionId == otherId
                     && sectionOverride.ExpiresUnixMs > MultiplayerClock.NowUnixMs;
-                d.SectionLock = overridden ? SectionLockState.Overridden : SectionLockState.Locked;
+                d.SectionLock = overridden ? SectionLockState.OverrideAuthorized : SectionLockState.LockedByAiTfo;
                 d.SectionLockBy = overridden ? sectionOverride.By
                     : SectionRules.LockWords(holder, announced.TakeoverMode);
                 d.SectionLockUnixMs = overridden ? sectionOverride.UnixMs : announced.TakeoverUnixMs;
@@ -1554,9 +1554,9 @@ namespace OpenBve.Multiplayer
             if (connection?.Data != null)
             {
                 int trainId = t.Train == TrainManagerBase.PlayerTrain ? connection.Data.ID : ConsistControls.IdOf(t.Train);
-                connection.SendData(PacketBuilder.Init().SetType(PacketType.ConsistControl).AddData(new ConsistControlCommandData
+                connection.SendData(PacketBuilder.Init().SetType(PacketType.CONSIST_CONTROL_COMMAND).AddData(new ConsistControlCommandData
                     {
-                        Kind = ConsistControlKind.CabTransferNotice, RequestId = t.Serial, TrainId = trainId,
+                        Kind = ConsistControlKind.CabTransfer, RequestId = t.Serial, TrainId = trainId,
                         FrontCar = t.CarKey, Value = (byte)t.Trigger, By = t.By ?? string.Empty, Done = done,
                         Refusal = refusal ?? string.Empty, Note = note ?? string.Empty, OtherId = t.SectionId
                     }).Build());
@@ -1577,9 +1577,9 @@ namespace OpenBve.Multiplayer
         /// </summary>
         private static void Answer(ConsistControlCommandData asked, string refusal, string note)
         {
-            Program.Connection?.SendData(PacketBuilder.Init().SetType(PacketType.ConsistControl).AddData(new ConsistControlCommandData
+            Program.Connection?.SendData(PacketBuilder.Init().SetType(PacketType.CONSIST_CONTROL_COMMAND).AddData(new ConsistControlCommandData
                 {
-                    Kind = ConsistControlKind.Answer, ResultOf = ConsistControlKind.SelectOperatingCab, RequestId = asked.RequestId,
+                    Kind = ConsistControlKind.Result, ResultOf = ConsistControlKind.SelectCab, RequestId = asked.RequestId,
                     TrainId = asked.TrainId, FrontCar = asked.FrontCar, By = asked.By,
                     Done = refusal == null, Refusal = refusal ?? string.Empty, Note = note ?? string.Empty
                 }).Build());
@@ -1716,7 +1716,7 @@ namespace OpenBve.Multiplayer
             string note = "AI train " + trainId + " runs " + (down ? "down" : "up") + " the line: driven from car " + t.CarName + "'s cab ("
                 + CarGrouping.ModelOf(train.TrainFolder) + "), was car " + ConsistControls.CarLabel(train, restingCab) + " (" + folder + "), "
                 + train.Handles.Power.MaximumNotch + " power / " + train.Handles.Brake.MaximumNotch + " brake notches.";
-            Note(t, CabTransferState.Applied, note);
+            Note(t, CabTransferState.Completed, note);
             Log(note);
             MultiplayerTestMetrics.Emit("cab_transfer", ("serial", t.Serial), ("state", "completed"), ("trigger", "Automatic"),
                 ("trainId", trainId), ("car", carIndex), ("key", t.CarKey), ("folder", CarGrouping.ModelOf(train.TrainFolder)), ("note", note));

@@ -53,7 +53,7 @@ namespace OpenBve.Multiplayer
 				return;
 			}
 			connection.SendData(PacketBuilder.Init()
-				.SetType(PacketType.SignalCommandRefused)
+				.SetType(PacketType.CLIENT_SIGNAL_COMMAND_REFUSED)
 				.AddData(new SignalCommandRefusedData()
 				{
 					SectionIndex = command.SectionIndex,
@@ -93,7 +93,7 @@ namespace OpenBve.Multiplayer
 				return;
 			}
 			connection.SendData(PacketBuilder.Init()
-				.SetType(PacketType.SignalCommandRefused)
+				.SetType(PacketType.CLIENT_SIGNAL_COMMAND_REFUSED)
 				.AddData(new SignalCommandRefusedData()
 				{
 					SectionIndex = command.SectionIndex,

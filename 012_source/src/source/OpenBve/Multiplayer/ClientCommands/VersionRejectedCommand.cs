@@ -55,7 +55,7 @@ namespace OpenBve.Multiplayer
 						string failureText;
 						ClientUpdater.Result result = ClientUpdater.DownloadAndLaunch(packageUrl, packageSha, out failureText);
 						Program.FileSystem.AppendToLogFile("multiplayer: automatic update " + result + " " + failureText, true);
-						if (result == ClientUpdater.Result.Launched)
+						if (result == ClientUpdater.Result.Started)
 						{
 							System.Windows.Forms.MessageBox.Show(
 								"The installer has been started. Close OBND to let it replace this build.",

@@ -122,7 +122,7 @@ namespace OpenBve.Multiplayer
 				name = "You";
 			}
 			PlayerMapOverlayHelpers.SetChosenColor(id, MultiplayerLifecycle.Colour);
-			return OperatorLabel(id, name, speedMetersPerSecond, true, MapTrainKind.PlayerTrain);
+			return OperatorLabel(id, name, speedMetersPerSecond, true, MapTrainKind.Player);
 		}
 
 		private static LabelInfo OperatorLabel(int clientId, string name, double speed, bool isLocal, MapTrainKind kind)

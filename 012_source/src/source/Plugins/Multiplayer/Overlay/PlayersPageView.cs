@@ -30,7 +30,7 @@ namespace OpenBve.Multiplayer
 			var noPlayer = new List<MultiplayerMapLabels.LabelInfo>();
 			for (int i = 0; i < all.Count; i++)
 			{
-				(all[i].Kind == MapTrainKind.PlayerTrain ? players : noPlayer).Add(all[i]);
+				(all[i].Kind == MapTrainKind.Player ? players : noPlayer).Add(all[i]);
 			}
 
 			// Counts alone can't see WHICH row regressed, so the probe also

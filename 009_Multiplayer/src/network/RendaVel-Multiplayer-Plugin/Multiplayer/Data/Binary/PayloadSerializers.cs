@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-using Multiplayer.Network;
+using Multiplayer.Connection;
 
 namespace Multiplayer.Data.Binary
 {
@@ -59,7 +59,7 @@ namespace Multiplayer.Data.Binary
 					w.Int(d.PowerNotch);
 					w.Int(d.BrakeNotch);
 					w.Bool(d.EmergencyBrake);
-					w.SByte(d.ReverserPosition);
+					w.SByte((sbyte)d.ReverserPosition);
 					w.Bool(d.LeftDoorsOpen);
 					w.Bool(d.RightDoorsOpen);
 					w.Bool(d.Immobilized);
@@ -475,7 +475,7 @@ namespace Multiplayer.Data.Binary
 					w.Double(d.SpeedBefore);
 					w.Int(d.PowerNotch);
 					w.Int(d.BrakeNotch);
-					w.SByte(d.ReverserPosition);
+					w.SByte((sbyte)d.ReverserPosition);
 					w.Bool(d.EmergencyBrakeApplied);
 					w.String(d.HandleSummary);
 				},
@@ -2066,7 +2066,7 @@ namespace Multiplayer.Data.Binary
 						Speed = r.Double(),
 					};
 					// An event from a build that predates the cause leaves it to be inferred.
-					a.Cause = r.HasMore ? (EmergencyBrakeCause)r.Byte() : EmergencyBrakeCause.Inferred;
+					a.Cause = r.HasMore ? (EmergencyBrakeCause)r.Byte() : EmergencyBrakeCause.Unknown;
 					return a;
 				});
 
@@ -2298,7 +2298,7 @@ namespace Multiplayer.Data.Binary
 					d.DistanceM = r.Float();
 					d.SpeedMs = r.Float();
 					if (d.Seed == 0u || d.SectionIndex < 0
-						|| (d.Kind != FalseAspectSeenKind.Began && d.Kind != FalseAspectSeenKind.Ended)) return null;
+						|| (d.Kind != FalseAspectSeenKind.Shown && d.Kind != FalseAspectSeenKind.Ended)) return null;
 					return d;
 				});
 
@@ -2915,8 +2915,8 @@ namespace Multiplayer.Data.Binary
 						{
 							TrainId = record.HasMore ? record.Int() : -1,
 						};
-						value.Front = ReadValve(record, initiallySetUp: false);
-						value.Rear = ReadValve(record, initiallySetUp: true);
+						value.Front = ReadValve(record, rear: false);
+						value.Rear = ReadValve(record, rear: true);
 						value.Permission = (CouplingPermission)record.Byte();
 						if (!Enum.IsDefined(typeof(CouplingPermission), value.Permission))
 							value.Permission = CouplingPermission.DispatcherOnly;

@@ -32,7 +32,7 @@ namespace OpenBve.Multiplayer
                 return;
             }
 
-            if (clientData.Type != global::Multiplayer.ClientType.Player || operatorData == null)
+            if (clientData.Type != global::Multiplayer.ClientType.Operator || operatorData == null)
             {
                 return;
             }

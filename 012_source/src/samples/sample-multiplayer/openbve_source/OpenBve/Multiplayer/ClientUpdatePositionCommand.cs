@@ -69,7 +69,7 @@ namespace OpenBve.Multiplayer
                     if (followedRemote.State == TrainState.Available &&
                         Connection.IsRemoteOperatorTrainFinalized(clientId, followedRemote) &&
                         ConsistChanges.Conform(clientId, followedRemote,
-                        trainData.CarMap, trainData.ConsistSequence, trainData.ScopeFolders, report: true))
+                        trainData.CarMap, trainData.ConsistSequence, trainData.ScopeFolders, live: true))
                     {
                         // The remote has coupled or uncoupled since this game
                         // received its consist, so the follower moves onto the

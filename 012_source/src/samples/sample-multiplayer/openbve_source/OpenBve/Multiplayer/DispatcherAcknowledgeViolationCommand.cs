@@ -41,7 +41,7 @@ namespace OpenBve.Multiplayer
 
             switch (data.Step)
             {
-                case global::Multiplayer.ViolationAcknowledgmentStep.Permit:
+                case global::Multiplayer.ViolationAcknowledgmentStep.PermitReset:
                     if (targetTrain >= 0)
                     {
                         SignalViolationMonitor.Permit(targetTrain, data.DispatcherName);
@@ -51,7 +51,7 @@ namespace OpenBve.Multiplayer
                         SignalViolationMonitor.Permit(data.DispatcherName);
                     }
                     break;
-                case global::Multiplayer.ViolationAcknowledgmentStep.Override:
+                case global::Multiplayer.ViolationAcknowledgmentStep.OperatorAcknowledgmentOverride:
                     if (targetTrain >= 0)
                     {
                         SignalViolationMonitor.Override(targetTrain, data.DispatcherName);

@@ -29,7 +29,7 @@ namespace OpenBve.Multiplayer
 
             switch (data.Mode)
             {
-                case global::Multiplayer.SignalControlMode.Colour:
+                case global::Multiplayer.SignalControlMode.Aspect:
                     int aspectIndex = SignalControl.AspectIndexFor(section, data.Colour);
                     RouteManager2.SignalManager.Section.AspectInstructionVerdict verdict = section.JudgeAspectInstruction(aspectIndex, data.Locked, data.Standing, data.BlockProtection);
                     switch (verdict)
@@ -47,11 +47,11 @@ namespace OpenBve.Multiplayer
                             // A repeat of the standing indication costs nothing.
                             return;
                         default:
-                            section.SetDispatcherAspect(aspectIndex, data.Locked, data.BlockProtection, data.ExtendedRed && data.Colour == global::Multiplayer.SignalColour.Red);
+                            section.SetDispatcherAspect(aspectIndex, data.Locked, data.BlockProtection, data.ExtendedRed && data.Colour == global::Multiplayer.SignalColour.Danger);
                             break;
                     }
                     break;
-                case global::Multiplayer.SignalControlMode.Off:
+                case global::Multiplayer.SignalControlMode.Dark:
                     section.TurnOff(data.BlockProtection);
                     break;
                 default:

@@ -190,7 +190,7 @@ namespace OpenBve.Multiplayer
 		internal static void Send(CrossoverReservationRequestData request) {
 			Connection connection = Program.Connection;
 			if (connection == null || connection.Data == null || request == null) return;
-			connection.SendData(PacketBuilder.Init().SetType(PacketType.CrossoverReservationRequest).AddData(request).Build());
+			connection.SendData(PacketBuilder.Init().SetType(PacketType.CLIENT_CROSSOVER_RESERVATION).AddData(request).Build());
 		}
 	}
 
@@ -337,10 +337,10 @@ namespace OpenBve.Multiplayer
 		/// flavours of effects 3 and 8 map to their own entries.</summary>
 		internal static SignalFailureEffect EffectOf(Section section) {
 			if (section == null || section.FailureEffect <= 0)
-				return SignalFailureEffect.NotProcessed;
+				return SignalFailureEffect.None;
 			if (section.FailureLampOnly) {
-				if (section.FailureEffect == 3) return SignalFailureEffect.ComputingBackward;
-				if (section.FailureEffect == 8) return SignalFailureEffect.FlickeringCallOn;
+				if (section.FailureEffect == 3) return SignalFailureEffect.FlickerLampOnly;
+				if (section.FailureEffect == 8) return SignalFailureEffect.FailingPowerLampOnly;
 			}
 			return (SignalFailureEffect)section.FailureEffect;
 		}
@@ -393,7 +393,7 @@ namespace OpenBve.Multiplayer
 					new MultiplayerTestField("station", stationIndex),
 					new MultiplayerTestField("rear", rear),
 					new MultiplayerTestField("front", front));
-				connection.SendData(PacketBuilder.Init().SetType(PacketType.StationJumpClaim)
+				connection.SendData(PacketBuilder.Init().SetType(PacketType.CLIENT_STATION_JUMP_CLAIM)
 					.AddData(new StationJumpClaimData { TrainId = trainId, StationIndex = stationIndex, Rear = rear, Front = front }).Build());
 			}
 

@@ -1,0 +1,474 @@
+// Stand-in for the openBVE game (namespace OpenBve) as the multiplayer game carries it: its static Program, Interface, MainLoop,
+// Loading, Game, World, MessageManager, ObjectManager and InputDevicePlugin parts and its host, only the members the client calls,
+// written from its callers. Trains are loaded plainly from a folder's train.dat (#CAR: motor cars, trailer cars, car length).
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Text;
+using OpenBveApi.Colors;
+using OpenBveApi.Hosts;
+using OpenBveApi.Interface;
+using OpenBveApi.Objects;
+using OpenBveApi.Routes;
+using OpenBveApi.Textures;
+using OpenBveApi.Trains;
+using RouteManager2.MessageManager;
+using TrainManager.Car;
+using TrainManager.Trains;
+
+namespace OpenBve
+{
+	internal static partial class Program
+	{
+		internal static Multiplayer.Connection Connection;
+		internal static RouteManager2.CurrentRoute CurrentRoute = new RouteManager2.CurrentRoute();
+		internal static TrainManager TrainManager = new TrainManager();
+		internal static OpenBveApi.FileSystem.FileSystem FileSystem;
+		internal static Host CurrentHost = new Host();
+		internal static LibRender2.BaseRenderer Renderer = new LibRender2.BaseRenderer();
+		internal static SoundManager.SoundsBase Sounds = new SoundManager.SoundsBase();
+		/// <summary>Whether this process runs the server's AI trains rather than a player's.</summary>
+		internal static bool MultiplayerAiHostMode;
+		/// <summary>Whether a multiplayer test scenario drives this process.</summary>
+		internal static bool MultiplayerTestMode;
+		/// <summary>Written by the frame loop when a test asks for its summary of long frames.</summary>
+		internal static Action MultiplayerTestHitchSummary;
+
+		internal static void FlushMultiplayerTestHitchSummary()
+		{
+			MultiplayerTestHitchSummary?.Invoke();
+		}
+
+		/// <summary>The program's entry point.</summary>
+		[STAThread]
+		private static void Main(string[] args)
+		{
+		}
+	}
+
+	/// <summary>The game's trains (Program.TrainManager).</summary>
+	internal class TrainManager : global::TrainManager.TrainManagerBase
+	{
+	}
+
+	internal enum SimulationState
+	{
+		Loading,
+		Running,
+		Paused
+	}
+
+	/// <summary>A record of a plugin the host loaded, with the train part of it if it has one.</summary>
+	internal class ContentLoadingPlugin
+	{
+		internal TrainPluginInterface Train;
+	}
+
+	/// <summary>What a train plugin offers the game.</summary>
+	internal abstract class TrainPluginInterface
+	{
+		internal abstract bool CanLoadTrain(string path);
+		internal abstract bool LoadCab(TrainBase train, string folder, Encoding encoding, string interiorFile, ref Control[] controls, ref string error);
+	}
+
+	/// <summary>The game as host of the API.</summary>
+	internal class Host : HostInterface
+	{
+		internal ContentLoadingPlugin[] Plugins = new ContentLoadingPlugin[0];
+		internal SimulationState SimulationState = SimulationState.Loading;
+
+		internal Host() : base(HostApplication.OpenBve)
+		{
+		}
+
+		public override AbstractTrain ParseTrackFollowingObject(string objectPath, string tfoFile)
+		{
+			return null;
+		}
+
+		/// <summary>Loads an object file; no object plugin is loaded, so none is read.</summary>
+		internal bool LoadObject(string path, Encoding encoding, out UnifiedObject loaded)
+		{
+			loaded = null;
+			return false;
+		}
+
+		/// <summary>Makes a texture ready to draw with a wrap mode.</summary>
+		internal bool LoadTexture(ref Texture texture, OpenGlTextureWrapMode wrap)
+		{
+			return texture != null && Renderer().TextureManager.LoadTexture(ref texture, wrap);
+		}
+
+		private static LibRender2.BaseRenderer Renderer() => Program.Renderer;
+
+		/// <summary>Whether a section's signal lamp is dark now, as its lamp power says.</summary>
+		internal bool SignalLampIsDark(int section)
+		{
+			RouteManager2.SignalManager.Section s = Program.CurrentRoute.Sections[section];
+			return s.DispatcherDark || RouteManager2.SignalManager.SignalLampPower.IsDark(RouteManager2.SignalManager.SignalLampClock.FrameShared, s.TrackPosition);
+		}
+
+		internal double SignalLampIntensity(int section)
+		{
+			return RouteManager2.SignalManager.SignalLampPower.Level(RouteManager2.SignalManager.SignalLampClock.FrameShared, Program.CurrentRoute.Sections[section].TrackPosition);
+		}
+	}
+
+	/// <summary>The player's options.</summary>
+	internal class Options
+	{
+		internal OpenBveApi.GameMode GameMode = OpenBveApi.GameMode.Normal;
+		internal string MultiplayerUserName = string.Empty;
+		internal string MultiplayerSessionBlob = string.Empty;
+		internal bool ChatEnabled = true;
+		internal bool ChatAllowPrivateMessages = true;
+		internal bool UnloadUnusedTextures;
+		internal bool ForceForwardsCompatibleContext;
+		internal string RadioSoundMap = string.Empty;
+		internal int RadioMicGain = 100;
+		internal bool RadioNoiseSuppression = true;
+		internal bool RadioAdaptiveQuality = true;
+		internal string UnitOfSpeed = "km/h";
+		internal ShadowMapResolution ShadowResolution = ShadowMapResolution.Off;
+
+		/// <summary>Writes the options to a file, one key = value a line.</summary>
+		internal void Save(string file)
+		{
+			StringBuilder text = new StringBuilder();
+			foreach (System.Reflection.FieldInfo field in typeof(Options).GetFields(System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic))
+			{
+				text.Append(field.Name).Append(" = ").Append(Convert.ToString(field.GetValue(this), CultureInfo.InvariantCulture)).AppendLine();
+			}
+			Directory.CreateDirectory(Path.GetDirectoryName(file));
+			File.WriteAllText(file, text.ToString());
+		}
+	}
+
+	internal enum ShadowMapResolution
+	{
+		Off,
+		Low,
+		Medium,
+		High
+	}
+
+	internal static partial class Interface
+	{
+		internal static Options CurrentOptions = new Options();
+		internal static Control[] CurrentControls = new Control[0];
+
+		/// <summary>A message logged while loading.</summary>
+		internal class LogMessage
+		{
+			internal MessageType Type;
+			internal bool FileNotFound;
+			internal string Text;
+		}
+
+		internal enum MessageType
+		{
+			Information,
+			Warning,
+			Error,
+			Critical
+		}
+
+		internal static readonly List<LogMessage> LogMessages = new List<LogMessage>();
+		internal static readonly List<string> DecodeMessages = new List<string>();
+
+		internal static LogMessage[] LogMessageSnapshot()
+		{
+			lock (LogMessages) return LogMessages.ToArray();
+		}
+
+		internal static string[] DecodeMessageSnapshot()
+		{
+			lock (DecodeMessages) return DecodeMessages.ToArray();
+		}
+	}
+
+	internal enum QuitMode
+	{
+		NoQuit,
+		QuitProgram,
+		QuitApplication
+	}
+
+	internal static partial class MainLoop
+	{
+		internal static QuitMode Quit = QuitMode.NoQuit;
+		internal static double TimeFactor = 1.0;
+
+		/// <summary>What the player chose to run.</summary>
+		internal class LaunchParameters
+		{
+			internal string RouteFile = string.Empty;
+			internal string TrainFolder = string.Empty;
+		}
+
+		internal static LaunchParameters currentResult = new LaunchParameters();
+		private static LibRender2.Cameras.CameraAlignment savedAlignment;
+		private static OpenBveApi.Runtime.CameraViewMode savedMode;
+
+		internal static void SaveCameraSettings()
+		{
+			savedAlignment = Program.Renderer.Camera.Alignment;
+			savedMode = Program.Renderer.Camera.CurrentMode;
+		}
+
+		internal static void RestoreCameraSettings()
+		{
+			Program.Renderer.Camera.Alignment = savedAlignment;
+			Program.Renderer.Camera.CurrentMode = savedMode;
+		}
+	}
+
+	internal static partial class Loading
+	{
+		internal static bool Complete;
+		internal static bool Cancel;
+		internal static bool SimulationSetup;
+		internal static bool MultiplayerJoinLoadActive;
+		internal static string CurrentTrainFolder = string.Empty;
+		internal static Encoding TrainEncoding = Encoding.UTF8;
+		/// <summary>Milliseconds a frame may spend making remote trains ready; how many predecoded textures go up per frame meanwhile.</summary>
+		internal static double RemoteWarmFrameBudgetMs = 4.0;
+		internal static int PredecodeUploadEvery = 1;
+		/// <summary>Remote trains loaded and waiting to be put into the simulation.</summary>
+		internal static readonly Queue<TrainBase> RemoteTrainCommits = new Queue<TrainBase>();
+		/// <summary>Trains loaded ahead for a cache key.</summary>
+		internal static readonly Dictionary<string, List<TrainBase>> Preloaded = new Dictionary<string, List<TrainBase>>(StringComparer.OrdinalIgnoreCase);
+
+		internal static void SetRemoteWarmFrameBudgetMs(double budget)
+		{
+			RemoteWarmFrameBudgetMs = budget;
+		}
+
+		internal static void UploadEveryNthPredecodeMeanwhile(int every)
+		{
+			PredecodeUploadEvery = Math.Max(1, every);
+		}
+
+		/// <summary>Loads a train from its folder's train.dat: the cars it has and their length.</summary>
+		internal static TrainBase LoadTrainThreaded(string trainFolder, string cacheKey)
+		{
+			TrainBase train = new TrainBase(TrainState.Pending, TrainType.RemotePlayer) { TrainFolder = trainFolder, PluginFolder = trainFolder, MultiplayerCacheKey = cacheKey ?? string.Empty };
+			int cars = 1;
+			double length = 20.0;
+			string dat = Path.Combine(trainFolder ?? string.Empty, "train.dat");
+			if (File.Exists(dat))
+			{
+				string[] lines = File.ReadAllLines(dat, TrainEncoding).Select(l => l.Split(';')[0].Trim()).ToArray();
+				int at = Array.FindIndex(lines, l => l.Equals("#CAR", StringComparison.OrdinalIgnoreCase));
+				if (at >= 0 && at + 5 < lines.Length)
+				{
+					int motor, trailer;
+					int.TryParse(lines[at + 2], NumberStyles.Integer, CultureInfo.InvariantCulture, out motor);
+					int.TryParse(lines[at + 4], NumberStyles.Integer, CultureInfo.InvariantCulture, out trailer);
+					double.TryParse(lines[at + 5], NumberStyles.Float, CultureInfo.InvariantCulture, out length);
+					cars = Math.Max(1, motor + trailer);
+					if (length <= 0.0) length = 20.0;
+				}
+			}
+			train.Cars = new CarBase[cars];
+			for (int i = 0; i < cars; i++)
+			{
+				train.Cars[i] = new CarBase(train, i) { Length = length, CarKey = i + 1, FolderOfCar = trainFolder, FolderCarCount = cars };
+				train.Cars[i].FrontAxle.Position = 0.4 * length;
+				train.Cars[i].RearAxle.Position = -0.4 * length;
+			}
+			train.MultiplayerFolderCars = (CarBase[])train.Cars.Clone();
+			train.PlaceAt(0.0, 0);
+			train.State = TrainState.Loading;
+			return train;
+		}
+
+		/// <summary>Loads a train ahead into the pool of its cache key.</summary>
+		internal static void QueueRemoteTrainPreload(string folder, string cacheKey)
+		{
+			TrainBase train = LoadTrainThreaded(folder, cacheKey);
+			train.MultiplayerPreloadForCache = true;
+			lock (Preloaded)
+			{
+				if (!Preloaded.TryGetValue(cacheKey, out List<TrainBase> pool)) Preloaded[cacheKey] = pool = new List<TrainBase>();
+				pool.Add(train);
+			}
+		}
+
+		/// <summary>Queues a loaded remote train to be put into the simulation by the frame loop.</summary>
+		internal static void EnqueueRemoteTrainCommit(TrainBase train)
+		{
+			lock (RemoteTrainCommits)
+			{
+				if (!RemoteTrainCommits.Contains(train)) RemoteTrainCommits.Enqueue(train);
+			}
+		}
+
+		/// <summary>Puts a remote train into the simulation at once, for a join.</summary>
+		internal static void IntroduceRemoteTrainForJoin(TrainBase train)
+		{
+			CommitRemoteTrain(train);
+		}
+
+		internal static void CommitRemoteTrain(TrainBase train)
+		{
+			train.State = TrainState.Available;
+			train.MultiplayerIntroduceCarIndex = train.Cars.Length;
+			train.MultiplayerCommitCarIndex = train.Cars.Length;
+			lock (Program.TrainManager.TrainsLock)
+			{
+				if (!Program.TrainManager.Trains.Contains(train)) Program.TrainManager.Trains.Add(train);
+			}
+		}
+
+		internal static void CancelPendingRemoteTrainWork(TrainBase train)
+		{
+			lock (RemoteTrainCommits)
+			{
+				TrainBase[] kept = RemoteTrainCommits.Where(t => t != train).ToArray();
+				RemoteTrainCommits.Clear();
+				foreach (TrainBase t in kept) RemoteTrainCommits.Enqueue(t);
+			}
+		}
+
+		/// <summary>Places a remote train where its operator's last report put it.</summary>
+		internal static void ApplyRemoteTrainNetworkPosition(TrainBase train)
+		{
+			(train.AI as Multiplayer.WebFollowerDriverAI)?.Trigger(0.0);
+		}
+	}
+
+	internal static partial class World
+	{
+		/// <summary>Works the camera's world position out from its track follower and alignment.</summary>
+		internal static void UpdateAbsoluteCamera(double timeElapsed)
+		{
+			LibRender2.Cameras.CameraProperties camera = Program.Renderer.Camera;
+			Program.Renderer.CameraTrackFollower.UpdateAbsolute(camera.Alignment.TrackPosition, true, false);
+			camera.AbsolutePosition = Program.Renderer.CameraTrackFollower.WorldPosition + camera.Alignment.Position;
+			camera.AbsoluteDirection = Program.Renderer.CameraTrackFollower.WorldDirection;
+		}
+
+		internal static void InitializeCameraRestriction()
+		{
+		}
+	}
+
+	internal static partial class MessageManager
+	{
+		/// <summary>A message shown to the player.</summary>
+		internal abstract class AbstractMessage
+		{
+			internal string InternalText = string.Empty;
+			internal double Timeout;
+			internal bool QueueForRemoval;
+			internal MessageColor Color;
+		}
+
+		internal class GameMessage : AbstractMessage
+		{
+			internal MessageDependency Depencency;
+			internal OpenBveApi.GameMode Mode;
+		}
+
+		internal static readonly List<AbstractMessage> TextualMessages = new List<AbstractMessage>();
+
+		internal static void AddMessage(string text, MessageDependency dependency, OpenBveApi.GameMode mode, MessageColor color, double timeout)
+		{
+			if (Interface.CurrentOptions.GameMode > mode) return;
+			TextualMessages.RemoveAll(m => m.InternalText == text);
+			TextualMessages.Add(new GameMessage { InternalText = text, Depencency = dependency, Mode = mode, Color = color, Timeout = timeout });
+		}
+	}
+
+	/// <summary>Keeps a log of crashes and disconnections in the logs folder.</summary>
+	internal static class CrashHandler
+	{
+		internal static void LogCrash(string text)
+		{
+			Write("crash.log", text);
+		}
+
+		internal static void LogDisconnect(string text)
+		{
+			Write("disconnect.log", text);
+		}
+
+		private static void Write(string file, string text)
+		{
+			if (Program.FileSystem == null) return;
+			try
+			{
+				Directory.CreateDirectory(Program.FileSystem.LogsFolder);
+				File.AppendAllText(Path.Combine(Program.FileSystem.LogsFolder, file), DateTime.Now.ToString("u", CultureInfo.InvariantCulture) + " " + text + Environment.NewLine);
+			}
+			catch (IOException)
+			{
+			}
+		}
+	}
+
+	internal static class ObjectManager
+	{
+		internal static WorldObject[] AnimatedWorldObjects = new WorldObject[0];
+		internal static int AnimatedWorldObjectsUsed;
+		/// <summary>The shared clock the last pass over the objects was made at.</summary>
+		internal static double LastPassSharedClock;
+	}
+
+	internal static class InputDevicePlugin
+	{
+		internal class PluginInfo
+		{
+			internal enum PluginStatus
+			{
+				Disable,
+				Enable
+			}
+
+			internal PluginStatus Status;
+		}
+
+		internal static readonly List<PluginInfo> AvailablePluginInfos = new List<PluginInfo>();
+		internal static readonly List<object> AvailablePlugins = new List<object>();
+	}
+
+	internal static partial class Game
+	{
+		internal static string LogTrainName;
+		internal static string LogRouteName;
+
+		/// <summary>The AI that drives a train like a person would: to the speed limit, stopping at the stations it calls at.</summary>
+		internal class SimpleHumanDriverAI : GeneralAI
+		{
+			private readonly TrainBase train;
+			/// <summary>The share of the speed limit the driver keeps to.</summary>
+			internal double SpeedFactor = 1.0;
+			private readonly double speedLimit;
+			/// <summary>What the dispatcher directs the driver to do: where to stop, the speed windows.</summary>
+			internal DispatcherDirection Direction;
+
+			/// <summary>Starts the driver afresh, as after the train was placed.</summary>
+			internal void Reinitialise()
+			{
+				SpeedFactor = 1.0;
+			}
+
+			internal SimpleHumanDriverAI(TrainBase train, double speedLimit)
+			{
+				this.train = train;
+				this.speedLimit = speedLimit;
+			}
+
+			public override void Trigger(double timeElapsed)
+			{
+				double limit = Math.Min(speedLimit, train.CurrentSectionLimit) * SpeedFactor;
+				bool fast = train.CurrentSpeed > limit;
+				train.Handles.Power.ApplyState(fast ? 0 : train.Handles.Power.MaximumNotch, false);
+				train.Handles.Brake.ApplyState(fast ? train.Handles.Brake.MaximumNotch / 2 : 0, false);
+			}
+		}
+	}
+}

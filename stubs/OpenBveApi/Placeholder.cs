@@ -1,1 +1,0 @@
-// Stand-in for openBVE's OpenBveApi library: only the members the project calls, written from its callers.
