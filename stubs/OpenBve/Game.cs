@@ -1,6 +1,7 @@
 // Stand-in for the openBVE game (namespace OpenBve) as the multiplayer game carries it: its static Program, Interface, MainLoop,
 // Loading, Game, World, MessageManager, ObjectManager and InputDevicePlugin parts and its host, only the members the client calls,
-// written from its callers. Trains are loaded plainly from a folder's train.dat (#CAR: motor cars, trailer cars, car length).
+// written from its callers. Trains are loaded plainly from a folder's train.dat (#CAR: motor cars, trailer cars, car length),
+// with a driver's cab in the first car facing forwards and in the last car facing back.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -45,6 +46,14 @@ namespace OpenBve
 		[STAThread]
 		private static void Main(string[] args)
 		{
+			int refused = GameStart.Start(args);
+			if (refused != 0)
+			{
+				GameExtras.Refused();
+				Environment.Exit(refused);
+			}
+			if (args.Contains("--window")) StandInWindow.Run(GameStart.Frame);
+			else GameStart.RunHeadless();
 		}
 	}
 
@@ -73,10 +82,17 @@ namespace OpenBve
 		internal abstract bool LoadCab(TrainBase train, string folder, Encoding encoding, string interiorFile, ref Control[] controls, ref string error);
 	}
 
+	/// <summary>openBVE's train plugin as the stand-in loads trains: it takes a folder with a train.dat, and a cab it loads brings the plain handles.</summary>
+	internal class TrainDatPlugin : TrainPluginInterface
+	{
+		internal override bool CanLoadTrain(string path) => File.Exists(Path.Combine(path ?? string.Empty, "train.dat"));
+		internal override bool LoadCab(TrainBase train, string folder, Encoding encoding, string interiorFile, ref Control[] controls, ref string error) => CanLoadTrain(folder);
+	}
+
 	/// <summary>The game as host of the API.</summary>
 	internal class Host : HostInterface
 	{
-		internal ContentLoadingPlugin[] Plugins = new ContentLoadingPlugin[0];
+		internal ContentLoadingPlugin[] Plugins = { new ContentLoadingPlugin { Train = new TrainDatPlugin() } };
 		internal SimulationState SimulationState = SimulationState.Loading;
 
 		internal Host() : base(HostApplication.OpenBve)
@@ -254,7 +270,7 @@ namespace OpenBve
 		/// <summary>Loads a train from its folder's train.dat: the cars it has and their length.</summary>
 		internal static TrainBase LoadTrainThreaded(string trainFolder, string cacheKey)
 		{
-			TrainBase train = new TrainBase(TrainState.Pending, TrainType.RemotePlayer) { TrainFolder = trainFolder, PluginFolder = trainFolder, MultiplayerCacheKey = cacheKey ?? string.Empty };
+			TrainBase train = new TrainBase(TrainState.Pending, TrainType.RemotePlayerTrain) { TrainFolder = trainFolder, PluginFolder = trainFolder, MultiplayerCacheKey = cacheKey ?? string.Empty };
 			int cars = 1;
 			double length = 20.0;
 			string dat = Path.Combine(trainFolder ?? string.Empty, "train.dat");
@@ -279,7 +295,10 @@ namespace OpenBve
 				train.Cars[i].FrontAxle.Position = 0.4 * length;
 				train.Cars[i].RearAxle.Position = -0.4 * length;
 			}
+			train.Cars[0].Cab = new CarCab { Facing = CabFacing.Front };
+			if (cars > 1) train.Cars[cars - 1].Cab = new CarCab { Facing = CabFacing.Rear };
 			train.MultiplayerFolderCars = (CarBase[])train.Cars.Clone();
+			train.AI = new Multiplayer.WebFollowerDriverAI(train);
 			train.PlaceAt(0.0, 0);
 			train.State = TrainState.Loading;
 			return train;
@@ -295,6 +314,8 @@ namespace OpenBve
 				if (!Preloaded.TryGetValue(cacheKey, out List<TrainBase> pool)) Preloaded[cacheKey] = pool = new List<TrainBase>();
 				pool.Add(train);
 			}
+			train.MultiplayerFolderCars = null;
+			Multiplayer.MultiplayerTrainCache.StoreReady(cacheKey, train);
 		}
 
 		/// <summary>Queues a loaded remote train to be put into the simulation by the frame loop.</summary>
@@ -315,6 +336,7 @@ namespace OpenBve
 		internal static void CommitRemoteTrain(TrainBase train)
 		{
 			train.State = TrainState.Available;
+			train.MultiplayerAddedToSimulation = true;
 			train.MultiplayerIntroduceCarIndex = train.Cars.Length;
 			train.MultiplayerCommitCarIndex = train.Cars.Length;
 			lock (Program.TrainManager.TrainsLock)

@@ -1,6 +1,6 @@
 // Stand-in for openBVE's LibRender2 library (the renderer), as the multiplayer game carries it: only the types and members the
 // client calls, written from its callers. Rectangles are drawn with OpenGL's fixed pipeline when the game has a window; text is
-// measured with System.Drawing and not drawn (the stand-in has no font atlas).
+// drawn by System.Drawing into a bitmap that is drawn as a texture (one texture per text, kept for reuse).
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -54,6 +54,7 @@ namespace LibRender2
 		{
 			if (renderer.GameWindow == null) return;
 			Color128 c = color ?? Color128.White;
+			GL.Disable(EnableCap.Texture2D);
 			GL.Color4(c.R, c.G, c.B, c.A);
 			GL.Begin(PrimitiveType.Quads);
 			GL.Vertex2(point.X, point.Y);
@@ -67,8 +68,38 @@ namespace LibRender2
 	/// <summary>Draws text on the screen.</summary>
 	public class OpenGlString
 	{
+		private readonly BaseRenderer renderer;
+
+		internal OpenGlString(BaseRenderer renderer)
+		{
+			this.renderer = renderer;
+		}
+
 		public void Draw(Text.OpenGlFont font, string text, Vector2 location, TextAlignment alignment, Color128 color, bool shadow = false)
 		{
+			if (renderer.GameWindow == null || string.IsNullOrEmpty(text)) return;
+			int[] texture = font.Texture(text);
+			// the alignment names the point of the text at the location: left/middle/right, top/center/bottom
+			double x = location.X - (int)alignment % 3 * texture[1] / 2.0;
+			double y = location.Y - (int)alignment / 3 * texture[2] / 2.0;
+			GL.Enable(EnableCap.Blend);
+			GL.BlendFunc(BlendingFactorSrc.SrcAlpha, BlendingFactorDest.OneMinusSrcAlpha);
+			GL.Enable(EnableCap.Texture2D);
+			GL.BindTexture(TextureTarget.Texture2D, texture[0]);
+			if (shadow) Quad(x + 1, y + 1, texture, new Color128(0f, 0f, 0f, color.A));
+			Quad(x, y, texture, color);
+			GL.Disable(EnableCap.Texture2D);
+		}
+
+		private static void Quad(double x, double y, int[] texture, Color128 c)
+		{
+			GL.Color4(c.R, c.G, c.B, c.A);
+			GL.Begin(PrimitiveType.Quads);
+			GL.TexCoord2(0, 0); GL.Vertex2(x, y);
+			GL.TexCoord2(1, 0); GL.Vertex2(x + texture[1], y);
+			GL.TexCoord2(1, 1); GL.Vertex2(x + texture[1], y + texture[2]);
+			GL.TexCoord2(0, 1); GL.Vertex2(x, y + texture[2]);
+			GL.End();
 		}
 	}
 
@@ -80,7 +111,7 @@ namespace LibRender2
 		public Screen Screen = new Screen();
 		public Fonts Fonts = new Fonts();
 		public Rectangle Rectangle;
-		public OpenGlString OpenGlString = new OpenGlString();
+		public OpenGlString OpenGlString;
 		public Textures.TextureManager TextureManager = new Textures.TextureManager();
 		public Objects.VisibleObjectLibrary VisibleObjects = new Objects.VisibleObjectLibrary();
 		public List<ObjectState> StaticObjectStates = new List<ObjectState>();
@@ -101,6 +132,7 @@ namespace LibRender2
 		public BaseRenderer()
 		{
 			Rectangle = new Rectangle(this);
+			OpenGlString = new OpenGlString(this);
 		}
 
 		public void SetBlendFunc(BlendingFactor source, BlendingFactor destination)
@@ -232,6 +264,38 @@ namespace LibRender2.Text
 				System.Drawing.SizeF size = graphics.MeasureString(text ?? string.Empty, font);
 				return new Vector2(size.Width, size.Height);
 			}
+		}
+
+		private readonly Dictionary<string, int[]> textures = new Dictionary<string, int[]>();
+
+		/// <summary>A texture holding the text in white, made on first use: its OpenGL name, width and height.</summary>
+		internal int[] Texture(string text)
+		{
+			if (textures.TryGetValue(text, out int[] made)) return made;
+			if (textures.Count > 512)
+			{
+				GL.DeleteTextures(textures.Count, textures.Values.Select(t => t[0]).ToArray());
+				textures.Clear();
+			}
+			Vector2 size = MeasureString(text);
+			using (System.Drawing.Bitmap bitmap = new System.Drawing.Bitmap(Math.Max(1, (int)Math.Ceiling(size.X)), Math.Max(1, (int)Math.Ceiling(size.Y))))
+			{
+				using (System.Drawing.Graphics graphics = System.Drawing.Graphics.FromImage(bitmap))
+				using (System.Drawing.Font font = new System.Drawing.Font(System.Drawing.FontFamily.GenericSansSerif, FontSize, System.Drawing.GraphicsUnit.Pixel))
+				{
+					graphics.TextRenderingHint = System.Drawing.Text.TextRenderingHint.AntiAlias;
+					graphics.DrawString(text, font, System.Drawing.Brushes.White, 0, 0);
+				}
+				System.Drawing.Imaging.BitmapData data = bitmap.LockBits(new System.Drawing.Rectangle(0, 0, bitmap.Width, bitmap.Height), System.Drawing.Imaging.ImageLockMode.ReadOnly, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
+				made = new[] { GL.GenTexture(), bitmap.Width, bitmap.Height };
+				GL.BindTexture(TextureTarget.Texture2D, made[0]);
+				GL.TexParameter(TextureTarget.Texture2D, TextureParameterName.TextureMinFilter, (int)TextureMinFilter.Nearest);
+				GL.TexParameter(TextureTarget.Texture2D, TextureParameterName.TextureMagFilter, (int)TextureMagFilter.Nearest);
+				GL.TexImage2D(TextureTarget.Texture2D, 0, PixelInternalFormat.Rgba, bitmap.Width, bitmap.Height, 0, PixelFormat.Bgra, PixelType.UnsignedByte, data.Scan0);
+				bitmap.UnlockBits(data);
+			}
+			textures[text] = made;
+			return made;
 		}
 	}
 }

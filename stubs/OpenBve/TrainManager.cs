@@ -704,10 +704,23 @@ namespace TrainManager.Car
 			if (right) Doors[1].AnticipatedOpen = true;
 		}
 
-		/// <summary>Cuts the car from the one ahead of it and/or the one behind it.</summary>
+		/// <summary>Cuts the car from the one ahead of it and/or the one behind it: the cars cut off become a train of standing cars.</summary>
 		public void Uncouple(bool front, bool rear)
 		{
+			TrainBase train = baseTrain;
+			int at = Index;
+			if (at < 0 || front == rear || front && at == 0 || rear && at == train.Cars.Length - 1) return;
 			if (rear) Coupler.ConnectedCar = null;
+			else train.Cars[at - 1].Coupler.ConnectedCar = null;
+			TrainBase cut = new TrainBase(TrainState.Available, TrainType.StaticCars) { TrainFolder = train.TrainFolder, MultiplayerCacheKey = train.MultiplayerCacheKey, Cars = front ? train.Cars.Take(at).ToArray() : train.Cars.Skip(at + 1).ToArray() };
+			train.Cars = train.Cars.Except(cut.Cars).ToArray();
+			foreach (CarBase car in cut.Cars) car.baseTrain = cut;
+			train.DriverCar = Math.Max(0, Math.Min(front ? train.DriverCar - at : train.DriverCar, train.Cars.Length - 1));
+			train.CameraCar = Math.Max(0, Math.Min(front ? train.CameraCar - at : train.CameraCar, train.Cars.Length - 1));
+			lock (OpenBve.Program.TrainManager.TrainsLock) OpenBve.Program.TrainManager.Trains.Add(cut);
+			TrainBase.MultiplayerUncoupling?.Invoke(train, cut, train.CurrentSpeed);
+			TrainBase.MultiplayerConsistChanged?.Invoke(cut, null);
+			TrainBase.MultiplayerConsistChanged?.Invoke(train, null);
 		}
 
 		/// <summary>Shows a section of the car: its exterior, its cab, or nothing.</summary>

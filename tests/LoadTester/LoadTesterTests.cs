@@ -12,8 +12,16 @@ namespace Tests.LoadTester
 {
 	public class LoadTesterTests
 	{
-		private static int Run(params string[] args) =>
-			(int)typeof(global::MultiplayerLoadTester.FakeOperator).Assembly.EntryPoint.Invoke(null, new object[] { args });
+		/// <summary>MultiplayerLoadTester.exe run as a user runs it; its exit code.</summary>
+		private static int Run(params string[] args)
+		{
+			using (Process tester = Process.Start(new ProcessStartInfo("mono", "\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "MultiplayerLoadTester.exe") + "\" " + string.Join(" ", args)) { UseShellExecute = false, RedirectStandardOutput = true }))
+			{
+				tester.StandardOutput.ReadToEnd();
+				tester.WaitForExit();
+				return tester.ExitCode;
+			}
+		}
 
 		[Fact]
 		public void FakeOperatorsJoinAndTheServerRelaysTheirPositions()

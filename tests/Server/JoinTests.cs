@@ -26,7 +26,7 @@ namespace Tests.Server
 		}
 
 		[Fact]
-		public void JoinIsRefusedForWrongVersionMadeUpTicketAndSecondSession()
+		public void JoinIsRefusedForWrongVersionMadeUpTicketTakenNameAndSecondSession()
 		{
 			using (var old = new TestClient(server.Port))
 				Assert.Equal("1.2.3", PacketParser.Init(old.Join("x", "1.1.0", new string('a', 64))).GetData<VersionRejectionData>().RequiredVersion);
@@ -39,6 +39,8 @@ namespace Tests.Server
 				JoinResultData again = Result(second.Join("bob", "1.2.3", server.Ticket("bob")));
 				Assert.False(again.Accepted);
 				Assert.Equal(JoinRefusal.AlreadyConnected, again.ReasonCode);
+				using (var namesake = new TestClient(server.Port))
+					Assert.Equal(JoinRefusal.NameTaken, Result(namesake.Join("bob", "1.2.3", server.Ticket("bob2"))).ReasonCode);
 			}
 		}
 

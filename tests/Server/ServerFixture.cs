@@ -1,9 +1,9 @@
 using System;
 using System.Collections.Concurrent;
+using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
-using System.Reflection;
 using System.Threading;
 using Multiplayer;
 using Multiplayer.Account;
@@ -14,9 +14,10 @@ using Xunit;
 
 namespace Tests.Server
 {
-	/// <summary>The website stand-in and Server.Program.Main, with login required and client version 1.2.3, on ports of 127.0.0.1.</summary>
-	public sealed class ServerFixture
+	/// <summary>The website stand-in and Server.exe, with login required and client version 1.2.3, on ports of 127.0.0.1.</summary>
+	public sealed class ServerFixture : IDisposable
 	{
+		private readonly Process server;
 		public readonly int Port = FreePort();
 		public readonly string Root = Path.Combine(Path.GetTempPath(), "obmp-server-" + Guid.NewGuid().ToString("N"));
 		private readonly Uri site;
@@ -27,19 +28,17 @@ namespace Tests.Server
 			site = new Uri("http://127.0.0.1:" + web + "/");
 			new global::Website.Website(JObject.Parse("{bridge_token:'bridge-token-1',servers:[{id:1,name:'Test',port:" + Port + ",route:{},trains:[]}],accounts:["
 				+ "{id:1,username:'alice',email:'alice',password:'pw',active:true},{id:2,username:'bob',email:'bob',password:'pw',active:true},"
-				+ "{id:3,username:'carol',email:'carol',password:'pw',active:true},{id:4,username:'dave',email:'dave',password:'pw',active:true}]}"), web).Start();
-			Environment.SetEnvironmentVariable("OPENBVE_MP_DEV_PORT", Port.ToString());
-			Environment.SetEnvironmentVariable("OPENBVE_MP_BRIDGE", "0");
-			Environment.SetEnvironmentVariable("OBND_MP_AI_HOST", "0");
-			Environment.SetEnvironmentVariable("OBND_MP_PLAYER_LOGIN", "required");
-			Environment.SetEnvironmentVariable("SITE_URL", site.ToString());
-			Environment.SetEnvironmentVariable("BRIDGE_TOKEN", "bridge-token-1");
-			Environment.SetEnvironmentVariable("SERVER_ID", "1");
-			Environment.SetEnvironmentVariable("OBND_MP_REQUIRED_CLIENT_VERSION", "1.2.3");
-			MethodInfo main = typeof(global::Server.Program).GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static);
-			new Thread(() => main.Invoke(null, new object[] { new[] { "/filesystem=" + Root } })) { IsBackground = true }.Start();
+				+ "{id:3,username:'carol',email:'carol',password:'pw',active:true},{id:4,username:'dave',email:'dave',password:'pw',active:true},{id:5,username:'bob',email:'bob2',password:'pw',active:true}]}"), web).Start();
+			var start = new ProcessStartInfo("mono", "\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Server.exe") + "\" \"/filesystem=" + Root + "\"") { UseShellExecute = false };
+			foreach (string[] setting in new[] { new[] { "OPENBVE_MP_DEV_PORT", Port.ToString() }, new[] { "OPENBVE_MP_BRIDGE", "0" }, new[] { "OBND_MP_AI_HOST", "0" },
+				new[] { "OBND_MP_PLAYER_LOGIN", "required" }, new[] { "SITE_URL", site.ToString() }, new[] { "BRIDGE_TOKEN", "bridge-token-1" }, new[] { "SERVER_ID", "1" },
+				new[] { "OBND_MP_REQUIRED_CLIENT_VERSION", "1.2.3" } })
+				start.EnvironmentVariables[setting[0]] = setting[1];
+			server = Process.Start(start);
 			for (int i = 0; i < 100 && !Listening(Port); i++) Thread.Sleep(100);
 		}
+
+		public void Dispose() => server.Kill();
 
 		/// <summary>A join ticket the website issues to the account, as the game asks for it.</summary>
 		public string Ticket(string account)

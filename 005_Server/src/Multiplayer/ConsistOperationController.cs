@@ -400,7 +400,7 @@ namespace Server.Multiplayer
                     want.Label = string.Empty;
                 }
 
-                if (want.RemainingControl == UncoupleControl.Keep || want.RemainingControl == UncoupleControl.Keep)
+                if (want.RemainingControl == UncoupleControl.Keep)
                     want.RemainingControl = UncoupleControl.Ai;
 
                 string refused = BeginUncouple(want, out UncoupleInstructionData taken);

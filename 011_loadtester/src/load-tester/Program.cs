@@ -81,7 +81,7 @@ namespace MultiplayerLoadTester
                 string train = o.Trains[i % o.Trains.Count];
                 try
                 {
-                    var op = new FakeOperator(i + 1, o.Ip, o.Port, train, o.UpdateIntervalSeconds, o.SpeedMetersPerSecond, basePosition, startUtc);
+                    var op = new FakeOperator(i + 1, FakeOperator.CreateConnectedClient(o.Ip, o.Port), train, o.UpdateIntervalSeconds, o.SpeedMetersPerSecond, basePosition, startUtc);
                     op.Connect();
                     operators.Add(op);
                     Console.WriteLine("operator #" + (i + 1) + " connected with '" + train + "' at position " + basePosition.ToString("0.##", CultureInfo.InvariantCulture) + "m");
@@ -205,9 +205,9 @@ namespace MultiplayerLoadTester
         private volatile bool _running;
         private DateTime _lastUpdateUtc;
 
-        public FakeOperator(int label, string ip, int port, string train,
+        public FakeOperator(int label, TcpClient client, string train,
             double updateIntervalSeconds, double speedMetersPerSecond, double basePosition, DateTime startUtc)
-            : base(CreateConnectedClient(ip, port))
+            : base(client)
         {
             _label = label;
             _train = train;
@@ -217,10 +217,10 @@ namespace MultiplayerLoadTester
             _startUtc = startUtc;
         }
 
-        private static TcpClient CreateConnectedClient(string ip, int port)
+        internal static TcpClient CreateConnectedClient(string ip, int port)
         {
-            // Connect here rather than in a separate step so a bare `FakeOperator` cannot
-            // exist in a half-unconnected state.
+            // Connect before the operator is made, so a bare `FakeOperator` cannot exist
+            // in a half-unconnected state, nor one whose connection never opened.
             var client = new TcpClient();
             client.Connect(ip, port);
             return client;

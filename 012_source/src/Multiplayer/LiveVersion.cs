@@ -14,7 +14,7 @@ namespace OpenBve.Multiplayer {
 	}
 
 	internal static class LiveVersion {
-		internal const string Endpoint = "https://www.updates.example/api/client_version";
+		internal static readonly string Endpoint = Environment.GetEnvironmentVariable("OBND_MP_CLIENT_VERSION_URL") ?? "https://www.updates.example/api/client_version";
 		const int TimeoutMilliseconds = 5000;
 
 		// Null on any failure, with the reason returned through `error` for the log.

@@ -195,7 +195,7 @@ namespace OpenBve
 #endif
                     ["processors"] = Environment.ProcessorCount.ToString(CultureInfo.InvariantCulture),
                     ["multiplayer"] = Program.Connection == null ? "false" : "true",
-                    ["remoteTrains"] = Program.TrainManager.Trains.Count(t => t.Type == TrainType.RemotePlayer).ToString(CultureInfo.InvariantCulture),
+                    ["remoteTrains"] = Program.TrainManager.Trains.Count(t => t.Type == TrainType.RemotePlayerTrain).ToString(CultureInfo.InvariantCulture),
                     ["staticObjects"] = Program.Renderer.StaticObjectStates.Count.ToString(CultureInfo.InvariantCulture),
                     ["registeredTextures"] = Program.Renderer.TextureManager.GetNumberOfRegisteredTextures().ToString(CultureInfo.InvariantCulture),
                     ["gpuTextureUploads"] = TextureManager.GpuTextureUploads.ToString(CultureInfo.InvariantCulture),
@@ -507,7 +507,7 @@ namespace OpenBve
             var remote = new List<string>();
             foreach (TrainBase train in trains)
             {
-                List<string> target = train.Type == TrainType.RemotePlayer ? remote : lines;
+                List<string> target = train.Type == TrainType.RemotePlayerTrain ? remote : lines;
                 target.Add("train " + train.Type + " " + train.State + " folder=" + Path.GetFileName(train.TrainFolder ?? string.Empty) + " cars=" + (train.Cars == null ? 0 : train.Cars.Length) + " driver=" + train.DriverCar + " camera=" + train.CameraCar + " section=" + train.CurrentSectionIndex + " plugin=" + (train.Plugin == null ? "-" : train.Plugin.PluginTitle + "/" + train.Plugin.PluginValid));
                 if (train.Cars != null)
                 {

@@ -25,17 +25,13 @@ namespace OpenBveApi.Trains
 		Bot,
 		StaticCars,
 		/// <summary>A train run by another operator, copied from the reports of the other host.</summary>
-		RemotePlayer,
-		RemotePlayerTrain = RemotePlayer,
-		RemoteTrain = RemotePlayer,
-		Remote = RemotePlayer
+		RemotePlayerTrain
 	}
 
 	/// <summary>How a train takes its next stop.</summary>
 	public enum StopSkipMode
 	{
 		None,
-		Disabled = None,
 		Linear,
 		Decelerate,
 		StationPass

@@ -109,7 +109,7 @@ namespace Multiplayer.Data
 				parts.TryGetValue(trainId, out part);
 				if (part == null && (latest == null || latest.SeparationHold == SeparationHoldState.None))
 					return "There is no open brake pipe separation on that train.";
-				string refusal = BrakePipeSeparation.RecoveryRefusal(true, latest != null ? latest.Speed : double.NaN, part != null ? part.Detached : discardInHand, false);
+				string refusal = BrakePipeSeparation.RecoveryRefusal(true, latest != null ? latest.Speed : double.NaN, part != null ? part.Detached : discardInHand, latest != null && latest.SeparationBrakeUnrestorable);
 				if (refusal != null) return refusal;
 				if (part != null) parts.Remove(trainId);
 				return null;

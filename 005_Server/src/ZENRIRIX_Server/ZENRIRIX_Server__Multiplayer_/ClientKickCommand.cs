@@ -39,6 +39,7 @@ namespace Server.Multiplayer
 			string byDispatcher = DispatcherText.ForConnection(Connection.Data.ClientData.ID);
 			string reason = DispatcherText.Reason(kickCommand.Reason);
 			bool targetFound = false;
+			Connection kicked = null;
 
 			Connection.Server.ExecuteForEachConnection((id, targetConnection) =>
 			{
@@ -66,9 +67,11 @@ namespace Server.Multiplayer
 						ByDispatcher = byDispatcher,
 						ExpiresAtUnixMs = kickCommand.ExpiresAtUnixMs
 					}).Build());
-					targetConnection.Disconnect(DisconnectKind.Kicked, reason);
+					kicked = targetConnection;
 				}
 			});
+			// Outside the loop: the loop holds the server's lock, and the kicked connection's own thread may hold its lock while it waits for the server's.
+			kicked?.Disconnect(DisconnectKind.Kicked, reason);
 
 			if (!targetFound)
 				Program.Logger.Info(string.Format("Dispatcher (ID={0}) attempted to kick non-existent client (ID={1}).", Connection.Data.ClientData.ID, kickCommand.TargetClient.ID));

@@ -247,7 +247,7 @@ namespace OpenBve.Multiplayer {
 		private static void TakeHandBack(Connection connection) {
 			// Swapped out before anything is refused, so a bad hand-back cannot be retried every tick.
 			HandBackData handBack = pendingHandBack;
-			if (handBack == null || MultiplayerLifecycle.State != OperatorLifecycleState.OnlineAi) return;
+			if (handBack == null || MultiplayerLifecycle.State != OperatorLifecycleState.Initialized) return;
 			TrainBase train = TrainManagerBase.PlayerTrain;
 			if (train == null) return;
 			pendingHandBack = null;

@@ -56,12 +56,12 @@ namespace OpenBve.Multiplayer
 			}
 			if (Program.Connection != null) {
 				Program.FileSystem.AppendToLogFile(
-					"multiplayer: coupler sound " + play.Kind + " (" + play.Event + ") " + (play.Sounded ? "played" : "silent, the train's files give none") + " at the " + (play.AtFront ? "front" : "rear") + " of car " + (play.Car?.Index ?? -1) + " of train " + id + (train != null && train.Type == TrainType.RemoteTrain ? " (a copy)" : string.Empty) +
+					"multiplayer: coupler sound " + play.Kind + " (" + play.Event + ") " + (play.Sounded ? "played" : "silent, the train's files give none") + " at the " + (play.AtFront ? "front" : "rear") + " of car " + (play.Car?.Index ?? -1) + " of train " + id + (train != null && train.Type == TrainType.RemotePlayerTrain ? " (a copy)" : string.Empty) +
 						", track " + F(play.EndTrack) + " m, volume " + play.Volume.ToString(@"0.00", CultureInfo.InvariantCulture) + (string.IsNullOrEmpty(play.Detail) ? "." : ": " + play.Detail + "."),
 					true);
 			}
 			MultiplayerTestMetrics.Emit(@"coupler_sound", ("kind", play.Kind.ToString()), ("event", play.Event.ToString()),
-				("trainId", id), ("own", train != null && train == TrainManagerBase.PlayerTrain), ("copy", train != null && train.Type == TrainType.RemoteTrain),
+				("trainId", id), ("own", train != null && train == TrainManagerBase.PlayerTrain), ("copy", train != null && train.Type == TrainType.RemotePlayerTrain),
 				("car", play.Car?.Index ?? -1), ("key", play.Car?.CarKey ?? -1), ("front", play.AtFront), ("track", play.EndTrack),
 				("x", play.World.X), ("y", play.World.Y), ("z", play.World.Z), ("offsetZ", play.Offset.Z), ("volume", play.Volume),
 				("sounded", play.Sounded), ("file", play.Car?.Sounds?.Coupler?.FileOf(play.Kind) ?? string.Empty),
@@ -136,7 +136,7 @@ namespace OpenBve.Multiplayer
 						: valveShown.By;
 					CouplerSounds.PlayValve(train, end == ConsistEnd.Front, valveShown.IsOpen,
 						ConsistControlRules.ValveCode(end) + " " + ConsistControlRules.StateWord(valveShown.Effective) + (string.IsNullOrEmpty(by) ? string.Empty : " by " + by)
-							+ (train.Type == TrainType.RemoteTrain ? ", copy" : string.Empty));
+							+ (train.Type == TrainType.RemotePlayerTrain ? ", copy" : string.Empty));
 				}
 			}
 		}

@@ -430,7 +430,7 @@ namespace OpenBve.Multiplayer
 	/// <summary>Sends a crash report to the bug tracker.</summary>
 	internal static class CrashReportSubmitter
 	{
-		internal const string Endpoint = "https://crashreports.example/api/submit_bug_report";
+		internal static readonly string Endpoint = Environment.GetEnvironmentVariable("OBND_MP_CRASH_REPORT_URL") ?? "https://crashreports.example/api/submit_bug_report";
 		private const int TimeoutMs = 30000;
 
 		internal static CrashReportResult Submit(CrashReport report)

@@ -470,7 +470,7 @@ namespace OpenBve.Multiplayer
                         Answer(connection, command, refusal, refusal == null ? "connected" : null);
                         break;
                     }
-                case ConsistControlKind.CabEnd:
+                case ConsistControlKind.SelectCab:
                     CabSwitching.RemoteSelect(connection, command);
                     break;
                 case ConsistControlKind.AuthorizeControlTransfer:

@@ -350,6 +350,11 @@ namespace OpenBve.Multiplayer
 							ClientVersionRejection.Show(rejection);
 						}
 						break;
+					case PacketType.CLIENT_KICK:
+						// The server closes the connection right behind this packet, before the frame loop runs the commands.
+						RecordDisconnectReason(DisconnectKind.Kicked, PacketParser.Init(packet).GetData<KickCommandData>()?.Reason);
+						new ClientKickedCommand(this).Invoke(packet);
+						break;
 				}
 			}
 			catch (Exception ex)
@@ -491,7 +496,7 @@ namespace OpenBve.Multiplayer
 	    /// </summary>
 	    private bool FinalizeRemoteOperatorTrain(int clientId, TrainBase train)
 	    {
-		    if (train == null || train.Type != TrainType.RemotePlayer || train.State == TrainState.Disposed || train.State == TrainState.Bogus) {
+		    if (train == null || train.Type != TrainType.RemotePlayerTrain || train.State == TrainState.Disposed || train.State == TrainState.Bogus) {
 			    return false;
 		    }
 
@@ -541,7 +546,7 @@ namespace OpenBve.Multiplayer
 	    /// <summary>True when the operator's train is in the simulation, initialized, and has cars.</summary>
 	    internal bool IsRemoteOperatorTrainFinalized(int clientId, TrainBase train)
 	    {
-		    if (train == null || train.Type != TrainType.RemotePlayer || train.State == TrainState.Disposed || train.State == TrainState.Bogus) {
+		    if (train == null || train.Type != TrainType.RemotePlayerTrain || train.State == TrainState.Disposed || train.State == TrainState.Bogus) {
 			    return false;
 		    }
 		    if (!train.MultiplayerAddedToSimulation) {
@@ -697,7 +702,7 @@ namespace OpenBve.Multiplayer
 		    if (train == null) {
 			    return;
 		    }
-		    int clientId = train.Type == TrainType.RemotePlayer ? (train.MultiplayerOperatorClientId >= 0 ? train.MultiplayerOperatorClientId : GetTrainID(train)) : -1;
+		    int clientId = train.Type == TrainType.RemotePlayerTrain ? (train.MultiplayerOperatorClientId >= 0 ? train.MultiplayerOperatorClientId : GetTrainID(train)) : -1;
 		    // Before Dispose runs: anything that lands on this train afterwards - an announcement still in flight,
 		    // a driver command - finds out the operator left instead of finding a disposed train and a missing id.
 		    RemoteGhosts.ArmBeforeDispose(clientId, train);
@@ -984,7 +989,7 @@ namespace OpenBve.Multiplayer
 				    continue;
 			    }
 			    TrainBase train = entry.Value;
-			    if (train != null && train.Type == TrainType.RemotePlayer && !IsOperatorTrainDisposed(train) && string.Equals(train.MultiplayerCacheKey, cacheKey, StringComparison.OrdinalIgnoreCase)) {
+			    if (train != null && train.Type == TrainType.RemotePlayerTrain && !IsOperatorTrainDisposed(train) && string.Equals(train.MultiplayerCacheKey, cacheKey, StringComparison.OrdinalIgnoreCase)) {
 				    return train;
 			    }
 		    }
@@ -1054,7 +1059,7 @@ namespace OpenBve.Multiplayer
 		    reconcileElapsed = 0.0;
 		    foreach (KeyValuePair<int, TrainBase> entry in OperatorsTrain) {
 			    TrainBase train = entry.Value;
-			    if (train == null || train.Type != TrainType.RemotePlayer || IsOperatorTrainDisposed(train) || train.State == TrainState.Loading || train.Cars == null || train.Cars.Length == 0) {
+			    if (train == null || train.Type != TrainType.RemotePlayerTrain || IsOperatorTrainDisposed(train) || train.State == TrainState.Loading || train.Cars == null || train.Cars.Length == 0) {
 				    continue;
 			    }
 			    // Only a fully warmed train: one still warming up is legitimately missing.
@@ -1154,7 +1159,7 @@ namespace OpenBve.Multiplayer
 				    continue;
 			    }
 			    TrainBase train = entry.Value;
-			    if (train != null && train.Type == TrainType.RemotePlayer && !IsOperatorTrainDisposed(train) && !train.MultiplayerAddedToSimulation) {
+			    if (train != null && train.Type == TrainType.RemotePlayerTrain && !IsOperatorTrainDisposed(train) && !train.MultiplayerAddedToSimulation) {
 				    return true;
 			    }
 		    }

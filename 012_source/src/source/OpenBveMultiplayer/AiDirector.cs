@@ -110,7 +110,7 @@ namespace OpenBve.Multiplayer
                 ("text", text)
             });
             MultiplayerLifecycle.OnReclaimNotice(text);
-            if (MultiplayerLifecycle.State == OperatorLifecycleState.InGame)
+            if (MultiplayerLifecycle.State == OperatorLifecycleState.Initialized)
             {
                 connection.AddActionForPrecessing(() => MultiplayerMessages.Show(text, MessageColor.Green), "AutoReclaimNotice id=" + orders.TrainId);
             }
@@ -168,7 +168,7 @@ namespace OpenBve.Multiplayer
                 driving[held.Key] = held.Value;
             }
             TrainBase playerTrain = TrainManagerBase.PlayerTrain;
-            if (playerTrain != null && playerTrain.AI is Game.SimpleHumanDriverAI && MultiplayerLifecycle.State == OperatorLifecycleState.InGame)
+            if (playerTrain != null && playerTrain.AI is Game.SimpleHumanDriverAI && MultiplayerLifecycle.State == OperatorLifecycleState.Initialized)
             {
                 driving[ownId] = playerTrain;
             }

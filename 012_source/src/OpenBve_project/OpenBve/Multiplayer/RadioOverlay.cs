@@ -57,15 +57,20 @@ namespace OpenBve.Multiplayer
 			return RadioOverlayHelpers.DescribeRoleAndUnit(role, name, trainId);
 		}
 
-		/// <summary>Joins the voice relay beside the game server, under the operator's name.</summary>
+		/// <summary>The link to the voice relay, while there is one.</summary>
+		internal static VoiceClient Client => voice;
+
+		/// <summary>Transmitting while the floor is granted, receiving while another party speaks.</summary>
+		internal static TxStateEnum TxState => voice == null ? TxStateEnum.Idle : voice.PttGranted ? TxStateEnum.Tx : voice.ActiveSpeakerName != null && !voice.ActiveSpeakerIsSelf ? TxStateEnum.Rx : TxStateEnum.Idle;
+
+		/// <summary>Joins the voice relay at OBND_MP_VOICE_URL (the voice client's own default when unset), under the operator's name and train (its client ID).</summary>
 		internal static void Connect()
 		{
 			if (voice == null)
 			{
 				voice = new VoiceClient();
 			}
-			string host = Program.Connection == null || string.IsNullOrEmpty(Program.Connection.ServerAddress) ? "localhost" : Program.Connection.ServerAddress;
-			_ = voice.ConnectAsync(host + ":8080", ConsistControls.OwnName());
+			_ = voice.ConnectAsync(Environment.GetEnvironmentVariable("OBND_MP_VOICE_URL"), ConsistControls.OwnName(), trainId: Program.Connection?.Data?.ID.ToString());
 		}
 
 		internal static void DisconnectVoice()

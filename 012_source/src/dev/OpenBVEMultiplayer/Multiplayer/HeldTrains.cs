@@ -251,7 +251,7 @@ namespace OpenBve.Multiplayer
 							? "; it waited no longer for the rest, and has told the server it cannot take " + string.Join(", ", notInTime) + "."
 							: ".")));
 			MultiplayerTestMetrics.Emit("ai_host_ready", ("kept", kept), ("waiting", notInTime.Count), ("notTaken", string.Join(",", notInTime)), ("waitedSeconds", aiHostReadinessWaited));
-			MultiplayerLifecycle.Report(OperatorLifecycleState.Connected);
+			MultiplayerLifecycle.Report(OperatorLifecycleState.Countdown);
 		}
 
 		/// <summary>

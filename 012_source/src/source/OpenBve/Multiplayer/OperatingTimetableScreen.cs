@@ -86,7 +86,7 @@ namespace OpenBve.Multiplayer
 		/// <summary>Runs the timetable for the player's train - called once per rendered frame while in the cab.</summary>
 		internal static void Update()
 		{
-			if (!Available || MultiplayerLifecycle.State != OperatorLifecycleState.InSession)
+			if (!Available || MultiplayerLifecycle.State != OperatorLifecycleState.Initialized)
 			{
 				return;
 			}

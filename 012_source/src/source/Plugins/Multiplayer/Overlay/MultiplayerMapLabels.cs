@@ -42,7 +42,7 @@ namespace OpenBve.Multiplayer
 				info.Name = MapTrainIdentity.WithSeparation(info.Name, SeparationHolds.StateOf(train));
 				return true;
 			}
-			if (train.Type == TrainType.Remote || train.Type == TrainType.Normal)
+			if (train.Type == TrainType.RemotePlayerTrain || train.Type == TrainType.Normal)
 			{
 				if (train.MultiplayerOperatorClientId >= 0)
 				{
@@ -53,7 +53,7 @@ namespace OpenBve.Multiplayer
 					ResolveRemote(clientId, train.CurrentSpeed, out name, out speed, out kind);
 					// A real peer car on this formation makes this a mixed consist: my train detached and
 					// reconnected in the middle. Flag it only when the server marker hasn't already said so.
-					if (kind != MapTrainKind.DetachedOwn && train.Type == TrainType.Remote &&
+					if (kind != MapTrainKind.DetachedOwn && train.Type == TrainType.RemotePlayerTrain &&
 					    ConsistChanges.HasOwnCars(clientId))
 					{
 						kind = MapTrainKind.DetachedOwn;

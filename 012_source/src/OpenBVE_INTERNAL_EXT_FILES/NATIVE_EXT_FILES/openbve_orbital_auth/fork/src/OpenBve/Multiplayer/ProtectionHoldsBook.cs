@@ -568,7 +568,7 @@ namespace OpenBve.Multiplayer
 			foreach (KeyValuePair<int, global::TrainManager.Trains.TrainBase> held in HeldTrains.Driven)
 				driving[held.Key] = held.Value;
 			/* The player's own train joins under the client's own id while driving. */
-			if (global::TrainManager.TrainManagerBase.PlayerTrain != null && MultiplayerLifecycle.State == OperatorLifecycleState.Driving)
+			if (global::TrainManager.TrainManagerBase.PlayerTrain != null && MultiplayerLifecycle.State == OperatorLifecycleState.Initialized)
 				driving[self] = global::TrainManager.TrainManagerBase.PlayerTrain;
 			/* A train this client no longer drives carries no pass. */
 			foreach (int gone in Passing.Keys.Where(id => !driving.ContainsKey(id)).ToList())
@@ -583,15 +583,15 @@ namespace OpenBve.Multiplayer
 				// Keep the pass until the train has physically left the platform; 10 m is comfortably
 				// past the stop position.
 				if (train.RearCarTrackPosition > stationZero + 10.0) {
-					if (train.NextStopSkipped != OpenBveApi.Trains.StopSkipMode.Disabled)
-						train.NextStopSkipped = OpenBveApi.Trains.StopSkipMode.Disabled;
+					if (train.NextStopSkipped != OpenBveApi.Trains.StopSkipMode.None)
+						train.NextStopSkipped = OpenBveApi.Trains.StopSkipMode.None;
 					Passing.Remove(trainId);
 				}
 				return;
 			}
 
 			TrainTimetableData timetable;
-			if (!Timetables.TryGetValue(trainId, out timetable) || train.Station >= 0 || train.NextStopSkipped != OpenBveApi.Trains.StopSkipMode.Disabled)
+			if (!Timetables.TryGetValue(trainId, out timetable) || train.Station >= 0 || train.NextStopSkipped != OpenBveApi.Trains.StopSkipMode.None)
 				return;
 			int stationIndex;
 			double ahead = AiDirector.NextStopAhead(train, double.PositiveInfinity, out stationIndex);

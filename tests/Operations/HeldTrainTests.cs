@@ -1,0 +1,40 @@
+using Xunit;
+
+namespace Tests.Operations
+{
+	[Collection("Operations")]
+	public class HeldTrainTests
+	{
+		[Fact]
+		public void LeftTrainIsHeldKeptForTheAiInAnotherGameAndClaimedOnReturn()
+		{
+			using (var session = new Session())
+			{
+				Run alice = session.Game("alice");
+				Run bob = session.Game("bob");
+				alice.Type("quit");
+				Assert.NotNull(session.Server.WaitFor("[HeldTrain] Train of 'alice' (ID=0) is Awaiting, driven by client 1"));
+				session.Dispatch("DISPATCHER_TRAIN_DECISION", "TrainDecisionData", "ClientId=0", "Keep=true", "DispatcherName=Dana");
+				Assert.NotNull(session.Server.WaitFor("[HeldTrain] Train of 'alice' (ID=0) is Kept, driven by client 1, decided by Dana"));
+				Assert.NotNull(bob.WaitFor("[message] The AI is now driving the train alice left."));
+				session.Game("alice");
+				Assert.NotNull(session.Server.WaitFor("[Claim] Train ID=0: client 3 ('alice') claims it, matched by name"));
+			}
+		}
+
+		[Fact]
+		public void DisposedTrainLeavesTheOtherGames()
+		{
+			using (var session = new Session())
+			{
+				Run alice = session.Game("alice");
+				Run bob = session.Game("bob");
+				Assert.NotNull(bob.WaitFor("alice's train 'Train1' (operator 0) appeared"));
+				alice.Type("quit");
+				session.Dispatch("DISPATCHER_TRAIN_DECISION", "TrainDecisionData", "ClientId=0", "Keep=false", "DispatcherName=Dana");
+				Assert.NotNull(session.Server.WaitFor("[HeldTrain] Train of 'alice' (ID=0) is Disposed", "decided by Dana"));
+				Assert.NotNull(bob.WaitFor("The train of operator 0 left"));
+			}
+		}
+	}
+}
