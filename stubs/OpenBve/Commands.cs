@@ -16,6 +16,8 @@ namespace OpenBve
 			{ "quit", a => MainLoop.Quit = QuitMode.QuitProgram },
 			{ "power", a => global::TrainManager.TrainManagerBase.PlayerTrain.Handles.Power.ApplyState(int.Parse(a), false) },
 			{ "brake", a => global::TrainManager.TrainManagerBase.PlayerTrain.Handles.Brake.ApplyState(int.Parse(a), false) },
+			{ "eb", a => global::TrainManager.TrainManagerBase.PlayerTrain.Handles.EmergencyBrake.Apply() },
+			{ "acknowledge", a => SignalViolationMonitor.OperatorAcknowledge() },
 			{ "form", a => StandInWindow.OpenForm(a) },
 			{ "key", a => StandInWindow.Press((OpenTK.Input.Key)Enum.Parse(typeof(OpenTK.Input.Key), a, true), false) },
 			{ "type", a => { foreach (char c in a) StandInWindow.Type(c); } },
@@ -24,6 +26,7 @@ namespace OpenBve
 			{ "panel", a => ShowPanel() },
 			{ "connect", a => ConsistControls.ConnectPressed() },
 			{ "cab", a => CabSwitching.CabChangePressed() },
+			{ "tug", a => CouplerFailures.TugPressed() },
 			{ "valve", a => ConsistCutPanel.ToggleOwnValve(a == "front") },
 			{ "exterior", a => { Program.Renderer.Camera.CurrentMode = OpenBveApi.Runtime.CameraViewMode.ExteriorWalk; global::TrainManager.TrainManagerBase.PlayerTrain.CameraCar = int.Parse(a); } },
 		};

@@ -486,8 +486,15 @@ namespace OpenBve
 
 			public override void Trigger(double timeElapsed)
 			{
-				double limit = Math.Min(speedLimit, train.CurrentSectionLimit) * SpeedFactor;
-				bool fast = train.CurrentSpeed > limit;
+				double limit = Math.Min(speedLimit, train.CurrentSectionLimit) * SpeedFactor, front = train.FrontCarTrackPosition;
+				// The dispatcher's direction: its speed limits, where to stop; and the next signal at danger it may not pass, stopped short of.
+				if (Direction != null) limit = Math.Min(limit, front >= Direction.SpeedFrom && front <= Direction.SpeedTo ? Math.Min(Direction.SpeedLimit, Direction.RequestLimit) : Direction.RequestLimit);
+				double stop = Direction == null ? double.NaN : Direction.StopNow || Direction.ForceSecured || Direction.SecureOnService || Direction.HoldDeparture && train.CurrentSpeed < 0.1 ? front : Direction.StopPosition;
+				RouteManager2.SignalManager.Section[] sections = Program.CurrentRoute.Sections;
+				int red = Array.FindIndex(sections, s => s.TrackPosition > front && s.PermittedSpeed() == 0.0 && Direction?.Authorises(Array.IndexOf(sections, s)) != true);
+				if (red >= 0 && !(stop <= sections[red].TrackPosition - 5.0)) stop = sections[red].TrackPosition - 5.0;
+				if (!double.IsNaN(stop)) limit = Math.Min(limit, Math.Sqrt(Math.Max(0.0, stop - front)));
+				bool fast = train.CurrentSpeed > limit || limit < 0.3;
 				train.Handles.Power.ApplyState(fast ? 0 : train.Handles.Power.MaximumNotch, false);
 				train.Handles.Brake.ApplyState(fast ? train.Handles.Brake.MaximumNotch / 2 : 0, false);
 			}

@@ -94,7 +94,7 @@ namespace OpenBve
 			Program.Connection.Run();
 			if (!Join(Program.Connection, ticket, trainKey)) return Environment.ExitCode != 0 ? Environment.ExitCode : AiHostExitCodes.Refused;
 			// In the world: a player's game says so; the server's own game says so once the trains the server keeps are loaded here.
-			if (Program.MultiplayerAiHostMode) HeldTrains.BeginAiHostReadiness();
+			if (Program.MultiplayerAiHostMode) { HeldTrains.BeginAiHostReadiness(); SpawnPlacement.ReportTrainCatalogue(); }
 			else MultiplayerLifecycle.Report(OperatorLifecycleState.Initialized);
 			GameExtras.SimulationReady();
 			return 0;

@@ -479,12 +479,16 @@ namespace TrainManager.Trains
 		{
 			RouteManager2.CurrentRoute route = OpenBve.Program.CurrentRoute;
 			if (route == null) return;
+			int index = route.SectionAt(FrontCarTrackPosition);
+			// Passing into another section the train takes the limit its signal shows as it passes (openBVE's section change event).
+			if (index != CurrentSectionIndex && index >= 0) CurrentSectionLimit = route.Sections[index].PermittedSpeed();
 			foreach (RouteManager2.SignalManager.Section section in route.Sections)
 			{
 				section.Leave(this);
 				if (section.Covers(RearCarTrackPosition, FrontCarTrackPosition)) section.Enter(this);
 			}
-			CurrentSectionIndex = route.SectionAt(FrontCarTrackPosition);
+			CurrentSectionIndex = index;
+			route.UpdateAllSections();
 		}
 	}
 }

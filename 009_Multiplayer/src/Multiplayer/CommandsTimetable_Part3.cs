@@ -1056,7 +1056,7 @@ namespace Multiplayer.Data
 
 		public bool Live
 		{
-			get { return State == PendingSpawnState.Pending || State == PendingSpawnState.Checking || State == PendingSpawnState.Committing; }
+			get { return State == PendingSpawnState.Waiting || State == PendingSpawnState.Checking || State == PendingSpawnState.Committing; }
 		}
 
 		/// <summary>A copy whose containers are copies as well, so a list handed to one reader cannot change under it.</summary>

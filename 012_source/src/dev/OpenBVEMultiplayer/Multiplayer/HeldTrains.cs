@@ -693,10 +693,10 @@ namespace OpenBve.Multiplayer
 			PlaceAtLastReport(clientId, train, client?.TrainData);
 			TakeUpTheStop(clientId, train);
 			global::Multiplayer.SignalViolationStage stageAtTakeUp =
-				client?.TrainData?.SignalViolationStage ?? global::Multiplayer.SignalViolationStage.Normal;
+				client?.TrainData?.SignalViolationStage ?? global::Multiplayer.SignalViolationStage.None;
 			bool keptSecured = AiDirector.IsForceSecured(clientId)
 				|| (AiDirector.IsBeingHandedBack(clientId) && Math.Abs(train.CurrentSpeed) <= 0.05)
-				|| stageAtTakeUp != global::Multiplayer.SignalViolationStage.Normal;
+				|| stageAtTakeUp != global::Multiplayer.SignalViolationStage.None;
 			keptSecured |= RecoupleProcedure.HoldsSecured(clientId);
 
 			/* A train held for separation from another one is met stopped as well. */
@@ -727,14 +727,14 @@ namespace OpenBve.Multiplayer
 			double takenAsFound = train.CurrentSectionLimit;
 			train.CurrentSectionLimit = SignalPassWatch.LimitTakenOver(
 				takenAsFound,
-				stageAtTakeUp != global::Multiplayer.SignalViolationStage.Normal);
+				stageAtTakeUp != global::Multiplayer.SignalViolationStage.None);
 			train.AI = new SimpleHumanDriverAI(train, double.PositiveInfinity);
 			Driving[clientId] = train;
 			SignalViolationMonitor.TakeOver(clientId, train, stageAtTakeUp);
 			Program.FileSystem.AppendToLogFile(
 				"multiplayer: the AI is driving the train of client " + clientId + " from this game, at "
 				+ train.FrontCarTrackPosition.ToString("F0") + "m"
-				+ (stageAtTakeUp != global::Multiplayer.SignalViolationStage.Normal
+				+ (stageAtTakeUp != global::Multiplayer.SignalViolationStage.None
 					? ", held for a signal violation (" + stageAtTakeUp + ")."
 					: AiDirector.IsStartHeld(clientId)
 						? ", kept secured while it stands for its start."
@@ -869,9 +869,9 @@ namespace OpenBve.Multiplayer
 			/* While the AI drives, the stage is this process's own; otherwise it is the owner's last report's. */
 			SignalViolationStage stage = aiDriving
 				? SignalViolationMonitor.StageOf(clientId)
-				: (client?.TrainData?.SignalViolationStage ?? SignalViolationStage.Normal);
+				: (client?.TrainData?.SignalViolationStage ?? SignalViolationStage.None);
 			data.SignalViolationStage = stage;
-			if (stage != SignalViolationStage.Normal)
+			if (stage != SignalViolationStage.None)
 				data.EmergencyBrake = true;
 			if (emitMetric)
 				MultiplayerTestMetrics.Emit("held_train_position",
