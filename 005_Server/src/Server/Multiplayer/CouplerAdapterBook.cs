@@ -25,6 +25,8 @@ namespace Multiplayer.Data
 		private List<CouplerAdapterTypeData> catalogue = new List<CouplerAdapterTypeData>();
 		private readonly List<CouplerAdapterEndData> adapters = new List<CouplerAdapterEndData>();
 		private readonly Dictionary<int, int[]> maps = new Dictionary<int, int[]>();
+		/// <summary>Each connection's thread reports its train's cars: one at a time.</summary>
+		private readonly object gate = new object();
 
 		/// <param name="sessionUnixMs">When the session began.</param>
 		/// <param name="testSeconds">Every step's length in seconds for tests, or NaN for each step's own time.</param>
@@ -77,7 +79,7 @@ namespace Multiplayer.Data
 		public CouplerAdapterEndData At(int trainId, int carKey, bool carRearEnd) => Find(trainId, carKey, carRearEnd)?.Copy();
 
 		/// <summary>The train's cars as last reported, or null.</summary>
-		public int[] MapOf(int trainId) => maps.TryGetValue(trainId, out int[] map) ? map : null;
+		public int[] MapOf(int trainId) { lock (gate) return maps.TryGetValue(trainId, out int[] map) ? map : null; }
 
 		/// <summary>Where a car end stands in a train: one of its ends, a joint between its cars, or unknown.</summary>
 		private static CouplerAdapterPlace PlaceOf(int[] map, int carKey, bool carRearEnd)
@@ -92,6 +94,11 @@ namespace Multiplayer.Data
 
 		/// <summary>Adapters go with their cars: each adapter of a train whose car has left it goes to the train now holding that car. True when one moved.</summary>
 		private bool Follow(int trainId, int[] carMap)
+		{
+			lock (gate) return FollowLocked(trainId, carMap);
+		}
+
+		private bool FollowLocked(int trainId, int[] carMap)
 		{
 			bool moved = false;
 			maps[trainId] = carMap;
@@ -112,12 +119,15 @@ namespace Multiplayer.Data
 		/// <summary>Forgets a train and its adapters; true when it had any.</summary>
 		public bool Forget(int trainId)
 		{
-			maps.Remove(trainId);
-			return adapters.RemoveAll(a => a.TrainId == trainId) > 0;
+			lock (gate)
+			{
+				maps.Remove(trainId);
+				return adapters.RemoveAll(a => a.TrainId == trainId) > 0;
+			}
 		}
 
 		/// <summary>Every adapter with a step in hand.</summary>
-		public List<CouplerAdapterEndData> InHand() => adapters.Where(a => a.Pending != CouplerAdapterAction.None).Select(a => a.Copy()).ToList();
+		public List<CouplerAdapterEndData> InHand() { lock (gate) return adapters.Where(a => a.Pending != CouplerAdapterAction.None).Select(a => a.Copy()).ToList(); }
 
 		/// <summary>Begins a step on a car end, unless <see cref="CouplerAdapterRules.ActionRefusal"/> refuses it.</summary>
 		public string Begin(int trainId, int carKey, bool carRearEnd, CouplerAdapterAction action, CouplerAdapterTypeData type, string ownMechanical,
@@ -156,6 +166,11 @@ namespace Multiplayer.Data
 
 		/// <summary>Does every step due by <paramref name="now"/>: a fitted adapter is fitted locked, a removed one is gone.</summary>
 		public List<StepEvent> Due(long now)
+		{
+			lock (gate) return DueLocked(now);
+		}
+
+		private List<StepEvent> DueLocked(long now)
 		{
 			var done = new List<StepEvent>();
 			foreach (CouplerAdapterEndData entry in adapters.Where(a => a.Pending != CouplerAdapterAction.None && a.PendingDueUnixMs <= now).ToList())
