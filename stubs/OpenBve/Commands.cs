@@ -17,6 +17,7 @@ namespace OpenBve
 			{ "power", a => global::TrainManager.TrainManagerBase.PlayerTrain.Handles.Power.ApplyState(int.Parse(a), false) },
 			{ "brake", a => global::TrainManager.TrainManagerBase.PlayerTrain.Handles.Brake.ApplyState(int.Parse(a), false) },
 			{ "eb", a => global::TrainManager.TrainManagerBase.PlayerTrain.Handles.EmergencyBrake.Apply() },
+			{ "reverser", a => global::TrainManager.TrainManagerBase.PlayerTrain.Handles.Reverser.ApplyState((global::TrainManager.Handles.ReverserPosition)Enum.Parse(typeof(global::TrainManager.Handles.ReverserPosition), a, true)) },
 			{ "acknowledge", a => SignalViolationMonitor.OperatorAcknowledge() },
 			{ "form", a => StandInWindow.OpenForm(a) },
 			{ "key", a => StandInWindow.Press((OpenTK.Input.Key)Enum.Parse(typeof(OpenTK.Input.Key), a, true), false) },
@@ -27,6 +28,8 @@ namespace OpenBve
 			{ "connect", a => ConsistControls.ConnectPressed() },
 			{ "cab", a => CabSwitching.CabChangePressed() },
 			{ "tug", a => CouplerFailures.TugPressed() },
+			{ "adapter", a => CouplerAdapters.AdapterPressed(a == "rear" ? global::Multiplayer.Data.ConsistEnd.Rear : global::Multiplayer.Data.ConsistEnd.Front) },
+			{ "adapterlock", a => CouplerAdapters.LockPressed(a == "rear" ? global::Multiplayer.Data.ConsistEnd.Rear : global::Multiplayer.Data.ConsistEnd.Front) },
 			{ "valve", a => ConsistCutPanel.ToggleOwnValve(a == "front") },
 			{ "exterior", a => { Program.Renderer.Camera.CurrentMode = OpenBveApi.Runtime.CameraViewMode.ExteriorWalk; global::TrainManager.TrainManagerBase.PlayerTrain.CameraCar = int.Parse(a); } },
 		};

@@ -1,6 +1,6 @@
 // Stand-in for the openBVE game (namespace OpenBve) as the multiplayer game carries it: its static Program, Interface, MainLoop,
 // Loading, Game, World, MessageManager, ObjectManager and InputDevicePlugin parts and its host, only the members the client calls,
-// written from its callers. Trains are loaded plainly from a folder's train.dat (#CAR: motor cars, trailer cars, car length),
+// written from its callers. Trains are loaded plainly from a folder's train.dat (#CAR: motor cars, trailer cars, car length; #BRAKE: brake type),
 // with a driver's cab in the first car facing forwards and in the last car facing back.
 using System;
 using System.Collections.Generic;
@@ -271,7 +271,7 @@ namespace OpenBve
 		internal static TrainBase LoadTrainThreaded(string trainFolder, string cacheKey)
 		{
 			TrainBase train = new TrainBase(TrainState.Pending, TrainType.RemotePlayerTrain) { TrainFolder = trainFolder, PluginFolder = trainFolder, MultiplayerCacheKey = cacheKey ?? string.Empty };
-			int cars = 1;
+			int cars = 1, motor = 0, trailer = 0, brake = 0;
 			double length = 20.0;
 			string dat = Path.Combine(trainFolder ?? string.Empty, "train.dat");
 			if (File.Exists(dat))
@@ -280,28 +280,48 @@ namespace OpenBve
 				int at = Array.FindIndex(lines, l => l.Equals("#CAR", StringComparison.OrdinalIgnoreCase));
 				if (at >= 0 && at + 5 < lines.Length)
 				{
-					int motor, trailer;
 					int.TryParse(lines[at + 2], NumberStyles.Integer, CultureInfo.InvariantCulture, out motor);
 					int.TryParse(lines[at + 4], NumberStyles.Integer, CultureInfo.InvariantCulture, out trailer);
 					double.TryParse(lines[at + 5], NumberStyles.Float, CultureInfo.InvariantCulture, out length);
 					cars = Math.Max(1, motor + trailer);
 					if (length <= 0.0) length = 20.0;
 				}
+				// #BRAKE's first value: 0 electromagnetic straight air brake (openBVE's default), 1 electric command brake, 2 automatic air brake.
+				int section = Array.FindIndex(lines, l => l.Equals("#BRAKE", StringComparison.OrdinalIgnoreCase));
+				if (section >= 0 && section + 1 < lines.Length) int.TryParse(lines[section + 1], NumberStyles.Integer, CultureInfo.InvariantCulture, out brake);
 			}
+			bool[] motorCars = MotorCarsOf(cars, motor);
 			train.Cars = new CarBase[cars];
 			for (int i = 0; i < cars; i++)
 			{
 				train.Cars[i] = new CarBase(train, i) { Length = length, CarKey = i + 1, FolderOfCar = trainFolder, FolderCarCount = cars };
+				// Motor cars give power and carry the compressor (openBVE's main brake type); the others have an auxiliary brake.
+				train.Cars[i].TractionModel = new global::TrainManager.Power.TractionModel { ProvidesPower = motorCars[i] };
+				global::TrainManager.BrakeSystems.AirBrake carBrake = brake == 2 ? new global::TrainManager.BrakeSystems.AutomaticAirBrake() : brake == 1 ? (global::TrainManager.BrakeSystems.AirBrake)new global::TrainManager.BrakeSystems.ElectricCommandBrake() : new global::TrainManager.BrakeSystems.ElectromagneticStraightAirBrake();
+				carBrake.BrakeType = motorCars[i] ? global::TrainManager.BrakeSystems.BrakeType.AirCompressor : global::TrainManager.BrakeSystems.BrakeType.Auxiliary;
+				carBrake.Compressor = motorCars[i] ? new global::TrainManager.BrakeSystems.Compressor() : null;
+				train.Cars[i].CarBrake = carBrake;
 				train.Cars[i].FrontAxle.Position = 0.4 * length;
 				train.Cars[i].RearAxle.Position = -0.4 * length;
+				// Each car's coupler holds the car behind it, as openBVE couples a train's cars when it loads them.
+				if (i > 0) train.Cars[i - 1].Coupler.ConnectedCar = train.Cars[i];
 			}
 			train.Cars[0].Cab = new CarCab { Facing = CabFacing.Front };
 			if (cars > 1) train.Cars[cars - 1].Cab = new CarCab { Facing = CabFacing.Rear };
 			train.MultiplayerFolderCars = (CarBase[])train.Cars.Clone();
 			train.AI = new Multiplayer.WebFollowerDriverAI(train);
 			train.PlaceAt(0.0, 0);
-			train.State = TrainState.Loading;
+			// A folder without a train.dat is no train openBVE can load.
+			train.State = File.Exists(dat) ? TrainState.Loading : TrainState.Bogus;
 			return train;
+		}
+
+		/// <summary>Which cars are motor cars: the stand-in spreads them evenly, each at the head of an equal share of the train.</summary>
+		private static bool[] MotorCarsOf(int cars, int motor)
+		{
+			bool[] motorCars = new bool[cars];
+			for (int k = 0; k < Math.Min(motor, cars); k++) motorCars[k * cars / Math.Min(motor, cars)] = true;
+			return motorCars;
 		}
 
 		/// <summary>Loads a train ahead into the pool of its cache key.</summary>
@@ -490,9 +510,39 @@ namespace OpenBve
 				// The dispatcher's direction: its speed limits, where to stop; and the next signal at danger it may not pass, stopped short of.
 				if (Direction != null) limit = Math.Min(limit, front >= Direction.SpeedFrom && front <= Direction.SpeedTo ? Math.Min(Direction.SpeedLimit, Direction.RequestLimit) : Direction.RequestLimit);
 				double stop = Direction == null ? double.NaN : Direction.StopNow || Direction.ForceSecured || Direction.SecureOnService || Direction.HoldDeparture && train.CurrentSpeed < 0.1 ? front : Direction.StopPosition;
+				// openBVE's station stop: the train comes into the next station it calls at (within its stop's tolerance), stops at the stop,
+				// boards there (the platform doors open) until its departure time, then leaves; past the stop's tolerance it is out of the station.
+				RouteManager2.Stations.RouteStation[] stations = Program.CurrentRoute.Stations;
+				Func<int, RouteManager2.Stations.StationStop> stopOf = i => stations[i].Stops[stations[i].GetStopIndex(train)];
+				if (train.Station >= 0 && front - stopOf(train.Station).TrackPosition > stopOf(train.Station).ForwardTolerance) train.Station = -1;
+				int due = train.Station >= 0 && train.StationState != TrainStopState.Completed ? train.Station : Array.FindIndex(stations, s => s.StopsHere(train) && s.GetStopPosition(train) - front > 1.0);
+				double at = due < 0 ? double.NaN : stopOf(due).TrackPosition;
+				bool inZone = due >= 0 && at - front < stopOf(due).BackwardTolerance;
+				if (inZone && train.Station != due && train.NextStopSkipped == StopSkipMode.None) train.EnterStation(due, 1);
+				if (inZone && train.Station == due && train.StationState == TrainStopState.Pending && train.CurrentSpeed < 0.1)
+				{
+					train.StationState = TrainStopState.Boarding;
+					if (train.StationArrivalTime < 0.0) train.StationArrivalTime = Program.CurrentRoute.SecondsSinceMidnight;
+					train.OpenDoors(stations[due].OpenLeftDoors, stations[due].OpenRightDoors);
+				}
+				else if (train.Station == due && train.StationState == TrainStopState.Boarding && Program.CurrentRoute.SecondsSinceMidnight >= train.StationDepartureTime && Direction?.HoldDoorsOpen != true)
+				{
+					train.CloseDoors(true, true);
+					train.StationState = TrainStopState.Completed;
+					train.LastStation = due;
+				}
+				if (due >= 0 && (train.Station == due || train.NextStopSkipped == StopSkipMode.None) && !(stop <= at)) stop = at;
 				RouteManager2.SignalManager.Section[] sections = Program.CurrentRoute.Sections;
 				int red = Array.FindIndex(sections, s => s.TrackPosition > front && s.PermittedSpeed() == 0.0 && Direction?.Authorises(Array.IndexOf(sections, s)) != true);
 				if (red >= 0 && !(stop <= sections[red].TrackPosition - 5.0)) stop = sections[red].TrackPosition - 5.0;
+				// openBVE's driver also stops 10 m short of the rear of a train standing or running ahead of it.
+				TrainBase[] trains;
+				lock (Program.TrainManager.TrainsLock) trains = Program.TrainManager.Trains.Where(t => t != train && t.State == TrainState.Available && t.Cars.Length > 0).ToArray();
+				foreach (CarBase last in trains.Select(t => t.Cars[t.Cars.Length - 1]))
+				{
+					double rear = last.RearAxle.Follower.TrackPosition - last.RearAxle.Position - 0.5 * last.Length;
+					if (rear > front && !(stop <= rear - 10.0)) stop = rear - 10.0;
+				}
 				if (!double.IsNaN(stop)) limit = Math.Min(limit, Math.Sqrt(Math.Max(0.0, stop - front)));
 				bool fast = train.CurrentSpeed > limit || limit < 0.3;
 				train.Handles.Power.ApplyState(fast ? 0 : train.Handles.Power.MaximumNotch, false);

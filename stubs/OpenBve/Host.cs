@@ -31,6 +31,8 @@ namespace OpenBve
 		private static readonly HashSet<MessageManager.AbstractMessage> shownMessages = new HashSet<MessageManager.AbstractMessage>();
 		private static DateTime shownChat = DateTime.MinValue;
 		private static double sinceShown;
+		/// <summary>Seconds left of the countdown of a player launched from the lobby, until the game is in the world; NaN when none runs.</summary>
+		private static double inWorldIn = double.NaN;
 
 		/// <summary>The value of /key=value on the command line, or null.</summary>
 		private static string Arg(string[] args, string key)
@@ -95,8 +97,12 @@ namespace OpenBve
 			if (!Join(Program.Connection, ticket, trainKey)) return Environment.ExitCode != 0 ? Environment.ExitCode : AiHostExitCodes.Refused;
 			// In the world: a player's game says so; the server's own game says so once the trains the server keeps are loaded here.
 			if (Program.MultiplayerAiHostMode) { HeldTrains.BeginAiHostReadiness(); SpawnPlacement.ReportTrainCatalogue(); }
-			else MultiplayerLifecycle.Report(OperatorLifecycleState.Initialized);
+			// With --lobby a player's game waits in the lobby (the Queue), as formMultiplayerLobby reports, until a dispatcher launches it.
+			else MultiplayerLifecycle.Report(args.Contains("--lobby") ? OperatorLifecycleState.Accepted : OperatorLifecycleState.Initialized);
+			if (args.Contains("--lobby")) MultiplayerLifecycle.LaunchApproved += countdown => inWorldIn = countdown;
 			GameExtras.SimulationReady();
+			// The world here is loaded from the start: when a launch is approved the stand is up, and a player launched to a place (a signal) is put down there.
+			MultiplayerLifecycle.LaunchApproved += countdown => LaunchPlacement.WorldReady();
 			return 0;
 		}
 
@@ -236,12 +242,21 @@ namespace OpenBve
 			double real = dt;
 			GameExtras.Frame(ref real, ref dt);
 			while (Typed.TryDequeue(out string line)) StandInCommands.Run(line);
+			// The launch countdown is over: the game is in the world.
+			if ((inWorldIn -= dt) <= 0.0) { inWorldIn = double.NaN; MultiplayerLifecycle.Report(OperatorLifecycleState.Initialized); }
 			Connection connection = Program.Connection;
 			MultiplayerClock.NoteFrame();
 			connection.ProcessActions();
 			if (!connection.IsConnected) return;
 			// The loading thread is done with remote trains loaded since the last frame: they go into the simulation.
 			foreach (TrainBase loaded in connection.OperatorsTrain.Values.Where(t => t != null && t.State == TrainState.Loading).ToList()) Loading.EnqueueRemoteTrainCommit(loaded);
+			// A remote train it could not load: the connection is told (it keeps the operator for another try and tells the server), the operator is dropped meanwhile.
+			foreach (KeyValuePair<int, TrainBase> failed in connection.OperatorsTrain.Where(p => p.Value?.State == TrainState.Bogus && connection.Clients.ContainsKey(p.Key)).ToList())
+			{
+				AllData who = connection.Clients[failed.Key];
+				connection.NoteOperatorTrainFailedToLoad(who.ClientData, who.OperatorData, "'" + who.OperatorData?.TrainFolder + "' has no train.dat in this game");
+				connection.RemoveOperator(who.ClientData, false);
+			}
 			while (Loading.RemoteTrainCommits.Count > 0)
 			{
 				TrainBase train = Loading.RemoteTrainCommits.Dequeue();
@@ -285,15 +300,39 @@ namespace OpenBve
 		{
 			TrainBase[] trains;
 			lock (Program.TrainManager.TrainsLock) trains = Program.TrainManager.Trains.ToArray();
+			Program.CurrentRoute.SecondsSinceMidnight += dt; // the route's clock runs with the simulation, as openBVE's main loop runs it
 			foreach (TrainBase train in trains.Where(t => t.State == TrainState.Available))
 			{
 				train.AI?.Trigger(dt);
+				// A recoupling procedure holds the handles where it puts them, over the driver and the AI.
+				MultiplayerHandleHold hold = train.MultiplayerRecoupleHold;
+				if (hold != null)
+				{
+					train.Handles.Power.ApplyState(hold.Power, false);
+					train.Handles.Brake.ApplyState(hold.Brake, false);
+					if (hold.Emergency) train.Handles.EmergencyBrake.Apply(); else train.Handles.EmergencyBrake.Release();
+					if (hold.Reverser.HasValue) train.Handles.Reverser.ApplyState(hold.Reverser.Value);
+				}
 				if (!(train.AI is WebFollowerDriverAI))
 				{
-					double acceleration = train.Handles.EmergencyBrake.Actual ? -1.5 : 0.25 * train.Handles.Power.Actual - 0.15 * train.Handles.Brake.Actual;
-					train.CurrentSpeed = Math.Max(0.0, train.CurrentSpeed + acceleration * dt);
+					// Power pulls the way the reverser is set (backwards in Reverse); the brakes work against the motion, down to a stand.
+					double pull = train.Handles.EmergencyBrake.Actual ? 0.0 : 0.25 * train.Handles.Power.Actual * (train.Handles.Reverser.Actual == global::TrainManager.Handles.ReverserPosition.Reverse ? -1.0 : 1.0);
+					double speed = train.CurrentSpeed + pull * dt, braking = train.Handles.EmergencyBrake.Actual ? 1.5 : 0.15 * train.Handles.Brake.Actual;
+					train.CurrentSpeed = Math.Sign(speed) * Math.Max(0.0, Math.Abs(speed) - braking * dt);
+					// The brake cylinders follow the brake: their service maximum at full service, their emergency maximum on the emergency brake.
+					foreach (global::TrainManager.Car.CarBase car in train.Cars.Where(c => c.CarBrake != null))
+						car.CarBrake.BrakeCylinder.CurrentPressure = train.Handles.EmergencyBrake.Actual ? car.CarBrake.BrakeCylinder.EmergencyMaximumPressure : car.CarBrake.BrakeCylinder.ServiceMaximumPressure * train.Handles.Brake.Actual / Math.Max(1, train.Handles.Brake.MaximumNotch);
 				}
 				foreach (global::TrainManager.Car.CarBase car in train.Cars) car.Move(car.TrackPosition + car.CurrentSpeed * dt);
+				// Trains do not run through each other: one driven here that ran into the train ahead stands against its buffers, at the slower speed.
+				foreach (TrainBase ahead in trains.Where(t => t != train && t.State == TrainState.Available && t.Cars.Length > 0 && !(train.AI is WebFollowerDriverAI)))
+				{
+					global::TrainManager.Car.CarBase first = train.Cars[0], last = ahead.Cars[ahead.Cars.Length - 1];
+					double overlap = first.FrontAxle.Follower.TrackPosition - first.FrontAxle.Position + 0.5 * first.Length - (last.RearAxle.Follower.TrackPosition - last.RearAxle.Position - 0.5 * last.Length);
+					if (overlap <= 0.0 || overlap > first.Length) continue;
+					foreach (global::TrainManager.Car.CarBase car in train.Cars) car.Move(car.TrackPosition - overlap);
+					train.CurrentSpeed = Math.Min(train.CurrentSpeed, ahead.CurrentSpeed);
+				}
 				train.ResyncSignallingSections();
 			}
 		}

@@ -120,7 +120,8 @@ namespace TrainManager.Trains
 
 		// What the multiplayer game keeps on each train.
 		public string MultiplayerCacheKey = string.Empty;
-		public int MultiplayerOperatorClientId = -1;
+		/// <summary>The operator whose train this is a copy of, or -1 (the train's RemoteOperatorClientId, by the name the game's callers give it).</summary>
+		public int MultiplayerOperatorClientId { get { return RemoteOperatorClientId; } set { RemoteOperatorClientId = value; } }
 		public bool MultiplayerAddedToSimulation;
 		public bool MultiplayerActivationComplete = true;
 		public bool MultiplayerGpuWarmComplete = true;
@@ -271,6 +272,7 @@ namespace TrainManager.Trains
 			CurrentSpeed = 0.0;
 			StationState = TrainStopState.Jumping;
 			EnterStation(stationIndex, 1);
+			ResyncSignallingSections();
 		}
 
 		/// <summary>Sets the train down at a station's stop as though it had run through the stations before it.</summary>
@@ -462,7 +464,7 @@ namespace TrainManager.Trains
 			{
 				foreach (TrainBase other in manager.Trains)
 				{
-					if (other == this || other == exempt || other.State != TrainState.Available || other.Cars.Length == 0) continue;
+					if (other == this || other == exempt || exempt != null && exempt.StandsInFor(other) || other.State != TrainState.Available || other.Cars.Length == 0) continue;
 					if (other.FrontRail != rail && other.RearRail != rail) continue;
 					if (other.RearCarTrackPosition <= front && other.FrontCarTrackPosition >= rear)
 					{

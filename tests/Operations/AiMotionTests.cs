@@ -14,9 +14,7 @@ namespace Tests.Operations
 			{
 				Run alice = session.Game("alice");
 				Assert.NotNull(session.Server.WaitFor("[HeldTrain] The server's own game (ID=1) has loaded and will drive the kept trains."));
-				alice.Type("quit");
-				session.Dispatch("DISPATCHER_TRAIN_DECISION", "TrainDecisionData", "ClientId=0", "Keep=true", "DispatcherName=Dana", "--wait", "1");
-				Assert.NotNull(session.Server.WaitFor("[HeldTrain] Train of 'alice' (ID=0) is Kept, driven by client 1, decided by Dana"));
+				session.KeepAlicesTrain(alice);
 				Run dana = session.Dispatch("DISPATCHER_AI_COMMAND", "AiCommandData", "CommandId=1", "TrainId=0", "Kind=HoldAtLocation", "Position=60", "Label=the 60 m board", "DispatcherName=Dana", "--wait", "1");
 				Assert.Contains(dana.Lines, l => l.StartsWith("<- AiCommandResult") && l.Contains("\"Accepted\":true"));
 				// The signal at 0 m shows danger (the AI waits short of it): the dispatcher clears it, and the AI drives on to the board.

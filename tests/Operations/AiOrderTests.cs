@@ -13,9 +13,7 @@ namespace Tests.Operations
 			{
 				Run alice = session.Game("alice");
 				Assert.NotNull(session.Server.WaitFor("[HeldTrain] The server's own game (ID=1) has loaded and will drive the kept trains."));
-				alice.Type("quit");
-				session.Dispatch("DISPATCHER_TRAIN_DECISION", "TrainDecisionData", "ClientId=0", "Keep=true", "DispatcherName=Dana");
-				Assert.NotNull(session.Server.WaitFor("[HeldTrain] Train of 'alice' (ID=0) is Kept, driven by client 1, decided by Dana"));
+				session.KeepAlicesTrain(alice);
 				Run dana = session.Dispatch("DISPATCHER_AI_COMMAND", "AiCommandData", "CommandId=1", "TrainId=0", "Kind=SkipNextStop", "DispatcherName=Dana");
 				Assert.Contains(dana.Lines, l => l.StartsWith("<- AiCommandResult") && l.Contains("\"Accepted\":true"));
 				// The AI host's director takes the skip up and reports it consumed; a dispatcher joining is sent every train's orders

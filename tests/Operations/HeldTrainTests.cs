@@ -12,10 +12,7 @@ namespace Tests.Operations
 			{
 				Run alice = session.Game("alice");
 				Run bob = session.Game("bob");
-				alice.Type("quit");
-				Assert.NotNull(session.Server.WaitFor("[HeldTrain] Train of 'alice' (ID=0) is Awaiting, driven by client 1"));
-				session.Dispatch("DISPATCHER_TRAIN_DECISION", "TrainDecisionData", "ClientId=0", "Keep=true", "DispatcherName=Dana");
-				Assert.NotNull(session.Server.WaitFor("[HeldTrain] Train of 'alice' (ID=0) is Kept, driven by client 1, decided by Dana"));
+				session.KeepAlicesTrain(alice);
 				Assert.NotNull(bob.WaitFor("[message] The AI is now driving the train alice left."));
 				session.Game("alice");
 				Assert.NotNull(session.Server.WaitFor("[Claim] Train ID=0: client 3 ('alice') claims it, matched by name"));

@@ -88,27 +88,36 @@ namespace Tests.Operations
 		}
 
 		/// <summary>The stand-in game joined as the player named, with its own folder holding the route line.csv (stations A at 0 m,
-		/// B at 300 m, C at 600 m; signals at 0, 100, 200 and 400 m) and the four-car train Train1.</summary>
-		public Run Game(string name, string args = "")
+		/// B at 300 m, C at 600 m; signals at 0, 100, 200 and 400 m) and the four-car train named, the only train in that folder.</summary>
+		public Run Game(string name, string args = "", string train = "Train1")
 		{
-			string folder = World(Path.Combine(Folder, name));
-			Run game = Keep(new Run("projects/OpenBve/bin/Debug/OpenBve.exe", "/server=127.0.0.1:" + Port + " /route=line.csv /train=Train1 /name=" + name + " /filesystem=" + folder + " " + args));
+			string folder = World(Path.Combine(Folder, name), train);
+			Run game = Keep(new Run("projects/OpenBve/bin/Debug/OpenBve.exe", "/server=127.0.0.1:" + Port + " /route=line.csv /train=" + train + " /name=" + name + " /filesystem=" + folder + " " + args));
 			game.WaitFor("Joined as '" + name + "'");
 			Thread.Sleep(2000); // its first position report reaches the server
 			return game;
 		}
 
-		private static string World(string folder)
+		private static string World(string folder, string train = "Train1")
 		{
 			Directory.CreateDirectory(Path.Combine(folder, "Multiplayer", "Railway", "Route"));
-			Directory.CreateDirectory(Path.Combine(folder, "Multiplayer", "Train", "Train1"));
+			Directory.CreateDirectory(Path.Combine(folder, "Multiplayer", "Train", train));
 			File.WriteAllText(Path.Combine(folder, "Multiplayer", "Railway", "Route", "line.csv"), "0,.Sta A\n100,.Section 0;2;4\n200,.Section 0;2;4\n300,.Sta B\n400,.Section 0;2;4\n600,.Sta C\n");
-			File.WriteAllText(Path.Combine(folder, "Multiplayer", "Train", "Train1", "train.dat"), "OPENBVE\n#CAR\n40\n2\n30\n2\n20\n");
+			File.WriteAllText(Path.Combine(folder, "Multiplayer", "Train", train, "train.dat"), "OPENBVE\n#CAR\n40\n2\n30\n2\n20\n");
 			return folder;
 		}
 
 		/// <summary>The game's log.txt.</summary>
 		public string Log(string name) => File.ReadAllText(Path.Combine(Folder, name, "Logs", "log.txt"));
+
+		/// <summary>alice (the first player, ID=0) quits, her train is held by the game of client 1, and the dispatcher Dana keeps it there for its AI.</summary>
+		public void KeepAlicesTrain(Run alice)
+		{
+			alice.Type("quit");
+			Xunit.Assert.NotNull(Server.WaitFor("[HeldTrain] Train of 'alice' (ID=0) is Awaiting, driven by client 1"));
+			Dispatch("DISPATCHER_TRAIN_DECISION", "TrainDecisionData", "ClientId=0", "Keep=true", "DispatcherName=Dana", "--wait", "1");
+			Xunit.Assert.NotNull(Server.WaitFor("[HeldTrain] Train of 'alice' (ID=0) is Kept, driven by client 1, decided by Dana"));
+		}
 
 		/// <summary>The dispatcher stand-in, run to its end with the command line given.</summary>
 		public Run Dispatch(params string[] args) => Keep(new Run("stubs/Dispatcher/bin/Debug/Dispatcher.exe", "127.0.0.1:" + Port + " " + string.Join(" ", args.Select(a => "\"" + a.Replace("\"", "\\\"") + "\"")))).Exited();

@@ -40,7 +40,7 @@ namespace OpenBve.Multiplayer {
             ownSide = SideOf(own, ownId, ownEnd, ownName); otherSide = SideOf(other, otherId, otherEnd, otherName);
             return ownSide == null || otherSide == null ? null : CouplerAdapterRules.Evaluate(ownSide, otherSide, Book.Catalogue);
         }
-        internal static CouplingLink LinkOf(CouplingVerdictData v) { return v == null ? new CouplingLink() : new CouplingLink { BrakePipe = v.Pneumatic == PneumaticCompatibility.ConnectedAndWorking && v.ValvesOpen, Trainline = v.Electrical == ElectricalCompatibility.Compatible }; }
+        internal static CouplingLink LinkOf(CouplingVerdictData v) { return v == null ? new CouplingLink() : new CouplingLink { BrakePipe = v.Pneumatic == PneumaticCompatibility.Continuous && v.ValvesOpen, Trainline = v.Electrical == ElectricalCompatibility.Compatible }; }
         internal static CouplerEndStatusData OwnEnd(ConsistEnd end) { int id = Program.Connection?.Data?.ID ?? -1; return id < 0 ? null : Book.EndOf(id, end); }
         private static int Send(CouplerAdapterCommandData command) { var c = Program.Connection; if (c?.Data == null) return 0; command.RequestId = ++nextRequest; Asked[command.RequestId] = command; c.SendData(PacketBuilder.Init().SetType(PacketType.COUPLER_ADAPTER_COMMAND).AddData(command).Build()); return command.RequestId; }
         internal static int Request(CouplerAdapterCommandKind kind, ConsistEnd end, string adapterKey, out string refusal) { refusal = null; if (!ConsistControls.InSession) { refusal = "Coupler adapters are for multiplayer sessions."; return 0; }

@@ -183,16 +183,16 @@ namespace Server.Multiplayer
 						{
 							HandOffRecouple(changed, now);
 						}
-						else if (changed.Status == RecoupleStatus.ValidatingConsist)
+						else if (changed.Status == RecoupleStatus.Verified)
 						{
 							ApplyRecoupleControl(changed, now);
 						}
-						else if (changed.Status == RecoupleStatus.BrakeValidation)
+						else if (changed.Status == RecoupleStatus.TugTest)
 						{
 							LogCritical($"[Recouple] #{changed.Serial} BRAKE VALIDATION PASSED: {BrakeWords(changed)}.");
 							BrakeConnectionVerified(changed);
 						}
-						else if (changed.Status == RecoupleStatus.TugTest)
+						else if (changed.Status == RecoupleStatus.Verification)
 						{
 							LogCritical($"[Recouple] #{changed.Serial} TUG TEST PASSED: {TugWords(changed)}.");
 						}

@@ -445,7 +445,7 @@ namespace Server.Multiplayer
                 }
             }
 
-            if (OperatorOf(playerId, out var playerState) == null || playerState != OperatorLifecycleState.Queued)
+            if (OperatorOf(playerId, out var playerState) == null || playerState != OperatorLifecycleState.Accepted)
             {
                 return;
             }

@@ -403,7 +403,7 @@ namespace Server.Multiplayer
             RecoupleData bracketed;
 
             lock (recoupleGate)
-                bracketed = Recouples.MoveTo(r.Serial, RecoupleStatus.Aligning, "Prepared: " + CouplerAdapterRules.Describe(v) + ". The final coupling movement to contact at no more than " + RecoupleRules.Mph(r.CouplingMph) + ".", now);
+                bracketed = Recouples.MoveTo(r.Serial, RecoupleStatus.CreepingToContact, "Prepared: " + CouplerAdapterRules.Describe(v) + ". The final coupling movement to contact at no more than " + RecoupleRules.Mph(r.CouplingMph) + ".", now);
 
             if (bracketed != null) AnnounceRecouples();
         }

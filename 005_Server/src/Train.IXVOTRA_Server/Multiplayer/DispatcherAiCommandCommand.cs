@@ -96,7 +96,7 @@ namespace Server.Multiplayer
                 // Player control cannot be restored on a train that is not wholly on Track 0.
                 refusal = "Reclaim Denied – Unsupported Track: The AI train is not fully positioned on Track 0. The entire train must return to Track 0 before player control can be restored.";
                 Connection.Server.DenyReclaimIfOffTrack0(command.TrainId,
-                    (command.Kind == global::Multiplayer.Data.AiCommandKind.ReturnControlToPlayer ? "Force Control to Player" : "Return Control to Player")
+                    (command.Kind == global::Multiplayer.Data.AiCommandKind.ForceControlToPlayer ? "Force Control to Player" : "Return Control to Player")
                     + " by " + (string.IsNullOrEmpty(command.DispatcherName) ? "a dispatcher" : command.DispatcherName));
             }
             else if (command.Kind == global::Multiplayer.Data.AiCommandKind.SetAiPath
@@ -197,7 +197,7 @@ namespace Server.Multiplayer
                     Program.Logger.Info(command.Flag
                         ? $"[AiOrders] {command.DispatcherName} allowed client {command.PlayerId} ({command.Label}) to take over train ID={command.TrainId}"
                         : $"[AiOrders] {command.DispatcherName} withdrew the take-over of train ID={command.TrainId}");
-                else if (command.Kind == global::Multiplayer.Data.AiCommandKind.ReturnControlToPlayer)
+                else if (command.Kind == global::Multiplayer.Data.AiCommandKind.ForceControlToPlayer)
                 {
                     if (command.Flag)
                         Server.LogCritical($"[AiOrders] {command.DispatcherName} FORCED CONTROL of train ID={command.TrainId} to its player: "

@@ -155,10 +155,10 @@ namespace Multiplayer.Data
 			return status >= RecoupleStatus.Connected && status <= RecoupleStatus.Completed;
 		}
 
-		/// <summary>The coupling being prepared: the adapter, then the ends and their valves.</summary>
+		/// <summary>The coupling being prepared: the consist validated, the adapter, then the ends and their valves.</summary>
 		public static bool IsPreparing(RecoupleStatus status)
 		{
-			return status >= RecoupleStatus.InstallingAdapter && status <= RecoupleStatus.OpeningValves;
+			return status >= RecoupleStatus.ValidatingConsist && status <= RecoupleStatus.OpeningValves;
 		}
 
 		/// <summary>The requester stands secured from its safety stop on, but for the creep to contact, and after a failure.</summary>

@@ -350,7 +350,7 @@ namespace OpenBve.Multiplayer
 						return "the game answering this has no route loaded, so it has no track to put a train on.";
 					}
 					return null;
-				case SpawnLocationKind.SignalPoint:
+				case SpawnLocationKind.Signal:
 					Section[] sections = route == null ? null : route.Sections;
 					int sectionCount = sections == null ? 0 : sections.Length;
 					bool have2 = probe.SignalSection >= 0 && probe.SignalSection < sectionCount && sections[probe.SignalSection] != null;
@@ -369,7 +369,7 @@ namespace OpenBve.Multiplayer
 			{
 				case SpawnLocationKind.Station:
 					return At(probe, route, route.Stations[probe.StationIndex], consist, track, exempt);
-				case SpawnLocationKind.SignalPoint:
+				case SpawnLocationKind.Signal:
 					// The front of the train is put ahead of the section's own marker.
 					return SpawnRules.PlaceAt(probe.RailIndex,
 						SpawnRules.FrontBeforeSignal(route.Sections[probe.SignalSection].TrackPosition),

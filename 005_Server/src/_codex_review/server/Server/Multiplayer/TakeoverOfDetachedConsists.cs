@@ -361,7 +361,7 @@ namespace Server.Multiplayer
 			if (held != null)
 			{
 				if (held.Detached && DetachedConsists.StandsSecured(held.DetachedStatus)) return global::Multiplayer.Data.AiTrainKind.Unrelated;
-				return held.State != global::Multiplayer.Data.HeldTrainState.Detached ? global::Multiplayer.Data.AiTrainKind.HandedBack : global::Multiplayer.Data.AiTrainKind.Ai;
+				return held.State != global::Multiplayer.Data.HeldTrainState.Detached ? global::Multiplayer.Data.AiTrainKind.KeptTrain : global::Multiplayer.Data.AiTrainKind.Ai;
 			}
 			bool aiDriving = false;
 			ExecuteForEachConnection((id, connection) =>
