@@ -512,25 +512,8 @@ namespace OpenBve
 				double stop = Direction == null ? double.NaN : Direction.StopNow || Direction.ForceSecured || Direction.SecureOnService || Direction.HoldDeparture && train.CurrentSpeed < 0.1 ? front : Direction.StopPosition;
 				// openBVE's station stop: the train comes into the next station it calls at (within its stop's tolerance), stops at the stop,
 				// boards there (the platform doors open) until its departure time, then leaves; past the stop's tolerance it is out of the station.
-				RouteManager2.Stations.RouteStation[] stations = Program.CurrentRoute.Stations;
-				Func<int, RouteManager2.Stations.StationStop> stopOf = i => stations[i].Stops[stations[i].GetStopIndex(train)];
-				if (train.Station >= 0 && front - stopOf(train.Station).TrackPosition > stopOf(train.Station).ForwardTolerance) train.Station = -1;
-				int due = train.Station >= 0 && train.StationState != TrainStopState.Completed ? train.Station : Array.FindIndex(stations, s => s.StopsHere(train) && s.GetStopPosition(train) - front > 1.0);
-				double at = due < 0 ? double.NaN : stopOf(due).TrackPosition;
-				bool inZone = due >= 0 && at - front < stopOf(due).BackwardTolerance;
-				if (inZone && train.Station != due && train.NextStopSkipped == StopSkipMode.None) train.EnterStation(due, 1);
-				if (inZone && train.Station == due && train.StationState == TrainStopState.Pending && train.CurrentSpeed < 0.1)
-				{
-					train.StationState = TrainStopState.Boarding;
-					if (train.StationArrivalTime < 0.0) train.StationArrivalTime = Program.CurrentRoute.SecondsSinceMidnight;
-					train.OpenDoors(stations[due].OpenLeftDoors, stations[due].OpenRightDoors);
-				}
-				else if (train.Station == due && train.StationState == TrainStopState.Boarding && Program.CurrentRoute.SecondsSinceMidnight >= train.StationDepartureTime && Direction?.HoldDoorsOpen != true)
-				{
-					train.CloseDoors(true, true);
-					train.StationState = TrainStopState.Completed;
-					train.LastStation = due;
-				}
+				int due = train.UpdateStation(() => Program.CurrentRoute.SecondsSinceMidnight >= train.StationDepartureTime && Direction?.HoldDoorsOpen != true);
+				double at = due < 0 ? double.NaN : Program.CurrentRoute.Stations[due].GetStopPosition(train);
 				if (due >= 0 && (train.Station == due || train.NextStopSkipped == StopSkipMode.None) && !(stop <= at)) stop = at;
 				RouteManager2.SignalManager.Section[] sections = Program.CurrentRoute.Sections;
 				int red = Array.FindIndex(sections, s => s.TrackPosition > front && s.PermittedSpeed() == 0.0 && Direction?.Authorises(Array.IndexOf(sections, s)) != true);

@@ -153,6 +153,8 @@ namespace OpenBve
 			train.AI = null;
 			train.State = TrainState.Available;
 			train.PlaceAt(Program.CurrentRoute.Stations.Length > 0 ? Program.CurrentRoute.Stations[0].StopPosition : 0.0, 0);
+			// The player starts in the first station, at its stop, as openBVE starts a player: driving off there is a departure.
+			if (Program.CurrentRoute.Stations.Length > 0) train.EnterStation(0, 1);
 			global::TrainManager.TrainManagerBase.PlayerTrain = train;
 			Program.TrainManager.Trains.Add(train);
 			Loading.CurrentTrainFolder = folder;
@@ -304,8 +306,8 @@ namespace OpenBve
 			foreach (TrainBase train in trains.Where(t => t.State == TrainState.Available))
 			{
 				train.AI?.Trigger(dt);
-				// A recoupling procedure holds the handles where it puts them, over the driver and the AI.
-				MultiplayerHandleHold hold = train.MultiplayerRecoupleHold;
+				// A cab transfer or a recoupling procedure holds the handles where it puts them, over the driver and the AI.
+				MultiplayerHandleHold hold = train.MultiplayerCabHold ?? train.MultiplayerRecoupleHold;
 				if (hold != null)
 				{
 					train.Handles.Power.ApplyState(hold.Power, false);
@@ -334,6 +336,8 @@ namespace OpenBve
 					train.CurrentSpeed = Math.Min(train.CurrentSpeed, ahead.CurrentSpeed);
 				}
 				train.ResyncSignallingSections();
+				// A train driven here by its handles passes through the stations as every train does (the AI's own stops are in its driver): moving off completes a stop.
+				if (train.AI == null) train.UpdateStation(() => Math.Abs(train.CurrentSpeed) >= 0.1);
 			}
 		}
 

@@ -305,6 +305,35 @@ namespace TrainManager.Trains
 			StationDistanceToStopPoint = stations[stationIndex].GetStopPosition(this) - FrontCarTrackPosition;
 		}
 
+		/// <summary>openBVE's station passage, each frame for every train: the train comes into the next station it calls at (within its stop's
+		/// tolerance), stopped there it boards (the platform doors open) until it leaves, which completes the stop; past the stop's forward
+		/// tolerance it is out of the station. The station it is due at (the one it is in and not done with, else the next it calls at), or -1.</summary>
+		public int UpdateStation(Func<bool> leaves)
+		{
+			RouteManager2.Stations.RouteStation[] stations = OpenBve.Program.CurrentRoute?.Stations;
+			if (stations == null) return -1;
+			double front = FrontCarTrackPosition;
+			Func<int, RouteManager2.Stations.StationStop> stopOf = i => stations[i].Stops[stations[i].GetStopIndex(this)];
+			if (Station >= 0 && front - stopOf(Station).TrackPosition > stopOf(Station).ForwardTolerance) Station = -1;
+			int due = Station >= 0 && StationState != TrainStopState.Completed ? Station : Array.FindIndex(stations, s => s.StopsHere(this) && s.GetStopPosition(this) - front > 1.0);
+			bool inZone = due >= 0 && stopOf(due).TrackPosition - front < stopOf(due).BackwardTolerance;
+			if (inZone && Station != due && NextStopSkipped == StopSkipMode.None) EnterStation(due, 1);
+			if (Station >= 0) StationDistanceToStopPoint = stopOf(Station).TrackPosition - front;
+			if (inZone && Station == due && StationState == TrainStopState.Pending && Math.Abs(CurrentSpeed) < 0.1)
+			{
+				StationState = TrainStopState.Boarding;
+				if (StationArrivalTime < 0.0) StationArrivalTime = OpenBve.Program.CurrentRoute.SecondsSinceMidnight;
+				OpenDoors(stations[due].OpenLeftDoors, stations[due].OpenRightDoors);
+			}
+			else if (Station == due && StationState == TrainStopState.Boarding && leaves())
+			{
+				CloseDoors(true, true);
+				StationState = TrainStopState.Completed;
+				LastStation = due;
+			}
+			return due;
+		}
+
 		public void OpenDoors(bool left, bool right)
 		{
 			foreach (CarBase car in Cars) car.OpenDoors(left, right);

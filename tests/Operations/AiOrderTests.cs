@@ -30,6 +30,10 @@ namespace Tests.Operations
 		{
 			using (var session = new Session())
 			{
+				// Only a train the AI drives takes orders (a kept train, driven in bob's game); an order to any other is refused before its limits are read.
+				Run alice = session.Game("alice");
+				session.Game("bob");
+				session.KeepAlicesTrain(alice);
 				Run dana = session.Dispatch("DISPATCHER_AI_COMMAND", "AiCommandData", "CommandId=1", "TrainId=0", "Kind=SetSpeedControl", "SpeedKph=5000", "DispatcherName=Dana");
 				Assert.Contains(dana.Lines, l => l.Contains("\"Accepted\":false,\"Reason\":\"Give a speed between 1 and 300 km/h.\""));
 				Assert.NotNull(session.Server.WaitFor("[AiOrders] Refused SetSpeedControl for train ID=0 from Dana: Give a speed between 1 and 300 km/h."));

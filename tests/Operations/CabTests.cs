@@ -12,6 +12,7 @@ namespace Tests.Operations
 			{
 				Run alice = session.Game("alice");
 				alice.Type("cab");
+				alice.Type("power 5"); // the transfer holds the train secured: power taken while the cab is made ready does not move it
 				Assert.NotNull(session.Server.WaitFor("[Cab] CAB CHANGED: 'alice' (ID=0) is driven from car 4 (transfer 1, Player, asked by alice)"));
 				Assert.NotNull(alice.WaitFor("[message] Cab changed: now driven from car 4's cab"));
 				Run dana = session.Dispatch("CONSIST_CONTROL_COMMAND", "ConsistControlCommandData", "Kind=SelectCab", "RequestId=1", "TrainId=0", "FrontCar=1", "By=Dana");

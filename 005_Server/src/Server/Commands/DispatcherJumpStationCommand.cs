@@ -39,9 +39,9 @@ namespace Server.Multiplayer
             // while its orders are pending; every other train gets the request relayed.
             int targetTrainId = jumpData.TargetClient.ID;
             AiTrainKind jumpKind = Connection.Server.AiTrainKindOf(targetTrainId);
-            bool aiTarget = jumpKind == AiTrainKind.AiCrew || jumpKind == AiTrainKind.Aggregate;
+            bool aiTarget = jumpKind == AiTrainKind.AwaitingTrain || jumpKind == AiTrainKind.KeptTrain;
             string jumpRefusal = Connection.Server.StationJumps.TryBegin(targetTrainId, Connection.Server.TrainNameOf(targetTrainId), jumpData.StationIndex, jumpData.StationName,
-                aiDriven: jumpKind == AiTrainKind.Aggregate);
+                aiDriven: jumpKind == AiTrainKind.KeptTrain);
             if (jumpRefusal != null)
             {
                 Connection.Server.RefuseStationJump(targetTrainId, jumpData.StationIndex, jumpData.StationName, jumpRefusal);
@@ -63,7 +63,7 @@ namespace Server.Multiplayer
                     Connection.Server.StationJumps.NoteOrder(targetTrainId, jumpData.StationIndex, jumpOrders.JumpSerial);
                 return;
             }
-            else if (jumpKind == AiTrainKind.Glass)
+            else if (jumpKind == AiTrainKind.PlayerAi)
             {
                 // A named train's jump is still refused while its orders are pending.
                 AiOrdersData winding = Connection.Server.AiOrders.Get(targetTrainId);

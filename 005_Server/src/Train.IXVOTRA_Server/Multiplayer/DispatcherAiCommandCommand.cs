@@ -38,7 +38,7 @@ namespace Server.Multiplayer
             global::Multiplayer.Data.AiRecoveryChange recoveryChange = null;
             var claimEvents = new System.Collections.Generic.List<global::Multiplayer.Data.ClaimEvent>();
 
-            string ownershipRefusal = trainKind == global::Multiplayer.Data.AiTrainKind.Held ? RefuseTakeOver(command) : null;
+            string ownershipRefusal = trainKind == global::Multiplayer.Data.AiTrainKind.KeptTrain ? RefuseTakeOver(command) : null;
             // Whether Automatic Reclaim was active on this train before the order, so that an order ending it can be logged.
             bool autoReclaimBefore = command.TrainId >= 0 && global::Multiplayer.Data.AutoReclaim.IsActive(Connection.Server.AiOrders.Get(command.TrainId));
 
@@ -90,7 +90,7 @@ namespace Server.Multiplayer
             {
                 refusal = ownershipRefusal;
             }
-            else if (global::Multiplayer.Data.AiReclaim.Reclaims(command) && trainKind == global::Multiplayer.Data.AiTrainKind.Held
+            else if (global::Multiplayer.Data.AiReclaim.Reclaims(command) && trainKind == global::Multiplayer.Data.AiTrainKind.KeptTrain
                 && Connection.Server.OnTrack0(command.TrainId) == false)
             {
                 // Player control cannot be restored on a train that is not wholly on Track 0.
@@ -105,7 +105,7 @@ namespace Server.Multiplayer
                 refusal = pathRefusal;
             }
             else if (command.Kind == global::Multiplayer.Data.AiCommandKind.QueueAutoReclaim && command.Flag
-                && trainKind == global::Multiplayer.Data.AiTrainKind.Held
+                && trainKind == global::Multiplayer.Data.AiTrainKind.KeptTrain
                 && Connection.Server.AutoReclaimRefusal(command) is string autoReclaimRefusal)
             {
                 refusal = autoReclaimRefusal;
@@ -119,7 +119,7 @@ namespace Server.Multiplayer
             }
             else if (command.Kind == global::Multiplayer.Data.AiCommandKind.Dispose)
             {
-                refusal = trainKind == global::Multiplayer.Data.AiTrainKind.Held || trainKind == global::Multiplayer.Data.AiTrainKind.Ownerless
+                refusal = trainKind == global::Multiplayer.Data.AiTrainKind.KeptTrain || trainKind == global::Multiplayer.Data.AiTrainKind.AwaitingTrain
                     ? null : "Only a train whose player has left can be disposed of.";
                 if (refusal == null)
                 {

@@ -257,7 +257,7 @@ namespace OpenBve.Multiplayer
 			foreach (CrossoverReservationData r in ProtectionHoldsBook.Of(trainId))
 			{
 				// A protection this train already holds is never asked for again.
-				if (r.Kind == CrossoverReservationKind.Protection)
+				if (r.Kind == CrossoverReservationKind.Custom)
 				{
 					driven.ProtectionsDone.Add(r.ConnectionId);
 				}

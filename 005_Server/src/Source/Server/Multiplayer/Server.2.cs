@@ -155,7 +155,7 @@ namespace Server.Multiplayer {
             global::Multiplayer.Data.AiOrdersData cleared = AiOrders.Apply(new global::Multiplayer.Data.AiCommandData
             {
                 TrainId = id, Kind = global::Multiplayer.Data.AiCommandKind.ForceControlToPlayer, Flag = true, DispatcherName = u.By
-            }, global::Multiplayer.Data.AiTrainKind.Section, now, out string refusal);
+            }, global::Multiplayer.Data.AiTrainKind.KeptTrain, now, out string refusal);
             if (cleared == null) {
                 Program.Logger.Info("[UncoupleTrain] #" + u.Serial + ": Force Control to Player for " + ConsistName(id)
                     + " was refused: " + refusal);
@@ -171,7 +171,7 @@ namespace Server.Multiplayer {
                 {
                     TrainId = id, Kind = global::Multiplayer.Data.AiCommandKind.AssignTrainToPlayer, Flag = true,
                     PlayerId = u.ReservePlayerId, Label = reserved?.UserName ?? u.ReservePlayerName, DispatcherName = u.By
-                }, global::Multiplayer.Data.AiTrainKind.Section, now, out refuseAssign) : null;
+                }, global::Multiplayer.Data.AiTrainKind.KeptTrain, now, out refuseAssign) : null;
                 if (gave != null) cleared = gave;
                 assigned = gave == null ? "; '" + Logging.ChatLog.OneLine(u.ReservePlayerName) + "' could not be given it: " + refuseAssign
                     : "; '" + Logging.ChatLog.OneLine(reserved?.UserName ?? u.ReservePlayerName) + "' (client " + u.ReservePlayerId + ") may take it over from the Queue";

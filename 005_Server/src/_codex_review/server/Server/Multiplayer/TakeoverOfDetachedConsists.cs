@@ -274,11 +274,11 @@ namespace Server.Multiplayer
 			HeldTrain approved = HeldTrains.SetTakeover(trainId, DetachedConsistStatus.TakeoverPending, mode, request.By, now, String.Empty, request.Serial);
 			if (approved == null) return;
 			AiOrdersData standing = AiOrders.ResetForTakeover(trainId, request.By, now);
-			standing = AiOrders.Apply(new AiCommandData { TrainId = trainId, Kind = AiCommandKind.SetEnabled, Flag = true, DispatcherName = request.By }, AiTrainKind.Ai, now, out _) ?? standing;
+			standing = AiOrders.Apply(new AiCommandData { TrainId = trainId, Kind = AiCommandKind.SetEnabled, Flag = true, DispatcherName = request.By }, AiTrainKind.KeptTrain, now, out _) ?? standing;
 			if (mode == TakeoverMode.Tfo) standing = AiOrders.SeedJourney(trainId, request.Journey, request.By, now) ?? standing;
 			if (mode == TakeoverMode.AiTfo)
 			{
-				standing = AiOrders.Apply(new AiCommandData { TrainId = trainId, Kind = AiCommandKind.SetAiPath, Journey = request.Journey, DispatcherName = request.By }, AiTrainKind.Ai, now, out string routeRefusal) ?? standing;
+				standing = AiOrders.Apply(new AiCommandData { TrainId = trainId, Kind = AiCommandKind.SetAiPath, Journey = request.Journey, DispatcherName = request.By }, AiTrainKind.KeptTrain, now, out string routeRefusal) ?? standing;
 				if (routeRefusal != null) Program.Logger.Info($"[Takeover] APPROVED, request {request.Serial}: the AI-TFO's track path was refused by the orders book: {routeRefusal}");
 			}
 			standing = ReserveForPlayer(trainId, now) ?? standing;
@@ -324,7 +324,7 @@ namespace Server.Multiplayer
 		{
 			foreach (AiIdleNotice withdrawn in IdleWatch.Tick(nowMs))
 			{
-				bool stillAi = AiTrainKindOf(withdrawn.TrainId) != AiTrainKind.Unrelated;
+				bool stillAi = AiTrainKindOf(withdrawn.TrainId) != AiTrainKind.None;
 				if (!stillAi) { IdleWatch.Clear(withdrawn.TrainId); AnnounceAiOrders(AiOrders.ClearIdle(withdrawn.TrainId)); }
 				else
 				{
@@ -360,8 +360,8 @@ namespace Server.Multiplayer
 			global::Multiplayer.Data.HeldTrain held = HeldTrains.Get(trainId);
 			if (held != null)
 			{
-				if (held.Detached && DetachedConsists.StandsSecured(held.DetachedStatus)) return global::Multiplayer.Data.AiTrainKind.Unrelated;
-				return held.State != global::Multiplayer.Data.HeldTrainState.Detached ? global::Multiplayer.Data.AiTrainKind.KeptTrain : global::Multiplayer.Data.AiTrainKind.Ai;
+				if (held.Detached && DetachedConsists.StandsSecured(held.DetachedStatus)) return global::Multiplayer.Data.AiTrainKind.None;
+				return held.State != global::Multiplayer.Data.HeldTrainState.Detached ? global::Multiplayer.Data.AiTrainKind.KeptTrain : global::Multiplayer.Data.AiTrainKind.KeptTrain;
 			}
 			bool aiDriving = false;
 			ExecuteForEachConnection((id, connection) =>
@@ -369,7 +369,7 @@ namespace Server.Multiplayer
 				if (id != trainId || connection.Data == null || connection.Data.ClientData?.Type != ClientType.Operator) return;
 				aiDriving = connection.Data.TrainData?.AiDriving == true;
 			});
-			return aiDriving ? global::Multiplayer.Data.AiTrainKind.Unsupported : global::Multiplayer.Data.AiTrainKind.Unrelated;
+			return aiDriving ? global::Multiplayer.Data.AiTrainKind.PlayerAi : global::Multiplayer.Data.AiTrainKind.None;
 		}
 
 		/// <summary>
@@ -415,8 +415,8 @@ namespace Server.Multiplayer
 		public string ApplyQuickAction(int trainId, AiQuickAction action, int stationIndex, string dispatcherName, out bool handled)
 		{
 			AiTrainKind kind = AiTrainKindOf(trainId);
-			handled = kind == AiTrainKind.Ai || kind == AiTrainKind.HandedBack;
-			if (kind == AiTrainKind.Unrelated) return null;
+			handled = kind == AiTrainKind.Ai || kind == AiTrainKind.KeptTrain;
+			if (kind == AiTrainKind.None) return null;
 			AiOrdersData standing = AiOrders.ApplyQuickAction(trainId, kind, action, stationIndex, dispatcherName, DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(), out string error);
 			if (error != null)
 			{
