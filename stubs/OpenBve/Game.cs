@@ -521,9 +521,8 @@ namespace OpenBve
 				// openBVE's driver also stops 10 m short of the rear of a train standing or running ahead of it.
 				TrainBase[] trains;
 				lock (Program.TrainManager.TrainsLock) trains = Program.TrainManager.Trains.Where(t => t != train && t.State == TrainState.Available && t.Cars.Length > 0).ToArray();
-				foreach (CarBase last in trains.Select(t => t.Cars[t.Cars.Length - 1]))
+				foreach (double rear in trains.Select(t => t.RearCarTrackPosition))
 				{
-					double rear = last.RearAxle.Follower.TrackPosition - last.RearAxle.Position - 0.5 * last.Length;
 					if (rear > front && !(stop <= rear - 10.0)) stop = rear - 10.0;
 				}
 				if (!double.IsNaN(stop)) limit = Math.Min(limit, Math.Sqrt(Math.Max(0.0, stop - front)));

@@ -329,9 +329,8 @@ namespace OpenBve
 				// Trains do not run through each other: one driven here that ran into the train ahead stands against its buffers, at the slower speed.
 				foreach (TrainBase ahead in trains.Where(t => t != train && t.State == TrainState.Available && t.Cars.Length > 0 && !(train.AI is WebFollowerDriverAI)))
 				{
-					global::TrainManager.Car.CarBase first = train.Cars[0], last = ahead.Cars[ahead.Cars.Length - 1];
-					double overlap = first.FrontAxle.Follower.TrackPosition - first.FrontAxle.Position + 0.5 * first.Length - (last.RearAxle.Follower.TrackPosition - last.RearAxle.Position - 0.5 * last.Length);
-					if (overlap <= 0.0 || overlap > first.Length) continue;
+					double overlap = train.FrontCarTrackPosition - ahead.RearCarTrackPosition;
+					if (overlap <= 0.0 || overlap > train.Cars[0].Length) continue;
 					foreach (global::TrainManager.Car.CarBase car in train.Cars) car.Move(car.TrackPosition - overlap);
 					train.CurrentSpeed = Math.Min(train.CurrentSpeed, ahead.CurrentSpeed);
 				}

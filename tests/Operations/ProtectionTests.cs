@@ -20,7 +20,7 @@ namespace Tests.Operations
 					"Journey={\"TfoId\":\"P1\",\"RailIndex\":0,\"End\":\"HoldForDispatcher\",\"Steps\":[{\"Id\":1,\"Position\":550,\"RailIndex\":1,\"ConnectionId\":\"X1\",\"Kind\":\"Stop\"}]," +
 					"\"Protections\":[{\"Id\":1,\"Label\":\"Yard protection\",\"TriggerPosition\":190,\"ReleasePosition\":210,\"Signals\":[{\"Section\":1,\"Position\":100,\"Aspect\":\"Red\"}]}]}", "--wait", "1");
 				Assert.Contains(dana.Lines, l => l.StartsWith("<- AiCommandResult") && l.Contains("\"Accepted\":true"));
-				Run watch = session.Keep(new Run("stubs/Dispatcher/bin/Debug/Dispatcher.exe", "127.0.0.1:" + session.Port + " DISPATCHER_AI_SETTINGS --wait 60"));
+				Run watch = session.StartDispatcher("DISPATCHER_AI_SETTINGS", "--wait", "60");
 				session.Dispatch("DISPATCHER_SET_SIGNAL", "SignalCommandData", "SectionIndex=0", "Mode=Aspect", "Colour=Clear", "DispatcherName=Dana", "--wait", "1");
 				// At its trigger the AI host asks; the server grants it, and the signal at 100 m, free by then, is held at danger for it (what the AI host's signals show reaches the dispatcher).
 				Assert.NotNull(session.Server.WaitFor("[Protection] Train ID=0 reached its approach trigger and asked for x1", "custom protection 'Yard protection', Track 0 100 m–210 m"));

@@ -119,8 +119,11 @@ namespace Tests.Operations
 			Xunit.Assert.NotNull(Server.WaitFor("[HeldTrain] Train of 'alice' (ID=0) is Kept, driven by client 1, decided by Dana"));
 		}
 
+		/// <summary>The dispatcher stand-in started with the command line given; it stays on the desk for its --wait.</summary>
+		public Run StartDispatcher(params string[] args) => Keep(new Run("stubs/Dispatcher/bin/Debug/Dispatcher.exe", "127.0.0.1:" + Port + " " + string.Join(" ", args.Select(a => "\"" + a.Replace("\"", "\\\"") + "\""))));
+
 		/// <summary>The dispatcher stand-in, run to its end with the command line given.</summary>
-		public Run Dispatch(params string[] args) => Keep(new Run("stubs/Dispatcher/bin/Debug/Dispatcher.exe", "127.0.0.1:" + Port + " " + string.Join(" ", args.Select(a => "\"" + a.Replace("\"", "\\\"") + "\"")))).Exited();
+		public Run Dispatch(params string[] args) => StartDispatcher(args).Exited();
 
 		public Run Keep(Run run) { runs.Add(run); return run; }
 

@@ -70,7 +70,7 @@ namespace Tests.Operations
 			using (var session = new Session())
 			{
 				Run alice = session.Game("alice");
-				Run dana = session.Keep(new Run("stubs/Dispatcher/bin/Debug/Dispatcher.exe", "127.0.0.1:" + session.Port + " DISPATCHER_SET_SIGNAL_FAILURE SignalFailureData SectionIndex=1 Effect=None FalseAspectSeed=7 --wait 30"));
+				Run dana = session.StartDispatcher("DISPATCHER_SET_SIGNAL_FAILURE", "SignalFailureData", "SectionIndex=1", "Effect=None", "FalseAspectSeed=7", "--wait", "30");
 				Assert.NotNull(dana.WaitFor("-> DISPATCHER_SET_SIGNAL_FAILURE"));
 				alice.Type("power 2");
 				Assert.NotNull(dana.WaitFor("<- CLIENT_FALSE_ASPECT_SEEN", "\"TrainId\":0,\"SectionIndex\":1,\"Seed\":7,\"Kind\":\"Shown\",\"TrueNumber\":4"));

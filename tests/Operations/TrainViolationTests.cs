@@ -12,7 +12,7 @@ namespace Tests.Operations
 			{
 				Run alice = session.Game("alice");
 				// A dispatcher is on the desk while it happens (the server passes train violations on to the dispatchers).
-				Run dana = session.Keep(new Run("stubs/Dispatcher/bin/Debug/Dispatcher.exe", "127.0.0.1:" + session.Port + " DISPATCHER_AI_SETTINGS --wait 20"));
+				Run dana = session.StartDispatcher("DISPATCHER_AI_SETTINGS", "--wait", "20");
 				Assert.NotNull(dana.WaitFor("<- CONNECTION_WELCOME"));
 				// The driver sets the reverser to Reverse and takes power: the train runs backwards for more than two seconds.
 				alice.Type("reverser Reverse");
