@@ -65,7 +65,7 @@ namespace Website
 				if (server == null) { status = 404; return Fail("unknown_server"); }
 				JObject about = new JObject { ["id"] = server["id"], ["name"] = server["name"], ["port"] = server["port"] };
 				if (path == "/api/server_config")
-					return new JObject { ["success"] = true, ["server"] = about, ["route"] = server["route"], ["trains"] = server["trains"], ["content"] = new JObject { ["files"] = 0 } };
+					return new JObject { ["success"] = true, ["server"] = about, ["route"] = server["route"], ["trains"] = server["trains"], ["content"] = new JObject { ["files"] = (string.IsNullOrEmpty((string)server["route"]?["file"]) ? 0 : 1) + ((server["trains"] as JArray)?.Count ?? 0) } };
 				if ((bool?)request["probe"] == true) return new JObject { ["success"] = true, ["probe"] = true, ["server"] = about };
 				string ticket = (string)request["ticket"] ?? string.Empty;
 				if (!tickets.TryGetValue(ticket, out Grant grant) || grant.ExpiresUtc < DateTime.UtcNow || grant.ServerId != (int)server["id"]) return Fail("ticket_invalid");

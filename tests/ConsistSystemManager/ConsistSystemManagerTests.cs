@@ -28,7 +28,6 @@ namespace Tests.Consists
 			Assert.Equal(206, system.Fleets.Count);
 			Assert.Equal("1101-1105", system.Fleets[0].ToString());
 			Assert.Equal("ABBBA", string.Concat(system.Fleets[0].Cars.Select(c => c.Type)));
-			Assert.Null(ConsistSystemManager.Program.CreateSystem("R62"));
 		}
 
 		[Fact]

@@ -117,31 +117,29 @@ namespace Tests.Extras
 		}
 
 		[Fact]
-		public void VoiceRelayGrantsOneTalkerRingsPrivateCallsAndSpreadsEmergencies()
+		public void GamesRadiosAreRefusedTheBusyFloorCallEachOtherAndHearAnEmergency()
 		{
-			using (Run relay = new Run("stubs/VoiceServer/bin/Debug/VoiceServer.exe", "--port 55413"))
-			using (VoiceClient alice = new VoiceClient())
-			using (VoiceClient bob = new VoiceClient())
+			int port = global::Tests.Server.ServerFixture.FreePort();
+			using (Run relay = new Run("stubs/VoiceServer/bin/Debug/VoiceServer.exe", "--port " + port))
+			using (var session = new Session())
 			{
 				relay.WaitFor("voice relay on");
-				alice.ConnectAsync("ws://127.0.0.1:55413", "Alice", trainId: "1").Wait();
-				bob.ConnectAsync("http://127.0.0.1:55413", "Bob", trainId: "2").Wait();
-				Until(() => alice.GetPeers().Count == 1 && bob.Status == VoiceConnectionStatus.Connected, "both in the room");
-				alice.PressPtt();
-				Until(() => alice.PttGranted && bob.ActiveSpeakerName == "Alice", "Alice talks, Bob hears her");
-				bob.PressPtt();
-				Until(() => RadioOverlay.LastDeniedReason == "busy", "Bob is refused while Alice talks");
-				Assert.False(bob.PttGranted);
-				alice.ReleasePtt();
-				Until(() => bob.ActiveSpeakerName == null, "the channel is free again");
-				alice.RequestPrivateCall("3");
-				Until(() => alice.CallMessage != null, "no unit 3");
-				alice.RequestPrivateCall("2");
-				Until(() => bob.CallState == PrivateCallState.Incoming && alice.CallState == PrivateCallState.Ringing, "Bob's radio rings");
-				bob.AcceptPrivateCall();
-				Until(() => alice.CallState == PrivateCallState.Active && bob.CallState == PrivateCallState.Active, "the call is up");
-				bob.SetEmergency(true);
-				Until(() => alice.EmergencyActive && !alice.EmergencyIsSelf && bob.EmergencyIsSelf, "Alice sees Bob's emergency");
+				Environment.SetEnvironmentVariable("OBND_MP_VOICE_URL", "ws://127.0.0.1:" + port);
+				Run alice = session.Game("alice"), bob = session.Game("bob");
+				Environment.SetEnvironmentVariable("OBND_MP_VOICE_URL", null);
+				Until(() => session.Log("alice").Contains("[voice] joined room as") && session.Log("bob").Contains("[voice] joined room as"), "both radios in the room");
+				alice.Type("ptt");
+				Assert.NotNull(relay.WaitFor("alice: ptt-request"));
+				bob.Type("ptt");
+				Until(() => session.Log("bob").Contains("[voice] ptt denied: busy"), "bob is refused while alice talks");
+				alice.Type("release");
+				bob.Type("call 0");
+				Assert.NotNull(relay.WaitFor("bob: private-call-request"));
+				System.Threading.Thread.Sleep(1000); // alice's radio rings
+				alice.Type("accept");
+				Until(() => session.Log("bob").Contains("[voice] private call up with Train 0"), "the call is up");
+				bob.Type("emergency");
+				Until(() => session.Log("alice").Contains("[voice] EMERGENCY raised by"), "alice's radio sounds bob's emergency");
 			}
 		}
 	}

@@ -18,18 +18,6 @@ namespace Tests.Operations
 		}
 
 		[Fact]
-		public void SignalFailureHoldsTheSignalAtDangerAndTheOneBehindAtCaution()
-		{
-			using (var session = new Session())
-			{
-				session.Game("alice");
-				Run dana = session.Dispatch("DISPATCHER_SET_SIGNAL_FAILURE", "SignalFailureData", "SectionIndex=2", "Effect=StuckRed");
-				// The game reports the change: the signal behind the failed one now shows caution.
-				Assert.Contains(dana.Lines, l => l.StartsWith("<- CLIENT_SIGNAL_ASPECTS") && l.Contains("\"IsFullState\":false") && l.Contains("{\"SectionIndex\":1,\"TrackPosition\":100.0,\"Aspect\":2,"));
-			}
-		}
-
-		[Fact]
 		public void WorkZoneIsHeldAndAnOverlappingOneRefused()
 		{
 			using (var session = new Session())

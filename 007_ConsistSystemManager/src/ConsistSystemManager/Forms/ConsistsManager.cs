@@ -79,8 +79,10 @@ namespace ConsistSystemManager.Forms
 			ConsistSystemService.SetActiveSet();
 			if (ConsistSystemService.CurrentSystem.ActiveSet == null) return;
 
+			Func<string> written = () => string.Join("|", Directory.GetFiles(PathHelper.GetAppDirectory()).Select(f => f + File.GetLastWriteTimeUtc(f).Ticks));
+			string before = written();
 			ConsistSystemService.CurrentSystem.BuildActiveSet();
-			MessageBox.Show($"{ConsistSystemService.CurrentSystem.Name}: active set {ConsistSystemService.CurrentSystem.ActiveSet} built in {PathHelper.GetAppDirectory()}");
+			MessageBox.Show($"{ConsistSystemService.CurrentSystem.Name}: active set {ConsistSystemService.CurrentSystem.ActiveSet} {(written() == before ? "has nothing to build" : "built in " + PathHelper.GetAppDirectory())}");
 		}
 	}
 }
