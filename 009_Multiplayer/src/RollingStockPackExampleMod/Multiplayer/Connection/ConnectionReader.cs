@@ -125,7 +125,7 @@ namespace Multiplayer.Connection
                 if (e.InnerException is SocketException)
                     socketError = ((SocketException) e.InnerException).SocketErrorCode;
 
-                if (socketError == SocketError.TimedOut && stream.ReadTimeout != CheckTCPTimeout)
+                if ((socketError == SocketError.TimedOut || socketError == SocketError.WouldBlock) && stream.ReadTimeout != CheckTCPTimeout)
                 {
                     //We went DefaultTCPTimeout without receiving any data.  Increase timeout to CheckTCPTimeout and send connection check
                     stream.ReadTimeout = CheckTCPTimeout;
