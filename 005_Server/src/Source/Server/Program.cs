@@ -1,5 +1,8 @@
 using System;
+using System.Threading;
 using System.Windows.Forms;
+using Mono.Unix;
+using Mono.Unix.Native;
 using OpenBveApi.Interface;
 using Server.Multiplayer;
 
@@ -47,6 +50,8 @@ namespace Server
 			Server.LoadConfiguredRoute();
 			AiHost = new AiHostService();
 			AiHost.Start(port);
+			// Mono raises no CancelKeyPress for a SIGINT without a terminal, and its exit after Ctrl+C can hang in the logger's finalizer: stop the children and end here.
+			new Thread(() => { new UnixSignal(Signum.SIGINT).WaitOne(); TrainBridge.Dispose(); AiHost.Dispose(); Syscall._exit(0); }) { IsBackground = true }.Start();
 			Server.Start();
 		}
 
