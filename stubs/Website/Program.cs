@@ -117,7 +117,7 @@ namespace Website
 		private static int Main(string[] args)
 		{
 			int at = Array.IndexOf(args, "--port");
-			string file = args.Where((a, i) => !a.StartsWith("--") && i != at + 1).FirstOrDefault() ?? Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "website.json");
+			string file = args.Where((a, i) => !a.StartsWith("--") && (at < 0 || i != at + 1)).FirstOrDefault() ?? Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "website.json");
 			Website site = new Website(JObject.Parse(File.ReadAllText(file)), at >= 0 && at + 1 < args.Length ? int.Parse(args[at + 1]) : 0);
 			site.Start();
 			Console.WriteLine("Website stand-in listening on http://127.0.0.1:" + site.Port + "/ (accounts and servers from " + file + ")");
