@@ -2,6 +2,7 @@
 // scenario, the crash log and the crash prompt at the next start, the live version check, the train cache, the radio sounds, the
 // load benchmark around each frame's swap and the hitch summary. The game's Main and loop (Host.cs, Window.cs) call these.
 using System;
+using System.Diagnostics;
 using System.Globalization;
 using System.IO;
 using Multiplayer.Diagnostics;
@@ -11,10 +12,15 @@ namespace OpenBve
 {
 	internal static class GameExtras
 	{
+		/// <summary>Times each frame's update work and its drawing; the texture uploads counted up to the last frame.</summary>
+		private static readonly Stopwatch work = new Stopwatch();
+		private static long uploadsSeen, uploadBytesSeen;
+
 		/// <summary>Once at the start, before connecting.</summary>
 		internal static void Start()
 		{
 			Program.MultiplayerTestMode = Environment.GetEnvironmentVariable("OPENBVE_MP_TEST") == "1";
+			Program.FileSystem.AppendToLogFile("session " + CrashSession.Id + " started " + CrashSession.StartedUtc.ToString("u", CultureInfo.InvariantCulture), true);
 			AppDomain.CurrentDomain.UnhandledException += (s, e) => Crashed(e.ExceptionObject as Exception);
 			if (!Program.MultiplayerAiHostMode && !Program.MultiplayerTestMode)
 			{
@@ -58,15 +64,30 @@ namespace OpenBve
 		/// <summary>At the top of each frame.</summary>
 		internal static void Frame(ref double realElapsed, ref double elapsed)
 		{
+			work.Restart();
 			LoadBenchmark.FixFrameTime(ref realElapsed, ref elapsed, 1);
 			MultiplayerHitchLog.RecordFrame(MultiplayerHitchLog.NextFrame(), realElapsed * 1000.0);
 			MultiplayerTestAutomation.Tick(realElapsed);
 			RadioSounds.Update(RadioOverlay.TxState, elapsed);
 		}
 
+		/// <summary>After the frame's update work, with the packets and deferred actions that waited for it; its drawing starts.</summary>
+		internal static void Updated(int pendingPackets, int deferredActions)
+		{
+			MultiplayerHitchLog.RecordUpdateWork(work.Elapsed.TotalMilliseconds, pendingPackets, deferredActions);
+			work.Restart();
+		}
+
+		/// <summary>When the window starts to draw the frame.</summary>
+		internal static void Drawing() => work.Restart();
+
 		/// <summary>Before the frame's buffers are swapped, with the window's size (0, 0 without a window).</summary>
 		internal static void BeforeSwap(int width, int height)
 		{
+			MultiplayerHitchLog.RecordRender(work.Elapsed.TotalMilliseconds, LibRender2.Textures.TextureManager.GpuTextureUploads - uploadsSeen, LibRender2.Textures.TextureManager.GpuTextureUploadBytes - uploadBytesSeen, 0.0, 0.0, 0.0);
+			uploadsSeen = LibRender2.Textures.TextureManager.GpuTextureUploads;
+			uploadBytesSeen = LibRender2.Textures.TextureManager.GpuTextureUploadBytes;
+			RenderProfiler.Frame();
 			LoadBenchmark.BeforeSwap(width, height);
 			if (width > 0 && height > 0)
 			{

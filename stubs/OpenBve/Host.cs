@@ -65,7 +65,9 @@ namespace OpenBve
 				Console.WriteLine("The train '" + MainLoop.currentResult.TrainFolder + "' is not in " + Program.FileSystem.TrainMultiplayerDirectory + " " + refusal);
 				return AiHostExitCodes.TrainNotFound;
 			}
+			LoadProfiler.Mark("route");
 			LoadRoute(route);
+			LoadProfiler.Mark("train");
 			LoadPlayerTrain(train, trainKey);
 
 			string ticket = null;
@@ -81,6 +83,7 @@ namespace OpenBve
 				ticket = site.JoinTicket(MultiplayerSession.Current.Token, int.Parse(Arg(args, "serverid") ?? "1", CultureInfo.InvariantCulture)).Ticket;
 			}
 
+			LoadProfiler.Mark("join");
 			int colon = host.LastIndexOf(':');
 			TcpClient tcp;
 			try
@@ -92,7 +95,7 @@ namespace OpenBve
 				Console.WriteLine("Could not connect to " + host + ": " + ex.Message);
 				return AiHostExitCodes.ServerUnreachable;
 			}
-			Program.Connection = new Connection(tcp);
+			Program.Connection = new Connection(tcp) { ServerAddress = host };
 			Program.Connection.Run();
 			if (!Join(Program.Connection, ticket, trainKey)) return Environment.ExitCode != 0 ? Environment.ExitCode : AiHostExitCodes.Refused;
 			// In the world: a player's game says so; the server's own game says so once the trains the server keeps are loaded here.
@@ -247,6 +250,7 @@ namespace OpenBve
 			// The launch countdown is over: the game is in the world.
 			if ((inWorldIn -= dt) <= 0.0) { inWorldIn = double.NaN; MultiplayerLifecycle.Report(OperatorLifecycleState.Initialized); }
 			Connection connection = Program.Connection;
+			int pendingPackets = connection.GetPendingPacketCount(), deferredActions = connection.GetDeferredActionQueueCount();
 			MultiplayerClock.NoteFrame();
 			connection.ProcessActions();
 			if (!connection.IsConnected) return;
@@ -294,6 +298,7 @@ namespace OpenBve
 			ProtectionHoldsBook.Update();
 			TimetablePassThrough.Update();
 			TrackConnectionsBook.Update();
+			GameExtras.Updated(pendingPackets, deferredActions);
 			Show(connection, dt);
 		}
 

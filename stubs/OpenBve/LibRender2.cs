@@ -308,6 +308,7 @@ namespace LibRender2.Textures
 		public static Texture[] RegisteredTextures = new Texture[16];
 		private static int registeredCount;
 		public static int GpuTextureUploads;
+		public static long GpuTextureUploadBytes;
 		/// <summary>Textures decoded ahead, by the key of the work that asked for them.</summary>
 		private static readonly Dictionary<object, List<Texture>> predecoded = new Dictionary<object, List<Texture>>();
 
@@ -389,6 +390,7 @@ namespace LibRender2.Textures
 			{
 				texture.OpenGlTextures[slot].Valid = true;
 				GpuTextureUploads++;
+				GpuTextureUploadBytes += texture.Bytes.Length;
 			}
 			return true;
 		}

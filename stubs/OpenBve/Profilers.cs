@@ -12,12 +12,12 @@ namespace OpenBve
 	/// <summary>Times the stages of a load from the start of the process.</summary>
 	internal static class LoadProfiler
 	{
-		private static readonly Stopwatch Clock = Stopwatch.StartNew();
+		private static readonly DateTime Started = Process.GetCurrentProcess().StartTime;
 		private static readonly List<KeyValuePair<string, double>> Stages = new List<KeyValuePair<string, double>>();
 
 		internal static void Mark(string stage)
 		{
-			lock (Stages) Stages.Add(new KeyValuePair<string, double>(stage, Clock.Elapsed.TotalMilliseconds));
+			lock (Stages) Stages.Add(new KeyValuePair<string, double>(stage, (DateTime.Now - Started).TotalMilliseconds));
 		}
 
 		/// <summary>Milliseconds from the start to the stage's mark, NaN if it was not marked.</summary>

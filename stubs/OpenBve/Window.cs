@@ -96,6 +96,7 @@ namespace OpenBve
 
 		protected override void OnRenderFrame(OpenTK.FrameEventArgs e)
 		{
+			GameExtras.Drawing();
 			Program.Renderer.UpdateViewport(LibRender2.Viewports.ViewportChangeMode.NoChange);
 			int w = Program.Renderer.Screen.Width, h = Program.Renderer.Screen.Height;
 			GL.ClearColor(0.1f, 0.1f, 0.12f, 1f);
@@ -212,7 +213,8 @@ namespace OpenBve
 					using (formContentLocation location = new formContentLocation(Program.FileSystem.RouteMultiplayerDirectory, Program.FileSystem.TrainMultiplayerDirectory)) location.ShowDialog();
 					break;
 				case "downloads":
-					// the files of the session: its route and its player's train, each a row of the download list
+					// the files of the session: its route and its player's train, each a row of the download list; the route is verified against the
+					// fingerprint of the server's route that came with the track connections, the train's file against nothing
 					ContentSyncControl sync = new ContentSyncControl();
 					using (Form downloads = new Form { Text = "Multiplayer Content Download", ClientSize = new System.Drawing.Size(880, 190) })
 					{
@@ -222,7 +224,8 @@ namespace OpenBve
 						for (int i = 0; i < files.Length; i++)
 						{
 							bool exists = System.IO.File.Exists(files[i] ?? string.Empty);
-							DownloadFileItemControl item = new DownloadFileItemControl { Top = 8 + 70 * i, FileName = System.IO.Path.GetFileName(files[i] ?? string.Empty), Status = FileDownloadStatus.Complete, ProgressValue = 100, IntegrityText = "Verified", IconType = FileIconType.Document, FileSize = exists ? (ulong)new System.IO.FileInfo(files[i]).Length : 0UL };
+							string served = i == 0 ? TrackConnectionsBook.Current?.Fingerprint : null, found = exists && !string.IsNullOrEmpty(served) ? PendingSpawns.RouteFingerprint(System.IO.File.ReadAllText(files[i])) : served;
+							DownloadFileItemControl item = new DownloadFileItemControl { Top = 8 + 70 * i, FileName = System.IO.Path.GetFileName(files[i] ?? string.Empty), Status = exists && found == served ? FileDownloadStatus.Complete : FileDownloadStatus.Failed, ProgressValue = exists ? 100 : 0, IntegrityText = !exists ? "Missing" : string.IsNullOrEmpty(served) ? "Not verified" : found == served ? "Verified" : "Not the server's route", IconType = FileIconType.Document, FileSize = exists ? (ulong)new System.IO.FileInfo(files[i]).Length : 0UL };
 							int id = i;
 							item.RestartRequested += (s, e) => sync.RequestRestart(id);
 							downloads.Controls.Add(item);

@@ -78,7 +78,7 @@ namespace Tests.Extras
 			string folder = Path.Combine(Path.GetTempPath(), "obmp-scenario-" + Guid.NewGuid().ToString("N")), artifacts = Path.Combine(folder, "artifacts");
 			using (Run server = Server(55415, folder))
 			{
-				foreach (string[] run in new[] { new[] { "good", "wait 1; power 3; wait 2; checkpoint; brake 4; wait-stopped 60" }, new[] { "bad", "power 3; wait 1; wait-stopped 1" } })
+				foreach (string[] run in new[] { new[] { "good", "profile-start run; wait 1; power 3; wait 2; checkpoint; brake 4; wait-stopped 60; profile-stop" }, new[] { "bad", "power 3; wait 1; wait-stopped 1" } })
 				{
 					using (Run game = Game(55415, folder, run[0], "SampleA", "OPENBVE_MP_TEST", "1", "OPENBVE_MP_TEST_SCRIPT", run[1], "OPENBVE_MP_TEST_ARTIFACT_DIR", artifacts,
 						"OPENBVE_MP_TEST_USER_NAME", run[0], "OPENBVE_MP_TEST_BARRIER_DIR", Path.Combine(folder, "barrier-" + run[0]), "OPENBVE_MP_TEST_SCENARIO_EXIT_DELAY_SECONDS", "0"))
@@ -92,6 +92,10 @@ namespace Tests.Extras
 			Assert.Contains("\"passed\": true", File.ReadAllText(Path.Combine(artifacts, "scenario-result-good.json")));
 			Assert.Contains("did not come to a stand within 1s", File.ReadAllText(Path.Combine(artifacts, "scenario-result-bad.json")));
 			Assert.Contains("\"frameSamples\"", File.ReadAllText(Path.Combine(artifacts, "hitch-summary-good.json")));
+			// The frame loop times its update work and its drawing, and counts the frames of the render profile window.
+			Assert.Matches("\"maxUpdateWorkMs\": (?!0\\.00,)", File.ReadAllText(Path.Combine(artifacts, "hitch-summary-good.json")));
+			Assert.Matches("\"maxRenderMs\": (?!0\\.00,)", File.ReadAllText(Path.Combine(artifacts, "hitch-summary-good.json")));
+			Assert.Matches("render profile run: [1-9][0-9]* frames", File.ReadAllText(Path.Combine(folder, "good", "Logs", "log.txt")));
 		}
 
 		[Fact]
@@ -108,6 +112,10 @@ namespace Tests.Extras
 				}
 			}
 			Assert.Contains("\"route\":\"Sample.csv\",\"train\":\"SampleA\"", File.ReadAllText(profile));
+			// The load is timed from the start of the process: the route is loaded a while after it, the first frame after the join.
+			string json = File.ReadAllText(profile);
+			double Ms(string stage) => double.Parse(System.Text.RegularExpressions.Regex.Match(json, "\"" + stage + "\":([0-9.]+)").Groups[1].Value, System.Globalization.CultureInfo.InvariantCulture);
+			Assert.True(Ms("route") > 100 && Ms("firstFrameMs") > Ms("join"), json);
 			Assert.Contains("using cached train 'SampleB'", File.ReadAllText(Path.Combine(folder, "alice", "Logs", "log.txt")));
 		}
 
