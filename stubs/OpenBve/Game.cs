@@ -294,7 +294,7 @@ namespace OpenBve
 			train.Cars = new CarBase[cars];
 			for (int i = 0; i < cars; i++)
 			{
-				train.Cars[i] = new CarBase(train, i) { Length = length, CarKey = i + 1, FolderOfCar = trainFolder, FolderCarCount = cars };
+				train.Cars[i] = new CarBase(train, i) { Length = length, CarKey = i, FolderOfCar = trainFolder, FolderCarCount = cars };
 				// Motor cars give power and carry the compressor (openBVE's main brake type); the others have an auxiliary brake.
 				train.Cars[i].TractionModel = new global::TrainManager.Power.TractionModel { ProvidesPower = motorCars[i] };
 				global::TrainManager.BrakeSystems.AirBrake carBrake = brake == 2 ? new global::TrainManager.BrakeSystems.AutomaticAirBrake() : brake == 1 ? (global::TrainManager.BrakeSystems.AirBrake)new global::TrainManager.BrakeSystems.ElectricCommandBrake() : new global::TrainManager.BrakeSystems.ElectromagneticStraightAirBrake();

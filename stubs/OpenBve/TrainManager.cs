@@ -429,10 +429,10 @@ namespace TrainManager.Trains
 			CarBase[] kept = new CarBase[map.Length];
 			for (int i = 0; i < map.Length; i++)
 			{
-				int key = Math.Abs(map[i]);
+				int key = Multiplayer.Data.ConsistCars.IndexOf(map[i]);
 				kept[i] = pool.FirstOrDefault(c => c.CarKey == key && !kept.Contains(c));
 				if (kept[i] == null) return false;
-				kept[i].Reversed = map[i] < 0;
+				kept[i].Reversed = Multiplayer.Data.ConsistCars.IsReversed(map[i]);
 			}
 			double front = FrontCarTrackPosition;
 			Cars = kept;

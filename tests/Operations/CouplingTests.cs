@@ -40,7 +40,8 @@ namespace Tests.Operations
 			{
 				Run alice = session.Game("alice");
 				CutLastCar(alice);
-				Assert.NotNull(session.Server.WaitFor("[Consist] 'alice' (ID=0) uncoupled", "NOT AUTHORIZED"));
+				// The server numbers the cars as the game does: cars 1-3 kept, car 4 cut off.
+				Assert.NotNull(session.Server.WaitFor("[Consist] 'alice' (ID=0) uncoupled", "now 1-3 (3 cars); the cars cut off behind, 4 (1 cars)", "NOT AUTHORIZED"));
 				alice.Type("connect");
 				Assert.NotNull(alice.WaitFor("[message] Coupling is dispatcher-only: ask the dispatcher to connect."));
 				Run dana = session.Dispatch("CONSIST_CONTROL_COMMAND", "ConsistControlCommandData", "Kind=RemoteConnect", "RequestId=1", "TrainId=0", "OtherId=1", "By=Dana");

@@ -33,7 +33,7 @@ namespace Tests.Operations
 				Assert.NotNull(session.Server.WaitFor("[Recouple] #1 RECOUPLING AUTHORIZED by Dana"));
 				// The procedure stops it 10 m short, prepares the coupling, creeps into contact and couples: alice's train is whole again.
 				Assert.NotNull(session.Server.WaitFor("[Recouple] #1 SAFETY STOP:"));
-				Assert.NotNull(session.Server.WaitFor("[Consist] COUPLING CONFIRMED: 'alice' (ID=0) coupled Detached Consist 2 (ID=2) behind it", "now 2-5 (4 cars)"));
+				Assert.NotNull(session.Server.WaitFor("[Consist] COUPLING CONFIRMED: 'alice' (ID=0) coupled Detached Consist 2 (ID=2) behind it", "now 1-4 (4 cars)"));
 				// Its brakes are validated and a tug test made before the train is verified and handed back to alice.
 				Assert.NotNull(session.Server.WaitFor("[Recouple] #1 BRAKE VALIDATION PASSED: brake pipe at the joint 490 kPa / 490 kPa before, 490 kPa / 490 kPa after"));
 				Assert.NotNull(session.Server.WaitFor("[Recouple] #1 TUG TEST PASSED: notch 1 for 3.0 s against the service brake"));
