@@ -15,7 +15,8 @@ namespace OpenBve
 			{ "to", a => ChatOverlay.SetOperatorTarget(a, Program.Connection.Clients.FirstOrDefault(c => c.Value.OperatorData?.UserName == a).Value?.ClientData.ID ?? -1) },
 			{ "quit", a => MainLoop.Quit = QuitMode.QuitProgram },
 			{ "power", a => global::TrainManager.TrainManagerBase.PlayerTrain.Handles.Power.ApplyState(int.Parse(a), false) },
-			{ "brake", a => global::TrainManager.TrainManagerBase.PlayerTrain.Handles.Brake.ApplyState(int.Parse(a), false) },
+			// The brake handle brought to a notch is out of emergency, as in openBVE, unless a signal violation or brake pipe separation holds the train.
+			{ "brake", a => { global::TrainManager.Trains.TrainBase t = global::TrainManager.TrainManagerBase.PlayerTrain; t.Handles.Brake.ApplyState(int.Parse(a), false); if (!t.MultiplayerSignalHold && !t.MultiplayerSeparationHold) t.Handles.EmergencyBrake.Release(); } },
 			{ "eb", a => global::TrainManager.TrainManagerBase.PlayerTrain.Handles.EmergencyBrake.Apply() },
 			{ "reverser", a => global::TrainManager.TrainManagerBase.PlayerTrain.Handles.Reverser.ApplyState((global::TrainManager.Handles.ReverserPosition)Enum.Parse(typeof(global::TrainManager.Handles.ReverserPosition), a, true)) },
 			{ "acknowledge", a => SignalViolationMonitor.OperatorAcknowledge() },
@@ -42,8 +43,9 @@ namespace OpenBve
 			string verb = space < 0 ? line : line.Substring(0, space);
 			string rest = space < 0 ? string.Empty : line.Substring(space + 1).Trim();
 			Action<string> action;
-			if (Table.TryGetValue(verb, out action)) action(rest);
-			else if (verb.Length > 0) Console.WriteLine("unknown command: " + verb);
+			// A bad argument is answered as an unknown verb is: the line is not a command the game knows.
+			try { if (Table.TryGetValue(verb, out action)) action(rest); else if (verb.Length > 0) Console.WriteLine("unknown command: " + verb); }
+			catch (Exception e) when (e is FormatException || e is OverflowException || e is ArgumentException) { Console.WriteLine("unknown command: " + line); }
 		}
 	}
 }

@@ -525,10 +525,15 @@ namespace OpenBve
 				{
 					if (rear > front && !(stop <= rear - 10.0)) stop = rear - 10.0;
 				}
+				// And it stops at the buffers ahead, the end of the line.
+				foreach (double buffer in Program.CurrentRoute.BufferTrackPositions.Select(b => b.TrackPosition)) if (buffer > front - 1.0 && !(stop <= buffer)) stop = buffer;
 				if (!double.IsNaN(stop)) limit = Math.Min(limit, Math.Sqrt(Math.Max(0.0, stop - front)));
 				bool fast = train.CurrentSpeed > limit || limit < 0.3;
 				train.Handles.Power.ApplyState(fast ? 0 : train.Handles.Power.MaximumNotch, false);
-				train.Handles.Brake.ApplyState(fast ? train.Handles.Brake.MaximumNotch / 2 : 0, false);
+				// openBVE's driver brakes from the braking distance at its speed: half service holds the curve to the stop above, and the
+				// deceleration needed beyond it ((speed / limit)² times the curve's) takes as much more brake, up to full service.
+				double need = train.CurrentSpeed * train.CurrentSpeed / (limit * limit);
+				train.Handles.Brake.ApplyState(fast ? (int)Math.Ceiling(train.Handles.Brake.MaximumNotch / 2.0 * Math.Min(2.0, need > 1.0 ? need : 1.0)) : 0, false);
 			}
 		}
 	}

@@ -317,8 +317,10 @@ namespace OpenBve
 				}
 				if (!(train.AI is WebFollowerDriverAI))
 				{
-					// Power pulls the way the reverser is set (backwards in Reverse); the brakes work against the motion, down to a stand.
-					double pull = train.Handles.EmergencyBrake.Actual ? 0.0 : 0.25 * train.Handles.Power.Actual * (train.Handles.Reverser.Actual == global::TrainManager.Handles.ReverserPosition.Reverse ? -1.0 : 1.0);
+					// Power pulls the way the reverser is set (backwards in Reverse), unless the dispatcher immobilized the train or, re-enabled, its
+					// power handle has not been back at off yet; the brakes work against the motion, down to a stand.
+					if (train.Handles.Power.Driver == 0) train.MultiplayerAwaitingNeutral = false;
+					double pull = train.Handles.EmergencyBrake.Actual || train.MultiplayerImmobilized || train.MultiplayerAwaitingNeutral ? 0.0 : 0.25 * train.Handles.Power.Actual * (train.Handles.Reverser.Actual == global::TrainManager.Handles.ReverserPosition.Reverse ? -1.0 : 1.0);
 					double speed = train.CurrentSpeed + pull * dt, braking = train.Handles.EmergencyBrake.Actual ? 1.5 : 0.15 * train.Handles.Brake.Actual;
 					train.CurrentSpeed = Math.Sign(speed) * Math.Max(0.0, Math.Abs(speed) - braking * dt);
 					// The brake cylinders follow the brake: their service maximum at full service, their emergency maximum on the emergency brake.
@@ -330,7 +332,7 @@ namespace OpenBve
 				foreach (TrainBase ahead in trains.Where(t => t != train && t.State == TrainState.Available && t.Cars.Length > 0 && !(train.AI is WebFollowerDriverAI)))
 				{
 					double overlap = train.FrontCarTrackPosition - ahead.RearCarTrackPosition;
-					if (overlap <= 0.0 || overlap > train.Cars[0].Length) continue;
+					if (overlap <= 0.0 || overlap > train.Cars[0].Length || train.CurrentSpeed <= 0.0) continue;
 					foreach (global::TrainManager.Car.CarBase car in train.Cars) car.Move(car.TrackPosition - overlap);
 					train.CurrentSpeed = Math.Min(train.CurrentSpeed, ahead.CurrentSpeed);
 				}
