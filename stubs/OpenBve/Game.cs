@@ -529,7 +529,8 @@ namespace OpenBve
 				foreach (double buffer in Program.CurrentRoute.BufferTrackPositions.Select(b => b.TrackPosition)) if (buffer > front - 1.0 && !(stop <= buffer)) stop = buffer;
 				if (!double.IsNaN(stop)) limit = Math.Min(limit, Math.Sqrt(Math.Max(0.0, stop - front)));
 				bool fast = train.CurrentSpeed > limit || limit < 0.3;
-				train.Handles.Power.ApplyState(fast ? 0 : train.Handles.Power.MaximumNotch, false);
+				// Waiting for the power handle back at off (after a hold or a cab change), the driver brings it there first.
+				train.Handles.Power.ApplyState(fast || train.MultiplayerAwaitingNeutral ? 0 : train.Handles.Power.MaximumNotch, false);
 				// openBVE's driver brakes from the braking distance at its speed: half service holds the curve to the stop above, and the
 				// deceleration needed beyond it ((speed / limit)² times the curve's) takes as much more brake, up to full service.
 				double need = train.CurrentSpeed * train.CurrentSpeed / (limit * limit);
