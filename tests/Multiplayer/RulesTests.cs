@@ -75,8 +75,8 @@ namespace Tests.Multiplayer
 			raised.Conditions.Add(new RecoupleConditionData { Kind = RecoupleConditionKind.TargetSecured, State = RecoupleConditionState.Met });
 			Assert.NotNull(book.Progress(5, raised, 300L, out refusal));
 			Assert.Equal(RecoupleStatus.Approaching, book.Authorize(r.Serial, "D", 400L, out refusal).Status);
-			Assert.Null(book.Progress(6, new RecoupleData { Serial = r.Serial, RequesterId = 1, Status = RecoupleStatus.Coupling }, 500L, out refusal));
-			Assert.NotNull(book.Progress(5, new RecoupleData { Serial = r.Serial, RequesterId = 1, Status = RecoupleStatus.Coupling }, 500L, out refusal));
+			Assert.Null(book.Progress(6, new RecoupleData { Serial = r.Serial, RequesterId = 1, Status = RecoupleStatus.CreepingToContact }, 500L, out refusal));
+			Assert.NotNull(book.Progress(5, new RecoupleData { Serial = r.Serial, RequesterId = 1, Status = RecoupleStatus.CreepingToContact }, 500L, out refusal));
 			Assert.Null(book.Progress(5, new RecoupleData { Serial = r.Serial, RequesterId = 1, Status = RecoupleStatus.Aligning }, 600L, out refusal));
 			Assert.Equal(RecoupleStatus.Cancelled, book.Cancel(r.Serial, "D", 700L, out refusal).Status);
 			Assert.Null(book.Cancel(r.Serial, "D", 800L, out refusal));

@@ -575,12 +575,12 @@ namespace Server.Multiplayer
                     string taken = AuthorizeRecoupleBypass(our.Serial, have.By);
                     if (taken != null) Program.Logger.Info($"[ConsistOp] #{op.Serial}: the bypass of recoupling #{our.Serial} was not taken: {taken}");
                 }
-                else if (our.Status == RecoupleStatus.AwaitingAuthorization)
+                else if (our.Status == RecoupleStatus.Holding)
                 {
                     Wait(op.Serial, "Recoupling #" + our.Serial + " holds short of the red protecting " + PlainName(our.TargetId) + ": grant request " + have.Id + " (the signal bypass).", now);
                 }
             }
-            else if (op.Status == ConsistOperationStatus.Waiting && RecoupleRules.Authorized(our.Status) && our.Status != RecoupleStatus.AwaitingAuthorization)
+            else if (op.Status == ConsistOperationStatus.Waiting && RecoupleRules.Authorized(our.Status) && our.Status != RecoupleStatus.Holding)
             {
                 Unwait(op.Serial, "Recoupling #" + our.Serial + " goes on: " + RecoupleRules.StatusText(our.Status) + ".", now);
             }

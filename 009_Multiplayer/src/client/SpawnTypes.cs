@@ -7,10 +7,7 @@ namespace Multiplayer.Data
     {
         Station,
         TrackPosition,
-        Signal,
-        AnyStoppingPlace,
-        Free,
-        SignalPoint
+        Signal
     }
 
     /// <summary>Whether a game is there to check a spawn with: none, one still starting, or one ready.</summary>

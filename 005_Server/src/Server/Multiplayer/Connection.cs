@@ -66,7 +66,7 @@ namespace Server.Multiplayer
 				if (packet.Type == PacketType.OPERATOR_LIFECYCLE)
 				{
 					var lifecycle = PacketParser.Init(packet).GetData<OperatorLifecycleData>();
-					if (lifecycle != null && lifecycle.State == OperatorLifecycleState.ACCEPTED)
+					if (lifecycle != null && lifecycle.State == OperatorLifecycleState.Accepted)
 					{
 						Interlocked.CompareExchange(ref closeAfterTicks, DateTime.UtcNow.AddSeconds(RejectionReadSeconds).Ticks, 0L);
 					}

@@ -244,12 +244,12 @@ namespace Server.Multiplayer
                 /* An adapter not yet authorized is asked for once, standing secured. */
                 if (r.AdapterApproval != RecoupleAdapterApproval.Approved)
                 {
-                    if (r.Status == RecoupleStatus.AwaitingAuthorization) return;
+                    if (r.Status == RecoupleStatus.AwaitingAdapter) return;
 
                     RecoupleData asked;
 
                     lock (recoupleGate)
-                        asked = Recouples.MoveTo(serial, RecoupleStatus.AwaitingAuthorization, RecoupleRules.AdapterRequestText(r.RequesterName, r.TargetName, verdict.AdapterName) + " " + verdict.Warning, now);
+                        asked = Recouples.MoveTo(serial, RecoupleStatus.AwaitingAdapter, RecoupleRules.AdapterRequestText(r.RequesterName, r.TargetName, verdict.AdapterName) + " " + verdict.Warning, now);
 
                     if (asked == null) return;
 
@@ -427,7 +427,7 @@ namespace Server.Multiplayer
                 return refused;
             }
 
-            LogCritical("[Recouple] #" + serial + " ADAPTER AUTHORIZED by " + by + " at " + Clock(now) + " (" + RecoupleRules.StatusText(r.Status) + "): " + (r.Status == RecoupleStatus.AwaitingAuthorization ? "the AI's crew fits it now." : "the AI's crew fits it if step 5 finds it required."));
+            LogCritical("[Recouple] #" + serial + " ADAPTER AUTHORIZED by " + by + " at " + Clock(now) + " (" + RecoupleRules.StatusText(r.Status) + "): " + (r.Status == RecoupleStatus.AwaitingAdapter ? "the AI's crew fits it now." : "the AI's crew fits it if step 5 finds it required."));
 
             AnnounceRecouples();
 

@@ -323,7 +323,7 @@ namespace Server.Multiplayer
             int id = request.TrainId;
             HeldTrain held = HeldTrains.Get(id);
             AiOrdersData tfo = held == null ? null : AiOrders.Get(id);
-            bool driven = held != null && held.State == HeldTrainState.Held && (tfo?.Enabled ?? true) && (held.Detached ? TakeoverRules.IsTakenOver(held.DetachedStatus) : true);
+            bool driven = held != null && held.State == HeldTrainState.Kept && (tfo?.Enabled ?? true) && (held.Detached ? TakeoverRules.IsTakenOver(held.DetachedStatus) : true);
             string busy = null;
             foreach(int th in ConsistOperationBook.TrainsOf(request))
             {
@@ -442,7 +442,7 @@ namespace Server.Multiplayer
             foreach(HeldTrain ht in HeldTrains.All())
             {
                 int id = ht.ClientData?.ID ?? -1;
-                if(id < 0 || exempt.Contains(id) || ht.State == HeldTrainState.TakenByDispatcher) continue;
+                if(id < 0 || exempt.Contains(id) || ht.State == HeldTrainState.Disposed) continue;
                 claims.AddRange(ConsistRightOfWay.ClaimsOf(id, PlainName(id), AiOrders.Get(id), ht.TrainData, reservations, connections));
             }
             ExecuteForEachConnection((id, connection) =>

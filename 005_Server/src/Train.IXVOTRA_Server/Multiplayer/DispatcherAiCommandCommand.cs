@@ -399,7 +399,7 @@ namespace Server.Multiplayer
             else
             {
                 var targetLifecycle = target.Data.Lifecycle;
-                if (targetLifecycle == null || targetLifecycle.State != global::Multiplayer.OperatorLifecycleState.Ready)
+                if (targetLifecycle == null || targetLifecycle.State != global::Multiplayer.OperatorLifecycleState.Accepted)
                     refusal = "Only a player waiting in the Queue, verified and not yet launched, can be launched to a place.";
                 else if (string.IsNullOrWhiteSpace(target.Data.OperatorData?.TrainFolder))
                     refusal = "That player has no train the server knows of, so there is nothing to measure the place for.";

@@ -36,7 +36,7 @@ namespace Server.Multiplayer
 			Connection.Server.AnnounceHeldTrain(held);
 
 			//A train that is left is forgotten as an AI train
-			if (held.State == HeldTrainState.Left)
+			if (held.State == HeldTrainState.Disposed)
 				Connection.Server.ForgetAiTrain(decision.ClientId);
 		}
 	}

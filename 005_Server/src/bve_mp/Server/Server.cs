@@ -88,7 +88,7 @@ namespace Server.Multiplayer
 				+ "The operator's alert names no cause.");
 
 			if (recouple != null && RecoupleRules.IsActive(recouple.Status)
-				&& recouple.Status != RecoupleStatus.Coupling)
+				&& recouple.Status != RecoupleStatus.CreepingToContact)
 			{
 				FailRecouple(recouple.Serial, $"{title} {CouplerRules.JointText(joint.FrontCar, joint.RearCar)}: "
 					+ "both sections stopped and secured.");
@@ -420,7 +420,7 @@ namespace Server.Multiplayer
 			List<ReportedTrain> trains = new List<ReportedTrain>();
 			foreach (HeldTrain held in this.HeldTrains.All())
 			{
-				if (held?.ClientData != null && held.State == HeldTrainState.Held
+				if (held?.ClientData != null && held.State == HeldTrainState.Kept
 					&& held.TrainData?.CarMap != null && held.TrainData.CarMap.Length > 0)
 				{
 					trains.Add(new ReportedTrain { Id = held.ClientData.ID, Report = held.TrainData });

@@ -5,15 +5,7 @@ namespace Multiplayer.Data
     {
         Awaiting,
         Kept,
-        Disposed,
-        Securing,
-        Detached,
-        Held,
-        Left,
-        Standing,
-        Stopped,
-        TakenByDispatcher,
-        Travelling
+        Disposed
     }
 
     public enum DetachedConsistStatus : byte

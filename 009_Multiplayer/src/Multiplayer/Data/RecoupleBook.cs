@@ -579,7 +579,7 @@ namespace Multiplayer.Data
 					{
 						reasons = "The two trains were not brought into one game within " + Seconds(60000L) + ".";
 					}
-					else if (r.Status == RecoupleStatus.Coupling && age > 180000L)
+					else if (r.Status == RecoupleStatus.CreepingToContact && age > 180000L)
 					{
 						reasons = "The trains were not coupled within " + Seconds(180000L) + ".";
 					}

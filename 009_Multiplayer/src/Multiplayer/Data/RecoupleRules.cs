@@ -164,7 +164,7 @@ namespace Multiplayer.Data
 		/// <summary>The requester stands secured from its safety stop on, but for the creep to contact, and after a failure.</summary>
 		public static bool HoldsSecured(RecoupleStatus status)
 		{
-			return (status >= RecoupleStatus.SafetyStop && status <= RecoupleStatus.HandingOver && status != RecoupleStatus.Coupling
+			return (status >= RecoupleStatus.SafetyStop && status <= RecoupleStatus.HandingOver
 				&& status != RecoupleStatus.CreepingToContact)
 				|| status == RecoupleStatus.Failed;
 		}

@@ -56,7 +56,7 @@ namespace Multiplayer.Data
             return new SpawnRequestPlace
             {
                 LocationKind = request.LocationKind,
-                TrackPosition = request.LocationKind == SpawnLocationKind.AnyStoppingPlace ? double.NaN : request.TrackPosition,
+                TrackPosition = request.LocationKind == SpawnLocationKind.Station ? double.NaN : request.TrackPosition,
                 SignalSection = request.LocationKind == SpawnLocationKind.Signal ? request.SignalSection : -1,
                 PlayerId = request.PlayerId >= 0 ? request.PlayerId : -1,
                 RailIndex = request.RailIndex

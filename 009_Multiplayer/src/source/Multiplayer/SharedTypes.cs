@@ -73,17 +73,10 @@ namespace Multiplayer
 		Initialized = 6,
 		Departed = 7,
 		Dead = 8,
-		Connected,
 		Accepted,
-		InSession,
-		InGame,
-		Driving,
-		OnlineAi,
 		TakingControl,
 		TookControl,
-		ACCEPTED,
 		Countdown,
-		Queued,
 		// Failed stays last: the wire clamps to it.
 		Failed
 	}
@@ -157,11 +150,7 @@ namespace Multiplayer
 		AwaitingDispatcher = 2,
 		ResetAuthorized = 3,
 		AwaitingOperatorAcknowledgment = 4,
-		AcknowledgedAwaitingSafeBrake = 5,
-		Normal,
-		Holding,
-		DispatcherPermitted,
-		ResetPending
+		AcknowledgedAwaitingSafeBrake = 5
 	}
 
 	public enum TrainViolationKind : byte

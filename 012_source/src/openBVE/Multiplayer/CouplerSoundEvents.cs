@@ -276,7 +276,7 @@ namespace OpenBve.Multiplayer
 				// With a separation on the book, a recoupling that mirrors a release plays as a pulling tug test,
 				// and the separation decides whether the pipe's air is lost.
 				var reform = RecoupleProcedure.Of(split.TrainId);
-				play = CouplerSoundRules.FailureEvent(reform != null && reform.Status == RecoupleStatus.MirroringRelease ? (bool?)true : null, split.Speed);
+				play = CouplerSoundRules.FailureEvent(reform != null && reform.Status == RecoupleStatus.TugTest ? (bool?)true : null, split.Speed);
 				boom = separation.PressureLoss;
 				who = "copy, separation #" + separation.Serial.ToString(CultureInfo.InvariantCulture);
 			}

@@ -342,7 +342,7 @@ namespace OpenBve.Multiplayer
 						return gone;
 					}
 					return SpawnRules.SetDownRefusal(probe.StationIndex, route.PlayerFirstStationIndex, stations[probe.StationIndex].Name);
-				case SpawnLocationKind.Free:
+				case SpawnLocationKind.TrackPosition:
 					// Anywhere on the line: only a missing route refuses it, and only for now.
 					if (route == null || route.Sections == null || route.Stations == null)
 					{
@@ -364,7 +364,7 @@ namespace OpenBve.Multiplayer
 
 		private static SpawnProbeResultData Check(SpawnProbeData probe, RouteManager2.CurrentRoute route, TrainBase consist, TrainBase exempt)
 		{
-			SpawnTrack track = TrackOf(route, probe.RailIndex, probe.LocationKind == SpawnLocationKind.Free ? probe.TrackPosition : double.NaN);
+			SpawnTrack track = TrackOf(route, probe.RailIndex, probe.LocationKind == SpawnLocationKind.TrackPosition ? probe.TrackPosition : double.NaN);
 			switch (probe.LocationKind)
 			{
 				case SpawnLocationKind.Station:

@@ -663,7 +663,7 @@ namespace OpenBve.Multiplayer
 			}
 
 			internal bool Kept => TrainId >= 0;
-			internal bool Permitted => Violation.Stage == SignalViolationStage.DispatcherPermitted || Violation.Stage == SignalViolationStage.Holding || Violation.Stage == SignalViolationStage.ResetPending;
+			internal bool Permitted => Violation.Stage == SignalViolationStage.ResetAuthorized || Violation.Stage == SignalViolationStage.AwaitingOperatorAcknowledgment || Violation.Stage == SignalViolationStage.AcknowledgedAwaitingSafeBrake;
 		}
 	}
 }

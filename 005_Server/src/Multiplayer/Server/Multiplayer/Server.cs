@@ -118,7 +118,7 @@ namespace Server.Multiplayer
             ExecuteForEachConnection((id, connection) =>
             {
                 if (connection.Data?.ClientData?.Type != ClientType.Operator || !connection.Announced) return;
-                if (connection.Data.Lifecycle?.State == OperatorLifecycleState.Ready) waiting.Add(id);
+                if (connection.Data.Lifecycle?.State == OperatorLifecycleState.Accepted) waiting.Add(id);
             });
             return waiting;
         }
@@ -378,7 +378,7 @@ namespace Server.Multiplayer
             Connection target = null;
             ExecuteForEachConnection((id, connection) => { if (id == request.PlayerId) target = connection; });
             if (target?.Data?.ClientData?.Type != ClientType.Operator) return "the player has left.";
-            if (target.Data.Lifecycle?.State != OperatorLifecycleState.Ready)
+            if (target.Data.Lifecycle?.State != OperatorLifecycleState.Accepted)
                 return "the player is no longer waiting in the Queue.";
 
             LaunchCommandData command = new LaunchCommandData

@@ -360,7 +360,7 @@ namespace Server.Multiplayer
         {
             int trainId = train.ClientData?.ID ?? -1;
             if (trainId < 0) return;
-            bool stranded = (train.State == HeldTrainState.Awaiting || train.State == HeldTrainState.Standing)
+            bool stranded = (train.State == HeldTrainState.Awaiting || train.State == HeldTrainState.Kept)
                             && train.HostId < 0 && train.NobodyCanLoad;
             lock (unloadableEverywhere)
             {
@@ -373,7 +373,7 @@ namespace Server.Multiplayer
             }
             string folder = train.OperatorData?.TrainFolder;
             int reported = HeldTrains.GamesThatCannotLoad(trainId);
-            string verb = train.State == HeldTrainState.Standing ? "The AI cannot drive this train" : "Nothing can brake or drive this train";
+            string verb = train.State == HeldTrainState.Kept ? "The AI cannot drive this train" : "Nothing can brake or drive this train";
             string text = verb + ": no game in the session can load it"
                 + (string.IsNullOrWhiteSpace(folder) ? string.Empty : " ('" + folder.Trim() + "')")
                 + $" -- {reported} game(s) reported they have not got it. It stands where it was last reported until a game "
@@ -665,7 +665,7 @@ namespace Server.Multiplayer
                 ? CrossoverDispatcherAnswer.PlayerFirst
                 : instruction == AiRequestInstruction.CrossoverGrantTfo
                     ? CrossoverDispatcherAnswer.GrantTfo
-                    : CrossoverDispatcherAnswer.GrantTfo;
+                    : CrossoverDispatcherAnswer.Hold;
             CrossoverReservationData decided = Reservations.Answer(trainId, answer, by);
             Program.Logger.Info($"[Protection] {(string.IsNullOrEmpty(by) ? "A dispatcher" : by)} answered the crossover conflict "
                                 + $"of train ID={trainId}: {AiRequests.InWords(instruction, 0, 0, 0, 0)}"

@@ -262,7 +262,7 @@ namespace Server.Multiplayer {
                     ? global::Multiplayer.Data.RecoupleTargetKind.Standing : global::Multiplayer.Data.RecoupleTargetKind.Driven)
                 : targetPlayer != null ? global::Multiplayer.Data.RecoupleTargetKind.Player
                 : global::Multiplayer.Data.RecoupleTargetKind.NotFound;
-            bool requesterDriven = requesterHeld != null && requesterHeld.State == global::Multiplayer.Data.HeldTrainState.Travelling
+            bool requesterDriven = requesterHeld != null && requesterHeld.State == global::Multiplayer.Data.HeldTrainState.Kept
                 && (requesterOrders?.Enabled ?? true)
                 && (!requesterHeld.Detached || global::Multiplayer.Data.TakeoverRules.IsTakenOver(requesterHeld.DetachedStatus));
             string busy = null;

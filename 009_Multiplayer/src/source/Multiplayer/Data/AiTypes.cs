@@ -469,17 +469,7 @@ namespace Multiplayer.Data
 		None = 0,
 		AwaitingTrain = 1,
 		KeptTrain = 2,
-		PlayerAi = 3,
-		Aggregate = 4,
-		Ai = 5,
-		AiCrew = 6,
-		Glass = 7,
-		HandedBack = 8,
-		Held = 9,
-		Ownerless = 10,
-		Section = 11,
-		Unrelated = 12,
-		Unsupported = 13
+		PlayerAi = 3
 	}
 
 	public enum AiWorkZoneInstruction : byte

@@ -356,10 +356,11 @@ namespace OpenBve.Multiplayer
 					Align(connection, data, run, elapsed);
 					break;
 				case RecoupleStatus.PreparingCoupling:
-				case RecoupleStatus.AdapterReady:
-				case RecoupleStatus.CouplerVerified:
+				case RecoupleStatus.InstallingAdapter:
+				case RecoupleStatus.ValidatingConsist:
 				case RecoupleStatus.OpeningValves:
-				case RecoupleStatus.ReadyForConnection:
+				case RecoupleStatus.UnlockingAdapter:
+				case RecoupleStatus.AwaitingAdapter:
 					Prepare(data, run);
 					break;
 				case RecoupleStatus.CreepingToContact:

@@ -141,7 +141,7 @@ namespace OpenBve.Multiplayer
 			int myId = connection.Data?.ID ?? -1;
 			switch (data.State)
 			{
-				case HeldTrainState.Securing:
+				case HeldTrainState.Awaiting:
 					MultiplayerMessages.ShowBriefly(
 						data.Securing
 							? NameOf(data) + " left their train moving. The emergency brake is on until it stops."

@@ -361,7 +361,7 @@ namespace Server.Multiplayer
 			if (held != null)
 			{
 				if (held.Detached && DetachedConsists.StandsSecured(held.DetachedStatus)) return global::Multiplayer.Data.AiTrainKind.None;
-				return held.State != global::Multiplayer.Data.HeldTrainState.Detached ? global::Multiplayer.Data.AiTrainKind.KeptTrain : global::Multiplayer.Data.AiTrainKind.KeptTrain;
+				return held.State == global::Multiplayer.Data.HeldTrainState.Awaiting ? global::Multiplayer.Data.AiTrainKind.AwaitingTrain : global::Multiplayer.Data.AiTrainKind.KeptTrain;
 			}
 			bool aiDriving = false;
 			ExecuteForEachConnection((id, connection) =>
@@ -415,7 +415,7 @@ namespace Server.Multiplayer
 		public string ApplyQuickAction(int trainId, AiQuickAction action, int stationIndex, string dispatcherName, out bool handled)
 		{
 			AiTrainKind kind = AiTrainKindOf(trainId);
-			handled = kind == AiTrainKind.Ai || kind == AiTrainKind.KeptTrain;
+			handled = kind == AiTrainKind.AwaitingTrain || kind == AiTrainKind.KeptTrain;
 			if (kind == AiTrainKind.None) return null;
 			AiOrdersData standing = AiOrders.ApplyQuickAction(trainId, kind, action, stationIndex, dispatcherName, DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(), out string error);
 			if (error != null)

@@ -26,7 +26,7 @@ namespace Server.Multiplayer
                 SectionId = sectionId,
                 SectionName = half != null && !string.IsNullOrEmpty(half.DisplayName) ? half.DisplayName : sectionId >= 0 ? HeldTrainDisplayName.ForDetachedConsist(sectionId) : string.Empty,
                 // Only a detached section standing still is there to be moved into.
-                SectionHere = half != null && half.Detached && half.State == HeldTrainState.Stopped,
+                SectionHere = half != null && half.Detached && half.State == HeldTrainState.Kept,
                 // Either recorded hold counts: the player's own detach or the section's own split.
                 SectionOfPlayer = half != null && (Sections.PlayerOf(sectionId) == playerId || half.ParentId == playerId),
                 // The player's game hosts the section.
