@@ -20,6 +20,20 @@ namespace Tests.Operations
 		}
 
 		[Fact]
+		public void KeptTrainIsGivenAConsistCutByTheDispatcher()
+		{
+			using (var session = new Session())
+			{
+				Run alice = session.Game("alice");
+				session.Game("bob");
+				session.KeepAlicesTrain(alice);
+				Run dana = session.Dispatch("DISPATCHER_AI_COMMAND", "AiCommandData", "CommandId=1", "TrainId=0", "Kind=ConsistOperation", "ConsistOperationAction=Create", "ConsistOperation={\"Kind\":\"Uncouple\",\"Steps\":[{\"Kind\":\"Uncouple\",\"CutAfterCars\":2,\"Uncouple\":{\"TrackPosition\":0,\"RailIndex\":0}}]}", "DispatcherName=Dana", "--wait", "1");
+				Assert.Contains(dana.Lines, l => l.StartsWith("<- AiCommandResult") && l.Contains("\"Accepted\":true"));
+				Assert.NotNull(session.Server.WaitFor("[ConsistOp] #1 AWAITING AUTHORIZATION: Operation #1 Uncouple for AI: alice (ID=0)", "created by Dana"));
+			}
+		}
+
+		[Fact]
 		public void DisposedTrainLeavesTheOtherGames()
 		{
 			using (var session = new Session())

@@ -11,12 +11,11 @@ namespace Tests.Operations
 		{
 			using (var session = new Session(aiHost: true))
 			{
-				Run alice = session.Game("alice");
+				Run alice = session.Game("alice", "--lobby");
 				string id = Regex.Match(alice.WaitFor("Joined as 'alice'"), @"\(id (\d+)\)").Groups[1].Value;
 				Assert.NotNull(session.Server.WaitFor("[HeldTrain] The AI host reports 1 train(s) it can load"));
-				// A dispatcher's launch with a long countdown puts alice in the Queue, ready to go; meanwhile she is sent to the signal at 200 m instead.
-				session.Dispatch("DISPATCHER_LAUNCH", "LaunchCommandData", "TargetClientId=" + id, "CountdownSeconds=120", "--wait", "0");
-				Assert.NotNull(session.Server.WaitFor("[Lifecycle] Operator (ID=" + id + ") is Ready."));
+				// alice waits in the lobby (the Queue); the dispatcher sends her to the signal at 200 m.
+				Assert.NotNull(session.Server.WaitFor("[Lifecycle] Operator (ID=" + id + ") is Accepted."));
 				Run dana = session.Dispatch("DISPATCHER_AI_COMMAND", "AiCommandData", "CommandId=1", "Kind=LaunchPlayer", "PlayerId=" + id, "LocationKind=Signal", "TrackPosition=200", "SignalSection=2", "DispatcherName=Dana", "--wait", "1");
 				Assert.Contains(dana.Lines, l => l.StartsWith("<- AiCommandResult") && l.Contains("\"Accepted\":true"));
 				// The server's own game confirms the place clear; alice's game puts her train down short of the signal once its world is up.
@@ -25,6 +24,21 @@ namespace Tests.Operations
 				// 25 m short of the signal, where the server's own game measured the place; the first report from there tells the server she is in.
 				Assert.Contains("put down at the signal at 0.20 km: front at 175.0 m", session.Log("alice"));
 				Assert.NotNull(session.Server.WaitFor("[Lifecycle] Operator (ID=" + id + "), launched to signal section 2", "is in the game: its first report puts its front axle at 17"));
+			}
+		}
+
+		[Fact]
+		public void PlayerLaunchedToATrackPositionIsPutDownThere()
+		{
+			using (var session = new Session(aiHost: true))
+			{
+				Run alice = session.Game("alice", "--lobby");
+				string id = Regex.Match(alice.WaitFor("Joined as 'alice'"), @"\(id (\d+)\)").Groups[1].Value;
+				Assert.NotNull(session.Server.WaitFor("[HeldTrain] The AI host reports 1 train(s) it can load"));
+				Run dana = session.Dispatch("DISPATCHER_AI_COMMAND", "AiCommandData", "CommandId=1", "Kind=LaunchPlayer", "PlayerId=" + id, "LocationKind=TrackPosition", "TrackPosition=360", "DispatcherName=Dana", "--wait", "1");
+				Assert.Contains(dana.Lines, l => l.StartsWith("<- AiCommandResult") && l.Contains("\"Accepted\":true"));
+				Assert.NotNull(alice.WaitFor("[message] You start at 0.36 km."));
+				Assert.Contains("put down at 0.36 km: front at 360.0 m", session.Log("alice"));
 			}
 		}
 

@@ -26,6 +26,27 @@ namespace Tests.Operations
 		}
 
 		[Fact]
+		public void KeptTrainHeldForASignalViolationIsReleasedByItsAiOnceTheResetIsPermitted()
+		{
+			using (var session = new Session())
+			{
+				Run alice = session.Game("alice");
+				session.Game("bob");
+				alice.Type("power 4");
+				session.Dispatch("DISPATCHER_SET_SIGNAL", "SignalCommandData", "SectionIndex=1", "Mode=Aspect", "Colour=Danger", "DispatcherName=Dana");
+				System.Threading.Thread.Sleep(7000);
+				alice.Type("power 0");
+				Assert.NotNull(alice.WaitFor("[message] Train held after a signal violation."));
+				// alice leaves her held train; bob's game drives it for the AI, still held.
+				session.KeepAlicesTrain(alice);
+				session.Dispatch("DISPATCHER_ACKNOWLEDGE_VIOLATION", "AcknowledgeViolationData", "TargetClient={\"ID\":0}", "Step=PermitReset", "DispatcherName=Dana");
+				Assert.NotNull(session.Server.WaitFor("acknowledged the signal violation for AI train (ID=0, driven by client 1) (permitted the reset)"));
+				for (int i = 0; i < 50 && !session.Log("bob").Contains("signal violation of AI train 0 released by the ai, the reset permitted by 'Dana'"); i++) System.Threading.Thread.Sleep(200);
+				Assert.Contains("signal violation of AI train 0 released by the ai, the reset permitted by 'Dana'", session.Log("bob"));
+			}
+		}
+
+		[Fact]
 		public void EmergencyBrakeOnTheMoveIsReportedToTheServer()
 		{
 			using (var session = new Session())
