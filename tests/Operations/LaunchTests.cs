@@ -11,10 +11,8 @@ namespace Tests.Operations
 		{
 			using (var session = new Session(aiHost: true))
 			{
-				Run alice = session.Game("alice", "--lobby");
-				string id = Regex.Match(alice.WaitFor("Joined as 'alice'"), @"\(id (\d+)\)").Groups[1].Value;
-				Assert.NotNull(session.Server.WaitFor("[HeldTrain] The AI host reports 1 train(s) it can load"));
-				// alice waits in the lobby (the Queue); the dispatcher sends her to the signal at 200 m.
+				string id = InTheLobby(session, out Run alice);
+				// The lobby reports her Accepted, waiting in the Queue; the dispatcher sends her to the signal at 200 m.
 				Assert.NotNull(session.Server.WaitFor("[Lifecycle] Operator (ID=" + id + ") is Accepted."));
 				Run dana = session.Dispatch("DISPATCHER_AI_COMMAND", "AiCommandData", "CommandId=1", "Kind=LaunchPlayer", "PlayerId=" + id, "LocationKind=Signal", "TrackPosition=200", "SignalSection=2", "DispatcherName=Dana", "--wait", "1");
 				Assert.Contains(dana.Lines, l => l.StartsWith("<- AiCommandResult") && l.Contains("\"Accepted\":true"));
@@ -32,14 +30,21 @@ namespace Tests.Operations
 		{
 			using (var session = new Session(aiHost: true))
 			{
-				Run alice = session.Game("alice", "--lobby");
-				string id = Regex.Match(alice.WaitFor("Joined as 'alice'"), @"\(id (\d+)\)").Groups[1].Value;
-				Assert.NotNull(session.Server.WaitFor("[HeldTrain] The AI host reports 1 train(s) it can load"));
+				string id = InTheLobby(session, out Run alice);
 				Run dana = session.Dispatch("DISPATCHER_AI_COMMAND", "AiCommandData", "CommandId=1", "Kind=LaunchPlayer", "PlayerId=" + id, "LocationKind=TrackPosition", "TrackPosition=360", "DispatcherName=Dana", "--wait", "1");
 				Assert.Contains(dana.Lines, l => l.StartsWith("<- AiCommandResult") && l.Contains("\"Accepted\":true"));
 				Assert.NotNull(alice.WaitFor("[message] You start at 0.36 km."));
 				Assert.Contains("put down at 0.36 km: front at 360.0 m", session.Log("alice"));
 			}
+		}
+
+		/// <summary>alice joins and waits in the lobby (the Queue) while the server's own game says which trains it can load; her id.</summary>
+		private static string InTheLobby(Session session, out Run alice)
+		{
+			alice = session.Game("alice", "--lobby");
+			string id = Regex.Match(alice.WaitFor("Joined as 'alice'"), @"\(id (\d+)\)").Groups[1].Value;
+			Assert.NotNull(session.Server.WaitFor("[HeldTrain] The AI host reports 1 train(s) it can load"));
+			return id;
 		}
 
 		[Fact]
