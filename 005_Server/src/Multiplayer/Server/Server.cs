@@ -153,7 +153,7 @@ namespace Server.Multiplayer
                 return false;
             }
 
-            return operatorState == OperatorLifecycleState.Launching
+            return operatorState == OperatorLifecycleState.Ready
                 || operatorState == OperatorLifecycleState.Loading;
         }
 
