@@ -30,6 +30,9 @@ namespace Tests.Operations
 				Run dana = session.Dispatch("DISPATCHER_AI_COMMAND", "AiCommandData", "CommandId=1", "TrainId=0", "Kind=ConsistOperation", "ConsistOperationAction=Create", "ConsistOperation={\"Kind\":\"Uncouple\",\"Steps\":[{\"Kind\":\"Uncouple\",\"CutAfterCars\":2,\"Uncouple\":{\"TrackPosition\":0,\"RailIndex\":0}}]}", "DispatcherName=Dana", "--wait", "1");
 				Assert.Contains(dana.Lines, l => l.StartsWith("<- AiCommandResult") && l.Contains("\"Accepted\":true"));
 				Assert.NotNull(session.Server.WaitFor("[ConsistOp] #1 AWAITING AUTHORIZATION: Operation #1 Uncouple for AI: alice (ID=0)", "created by Dana"));
+				session.Dispatch("DISPATCHER_AI_COMMAND", "AiCommandData", "CommandId=2", "TrainId=0", "Kind=ConsistOperation", "ConsistOperationAction=Authorize", "ConsistOperation={\"Serial\":1}", "DispatcherName=Dana", "--wait", "1");
+				// Authorized, its step cuts the kept train where it stands, now: the Uncouple Train is given in the operation's name.
+				Assert.NotNull(session.Server.WaitFor("[ConsistOp] #1 step 1: Uncouple Train #1 given in its name."));
 			}
 		}
 

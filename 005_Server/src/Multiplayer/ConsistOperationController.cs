@@ -381,7 +381,7 @@ namespace Server.Multiplayer
                 want.Serial = 0;
                 want.TrainId = op.TrainId;
                 want.By = ActorOf(op);
-                want.LocationKind = UncoupleLocationKind.TrackPosition;
+                want.LocationKind = UncoupleLocationKind.Current;
                 want.Execute = UncoupleExecute.Now;
                 want.ConsistSequence = report != null ? report.ConsistSequence : want.ConsistSequence;
 
