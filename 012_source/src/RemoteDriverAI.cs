@@ -202,7 +202,7 @@ namespace OpenBve.Multiplayer
 			this.lastReportedSpeed = sample.Speed;
 			this.timeSinceLastSample = 0;
 			this.hasNetworkSample = true;
-			if (taken != RemoteTrainMotion.Taken.Continues)
+			if (taken != RemoteTrainMotion.Taken.Steered)
 			{
 				MultiplayerTestMetrics.Emit("remote_position_discontinuity",
 					("operatorId", this.Id),
@@ -265,7 +265,7 @@ namespace OpenBve.Multiplayer
 				this.Train.MultiplayerRailPath, global::TrainManager.TrainManagerBase.RailConnections,
 				sample.FrontRail, sample.RearRail, sample.Position, sample.Position - occupiedSpan,
 				this.Train.FrontRail, this.Train.RearRail, frontAxle, rearAxle, out RailPath newPath);
-			if (decision != RemoteRailChange.Decision.Hold)
+			if (decision != RemoteRailChange.Decision.Same)
 			{
 				MultiplayerTestMetrics.Emit("remote_rail_decision",
 					("operatorId", this.Id), ("decision", decision.ToString()),
@@ -276,7 +276,7 @@ namespace OpenBve.Multiplayer
 			}
 			switch (decision)
 			{
-				case RemoteRailChange.Decision.Adopt:
+				case RemoteRailChange.Decision.NewPath:
 					this.Train.MultiplayerRailPath = newPath;
 					MultiplayerMotionTrace.Event(this.Id, "path", newPath + " for rails " + sample.FrontRail + "/" + sample.RearRail + " from " + this.Train.FrontRail + "/" + this.Train.RearRail);
 					Program.FileSystem.AppendToLogFile("multiplayer: remote train " + this.Id + " goes across by " + newPath + ", as its report on Tracks " + sample.FrontRail + "/" + sample.RearRail + " says, from Tracks " + this.Train.FrontRail + "/" + this.Train.RearRail + " here.", true);

@@ -61,8 +61,8 @@ namespace Tests.Multiplayer
 		[Fact]
 		public void UncoupleAndRecoupleMoveOnlyForward()
 		{
-			Assert.True(UncoupleRules.GameMayMove(UncoupleStatus.SecuringTrain, UncoupleStatus.Uncoupling));
-			Assert.False(UncoupleRules.GameMayMove(UncoupleStatus.Uncoupling, UncoupleStatus.SecuringTrain));
+			Assert.True(UncoupleRules.GameMayMove(UncoupleStatus.Secured, UncoupleStatus.Severing));
+			Assert.False(UncoupleRules.GameMayMove(UncoupleStatus.Severing, UncoupleStatus.Secured));
 			Assert.False(UncoupleRules.IsActive(UncoupleStatus.Completed));
 
 			var book = new RecoupleBook(1L);

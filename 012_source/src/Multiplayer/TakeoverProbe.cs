@@ -104,7 +104,7 @@ namespace OpenBve.Multiplayer
 			{
 				Mode = mode,
 				JourneyRail = TakeoverRules.HasRoute(mode) ? journeyRail : 0,
-				RunsDown = mode == TakeoverMode.ExtendUntilSignal && runsDown
+				RunsDown = mode == TakeoverMode.Tfo && runsDown
 			};
 
 			var data = HeldTrains.Announced(clientId);

@@ -129,7 +129,7 @@ namespace Server.Multiplayer
 				stamped.PreviousSectionModel = ModelsOf(held);
 				stamped.PreviousSectionCars = held.CarMap;
 				stamped.PreviousSectionController = controller;
-				stamped.PreviousSectionControllerName = locks || controller == SectionController.Released ? TakeoverRules.Controller(held.TakeoverMode) : string.Empty;
+				stamped.PreviousSectionControllerName = locks || controller == SectionController.Requested ? TakeoverRules.Controller(held.TakeoverMode) : string.Empty;
 				stamped.PreviousSectionLeftByTransfer = entry.LeftByTransfer;
 				stamped.PreviousSectionUnixMs = entry.LeftUnixMs;
 				stamped.SectionSwitching = SectionRules.SwitchingText(true, stamped.SectionLock, controller, recoupling, grant != null ? grant.By : null);

@@ -323,7 +323,7 @@ namespace Server.Multiplayer
                 Orders = orders,
                 CrossoverHeld = Reservations.All().Any(r => r.TrainId == orders.TrainId),
                 StationIndex = status != null ? status.StationIndex : -1,
-                AtWorkZone = status != null && status.Cause == AiIdleCause.WorkZoneAuthority,
+                AtWorkZone = status != null && status.Cause == AiIdleCause.WorkZoneYield,
                 PlayerConnected = player != null,
                 PlayerInGame = player != null && TrainTakeOver.InGame(playerState),
                 ViaRails = ViaRailsAt(train)

@@ -199,7 +199,7 @@ namespace Server.Multiplayer
 			if (command.ConsistSequence != report.ConsistSequence)
 				return PlayerLocations.Stale(command.ConsistSequence, report.ConsistSequence);
 
-			if (location.Transfer == CabTransferState.Pending || location.Transfer == CabTransferState.InProgress)
+			if (location.Transfer == CabTransferState.Preparing || location.Transfer == CabTransferState.InProgress)
 				return "A cab transfer is already under way on this train: wait for it to finish.";
 
 			ConsistControls.NoteRemote(new ConsistControlsBook.PendingRemote

@@ -144,7 +144,7 @@ namespace Server.Multiplayer
                     command, trainKind, now, zone, violationStage, out refusal, out var speedChange, out var hornChange, out var doorChange,
                     out var workZoneChange, out requestChange, out recoveryChange, out var claimChange);
                 claimEvents.AddRange(claimChange.Events);
-                if (orders != null && requestChange.Ended == global::Multiplayer.Data.AiRequestEnd.OptOut)
+                if (orders != null && requestChange.Ended == global::Multiplayer.Data.AiRequestEnd.ForceControl)
                 {
                     Connection.Server.RequestWatch.Rearm(command.TrainId);
                 }
@@ -204,7 +204,7 @@ namespace Server.Multiplayer
                             + "secured where it stands, the AI locked out");
                     else
                         Program.Logger.Info($"[AiOrders] {command.DispatcherName} released Force Control of train ID={command.TrainId}: the AI carries on");
-                    if (requestChange != null && requestChange.Ended == global::Multiplayer.Data.AiRequestEnd.OptOut)
+                    if (requestChange != null && requestChange.Ended == global::Multiplayer.Data.AiRequestEnd.ForceControl)
                         Program.Logger.Info($"[AiRequest] Train ID={command.TrainId}'s request about {Data.AiRequests.InWords(requestChange.EndedKind)} "
                             + $"(request {requestChange.EndedSerial}) is taken down: Force Control to Player is on. It is raised again if "
                             + "the situation still stands when Force Control is released.");

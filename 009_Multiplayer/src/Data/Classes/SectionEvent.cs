@@ -17,11 +17,6 @@ namespace Multiplayer.Data
 		OverrideRevokedNotified = 8,
 		Locked = 9,
 		Unlocked = 10,
-		SectionResetNotified = 11,
-		Left,
-		Taking,
-		CarLock,
-		CabLock,
-		PlayerCabLock
+		SectionResetNotified = 11
 	}
 }

@@ -21,8 +21,6 @@ namespace Multiplayer.Data
         AiTfo,
         Unable,
         Nobody,
-        Lockable,
-        Released,
         Player
     }
 
@@ -31,7 +29,6 @@ namespace Multiplayer.Data
     {
         None,
         OverrideAuthorized,
-        Engaged,
         LockedByAiTfo
     }
 

@@ -100,13 +100,13 @@ public AiStatusData Copy() => (AiStatusData)MemberwiseClone();
     public static class AiIdle
     {
         public static bool RunsTheClock(AiIdleCause cause)
-            => cause == AiIdleCause.HandOver
-            || cause == AiIdleCause.AtJourneyEnd
-            || cause == AiIdleCause.Ready
+            => cause == AiIdleCause.PlannedHold
+            || cause == AiIdleCause.HeldFromGone
+            || cause == AiIdleCause.AwaitingAuthorisation
             || cause == AiIdleCause.WaitingForDeparture
-            || cause == AiIdleCause.OutOfPath
-            || cause == AiIdleCause.BraesNoFahrstrasse
-            || cause == AiIdleCause.WorkZoneAuthority;
+            || cause == AiIdleCause.HoldingAtTheLine
+            || cause == AiIdleCause.SignalAspect
+            || cause == AiIdleCause.WorkZoneYield;
 
         public static bool IsMovementInstruction(AiCommandData command)
             => command != null && IsMovementInstruction(

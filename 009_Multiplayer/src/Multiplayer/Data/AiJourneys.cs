@@ -326,7 +326,7 @@ namespace Multiplayer.Data
 		/// <summary>Whether a train is standing at a stop, dwelling or making ready to leave.</summary>
 		public static bool StandsAtStop(AiJourneyPhase phase)
 		{
-			return phase == AiJourneyPhase.Dwelling || phase == AiJourneyPhase.ClosingDoors || phase == AiJourneyPhase.WaitingForDispatcher;
+			return phase == AiJourneyPhase.Dwelling || phase == AiJourneyPhase.ClosingDoors || phase == AiJourneyPhase.WaitingForDeparture;
 		}
 
 		/// <summary>

@@ -16,8 +16,7 @@ namespace Multiplayer.Data
 		Unknown,
 		Continuous,
 		NoAirPath,
-		Incompatible,
-		ConnectedAndWorking
+		Incompatible
 	}
 
 	public enum ElectricalCompatibility : byte
@@ -42,10 +41,7 @@ namespace Multiplayer.Data
 		Unknown,
 		Ready,
 		Blocked,
-		Connected,
-		Air,
-		Mismatched,
-		NoAdapter
+		Connected
 	}
 
 	/// <summary>An end valve; every valve starts closed.</summary>

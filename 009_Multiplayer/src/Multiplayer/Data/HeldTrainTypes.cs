@@ -27,9 +27,6 @@ namespace Multiplayer.Data
         TfoControlled,
         TakeoverDenied,
         UnableToProceed,
-        Cancelled,
-        Failed,
-        Lost,
         MovedTogether,
         Stopped,
         LocallyHeldAi
@@ -42,7 +39,6 @@ namespace Multiplayer.Data
         Ai,
         Tfo,
         AiTfo,
-        ExtendUntilSignal,
         SomewhereSecured,
         TakeOver,
         Arrival,

@@ -6,8 +6,7 @@ namespace Multiplayer.Data
         None,
         PassedAtDanger,
         PassedOnAuthority,
-        RanOn,
-        BlankSignalTrip
+        RanOn
     }
 
     /// <summary>What a step of a signal violation's reset did.</summary>
@@ -48,7 +47,6 @@ namespace Multiplayer.Data
         StopShort,
         StopShortAndReport,
         ReportIfLong,
-        None,
         MeansStopInactiveProtection
     }
 

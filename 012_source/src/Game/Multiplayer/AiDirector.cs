@@ -394,7 +394,7 @@ namespace OpenBve.Multiplayer
         /// <summary>A train stands for its TFO when its orders hold it at a stop or keep it secured.</summary>
         private static bool HeldAtStop(AiOrdersData orders)
         {
-            return orders.Enabled && (orders.Hold == AiHoldKind.StopToBoardOrHand || orders.Authority == AiAuthority.Secure);
+            return orders.Enabled && (orders.Hold == AiHoldKind.NextStation || orders.Authority == AiAuthority.Secure);
         }
 
         private static bool IsJourneyId(int id)

@@ -174,12 +174,12 @@ namespace OpenBve.Multiplayer {
 			                                           train.CurrentDirection == TrackDirection.Reverse) <= 10d ||
 			    atStation && (stationHold == "hold" || stationHold == ReclaimStationHold) ||
 			    orders.Authority == AiAuthority.Hold && direction.StopNow ||
-			    zone.AtBoundary && zone.Status == AiWorkZoneStatus.Blocked) return AiIdleCause.PlannedHold;
+			    zone.AtBoundary && zone.Status == AiWorkZoneStatus.Holding) return AiIdleCause.PlannedHold;
 			// Why this tick's own request was not acted on.
 			if (requestCause != null) return requestCause.Value;
 			// A dwell the departure gate holds past its time for the crew's authorisation.
 			if (atStation && stationHold == "authorisation") return AiIdleCause.AwaitingAuthorisation;
-			if (zone.AtBoundary && zone.Status == AiWorkZoneStatus.Yielding) return AiIdleCause.WorkZoneYield;
+			if (zone.AtBoundary && zone.Status == AiWorkZoneStatus.AwaitingRelease) return AiIdleCause.WorkZoneYield;
 			if (atRedSignal) return AiIdleCause.SignalAspect;
 			return AiIdleCause.UnreportableReason;
 		}
@@ -327,7 +327,7 @@ namespace OpenBve.Multiplayer {
 			// Reverser in neutral: the player selects a direction before pulling away.
 			train.Handles.Reverser.ApplyState(ReverserPosition.Neutral);
 			TrainPositionSender.NeedToUpdateForNewOperator = true;
-			bool autoReclaimed = standing?.AutoReclaim == AutoReclaimState.Granted;
+			bool autoReclaimed = standing?.AutoReclaim == AutoReclaimState.Transferring;
 			MultiplayerMessages.Show((autoReclaimed ? "Control has been restored to you. " : string.Empty) +
 			                         "The train is in your hands " +
 			                         (byPosition ? "where it stood, at " + Kilometres(trackPosition)

@@ -627,7 +627,7 @@ namespace OpenBve.Multiplayer
                 : args[1] == "removed" ? atRest && own.Adapter != CouplerAdapterDisplay.Installed
                 : args[1] == "locked" ? installed && own.Lock == CouplerAdapterLockDisplay.Locked
                 : args[1] == "unlocked" ? installed && own.Lock == CouplerAdapterLockDisplay.Unlocked
-                : args[1] == "ready" ? own != null && own.Connection == EndConnectionStatus.Mismatched
+                : args[1] == "ready" ? own != null && own.Connection == EndConnectionStatus.Ready
                 : own != null && own.Connection == EndConnectionStatus.Blocked;
             if (reached)
             {

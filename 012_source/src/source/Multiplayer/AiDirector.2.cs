@@ -93,7 +93,7 @@ namespace OpenBve.Multiplayer
 						order.Trouble = "The train ran past " + name + ", a stop of its journey (step " + (done + 1).ToString() + "), and did not stop there.";
 						order.TroubleKey = "journeyStop";
 						order.StopAt = double.NaN;
-						if (step.Kind == AiJourneyStepKind.Station)
+						if (step.Kind == AiJourneyStepKind.Stop)
 						{
 							driven.JourneyOverrunStep = done;
 							driven.JourneyOverrunMetres = -ahead;
@@ -206,7 +206,7 @@ order.StandDetail = which + ": calling at " + StationName(train.Station) + " (" 
             if (step < 0)
                 return none;
             AiJourneyStepData current = journey.Steps[step];
-            if (current == null || current.Kind != AiJourneyStepKind.Station)
+            if (current == null || current.Kind != AiJourneyStepKind.Stop)
                 return none;
             bool final = driven.JourneyPhase == AiJourneyPhase.Finished;
             if (final)
@@ -324,16 +324,16 @@ order.StandDetail = which + ": calling at " + StationName(train.Station) + " (" 
         }
         private static void PassStations(int trainId, TrainBase train, AiOrdersData orders, Driven driven, bool stopped)
 {
-    if (!stopped && orders.Hold != AiHoldKind.House && train.StationState == TrainStopState.Pending && train.Station >= 0 && train.Station != driven.JourneyPassingStation && JourneyPasses(train, orders, driven, train.Station))
+    if (!stopped && orders.Hold != AiHoldKind.NextStation && train.StationState == TrainStopState.Pending && train.Station >= 0 && train.Station != driven.JourneyPassingStation && JourneyPasses(train, orders, driven, train.Station))
     {
         Program.FileSystem.AppendToLogFile("multiplayer: AI train " + trainId.ToString() + ": the stop the game took up at " + StationName(train.Station) + " is given up; its journey runs through there.", true);
         GiveUpTheStop(train);
     }
     if (!double.IsNaN(driven.JourneyPassing))
     {
-        if (train.RearCarTrackPosition > driven.JourneyPassing + 10.0 || !OnRail0(train) || !AiJourneys.IsRunning(orders) || orders.Hold == AiHoldKind.House)
+        if (train.RearCarTrackPosition > driven.JourneyPassing + 10.0 || !OnRail0(train) || !AiJourneys.IsRunning(orders) || orders.Hold == AiHoldKind.NextStation)
         {
-            if (orders.Hold != AiHoldKind.House && train.Station == driven.JourneyPassingStation && train.StationState == TrainStopState.Pending)
+            if (orders.Hold != AiHoldKind.NextStation && train.Station == driven.JourneyPassingStation && train.StationState == TrainStopState.Pending)
             {
                 GiveUpTheStop(train);
             }
@@ -343,7 +343,7 @@ order.StandDetail = which + ": calling at " + StationName(train.Station) + " (" 
         KeepPassing(trainId, train, driven);
         return;
     }
-    if (!OnRail0(train) || !AiJourneys.IsRunning(orders) || orders.Hold == AiHoldKind.House || orders.SkipPending)
+    if (!OnRail0(train) || !AiJourneys.IsRunning(orders) || orders.Hold == AiHoldKind.NextStation || orders.SkipPending)
     {
         return;
     }

@@ -28,7 +28,7 @@ namespace OpenBve.Multiplayer {
             if (!driven.RequestsTaken) {
                 driven.RequestsTaken = true;
                 if (orders.PassedSection >= 0 && train.CurrentSectionIndex == orders.PassedSection) driven.EnteredSection = orders.PassedSection;
-                if (orders.RequestKind == AiRequestKind.Boarding && orders.RequestEnd == AiRequestEnd.Departure && orders.AnswerSerial > 0 && orders.AnswerConsumedSerial >= orders.AnswerSerial && orders.RequestStationIndex >= 0 && train.Station == orders.RequestStationIndex) driven.OvershootAnswered = orders.RequestStationIndex;
+                if (orders.RequestKind == AiRequestKind.StationOvershoot && orders.RequestEnd == AiRequestEnd.Answered && orders.AnswerSerial > 0 && orders.AnswerConsumedSerial >= orders.AnswerSerial && orders.RequestStationIndex >= 0 && train.Station == orders.RequestStationIndex) driven.OvershootAnswered = orders.RequestStationIndex;
             }
 
             bool overshootHere = !forceControl && !returning && !driven.PlacedByJump && double.IsNaN(driven.SkippingPast) && train.NextStopSkipped == StopSkipMode.None && OnRail0(train) && !JourneyPasses(train, orders, driven, train.Station);
@@ -50,7 +50,7 @@ namespace OpenBve.Multiplayer {
                 status.CarsAtPlatform = AiOvershoot.CarsAtPlatform(metres, CarCount(train), Math.Abs(front - rear));
             }
 
-            bool heldHere = driven.Overshoot >= 0 || (orders.HasRequest && orders.RequestKind == AiRequestKind.Boarding);
+            bool heldHere = driven.Overshoot >= 0 || (orders.HasRequest && orders.RequestKind == AiRequestKind.StationOvershoot);
             if ((heldHere || heldAtNoInstruction) && !forceControl && !playerDrives) {
                 instructions.Hold = true;
                 instructions.HoldDeparture = true;
@@ -60,14 +60,14 @@ namespace OpenBve.Multiplayer {
                 instructions.Say(RequestRung.Asking, heldAtNoInstruction ? AiStatus.Holding : AiStatus.Waiting, heldAtNoInstruction ? "Opening the doors at " + StationName(orders.RequestStationIndex) + " on " + Named(orders.AnswerBy) + "'s instruction, outside the stopping zone, once the train is at a stand with its brakes on." : OvershootDetail(orders, driven, stopped, status));
             }
 
-            if (orders.HasRequest && !forceControl && !playerDrives && instructions.Rung == RequestRung.None && (orders.RequestKind == AiRequestKind.ShuntingMove || orders.RequestKind == AiRequestKind.ShuntingStop)) {
+            if (orders.HasRequest && !forceControl && !playerDrives && instructions.Rung == RequestRung.None && (orders.RequestKind == AiRequestKind.SpecialInstructionReport || orders.RequestKind == AiRequestKind.RouteComplete)) {
                 instructions.HoldDeparture = true;
                 instructions.Explains = true;
                 instructions.Cause = AiIdleCause.HoldingAtTheLine;
                 instructions.Say(RequestRung.Asking, orders.RequestHeld ? AiStatus.Holding : AiStatus.Waiting, (orders.RequestHeld ? "Held by a dispatcher: " : "Awaiting dispatcher instructions: ") + orders.RequestReason);
             }
 
-            if (orders.AnswerInstruction == AiRequestInstruction.Restriction && orders.AnswerSerial > 0 && driven.AnswerDone >= orders.AnswerSerial && driven.RestrictionDone < orders.AnswerSerial) {
+            if (orders.AnswerInstruction == AiRequestInstruction.OvershootLeaveRestricted && orders.AnswerSerial > 0 && driven.AnswerDone >= orders.AnswerSerial && driven.RestrictionDone < orders.AnswerSerial) {
                 HandBackArea area = StopArea(train, orders.RequestStationIndex, runsReverse);
                 if (area == null || AiSignalStand.LeftTheStation(area.Boundary, front, rear, runsReverse)) {
                     driven.RestrictionDone = orders.AnswerSerial;
@@ -97,19 +97,19 @@ namespace OpenBve.Multiplayer {
                 driven.PassWatchSerial = orders.PassSerial;
                 driven.PassWatchFront = front;
                 switch (occasion) {
-                    case AiPassOccasion.WaitsForTheSection:
+                    case AiPassOccasion.Short:
                         driven.PassShortSerial = orders.PassSerial;
                         break;
-                    case AiPassOccasion.Crossed:
-                    case AiPassOccasion.CrossedUncounted:
-                        bool uncounted = occasion == AiPassOccasion.CrossedUncounted;
+                    case AiPassOccasion.Crossing:
+                    case AiPassOccasion.CrossedEarlier:
+                        bool uncounted = occasion == AiPassOccasion.CrossedEarlier;
                         driven.PassedDone = orders.PassSerial;
                         driven.PassedPosition = front;
                         driven.PassedSpeedKph = speed * 3.6;
                         Program.FileSystem.AppendToLogFile("multiplayer: AI train " + trainId + (uncounted ? " was found past the signal at " + Metres(passedLineAt) + " (section " + passedLine + "), at " + Metres(front) + ", when this game took it over: counted as crossed on " + Named(orders.PassBy) + "'s authority under the game that drove it before." : " passed the signal at " + Metres(passedLineAt) + " (section " + passedLine + ") at " + Kph(speed * 3.6) + " on " + Named(orders.PassBy) + "'s authority."), true);
                         MultiplayerTestMetrics.Emit("ai_signal_authorized_pass", ("trainId", trainId), ("sectionIndex", passedLine), ("signalPosition", passedLineAt), ("frontPosition", front), ("speedKph", speed * 3.6), ("by", orders.PassBy ?? string.Empty), ("at", orders.PassUnixMs), ("takenOver", uncounted));
                         break;
-                    case AiPassOccasion.Withdrawn:
+                    case AiPassOccasion.Stale:
                         driven.RestrictionDone = Math.Max(driven.RestrictionDone, orders.PassSerial);
                         Program.FileSystem.AppendToLogFile("multiplayer: AI train " + trainId + " lets go of " + Named(orders.PassBy) + "'s authority to pass the signal at " + Metres(passedLineAt) + " (section " + passedLine + "), unused: the train is at " + Metres(front) + (kept2 ? ", set down there since the last look" : ", not where the authority was given") + ". If it meets that signal again it stops short of it and asks.", true);
                         MultiplayerTestMetrics.Emit("ai_signal_authority_withdrawn", ("trainId", trainId), ("sectionIndex", passedLine), ("signalPosition", passedLineAt), ("frontPosition", front), ("placed", kept2));
@@ -146,7 +146,7 @@ namespace OpenBve.Multiplayer {
                 if (driven.PhaseSerial != orders.AnswerSerial) {
                     driven.PhaseSerial = orders.AnswerSerial;
                     driven.Phase = orders.SafetyStopPhase;
-                    driven.PhaseSeconds = orders.SafetyStopPhase != AiSafetyStopPhase.NotStopped && orders.SafetyStopPhaseSinceUnixMs > 0 ? Math.Max(0.0, (MultiplayerClock.NowUnixMs - orders.SafetyStopPhaseSinceUnixMs) / 1000.0) : 0.0;
+                    driven.PhaseSeconds = orders.SafetyStopPhase != AiSafetyStopPhase.None && orders.SafetyStopPhaseSinceUnixMs > 0 ? Math.Max(0.0, (MultiplayerClock.NowUnixMs - orders.SafetyStopPhaseSinceUnixMs) / 1000.0) : 0.0;
                 }
                 bool passingThisSection = passedLine >= 0 && orders.PassSerial == orders.AnswerSerial;
                 double stopOnTheTrack = AiSignalStand.StopShortOf(passedLineAt, runsReverse);
@@ -158,7 +158,7 @@ namespace OpenBve.Multiplayer {
                 if (!passingThisSection) {
                     driven.Phase = AiSafetyStopPhase.Resumed;
                 } else if (!forceControl) {
-                    driven.Phase = driven.Phase == AiSafetyStopPhase.NotStopped ? AiSafetyStop.Begin(metresToIt, atRest, platformStand) : AiSafetyStop.Next(driven.Phase, metresToIt, atRest, driven.PhaseSeconds, setDownFor, false);
+                    driven.Phase = driven.Phase == AiSafetyStopPhase.None ? AiSafetyStop.Begin(metresToIt, atRest, platformStand) : AiSafetyStop.Next(driven.Phase, metresToIt, atRest, driven.PhaseSeconds, setDownFor, false);
                 }
                 if (driven.Phase != phase) {
                     driven.PhaseSeconds = 0.0;
@@ -168,17 +168,17 @@ namespace OpenBve.Multiplayer {
                 status.SafetyStopPhase = driven.Phase;
                 status.SafetyStopPhaseSeconds = driven.PhaseSeconds;
                 if (passingThisSection && !forceControl) {
-                    if (driven.Phase == AiSafetyStopPhase.AtTheSignal) instructions.Hold = true;
+                    if (driven.Phase == AiSafetyStopPhase.Waiting) instructions.Hold = true;
                     else if (AiSafetyStop.HoldsShort(driven.Phase)) instructions.StopShort(stopOnTheTrack, front, runsReverse);
                     instructions.LimitKph = Math.Min(instructions.LimitKph, AiSafetyStop.LimitKph(driven.Phase, AiSafetyStop.ApproachKph(stopInstruction, orders.AnswerApproachSpeedKph, orders.PassLimitKph), orders.PassLimitKph));
-                    if (driven.Phase == AiSafetyStopPhase.AtTheSignal || (driven.Phase == AiSafetyStopPhase.Stopping && stopped)) {
+                    if (driven.Phase == AiSafetyStopPhase.Waiting || (driven.Phase == AiSafetyStopPhase.Stopped && stopped)) {
                         instructions.Explains = true;
                         instructions.Cause = AiIdleCause.AtPassingOccasion;
                         if (instructions.Rung == RequestRung.None) instructions.Say(RequestRung.AtSignal, AiStatus.Holding, safetyStop ? "Safety stop short of the signal at " + Metres(passedLineAt) + ": standing " + Seconds(orders.AnswerStopSeconds) + ", then passing at " + Kph(orders.PassLimitKph) + "." : "Stopped short of the signal at " + Metres(passedLineAt) + " before passing it " + PassingWords(orders) + ".");
                     } else if (!stopped && instructions.Rung == RequestRung.None) {
-                        if (driven.Phase == AiSafetyStopPhase.Departing) instructions.Say(RequestRung.Running, orders.PassLimitKph > 0.0 ? AiStatus.Proceeding : AiStatus.Running, safetyStop ? "Passing the signal at " + Metres(passedLineAt) + " at " + Kph(orders.PassLimitKph) + " after its safety stop, on " + Named(orders.PassBy) + "'s authority." : PassingDetail(orders, passedLineAt));
+                        if (driven.Phase == AiSafetyStopPhase.Passing) instructions.Say(RequestRung.Running, orders.PassLimitKph > 0.0 ? AiStatus.Proceeding : AiStatus.Running, safetyStop ? "Passing the signal at " + Metres(passedLineAt) + " at " + Kph(orders.PassLimitKph) + " after its safety stop, on " + Named(orders.PassBy) + "'s authority." : PassingDetail(orders, passedLineAt));
                         else {
-                            AiStatus rolling = stopInstruction == AiRequestInstruction.StationStop ? AiStatus.Running : AiStatus.Proceeding;
+                            AiStatus rolling = stopInstruction == AiRequestInstruction.SignalProceedNormal ? AiStatus.Running : AiStatus.Proceeding;
                             instructions.Say(RequestRung.Running, rolling, safetyStop ? "Safety stop: approaching the signal at " + Metres(passedLineAt) + " at " + Kph(orders.AnswerApproachSpeedKph) + ", to stop about " + Metres(AtTheBuffersWithin) + " short." : "Stopping about " + Metres(AtTheBuffersWithin) + " short of the signal at " + Metres(passedLineAt) + " before passing it " + PassingWords(orders) + ".");
                         }
                     }
@@ -209,7 +209,7 @@ namespace OpenBve.Multiplayer {
             }
 
             /* The signal being looked at: the one explicitly asked about, or else the next one the train is set to meet, else nothing. */
-            bool asked = orders.HasRequest && (orders.RequestKind == AiRequestKind.SignalAspectAtPosition || orders.RequestKind == AiRequestKind.SignalSoundAtPosition) && sections != null && orders.RequestSection >= 0 && orders.RequestSection < sections.Length;
+            bool asked = orders.HasRequest && (orders.RequestKind == AiRequestKind.UnknownSignal || orders.RequestKind == AiRequestKind.FollowUpSignal) && sections != null && orders.RequestSection >= 0 && orders.RequestSection < sections.Length;
             bool stoppedAtUnmanned = orders.Enabled && !orders.Immobilized && !train.MultiplayerImmobilized && !violationHeld && !forceControl && !playerDrives && OnRail0(train);
             int watched = -1;
             if (asked) {

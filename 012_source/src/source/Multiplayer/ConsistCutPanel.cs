@@ -212,8 +212,8 @@ namespace OpenBve.Multiplayer {
 
 		private static Tone AdapterTone(CouplerEndStatusData status) {
 			if (status == null || status.FacingId < 0 && status.Pending == CouplerAdapterAction.None && status.Adapter == CouplerAdapterDisplay.NotInstalled) return Tone.Muted;
-			if (status.Pending != CouplerAdapterAction.None || status.Connection == EndConnectionStatus.NoAdapter) return Tone.Warning;
-			return status.Connection == EndConnectionStatus.Air ? Tone.Good : Tone.Muted;
+			if (status.Pending != CouplerAdapterAction.None || status.Connection == EndConnectionStatus.Blocked) return Tone.Warning;
+			return status.Connection == EndConnectionStatus.Ready ? Tone.Good : Tone.Muted;
 		}
 
 		/// <summary>en: Presses for a tug test, first saying why it cannot start when it cannot.</summary>
@@ -455,13 +455,13 @@ namespace OpenBve.Multiplayer {
 			var transfer = CabSwitching.Describe(own, true);
 			string refusal = remembered < 0 ? null
 				: view.Cabs[remembered].SectionId >= 0
-					? transfer != null && transfer.SectionLock == SectionLockState.Engaged ? transfer.SectionSwitching : null
+					? transfer != null && transfer.SectionLock == SectionLockState.LockedByAiTfo ? transfer.SectionSwitching : null
 					: own.CabSwitchRefusal(view.Cabs[remembered].CarIndex, "car " + view.Cabs[remembered].Label);
 			view.CanChangeCab = remembered >= 0 && refusal == null && !CabSwitching.InHand;
 			if (CabSwitching.InHand) {
-				view.CabText = "CAB TRANSFER " + (transfer != null && transfer.Transfer == CabTransferState.Pending ? "PENDING" : "IN PROGRESS") + ": " + (transfer?.TransferReason ?? string.Empty);
+				view.CabText = "CAB TRANSFER " + (transfer != null && transfer.Transfer == CabTransferState.Preparing ? "PENDING" : "IN PROGRESS") + ": " + (transfer?.TransferReason ?? string.Empty);
 				view.CabTone = Tone.Warning;
-			} else if (transfer != null && transfer.Transfer == CabTransferState.Failed && MultiplayerClock.NowUnixMs - transfer.TransferUnixMs <= MessageSeconds * 1000.0) {
+			} else if (transfer != null && transfer.Transfer == CabTransferState.Refused && MultiplayerClock.NowUnixMs - transfer.TransferUnixMs <= MessageSeconds * 1000.0) {
 				view.CabText = "CAB TRANSFER FAILED: " + transfer.TransferReason;
 				view.CabTone = Tone.Bad;
 			} else if (view.Cabs.Count == 0) {

@@ -99,7 +99,7 @@ namespace OpenBve.Multiplayer
             }
 
             var releasedBrake = false;
-            if (mode == AiRecoveryMode.ReleaseBrake)
+            if (mode == AiRecoveryMode.ForceRecovery)
             {
                 releasedBrake = PutTheHandlesBack(train, driven, direction, violationHeld);
             }
@@ -263,7 +263,7 @@ namespace OpenBve.Multiplayer
         private static void JudgeRecovery(int trainId, TrainBase train, AiOrdersData orders, Driven driven, AiStatusData status, DispatcherDirection direction, RecoveryScene scene, double elapsed)
         {
             var watching = driven.RecoveryDone > 0 && AiRecovery.Watched(driven.RecoveryOutcome);
-            direction.Recovering = watching && driven.RecoveryMode == AiRecoveryMode.ReleaseBrake && driven.RecoveryOutcome == AiRecoveryOutcome.Judging && driven.RecoverySeconds < 3.0;
+            direction.Recovering = watching && driven.RecoveryMode == AiRecoveryMode.ForceRecovery && driven.RecoveryOutcome == AiRecoveryOutcome.Judging && driven.RecoverySeconds < 3.0;
 
             if (watching)
             {
@@ -425,17 +425,17 @@ namespace OpenBve.Multiplayer
                 return "Hold authority: holding where it stopped.";
             }
 
-            if (scene.Zone.AtBoundary && scene.Zone.Status == AiWorkZoneStatus.Blocked)
+            if (scene.Zone.AtBoundary && scene.Zone.Status == AiWorkZoneStatus.Holding)
             {
                 return "Holding before " + scene.Zone.ZoneName + " as a dispatcher told it.";
             }
 
-            if (scene.Zone.AtBoundary && scene.Zone.Status == AiWorkZoneStatus.Requested)
+            if (scene.Zone.AtBoundary && scene.Zone.Status == AiWorkZoneStatus.AwaitingRelease)
             {
                 return "Waiting before " + scene.Zone.ZoneName + " for a dispatcher to release it into the zone.";
             }
 
-            if (scene.Request.Hold || scene.Request.Cause == AiIdleCause.OutOfPath)
+            if (scene.Request.Hold || scene.Request.Cause == AiIdleCause.HoldingAtTheLine)
             {
                 if (!string.IsNullOrEmpty(scene.Request.RungDetail))
                 {

@@ -88,7 +88,7 @@ namespace OpenBve.Multiplayer
 
         internal static void NoteReclaimNotice(Connection connection, AiOrdersData orders)
         {
-            if (orders == null || connection?.Data == null || orders.AutoReclaim != AutoReclaimState.Noticed || orders.ReturningPlayerId != connection.Data.ID)
+            if (orders == null || connection?.Data == null || orders.AutoReclaim != AutoReclaimState.Notifying || orders.ReturningPlayerId != connection.Data.ID)
             {
                 return;
             }

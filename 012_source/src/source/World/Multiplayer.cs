@@ -191,7 +191,7 @@ namespace OpenBve.Multiplayer
 				case SignalPassVerdict.PassedAtDanger:
 					ReportViolation(w, train, section);
 					return;
-				case SignalPassVerdict.BlankSignalTrip:
+				case SignalPassVerdict.RanOn:
 					if (PassedTrippingBlankSignal(train, section)) {
 						ReportViolation(w, train, section);
 					}

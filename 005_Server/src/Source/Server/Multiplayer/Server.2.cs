@@ -20,7 +20,7 @@ namespace Server.Multiplayer {
                 foreach (KeyValuePair<int, HashSet<int>> pair in uncoupleWaitsOn) {
                     if (pair.Value.Contains(sectionId)) {
                         serial = pair.Key;
-                        if (status == global::Multiplayer.Data.DetachedConsistStatus.Failed || status == global::Multiplayer.Data.DetachedConsistStatus.Cancelled) {
+                        if (status == global::Multiplayer.Data.DetachedConsistStatus.AiControlled || status == global::Multiplayer.Data.DetachedConsistStatus.TfoControlled) {
                             pair.Value.Remove(sectionId);
                             allSecured = pair.Value.Count == 0;
                         }
@@ -28,15 +28,15 @@ namespace Server.Multiplayer {
                     }
                 }
                 if (serial < 0 && status != global::Multiplayer.Data.DetachedConsistStatus.LocallyHeldAi
-                    && status != global::Multiplayer.Data.DetachedConsistStatus.Failed
-                    && status != global::Multiplayer.Data.DetachedConsistStatus.Cancelled) {
+                    && status != global::Multiplayer.Data.DetachedConsistStatus.AiControlled
+                    && status != global::Multiplayer.Data.DetachedConsistStatus.TfoControlled) {
                     // A section not waited on coming to nothing: its reservation goes.
                     reservations.Remove(sectionId);
                 }
             }
             if (serial < 0) return;
-            if (status == global::Multiplayer.Data.DetachedConsistStatus.Failed
-                || status == global::Multiplayer.Data.DetachedConsistStatus.Cancelled) {
+            if (status == global::Multiplayer.Data.DetachedConsistStatus.AiControlled
+                || status == global::Multiplayer.Data.DetachedConsistStatus.TfoControlled) {
                 // One section has reached its stand: once every section has, the uncoupling is complete;
                 // until then it waits for the other.
                 global::Multiplayer.Data.HeldTrain failedHeld = HeldTrains.Get(sectionId);
@@ -58,7 +58,7 @@ namespace Server.Multiplayer {
             if (status == global::Multiplayer.Data.DetachedConsistStatus.LocallyHeldAi) {
                 return; // parked and ready for a host: full success at this rung
             }
-            if (status == global::Multiplayer.Data.DetachedConsistStatus.Lost
+            if (status == global::Multiplayer.Data.DetachedConsistStatus.TakeoverDenied
                 && RetryTakeover(serial, sectionId, reason)) {
                 // Held back for another try, over a bounded number of tries.
                 return;
@@ -77,7 +77,7 @@ namespace Server.Multiplayer {
         /// </summary>
         private bool RetryTakeover(int serial, int sectionId, string reason) {
             global::Multiplayer.Data.UncoupleInstructionData u = UncoupleTrains.Get(serial);
-            if (u == null || u.Status != global::Multiplayer.Data.UncoupleStatus.WaitingOnOthers
+            if (u == null || u.Status != global::Multiplayer.Data.UncoupleStatus.ValidatingSections
                 || reason == null || reason.IndexOf("route is not clear", StringComparison.Ordinal) < 0)
                 return false;
             global::Multiplayer.Data.UncoupleControl control = sectionId == u.SeparatedId
@@ -122,7 +122,7 @@ namespace Server.Multiplayer {
                 int sectionId = entry.Key;
                 // Only while the uncoupling the section belongs to is still a live one.
                 global::Multiplayer.Data.UncoupleInstructionData u = UncoupleTrains.Get(entry.Value.Serial);
-                if (u == null || u.Status != global::Multiplayer.Data.UncoupleStatus.WaitingOnOthers) continue;
+                if (u == null || u.Status != global::Multiplayer.Data.UncoupleStatus.ValidatingSections) continue;
                 bool remaining = sectionId == u.TrainId;
                 global::Multiplayer.Data.UncoupleControl control = remaining ? u.RemainingControl : u.SeparatedControl;
                 global::Multiplayer.Data.TakeoverMode mode = global::Multiplayer.Data.UncoupleRules.TakeoverModeFor(control);

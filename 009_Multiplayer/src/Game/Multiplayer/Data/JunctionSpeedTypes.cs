@@ -20,14 +20,8 @@ namespace Multiplayer.Data {
         FullService,
         Emergency,
         StoppingShort,
-        Holding,
         Inside,
-        Easing,
-        EasingDown,
-        EasingUp,
-        HoldingShort,
-        StoppedShort,
-        ThrownSharply
+        StoppedShort
     }
 
     /// <summary>The band of one confirmed connection's junction speed zone.</summary>

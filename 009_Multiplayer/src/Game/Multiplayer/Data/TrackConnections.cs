@@ -521,7 +521,7 @@ namespace Multiplayer.Data {
                 case JunctionSpeedState.FullService: return "Slowing to the junction speed of " + Speed(kph) + " for " + name + " at the full service brake: the zone was given too close for its planned braking.";
                 case JunctionSpeedState.Emergency: return "Slowing to the junction speed of " + Speed(kph) + " for " + name + " on the emergency brake: the service brake could not meet it.";
                 case JunctionSpeedState.StoppingShort: return "Stopping before " + name + ": too fast to enter at " + Speed(kph) + ".";
-                case JunctionSpeedState.Holding: return "Junction speed " + Speed(kph) + " through " + name + (SpawnRules.IsFinite(clearsAt) ? " until its rear clears " + TrackConnections.Metres(clearsAt) : string.Empty) + ".";
+                case JunctionSpeedState.Inside: return "Junction speed " + Speed(kph) + " through " + name + (SpawnRules.IsFinite(clearsAt) ? " until its rear clears " + TrackConnections.Metres(clearsAt) : string.Empty) + ".";
                 default: return null;
             }
         }

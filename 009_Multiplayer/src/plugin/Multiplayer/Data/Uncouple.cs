@@ -63,10 +63,10 @@ namespace Multiplayer.Data
 			switch (status)
 			{
 				case UncoupleStatus.AwaitingAuthorization: return "Awaiting Authorization";
-				case UncoupleStatus.TravelingToLocation: return "Traveling to Location";
-				case UncoupleStatus.SecuringTrain: return "Securing Train";
-				case UncoupleStatus.PreparingUncoupling: return "Preparing Uncoupling";
-				case UncoupleStatus.Uncoupling: return "Uncoupling";
+				case UncoupleStatus.Held: return "Traveling to Location";
+				case UncoupleStatus.Secured: return "Securing Train";
+				case UncoupleStatus.Cutting: return "Preparing Uncoupling";
+				case UncoupleStatus.Severing: return "Uncoupling";
 				case UncoupleStatus.ValidatingSections: return "Validating Sections";
 				case UncoupleStatus.Completed: return "Completed";
 				case UncoupleStatus.Failed: return "Failed";
@@ -85,13 +85,13 @@ namespace Multiplayer.Data
 		/// <summary>An Uncouple Train whose cars the game is now uncoupling or has uncoupled.</summary>
 		public static bool CutStarted(UncoupleStatus status)
 		{
-			return status == UncoupleStatus.Uncoupling || status == UncoupleStatus.ValidatingSections;
+			return status == UncoupleStatus.Cut || status == UncoupleStatus.ValidatingSections;
 		}
 
 		/// <summary>An Uncouple Train in which its train still holds where it stands.</summary>
 		public static bool HoldsSecured(UncoupleStatus status)
 		{
-			return (status >= UncoupleStatus.SecuringTrain && status <= UncoupleStatus.ValidatingSections)
+			return (status >= UncoupleStatus.Secured && status <= UncoupleStatus.ValidatingSections)
 				|| status == UncoupleStatus.Failed;
 		}
 
@@ -109,7 +109,7 @@ namespace Multiplayer.Data
 		{
 			if (!IsActive(from)) return false;
 			if (to == UncoupleStatus.Failed) return true;
-			return to > from && to >= UncoupleStatus.TravelingToLocation && to <= UncoupleStatus.ValidatingSections;
+			return to > from && to >= UncoupleStatus.Held && to <= UncoupleStatus.ValidatingSections;
 		}
 
 		/// <summary>What a control is called, in the words a player's output is written in.</summary>

@@ -5,21 +5,15 @@ namespace Multiplayer.Data
 	{
 		None,
 		AwaitingAuthorization,
-		TravelingToLocation,
-		Delayed,
 		Held,
-		SecuringTrain,
 		Secured,
-		PreparingUncoupling,
 		Cutting,
-		Uncoupling,
 		Severing,
 		Cut,
 		ValidatingSections,
 		Completed,
 		Failed,
-		Cancelled,
-		WaitingOnOthers
+		Cancelled
 	}
 
 	/// <summary>The control a section takes after the cut; Keep leaves it as it is.</summary>

@@ -244,11 +244,11 @@ namespace Multiplayer.Data
                         reason = "The game hosting the train (client " + i.HostId + ") did not take it up within "
                             + Seconds(30000L) + ".";
                     }
-                    else if (i.Status == UncoupleStatus.SecuringTrain && since > 120000L)
+                    else if (i.Status == UncoupleStatus.Secured && since > 120000L)
                     {
                         reason = "The train did not stand secured within " + Seconds(120000L) + ".";
                     }
-                    else if (i.Status == UncoupleStatus.Uncoupling && since > 60000L)
+                    else if (i.Status == UncoupleStatus.Cut && since > 60000L)
                     {
                         reason = "The cut was not registered within " + Seconds(60000L) + ".";
                     }

@@ -122,8 +122,7 @@ namespace Multiplayer.Data
 		Moving = 1,
 		OutsideStoppingZone = 2,
 		BrakesReleased = 3,
-		Interlock = 4,
-		ATO
+		Interlock = 4
 	}
 
 	public struct AiDwellPlan
@@ -149,9 +148,7 @@ namespace Multiplayer.Data
 		None = 0,
 		NextStation = 1,
 		Location = 2,
-		NextSignal = 3,
-		House,
-		StopToBoardOrHand
+		NextSignal = 3
 	}
 
 	public enum AiHornDirection : byte
@@ -184,13 +181,7 @@ namespace Multiplayer.Data
 		NoInstruction = 6,
 		AwaitingRelease = 7,
 		AwaitingInstruction = 8,
-		HandOver = 9,
-		AtJourneyEnd = 10,
-		Ready = 11,
 		WaitingForDeparture = 12,
-		OutOfPath = 13,
-		BraesNoFahrstrasse = 14,
-		WorkZoneAuthority = 15,
 		None,
 		AtPassingOccasion,
 		HardwareProtection,
@@ -255,8 +246,7 @@ namespace Multiplayer.Data
 	public enum AiJourneyStepKind : byte
 	{
 		Pass = 0,
-		Stop = 1,
-		Station
+		Stop = 1
 	}
 
 	public enum AiPassOccasion : byte
@@ -265,11 +255,7 @@ namespace Multiplayer.Data
 		Crossing = 1,
 		Beyond = 2,
 		CrossedEarlier = 3,
-		Stale = 4,
-		Crossed,
-		CrossedUncounted,
-		WaitsForTheSection,
-		Withdrawn
+		Stale = 4
 	}
 
 	[Flags]
@@ -324,8 +310,7 @@ namespace Multiplayer.Data
 		None = 0,
 		RestartLogic = 1,
 		ResumeNormal = 2,
-		ForceRecovery = 3,
-		ReleaseBrake
+		ForceRecovery = 3
 	}
 
 	public enum AiRecoveryOutcome : byte
@@ -344,9 +329,7 @@ namespace Multiplayer.Data
 		Answered = 1,
 		ConditionCleared = 2,
 		HandedBack = 3,
-		ForceControl = 4,
-		Departure,
-		OptOut
+		ForceControl = 4
 	}
 
 	public enum AiRequestInstruction : byte
@@ -362,12 +345,7 @@ namespace Multiplayer.Data
 		CrossoverGrantTfo = 8,
 		CrossoverPlayerFirst = 9,
 		ReportAcknowledge = 10,
-		ReportProceed = 11,
-		HonourTimetable,
-		ProceedPassingSignal,
-		ProceedWithoutStopping,
-		Restriction,
-		StationStop
+		ReportProceed = 11
 	}
 
 	public enum AiRequestKind : byte
@@ -380,14 +358,7 @@ namespace Multiplayer.Data
 		CrossoverConflict = 5,
 		SpecialInstructionReport = 6,
 		RouteComplete = 7,
-		BoardTrainCrew,
-		Boarding,
-		FollowUpSignalCheck,
-		OvershootNoted,
-		ShuntingMove,
-		ShuntingStop,
-		SignalAspectAtPosition,
-		SignalSoundAtPosition
+		BoardTrainCrew
 	}
 
 	public enum AiRequestState : byte
@@ -405,10 +376,6 @@ namespace Multiplayer.Data
 		Waiting = 3,
 		Passing = 4,
 		Done = 5,
-		NotStopped,
-		Stopping,
-		AtTheSignal,
-		Departing,
 		Resumed
 	}
 
@@ -498,13 +465,7 @@ namespace Multiplayer.Data
 		Holding = 2,
 		AwaitingRelease = 3,
 		Proceeding = 4,
-		Cleared = 5,
-		Requested,
-		InEntryQueue,
-		StoppedAwaitingEntry,
-		Blocked,
-		Working,
-		Yielding
+		Cleared = 5
 	}
 
 	[Flags]
@@ -526,8 +487,7 @@ namespace Multiplayer.Data
 		None = 0,
 		NextStation = 1,
 		Signal = 2,
-		Position = 3,
-		Depot
+		Position = 3
 	}
 
 	public enum AutoReclaimState : byte
@@ -539,9 +499,7 @@ namespace Multiplayer.Data
 		Transferring = 4,
 		Completed = 5,
 		Cancelled = 6,
-		Failed = 7,
-		Noticed,
-		Granted
+		Failed = 7
 	}
 
 	public enum AutoReclaimStep : byte

@@ -73,9 +73,7 @@ namespace Multiplayer.Data
 		TransferSection = 14,
 		AuthorizeControlTransfer = 15,
 		SectionNotice = 16,
-		CabEnd,
 		Capacity,
-		Couple,
 		CouplingFailures,
 		Intentional
 	}

@@ -138,7 +138,6 @@ namespace Multiplayer.Data
 		Crossover = 0,
 		Custom = 1,
 		Junction,
-		Protection,
 		Repeat
 	}
 

@@ -221,7 +221,7 @@ namespace OpenBve.Multiplayer {
 				}
 				for (int step = System.Math.Max(0, orders.JourneyStepsDone - 1); step < orders.Journey.Steps.Count; step++) {
 					AiJourneyStepData entry = orders.Journey.Steps[step];
-					if (entry != null && entry.Kind == AiJourneyStepKind.Station && entry.Position >= station.Lower - 5.0 && entry.Position <= station.Upper + 5.0) {
+					if (entry != null && entry.Kind == AiJourneyStepKind.Stop && entry.Position >= station.Lower - 5.0 && entry.Position <= station.Upper + 5.0) {
 						return true;
 					}
 				}

@@ -573,7 +573,7 @@ namespace OpenBve.Multiplayer
 			bool ahead = ConsistControls.ConnectingAhead ??
 				otherCars?.CarMap != null && remaining.CarMap != null && remaining.CarMap.Length > 0 &&
 				otherCars.CarMap.Any(car => ConsistCars.IndexOf(car) == ConsistCars.IndexOf(remaining.CarMap[0]));
-			ConsistControlCommandData coupling = ConsistControls.Acting?.Kind == ConsistControlKind.Couple
+			ConsistControlCommandData coupling = ConsistControls.Acting?.Kind == ConsistControlKind.RemoteConnect
 				? ConsistControls.Acting
 				: null;
 			Send(connection, new ConsistChangeData

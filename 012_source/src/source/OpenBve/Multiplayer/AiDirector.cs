@@ -188,7 +188,7 @@ namespace OpenBve.Multiplayer {
 				}
 			}
 			bool reclaimStands = kept && orders.Enabled && AutoReclaim.Stands(orders) && AiDirector.OnRail0(train);
-			double reclaimStand = (reclaimStands && orders.AutoReclaimLocation != AutoReclaimLocation.Depot) ? AutoReclaim.StandPosition(orders) : double.NaN;
+			double reclaimStand = (reclaimStands && orders.AutoReclaimLocation != AutoReclaimLocation.NextStation) ? AutoReclaim.StandPosition(orders) : double.NaN;
 			if (driven.ReclaimStoodAt != reclaimStand)
 			{
 				driven.ReclaimStoodAt = double.NaN;
@@ -258,7 +258,7 @@ namespace OpenBve.Multiplayer {
 			{
 				stationHold = "hold";
 			}
-			else if (reclaimStands && orders.AutoReclaimLocation == AutoReclaimLocation.Depot && station >= 0 && station == orders.AutoReclaimStationIndex)
+			else if (reclaimStands && orders.AutoReclaimLocation == AutoReclaimLocation.NextStation && station >= 0 && station == orders.AutoReclaimStationIndex)
 			{
 				stationHold = AiDirector.ReclaimStationHold;
 			}
@@ -511,7 +511,7 @@ namespace OpenBve.Multiplayer {
 			double redSignal = stopped ? AiDirector.RedSignalAhead(train, request.PassSection) : double.PositiveInfinity;
 			bool atRedSignal = (train.CurrentSectionLimit == 0.0 && !authorised) || redSignal < AiDirector.RedSignalWaitingWithin || departureHeld;
 			bool following = stopped && !AiDirector.OnRail0(train) && AiDirector.TrainAheadOnItsRail(train, backwards) < 60.0;
-			bool explained = direction.StopNow || safeState || violationHeld || atRedSignal || following || request.Explains || journey.Explains || crossover.Holding || junctionOrder.State == JunctionSpeedState.ThrownSharply || (!double.IsNaN(direction.StopPosition) && Game.DispatcherDirection.DistanceAhead(direction.StopPosition, position, backwards) <= 10.0);
+			bool explained = direction.StopNow || safeState || violationHeld || atRedSignal || following || request.Explains || journey.Explains || crossover.Holding || junctionOrder.State == JunctionSpeedState.StoppedShort || (!double.IsNaN(direction.StopPosition) && Game.DispatcherDirection.DistanceAhead(direction.StopPosition, position, backwards) <= 10.0);
 			driven.UnexplainedStopFor = (speed < 0.1 && !atStation && !explained) ? (driven.UnexplainedStopFor + elapsed) : 0.0;
 			Dictionary<string, string> troubles = new Dictionary<string, string>();
 			if (orders.Enabled && !immobilized)
@@ -793,12 +793,12 @@ namespace OpenBve.Multiplayer {
 				aiStatusData.Status = AiStatus.Completed;
 				aiStatusData.Detail = ((journey.Disposes && journey.StandDetail != null) ? journey.StandDetail : ("Run complete at " + stationName + "."));
 			}
-			else if (zone.AtBoundary && zone.Status == AiWorkZoneStatus.InEntryQueue)
+			else if (zone.AtBoundary && zone.Status == AiWorkZoneStatus.Holding)
 			{
 				aiStatusData.Status = AiStatus.Stopped;
 				aiStatusData.Detail = "Holding before " + zone.ZoneName + ", waiting for dispatcher instructions.";
 			}
-			else if (zone.AtBoundary && zone.Status == AiWorkZoneStatus.StoppedAwaitingEntry)
+			else if (zone.AtBoundary && zone.Status == AiWorkZoneStatus.AwaitingRelease)
 			{
 				aiStatusData.Status = AiStatus.Stopped;
 				aiStatusData.Detail = "Stopped before " + zone.ZoneName + ", waiting for a dispatcher to release it into the zone.";
@@ -838,7 +838,7 @@ namespace OpenBve.Multiplayer {
 				aiStatusData.Status = AiStatus.Stopped;
 				aiStatusData.Detail = crossover.Detail;
 			}
-			else if (junctionOrder.State == JunctionSpeedState.HoldingShort)
+			else if (junctionOrder.State == JunctionSpeedState.StoppedShort)
 			{
 				aiStatusData.Status = AiStatus.Stopped;
 				aiStatusData.Detail = junctionOrder.Detail;
@@ -869,7 +869,7 @@ namespace OpenBve.Multiplayer {
 				aiStatusData.Status = AiStatus.Enroute;
 				aiStatusData.Detail = "Bypassing " + zone.ZoneName + " under an emergency override.";
 			}
-			else if (zone.Status == AiWorkZoneStatus.Working)
+			else if (zone.Status == AiWorkZoneStatus.Proceeding)
 			{
 				aiStatusData.Status = AiStatus.Working;
 				aiStatusData.Detail = "Proceeding through " + zone.ZoneName + " at " + AiDirector.Kph(zone.LimitKph) + ".";
@@ -884,7 +884,7 @@ namespace OpenBve.Multiplayer {
 				aiStatusData.Status = AiStatus.Working;
 				aiStatusData.Detail = ((junctionDetail != null) ? (junctionDetail + ((restrictions > 1) ? (" The lowest of " + restrictions.ToString(CultureInfo.InvariantCulture) + " restrictions in force.") : string.Empty)) : ((restricted ? "Proceeding at restricted speed, " : "Speed limited to ") + AiDirector.Kph(limitKph) + ((double.IsPositiveInfinity(limitTo) || double.IsNaN(limitTo)) ? " until cancelled" : (" until " + AiDirector.Metres(limitTo))) + ((restrictions > 1) ? (", the lowest of " + restrictions.ToString(CultureInfo.InvariantCulture) + " restrictions in force.") : ".")));
 			}
-			else if (junctionOrder.State == JunctionSpeedState.EasingDown || junctionOrder.State == JunctionSpeedState.Easing || junctionOrder.State == JunctionSpeedState.EasingUp)
+			else if (junctionOrder.State == JunctionSpeedState.Braking || junctionOrder.State == JunctionSpeedState.FullService || junctionOrder.State == JunctionSpeedState.Emergency)
 			{
 				aiStatusData.Status = AiStatus.Working;
 				aiStatusData.Detail = junctionOrder.Detail;
@@ -957,7 +957,7 @@ namespace OpenBve.Multiplayer {
 				JumpingTo = jumpingTo,
 				Zone = zone,
 				Request = request,
-				DoorsInterlocked = (aiStatusData.DoorBlock == AiDoorBlock.ATO || (driven.DoorsInterlocked >= 0 && driven.DoorsInterlocked == train.Station))
+				DoorsInterlocked = (aiStatusData.DoorBlock == AiDoorBlock.Interlock || (driven.DoorsInterlocked >= 0 && driven.DoorsInterlocked == train.Station))
 			}, elapsed);
 			direction.FrontSection = train.CurrentSectionIndex;
 			return aiStatusData;

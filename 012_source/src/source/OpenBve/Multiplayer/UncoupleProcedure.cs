@@ -200,7 +200,7 @@ namespace OpenBve.Multiplayer
                     r = new Running { Serial = item.Serial, TrainId = item.TrainId, Status = item.Status };
                     InHand[item.Serial] = r;
 
-                    if (r.Status != global::Multiplayer.Data.UncoupleStatus.Delayed)
+                    if (r.Status != global::Multiplayer.Data.UncoupleStatus.AwaitingAuthorization)
                     {
                         // Held as planned while it was delayed: resolved once it may be taken up.
                         Resolve(item, train, r);
@@ -237,7 +237,7 @@ namespace OpenBve.Multiplayer
 
             switch (r.Status)
             {
-                case global::Multiplayer.Data.UncoupleStatus.Delayed:
+                case global::Multiplayer.Data.UncoupleStatus.AwaitingAuthorization:
                     string delayedPoint = PointRefusal(i, train, i.Execute == global::Multiplayer.Data.UncoupleExecute.HoldHere);
                     string taken = delayedPoint ?? Resolve(i, train, r);
                     if (taken != null)

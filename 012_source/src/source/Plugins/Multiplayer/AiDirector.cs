@@ -135,7 +135,7 @@ namespace OpenBve.Multiplayer
             {
                 return;
             }
-            bool fromOrders = orders.HasRequest && orders.RequestKind == global::Multiplayer.Data.AiRequestKind.OvershootNoted && orders.RequestStationIndex == station;
+            bool fromOrders = orders.HasRequest && orders.RequestKind == global::Multiplayer.Data.AiRequestKind.StationOvershoot && orders.RequestStationIndex == station;
             if (!global::Multiplayer.Data.AiOvershootLatch.Latches(past, wasPast, firstWatch, kept, fromOrders, mayLatch, stopMade))
             {
                 return;
@@ -172,8 +172,8 @@ namespace OpenBve.Multiplayer
             int signalled = orders.RequestStationIndex;
             switch (instruction)
             {
-                case global::Multiplayer.Data.AiRequestInstruction.HonourTimetable:
-                case global::Multiplayer.Data.AiRequestInstruction.ProceedWithoutStopping:
+                case global::Multiplayer.Data.AiRequestInstruction.OvershootProceed:
+                case global::Multiplayer.Data.AiRequestInstruction.OvershootLeaveRestricted:
                     if (signalled >= 0 && train.Station == signalled && train.StationState == TrainStopState.Pending)
                     {
                         GiveUpTheStop(train);
@@ -199,7 +199,7 @@ namespace OpenBve.Multiplayer
             MultiplayerTestMetrics.Emit(overshoot ? "ai_overshoot_instruction_applied" : "ai_signal_instruction_applied",
                                         ("trainId", trainId), ("serial", orders.AnswerSerial), ("kind", instruction.ToString()),
                                         ("speedKph", orders.AnswerSpeedKph), ("approachKph", orders.AnswerApproachSpeedKph),
-                                        ("safetyStopSeconds", orders.AnswerStopSeconds), ("passingKph", instruction == global::Multiplayer.Data.AiRequestInstruction.ProceedPassingSignal ? orders.AnswerSpeedKph : 0d),
+                                        ("safetyStopSeconds", orders.AnswerStopSeconds), ("passingKph", instruction == global::Multiplayer.Data.AiRequestInstruction.SignalSafetyStop ? orders.AnswerSpeedKph : 0d),
                                         ("maxHoldSeconds", orders.AnswerMaxHoldSeconds), ("holdUntil", orders.RequestHoldUntilUnixMs),
                                         ("by", orders.AnswerBy ?? string.Empty), ("station", signalled), ("sectionIndex", orders.RequestSection),
                                         ("trainStation", train.Station), ("stationState", train.StationState.ToString()));
@@ -350,7 +350,7 @@ namespace OpenBve.Multiplayer
                 read.Add(section);
                 verdicts.Add(verdict);
                 reds.Add(red);
-                if (verdict != global::Multiplayer.Data.UnknownSignalVerdict.None || red)
+                if (verdict != global::Multiplayer.Data.UnknownSignalVerdict.Proceed || red)
                 {
                     break;
                 }
@@ -479,7 +479,7 @@ namespace OpenBve.Multiplayer
         private static string OvershootDetail(global::Multiplayer.Data.AiOrdersData orders, Driven driven, bool stopped, global::Multiplayer.Data.AiStatusData status)
         {
             int signalled = driven.Overshoot >= 0 ? driven.Overshoot : orders.RequestStationIndex;
-            double overshoot = stopped && status.OvershootStationIndex >= 0 ? status.OvershootMetres : orders.HasRequest && orders.RequestKind == global::Multiplayer.Data.AiRequestKind.OvershootNoted ? orders.RequestOvershootMetres : double.NaN;
+            double overshoot = stopped && status.OvershootStationIndex >= 0 ? status.OvershootMetres : orders.HasRequest && orders.RequestKind == global::Multiplayer.Data.AiRequestKind.StationOvershoot ? orders.RequestOvershootMetres : double.NaN;
             return "Overshot " + StationName(signalled) + (double.IsNaN(overshoot) || overshoot <= 0d ? string.Empty : " by " + Metres(overshoot)) + (driven.DoorsInterlocked == signalled ? "; its door interlock would not let the doors open there; doors kept shut; awaiting dispatcher instructions." : "; doors kept shut; awaiting dispatcher instructions.");
         }
 
@@ -489,7 +489,7 @@ namespace OpenBve.Multiplayer
             {
                 return "Held short of the signal at " + Metres(signalAt) + " by " + Named(orders.AnswerBy) + (orders.AnswerMaxHoldSeconds > 0d ? " for at most " + Seconds(orders.AnswerMaxHoldSeconds) : " until released") + "; awaiting dispatcher instructions.";
             }
-            if (orders.RequestKind != global::Multiplayer.Data.AiRequestKind.FollowUpSignalCheck)
+            if (orders.RequestKind != global::Multiplayer.Data.AiRequestKind.FollowUpSignal)
             {
                 return "Awaiting Dispatcher Instructions — Unknown Signal Condition Encountered awaiting follow up instructions.";
             }

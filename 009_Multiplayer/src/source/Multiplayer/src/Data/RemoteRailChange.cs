@@ -20,9 +20,7 @@ namespace Multiplayer.Data
 			/// <summary>The train has left every crossing of the path behind: the path is no longer needed</summary>
 			ClearPath,
 			/// <summary>Nothing fits: the train is placed</summary>
-			Place,
-			Adopt,
-			Hold
+			Place
 		}
 
 		/// <summary>What the report means, given the current path and where this copy has the train</summary>

@@ -27,8 +27,7 @@ namespace Multiplayer.Data
 			/// <summary>Kept, but the train was too far from where it should have been: start again from there</summary>
 			Jump,
 			/// <summary>Older than the last one: ignored</summary>
-			Old,
-			Continues
+			Old
 		}
 
 		private readonly List<Report> reports = new List<Report>();

@@ -1355,12 +1355,12 @@ namespace OpenBve.Multiplayer
                         ExpiresUnixMs = notice.UnixMs + 10 * 60L * 1000L
                     };
                     break;
-                case SectionEvent.Left:
+                case SectionEvent.Split:
                     leftByTransfer = false;
                     leftUnixMs = notice.UnixMs;
                     break;
-                case SectionEvent.CabLock:
-                case SectionEvent.PlayerCabLock:
+                case SectionEvent.OverrideLapsed:
+                case SectionEvent.OverrideRevokedNotified:
                 case SectionEvent.Transferred:
                     sectionOverride = null;
                     break;
@@ -1370,12 +1370,12 @@ namespace OpenBve.Multiplayer
                 leftByTransfer = false;
                 leftUnixMs = 0;
             }
-            if (eventKind == SectionEvent.Taking || eventKind == SectionEvent.CarLock
-                || eventKind == SectionEvent.OverrideGiven || eventKind == SectionEvent.CabLock
-                || eventKind == SectionEvent.PlayerCabLock || eventKind == SectionEvent.Transferred)
+            if (eventKind == SectionEvent.Locked || eventKind == SectionEvent.Unlocked
+                || eventKind == SectionEvent.OverrideGiven || eventKind == SectionEvent.OverrideLapsed
+                || eventKind == SectionEvent.OverrideRevokedNotified || eventKind == SectionEvent.Transferred)
             {
-                MultiplayerMessages.Show(notice.Note, eventKind == SectionEvent.Taking
-                    || eventKind == SectionEvent.PlayerCabLock
+                MultiplayerMessages.Show(notice.Note, eventKind == SectionEvent.Locked
+                    || eventKind == SectionEvent.OverrideRevokedNotified
                     ? OpenBveApi.Colors.MessageColor.Orange : OpenBveApi.Colors.MessageColor.Green);
             }
             Log("section notice (" + eventKind + ") for the player's train, about train " + notice.OtherId + ": "
@@ -1509,7 +1509,7 @@ namespace OpenBve.Multiplayer
             d.PreviousSectionModel = ConsistChanges.FoldersOf(other);
             d.PreviousSectionCars = ConsistChanges.MapOf(other);
             d.PreviousSectionController = holder;
-            d.PreviousSectionControllerName = SectionRules.Locks(holder) || holder == SectionController.Lockable
+            d.PreviousSectionControllerName = SectionRules.Locks(holder) || holder == SectionController.Requested
                 ? TakeoverRules.Controller(announced.TakeoverMode) : string.Empty;
             d.PreviousSectionLeftByTransfer = leftByTransfer;
             d.PreviousSectionUnixMs = leftUnixMs;
