@@ -22,7 +22,7 @@ namespace Tests.Operations
 				session.Dispatch("CONSIST_CONTROL_COMMAND", "ConsistControlCommandData", "Kind=OverrideValve", "TrainId=0", "End=Rear", "Value=1", "By=Dana", "--wait", "1");
 				session.Dispatch("CONSIST_CONTROL_COMMAND", "ConsistControlCommandData", "Kind=OverrideValve", "TrainId=2", "End=Front", "Value=1", "By=Dana", "--wait", "1");
 				session.Dispatch("CONSIST_CONTROL_COMMAND", "ConsistControlCommandData", "Kind=RemoteConnect", "RequestId=1", "TrainId=0", "OtherId=2", "By=Dana", "--wait", "1");
-				Assert.NotNull(session.Server.WaitFor("[Coupler] COUPLING #1 (Connect by alice)", "Unverified until a tug test"));
+				Assert.NotNull(session.Server.WaitFor("[Coupler] COUPLING #1 (dispatcher Dana)", "Unverified until a tug test"));
 				// The driver pulls against the brakes at notch 1 (typed `tug`: the panel's tug test key).
 				alice.Type("brake 8");
 				alice.Type("tug");

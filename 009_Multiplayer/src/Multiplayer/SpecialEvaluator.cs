@@ -577,10 +577,10 @@ namespace Multiplayer.Data
                     return s.Status == AiStatus.Holding;
                 case SpecialCondition.Restricted:
                     if (s.AssumeUnknown) return Assume(s, "the AI is at restricted speed");
-                    return s.Status == AiStatus.Proceeding;
+                    return s.Status == AiStatus.RestrictedSpeed;
                 case SpecialCondition.EmergencySafe:
                     if (s.AssumeUnknown) return Assume(s, "the AI is in its emergency-safe state");
-                    return s.Status == AiStatus.Fault || (s.Orders != null && s.Orders.AlertOpen);
+                    return s.Status == AiStatus.EmergencySafeState || (s.Orders != null && s.Orders.AlertOpen);
 
                 case SpecialCondition.SpeedAbove:
                     if (s.AssumeUnknown) return Assume(s, "the train is faster than " + b.Value.ToString("0.#", CultureInfo.InvariantCulture) + " km/h");

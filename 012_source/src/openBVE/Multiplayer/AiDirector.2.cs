@@ -352,7 +352,7 @@ namespace OpenBve.Multiplayer
 				cancelled.Remove(trainId);
 				if (reservation.State == CrossoverReservationState.Granted)
 				{
-					SendReservation(reservation.Id, new CrossoverReservationRequestData {Action = CrossoverReservationAction.Occupy, TrainId = trainId, ReservationId = reservation.Id, ConnectionId = reservation.ConnectionId});
+					SendReservation(reservation.Id, new CrossoverReservationRequestData {Action = CrossoverReservationAction.Confirm, TrainId = trainId, ReservationId = reservation.Id, ConnectionId = reservation.ConnectionId});
 				}
 				return new CrossoverVerdict {Cause = CrossoverHoldCause.None};
 			}

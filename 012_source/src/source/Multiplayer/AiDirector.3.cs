@@ -277,9 +277,9 @@ namespace OpenBve.Multiplayer
 				else if (r.Kind == CrossoverReservationKind.Junction)
 				{
 					// Across the fouling point and no longer in range: the work at the junction is complete.
-					if (overFouling && r.State != CrossoverReservationState.InRange)
+					if (overFouling && r.State != CrossoverReservationState.Releasing)
 					{
-						release.Action = CrossoverReservationAction.WorkComplete;
+						release.Action = CrossoverReservationAction.Crossing;
 						SendReservation(r.Id, release);
 					}
 					else
@@ -300,7 +300,7 @@ namespace OpenBve.Multiplayer
 							driven.ReservationUnneededFor[r.Id] = waited;
 							if (waited >= 3.0)
 							{
-								release.Action = CrossoverReservationAction.Abandon;
+								release.Action = CrossoverReservationAction.Cancel;
 								release.Detail = "its journey no longer takes " + (string.IsNullOrEmpty(r.Name) ? r.ConnectionId : r.Name);
 								SendReservation(r.Id, release);
 							}

@@ -229,8 +229,7 @@ namespace Multiplayer.Data
 		TugTest = 3,
 		Separate = 4,
 		Separated = 5,
-		Result = 6,
-		Proposal
+		Result = 6
 	}
 
 	public enum CouplerFailureType : byte

@@ -127,10 +127,7 @@ namespace Multiplayer.Data
 		Release = 5,
 		Cancel = 6,
 		DispatcherRelease = 7,
-		Resend = 8,
-		Abandon,
-		Occupy,
-		WorkComplete
+		Resend = 8
 	}
 
 	public enum CrossoverReservationKind : byte
@@ -150,7 +147,6 @@ namespace Multiplayer.Data
 		Granted = 4,
 		Confirmed = 5,
 		Releasing = 6,
-		InRange,
 		Working
 	}
 

@@ -358,7 +358,7 @@ namespace OpenBve.Multiplayer {
 					}
 				}
 				connection.SendData(PacketBuilder.Init().SetType(PacketType.COUPLER_COMMAND).AddData(new CouplerCommandData {
-					Kind = CouplerCommandKind.Proposal, TrainId = trainId,
+					Kind = CouplerCommandKind.Telemetry, TrainId = trainId,
 					Speed = train.CurrentSpeed,
 					Acceleration = train.Specs.CurrentAverageAcceleration,
 					PowerNotch = train.Handles.Power.Actual,

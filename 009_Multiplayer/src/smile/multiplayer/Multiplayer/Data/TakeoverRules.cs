@@ -99,8 +99,8 @@ namespace Multiplayer.Data
 		{
 			if (status == null) return null;
 			string detail = string.IsNullOrEmpty(status.Detail) ? string.Empty : ": " + status.Detail;
-			if (status.Status == AiStatus.Stuck) return "The AI is unable to proceed" + detail;
-			if (status.Status == AiStatus.Fault) return "The AI went to its emergency-safe state" + detail;
+			if (status.Status == AiStatus.UnableToProceed) return "The AI is unable to proceed" + detail;
+			if (status.Status == AiStatus.EmergencySafeState) return "The AI went to its emergency-safe state" + detail;
 			return null;
 		}
 
