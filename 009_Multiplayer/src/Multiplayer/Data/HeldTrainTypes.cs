@@ -19,9 +19,6 @@ namespace Multiplayer.Data
         TfoControlled,
         TakeoverDenied,
         UnableToProceed,
-        Cancelled,
-        Failed,
-        Lost,
         MovedTogether,
         Stopped,
         LocallyHeldAi
@@ -34,7 +31,6 @@ namespace Multiplayer.Data
         Ai,
         Tfo,
         AiTfo,
-        ExtendUntilSignal,
         SomewhereSecured,
         TakeOver,
         Arrival,

@@ -73,9 +73,7 @@ namespace Multiplayer.Data
 		TransferSection = 14,
 		AuthorizeControlTransfer = 15,
 		SectionNotice = 16,
-		CabEnd,
 		Capacity,
-		Couple,
 		CouplingFailures,
 		Intentional
 	}
@@ -231,8 +229,7 @@ namespace Multiplayer.Data
 		TugTest = 3,
 		Separate = 4,
 		Separated = 5,
-		Result = 6,
-		Proposal
+		Result = 6
 	}
 
 	public enum CouplerFailureType : byte
