@@ -56,7 +56,7 @@ namespace Server.Multiplayer
                     done = name + " runs " + AiJourneys.Describe(applied.Journey) + " as a TFO";
                     return null;
                 case RecouplePostControl.AiTfo:
-                    AiCommandData ai = RouteFor(r.PostRoute, requester, TakeoverMode.Ai);
+                    AiCommandData ai = RouteFor(r.PostRoute, requester, TakeoverMode.AiTfo);
                     if(ai?.Journey == null)
                     {
                         done = string.Empty;
@@ -381,7 +381,7 @@ namespace Server.Multiplayer
                 Program.Logger.Info("[ConsistOp] Refused " + by + "'s " + ConsistOperationRules.KindText(request.Kind) + " for " + ConsistName(trainId) + ": " + flaw);
                 return flaw;
             }
-            if(request.PostRoute != null) request.PostRoute = RouteFor(request.PostRoute, trainId, request.PostControl == RecouplePostControl.AiTfo ? TakeoverMode.Ai : TakeoverMode.TakeOver);
+            if(request.PostRoute != null) request.PostRoute = RouteFor(request.PostRoute, trainId, request.PostControl == RecouplePostControl.AiTfo ? TakeoverMode.AiTfo : TakeoverMode.TakeOver);
             // Of the requests the plan carries, only crossover reservations are kept; right of way is added below.
             request.Requests = (request.Requests ?? new List<ConsistRequestData>()).Where(r => r != null && r.Kind == ConsistRequestKind.Track0Protection).ToList();
             // Each move of cars is checked against what the other trains claim; the operation's own trains are exempt.
