@@ -1,5 +1,3 @@
-using System.Linq;
-using System.Text.RegularExpressions;
 using Xunit;
 
 namespace Tests.Operations
@@ -20,10 +18,7 @@ namespace Tests.Operations
 				// The signal at 0 m shows danger (the AI waits short of it): the dispatcher clears it, and the AI drives on to the board.
 				session.Dispatch("DISPATCHER_SET_SIGNAL", "SignalCommandData", "SectionIndex=0", "Mode=Aspect", "Colour=Clear", "DispatcherName=Dana", "--wait", "1");
 				// It stands at the board (the position reported is the train's middle, 2 m behind its front), its brakes on.
-				bool standing = false;
-				for (int i = 0; i < 15 && !standing; i++)
-					standing = session.Dispatch("DISPATCHER_AI_SETTINGS", "--wait", "1").Lines.Any(l => l.StartsWith("<- CLIENT_UPDATE_POSITION") && l.Contains("\"ID\":0,") && Regex.IsMatch(l, "\"Position\":5[5-8]\\.\\d+,\"TimeElapsed\":[0-9.]+,\"Speed\":0\\.0,"));
-				Assert.True(standing);
+				Assert.True(session.Reported("\"Position\":5[5-8]\\.\\d+,\"TimeElapsed\":[0-9.]+,\"Speed\":0\\.0,", 15));
 			}
 		}
 	}

@@ -119,6 +119,14 @@ namespace Tests.Operations
 			Xunit.Assert.NotNull(Server.WaitFor("[HeldTrain] Train of 'alice' (ID=0) is Kept, driven by client 1, decided by Dana"));
 		}
 
+		/// <summary>Whether a position report of alice's train (ID=0) matching the pattern reaches a dispatcher within about as many seconds as tries.</summary>
+		public bool Reported(string pattern, int tries)
+		{
+			for (int i = 0; i < tries; i++)
+				if (Dispatch("DISPATCHER_AI_SETTINGS", "--wait", "1").Lines.Any(l => l.StartsWith("<- CLIENT_UPDATE_POSITION") && l.Contains("\"ID\":0,") && System.Text.RegularExpressions.Regex.IsMatch(l, pattern))) return true;
+			return false;
+		}
+
 		/// <summary>The dispatcher stand-in started with the command line given; it stays on the desk for its --wait.</summary>
 		public Run StartDispatcher(params string[] args) => Keep(new Run("stubs/Dispatcher/bin/Debug/Dispatcher.exe", "127.0.0.1:" + Port + " " + string.Join(" ", args.Select(a => "\"" + a.Replace("\"", "\\\"") + "\""))));
 
