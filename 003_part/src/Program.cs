@@ -24,6 +24,7 @@ namespace ConsoleApp1
     class TestWindow : GameWindow
     {
         internal bool connected = false;
+        private int connectedSlot = -1;
 
         protected override void OnUpdateFrame(FrameEventArgs e)
         {
@@ -32,7 +33,7 @@ namespace ConsoleApp1
                 var state = Joystick.GetState(i);
                 var caps = Joystick.GetCapabilities(i);
 
-                if (caps.ButtonCount != 0)
+                if (caps.ButtonCount != 0 || (connected && i == connectedSlot))
                 {
                     if (state.IsConnected == true && connected == false)
                     {
@@ -40,6 +41,7 @@ namespace ConsoleApp1
                         Console.WriteLine("stick connected");
                         Console.WriteLine(caps.ToString());
                         connected = true;
+                        connectedSlot = i;
                     }
 
                     if (state.IsConnected == false && connected == true)
