@@ -247,7 +247,7 @@ namespace Server.Multiplayer
 			string refusal = CrossoverOverride.GrantRefusal(new CrossoverOverrideGrantFacts
 			{
 				Status = status,
-				ConnectionId = command.CrossoverConnectionId ?? string.Empty,
+				ConnectionId = connection,
 				SignalSection = command.SignalSection,
 				Reservation = reservation,
 				All = all,
