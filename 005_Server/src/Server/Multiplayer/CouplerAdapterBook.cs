@@ -107,6 +107,7 @@ namespace Multiplayer.Data
 				int holder = maps.Where(m => m.Key != trainId && m.Value != null && m.Value.Any(p => ConsistCars.IndexOf(p) == a.CarKey)).Select(m => m.Key).DefaultIfEmpty(-1).First();
 				if (holder < 0) continue;
 				a.TrainId = holder;
+				a.Place = PlaceOf(maps[holder], a.CarKey, a.CarRearEnd);
 				moved = true;
 			}
 			foreach (CouplerAdapterEndData a in adapters.Where(a => a.TrainId == trainId)) a.Place = PlaceOf(carMap, a.CarKey, a.CarRearEnd);
