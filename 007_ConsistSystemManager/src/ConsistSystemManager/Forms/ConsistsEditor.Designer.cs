@@ -79,6 +79,8 @@ namespace ConsistSystemManager.Forms
                 comboFrontSet.SelectedItem = ((List<Fleet>)comboFrontSet.DataSource).FirstOrDefault(f => f.Cars.Exists(c => c.Number == CurrentSet.FrontSet.Cars[0].Number));
                 comboBackSet.SelectedItem = ((List<Fleet>)comboBackSet.DataSource).FirstOrDefault(f => f.Cars.Exists(c => c.Number == CurrentSet.BackSet.Cars[0].Number));
                 EnumDisplayHelper.SelectEnumValue(comboConsist, typeof(ConsistType), CurrentSet.Consist);
+                checkBoxFrontSet.Checked = CurrentSet.FrontSet.Cars.Count > 1 && CurrentSet.FrontSet.Cars.SequenceEqual(CurrentSet.FrontSet.Cars.OrderByDescending(c => c.Number));
+                checkBoxBackSet.Checked = CurrentSet.BackSet.Cars.Count > 1 && CurrentSet.BackSet.Cars.SequenceEqual(CurrentSet.BackSet.Cars.OrderByDescending(c => c.Number));
                 textComments.Text = CurrentSet.Comments ?? string.Empty;
             }
         }
