@@ -47,7 +47,13 @@ namespace ConsistSystemManager.Forms
             {
                 foreach (string file in Directory.GetFiles(PathHelper.GetTrainSetsFolder(), "*.tset"))
                 {
-                    listSets.Items.Add(XMLTrainSetService.LoadFromFile(file));
+                    try
+                    {
+                        listSets.Items.Add(XMLTrainSetService.LoadFromFile(file));
+                    }
+                    catch (Exception)
+                    {
+                    }
                 }
             }
         }

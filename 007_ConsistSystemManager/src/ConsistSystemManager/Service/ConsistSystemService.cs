@@ -63,7 +63,16 @@ namespace ConsistSystemManager.Services
 			{
 				foreach (string file in Directory.GetFiles(PathHelper.GetTrainSetsFolder(), "*.tset"))
 				{
-					TrainSet trainSet = XMLTrainSetService.LoadFromFile(file);
+					TrainSet trainSet;
+
+					try
+					{
+						trainSet = XMLTrainSetService.LoadFromFile(file);
+					}
+					catch (Exception)
+					{
+						continue;
+					}
 
 					allSets.Add(trainSet);
 				}
