@@ -69,7 +69,7 @@ namespace ConsistSystemManager
                 {
                     fleets[fleetID].Cars.Add(new Car { Type = "A", Number = $"{i}" });
                 }
-                else if ((i - (startingCompCarNumber % groupSize)) % groupSize == 1)
+                else if ((i - (startingCarNumber % groupSize)) % groupSize == 1)
                 {
                     fleets[fleetID].Cars.Add(new Car { Type = "C", Number = $"{startingCompCarNumber + fleetID}" });
                 }
