@@ -562,6 +562,7 @@ namespace Multiplayer.Data {
                 }
                 if (Apply(command, kind, nowMs, zone, SignalViolationStage.None, out string refusal, out AiSpeedControlChange change, out AiHornEventChange horns, out _, out _, out _, out _, out _) == null) {
                     outcome = "refused: " + refusal;
+                    orders[trainId] = current;
                     return null;
                 }
                 AiOrdersData stored = orders[trainId];
