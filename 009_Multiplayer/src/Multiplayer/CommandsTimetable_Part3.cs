@@ -933,7 +933,7 @@ namespace Multiplayer.Data
 				string name = string.IsNullOrWhiteSpace(train.Name) ? "train " + Number(train.Id) : train.Name.Trim();
 
 				// A jump seen after the place was checked means the answer no longer describes where the train is.
-				if (railIndex == 0 && train.LastJumpUnixMs != 0 && train.LastJumpUnixMs >= askedUnixMs - JumpRelaySlackMs)
+				if (railIndex == 0 && askedUnixMs > 0 && train.LastJumpUnixMs != 0 && train.LastJumpUnixMs >= askedUnixMs - JumpRelaySlackMs)
 				{
 					return name + "'s train moved further than it could have travelled -- a jump to a station, most likely -- after the place was checked, so it is checked again with the train where it is now.";
 				}
