@@ -392,7 +392,7 @@ namespace Multiplayer.Data.Binary
 		{
 			uint count = r.UInt();
 			const int ScopedLimit = 65536;
-			if (count == 0 || count > 1024u) return numbers;
+			if (count == 0 || count > ScopedLimit) return numbers;
 			List<KeyValuePair<int, string>> named = new List<KeyValuePair<int, string>>();
 			for (uint i = 0; i < count; i++)
 			{
