@@ -214,7 +214,7 @@ namespace Multiplayer.Data
                     beforeLocal.Front, beforeLocal.Rear, beforeRemote.Front, beforeRemote.Rear
                 };
                 Rekey(local.Record, trainMap, prior);
-                Rekey(remote.Record, sectionMap, prior);
+                Rekey(remote.Record, sectionMap, prior[2], prior[3], prior[0], prior[1]);
                 local.Map = trainMap;
                 remote.Map = sectionMap;
                 local.Record.ConsistSequence = Math.Max(local.Record.ConsistSequence, sequence);
