@@ -100,7 +100,8 @@ namespace Multiplayer.Data
         {
             UnicodeCategory category = CharUnicodeInfo.GetUnicodeCategory(name, index);
             if (category == UnicodeCategory.EnclosingMark ||
-                category >= UnicodeCategory.SpaceSeparator && category <= UnicodeCategory.Surrogate ||
+                category == UnicodeCategory.SpaceSeparator && name[index] != ' ' ||
+                category > UnicodeCategory.SpaceSeparator && category <= UnicodeCategory.Surrogate ||
                 category == UnicodeCategory.OtherNotAssigned) return false;
             int codePoint = char.ConvertToUtf32(name, index);
             return !EmojiText.IsCombiningModifier(codePoint) && !DrawsAsNothing(codePoint);
