@@ -47,7 +47,7 @@ namespace Multiplayer.Data
 		public const double SignalMatchMetres = 1.0;
 
 		/// <summary>The distance from a protecting signal a train's trigger is placed when running at the design speed, rounded up to 25 m.</summary>
-		public static readonly double DefaultApproachMetres = RoundUp(ApproachNeeded(DesignSpeed), 25.0);
+		public static readonly double DefaultApproachMetres = RoundUp(ApproachNeeded(DesignSpeed / 3.6), 25.0);
 
 		/// <summary>The distance from a protecting signal a train's trigger is placed when running at the given speed.</summary>
 		/// <param name="speed">The train's speed.</param>
