@@ -85,7 +85,8 @@ namespace Multiplayer.Data
 		/// <summary>An Uncouple Train whose cars the game is now uncoupling or has uncoupled.</summary>
 		public static bool CutStarted(UncoupleStatus status)
 		{
-			return status == UncoupleStatus.Cut || status == UncoupleStatus.ValidatingSections;
+			return status == UncoupleStatus.Cut || status == UncoupleStatus.Severing
+				|| status == UncoupleStatus.ValidatingSections;
 		}
 
 		/// <summary>An Uncouple Train in which its train still holds where it stands.</summary>
