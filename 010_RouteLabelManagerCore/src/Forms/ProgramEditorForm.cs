@@ -91,7 +91,7 @@ namespace RouteSystemManager.Forms
 
             string terminalBranch = currentProgram.Stations
                 .Where(s => s.Station.TerminalType == currentProgram.Terminal)
-                .Single().Branch.Name;
+                .FirstOrDefault()?.Branch?.Name;
 
             string programCode = ProgramMetadataService.GenerateDisplayCode(currentProgram);
             txtProgramCode.Text = programCode ?? string.Empty;
@@ -108,7 +108,7 @@ namespace RouteSystemManager.Forms
             currentProgram.SecondaryBranchInterval = (BranchType)cmbSecondaryBranch.SelectedValue;
             currentProgram.FirstCycleInterval = (CyclesType)CmbCycle1.SelectedValue;
             currentProgram.SecondCycleInterval = (CyclesType)cmbCycle2.SelectedValue;
-            currentProgram.Designation = checkedListBoxRouteDesignation.CheckedItems[0].ToString();
+            currentProgram.Designation = checkedListBoxRouteDesignation.CheckedItems.Count > 0 ? checkedListBoxRouteDesignation.CheckedItems[0].ToString() : currentProgram.Designation;
             currentProgram.ProgramCode = ProgramMetadataService.ConvertDisplayCodeToProgramCode(txtProgramCode.Text.Trim());
             currentProgram.Comments = txtComments.Text.Trim();
 
@@ -333,7 +333,8 @@ namespace RouteSystemManager.Forms
             int targetIndex = dgvStations.HitTest(clientPoint.X, clientPoint.Y).RowIndex;
 
             // Check if the target row is valid and the drag source index is valid
-            if (targetIndex >= 0 && dragSourceIndex >= 0 && dragSourceIndex != targetIndex)
+            if (targetIndex >= 0 && dragSourceIndex >= 0 && dragSourceIndex != targetIndex
+                && targetIndex < currentProgram.Stations.Count && dragSourceIndex < currentProgram.Stations.Count)
             {
                 // Perform row reordering logic
                 var item = currentProgram.Stations[dragSourceIndex];
