@@ -55,7 +55,14 @@ namespace RouteSystemManager.Forms
             foreach (string filePath in Directory.GetFiles(programDirectory, "*.pdat", SearchOption.AllDirectories))
             {
                 ProgramData data = XmlProgramService.LoadFromFile(filePath);
-                ValidateProgramData(data);
+                try
+                {
+                    ValidateProgramData(data);
+                }
+                catch (InvalidOperationException)
+                {
+                    continue;
+                }
                 PrefillAnnouncements(data);
                 if (data.Class == RouteSystemService.CurrentSystem.Name)
                 {
