@@ -1,6 +1,7 @@
 using GalriRo.Helpers;
 using System;
 using System.IO;
+using System.Threading;
 using System.Windows.Forms;
 
 namespace RouteSystemManager.Tools
@@ -10,6 +11,7 @@ namespace RouteSystemManager.Tools
         private FileSystemWatcher watcherPdat;
         private FileSystemWatcher watcherAnim;
         private readonly Action onFilesChanged;
+        private readonly SynchronizationContext context = SynchronizationContext.Current ?? new SynchronizationContext();
 
         public ProgramFileWatcher (Action onFilesChanged)
         {
@@ -51,11 +53,12 @@ namespace RouteSystemManager.Tools
         private void Trigger ()
         {
             // Notify after a short delay
-            var timer = new Timer { Interval = 500 };
-            timer.Tick += (s, e) =>
+            var timer = new System.Timers.Timer { Interval = 500, AutoReset = false };
+            timer.Elapsed += (s, e) =>
             {
                 timer.Stop();
-                onFilesChanged?.Invoke();
+                timer.Dispose();
+                context.Post(_ => onFilesChanged?.Invoke(), null);
             };
             timer.Start();
         }
