@@ -1599,8 +1599,8 @@ namespace OpenBve.Multiplayer
             {
                 return;
             }
-            bool insideCab = Program.Renderer.Camera.CurrentMode == CameraViewMode.Exterior
-                || Program.Renderer.Camera.CurrentMode == CameraViewMode.FlyBy;
+            bool insideCab = Program.Renderer.Camera.CurrentMode == CameraViewMode.Interior
+                || Program.Renderer.Camera.CurrentMode == CameraViewMode.InteriorLookAhead;
             if (insideCab)
             {
                 for (int c = 0; c < train.Cars.Length; c++)
