@@ -351,7 +351,7 @@ namespace OpenBve.Multiplayer {
 			                            ("emergencyBrake", train.Handles.EmergencyBrake.Driver),
 			                            ("reverser", train.Handles.Reverser.Driver.ToString()),
 			                            ("stationState", train.StationState.ToString()),
-			                            ("doorsOpen", (train.GetDoorsState(true, true) & (TrainDoorState.Closed | TrainDoorState.Mixed)) != 0),
+			                            ("doorsOpen", (train.GetDoorsState(true, true) & (TrainDoorState.Opened | TrainDoorState.Mixed)) != 0),
 			                            ("doorsCommandedOpen", AnyDoorCommandedOpen(train)),
 			                            ("aiModeWasOn", aiWasOn),
 			                            ("aiCopyGone", !connection.DoesClientExist(handBack.TrainId)),
