@@ -2036,7 +2036,7 @@ namespace OpenBve.Multiplayer
                 ("reverser", train.Handles.Reverser.Driver.ToString()),
                 ("reverserActual", train.Handles.Reverser.Actual.ToString()),
                 ("derailedCars", train.Cars.Count(c => c.Derailed)),
-                ("doorsOpen", (doors & (TrainDoorState.Closed | TrainDoorState.Mixed)) != 0),
+                ("doorsOpen", (doors & (TrainDoorState.Opened | TrainDoorState.Mixed)) != 0),
                 ("stationState", train.StationState.ToString()),
                 ("station", train.Station),
                 ("sectionIndex", train.CurrentSectionIndex),
