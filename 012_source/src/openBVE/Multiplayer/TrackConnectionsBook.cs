@@ -42,7 +42,7 @@ namespace OpenBve.Multiplayer
 			{
 				RemoteTrainRails.Emit(Program.Connection?.GetTrainID(train) ?? -1, train, "path");
 			};
-			Program.FileSystem.AppendToLogFile("multiplayer: the route's confirmed connections between tracks: " + data.Connections.Count + (data.Connections.Count == 0 ? "" : " (" + string.Join("; ", data.Connections.ConvertAll(TrackConnections.Describe)) + ")") + ", for '" + data.RouteFile + "' (" + data.Fingerprint + ").", true);
+			Program.FileSystem.AppendToLogFile("multiplayer: the route's confirmed connections between tracks: " + Connections.Count + (Connections.Count == 0 ? "" : " (" + string.Join("; ", Connections.ConvertAll(TrackConnections.Describe)) + ")") + ", for '" + data.RouteFile + "' (" + data.Fingerprint + ").", true);
 		}
 
 		/// <summary>Which connection has this id.</summary>
@@ -63,7 +63,7 @@ namespace OpenBve.Multiplayer
 			RailFouling fouling = Measure(route, current.Connections);
 			TrainManagerBase.RailFouling = fouling;
 			Program.FileSystem.AppendToLogFile("multiplayer: where the rails of the confirmed connections foul Track 0 (within " + 3.5.ToString("0.0", CultureInfo.InvariantCulture) + " m): " + fouling + ".", true);
-			MultiplayerTestMetrics.Emit("track_connections", ("count", current.Connections.Count), ("ids", string.Join(",", current.Connections.ConvertAll(c => c.Id))), ("fingerprint", current.Fingerprint ?? string.Empty), ("fouling", fouling.ToString()));
+			MultiplayerTestMetrics.Emit("track_connections", ("count", Connections.Count), ("ids", string.Join(",", Connections.ConvertAll(c => c.Id))), ("fingerprint", current.Fingerprint ?? string.Empty), ("fouling", fouling.ToString()));
 		}
 
 		/// <summary>Forgets a previous game's connections, so that a new game working another route does not act on them.</summary>
