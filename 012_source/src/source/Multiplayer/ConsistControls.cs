@@ -623,7 +623,7 @@ namespace OpenBve.Multiplayer
             };
             bool ahead = false;
             if (refusal == null)
-                refusal = MakeHostedCut(trainId, train, command.FrontCar, command.RearCar, command.ConsistSequence, UncoupleSide.SeparatedBehind, context);
+                refusal = MakeHostedCut(trainId, train, command.FrontCar, command.RearCar, command.ConsistSequence, command.Value == 2 ? UncoupleSide.Ahead : command.Value == 1 ? UncoupleSide.Behind : UncoupleSide.SeparatedBehind, context);
             if (refusal != null)
             {
                 Program.FileSystem.AppendToLogFile("multiplayer: a remote uncoupling of hosted train " + trainId + " by dispatcher '" + by + "' is refused here: " + refusal, true);
