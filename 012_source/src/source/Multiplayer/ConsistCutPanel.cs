@@ -291,7 +291,7 @@ namespace OpenBve.Multiplayer {
 				var air = brake as AirBrake;
 				// The straight air pipe is shown only for the brakes that work one.
 				bool straight = (brake is ElectromagneticStraightAirBrake || brake is ElectricCommandBrake) && air?.StraightAirPipe != null;
-				bool compressor = brake != null && brake.BrakeType == BrakeType.None && air?.Compressor != null;
+				bool compressor = brake != null && brake.BrakeType == BrakeType.AirCompressor && air?.Compressor != null;
 				result[i] = new BrakePiece {
 					// A car carries a cab when it has an interior, a driver's position, or is the driver's car.
 					Cab = car != null && (car.HasInteriorView || car.CarSections.ContainsKey(LibRender2.Trains.CarSectionType.Interior) || car.Driver != OpenBveApi.Math.Vector3.Zero || i == train.DriverCar),
