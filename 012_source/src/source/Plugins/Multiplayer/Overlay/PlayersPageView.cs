@@ -80,7 +80,7 @@ namespace OpenBve.Multiplayer
 			{
 				return;
 			}
-			Program.Renderer.OpenGlString.Draw(font, heading, new Vector2(panelX + pad, y), TextAlignment.CenterLeft, OpenBveApi.Colors.Color128.White, true);
+			Program.Renderer.OpenGlString.Draw(font, heading, new Vector2(panelX + pad, y + rowH / 2.0), TextAlignment.CenterLeft, OpenBveApi.Colors.Color128.White, true);
 			y += rowH + rowGap;
 
 			for (int i = 0; i < entries.Count; i++)
@@ -104,9 +104,9 @@ namespace OpenBve.Multiplayer
 				}
 				string nameText = entry.IsLocalPlayer ? entry.Name + " (You)" : entry.Name;
 				string speedText = PlayerMapOverlayHelpers.FormatSpeed(entry.SpeedMetersPerSecond, useMph);
-				Program.Renderer.OpenGlString.Draw(font, nameText, new Vector2(panelX + pad + DotSize + DotGap, y), TextAlignment.CenterLeft, entry.Color, true);
+				Program.Renderer.OpenGlString.Draw(font, nameText, new Vector2(panelX + pad + DotSize + DotGap, y + rowH / 2.0), TextAlignment.CenterLeft, entry.Color, true);
 				Vector2 speedSize = font.MeasureString(speedText);
-				Program.Renderer.OpenGlString.Draw(font, speedText, new Vector2(panelX + panelW - pad - speedSize.X, y), TextAlignment.CenterLeft, OpenBveApi.Colors.Color128.White, true);
+				Program.Renderer.OpenGlString.Draw(font, speedText, new Vector2(panelX + panelW - pad - speedSize.X, y + rowH / 2.0), TextAlignment.CenterLeft, OpenBveApi.Colors.Color128.White, true);
 				y += rowH + rowGap;
 			}
 		}
