@@ -53,6 +53,19 @@ namespace Tests.Consists
 		}
 
 		[Fact]
+		public void Editing_an_inverted_set_keeps_it_inverted()
+		{
+			var system = new R142(TrainType.R142, DivisionType.A);
+			ConsistSystemService.AssignType(system);
+			TrainSet set = Set(system, 1, false);
+			set.FrontSet = new Fleet { Cars = system.Fleets[0].Cars.AsEnumerable().Reverse().ToList() };
+			set.Consist = ConsistType.Jerome;
+			var editor = new ConsistsEditor(set);
+			typeof(ConsistsEditor).GetMethod("buttonOK_Click", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(editor, new object[] { null, EventArgs.Empty });
+			Assert.Equal("TrainSet 1105-1101, 1106-1110", editor.CurrentSet.ToString());
+		}
+
+		[Fact]
 		public void Saved_sets_load_back_listed_and_the_active_one_is_chosen()
 		{
 			if (Directory.Exists(PathHelper.GetTrainSetsFolder())) Directory.Delete(PathHelper.GetTrainSetsFolder(), true);
