@@ -80,6 +80,17 @@ namespace Tests.RouteSystemManager
 		}
 
 		[Fact]
+		public void EditorOpensAProgramThatDoesNotEndAtATerminal()
+		{
+			Use(ConsistType.Jerome);
+			ProgramData program = FullBranch("Nostrand Av");
+			program.Stations.RemoveAt(program.Stations.Count - 1);
+			ProgramMetadataService.Calculate(program, new List<ProgramData>(), true);
+			using (ProgramEditorForm editor = new ProgramEditorForm(program, new List<ProgramData>()))
+				Assert.Contains(editor.Controls.OfType<Label>(), l => l.Text == "Terminal Station: N/A (Nostrand Av)");
+		}
+
+		[Fact]
 		public void ProgramCodesTakeTheNextFreeNumberAndMoveOnCollision()
 		{
 			Use(ConsistType.Corona);
