@@ -32,5 +32,19 @@ namespace Tests.Operations
 				Assert.NotNull(alice.WaitFor("[message] Front valve is held closed by dispatcher Dana."));
 			}
 		}
+
+		[Fact]
+		public void DispatcherCutsAKeptTrainOnTheSideTheCommandNames()
+		{
+			using (var session = new Session())
+			{
+				Run alice = session.Game("alice");
+				session.Game("bob");
+				session.KeepAlicesTrain(alice);
+				// Value=2 asks for the cars ahead of the joint to be separated, on the train bob's game hosts.
+				session.Dispatch("CONSIST_CONTROL_COMMAND", "ConsistControlCommandData", "Kind=RemoteUncouple", "RequestId=1", "TrainId=0", "FrontCar=1", "RearCar=2", "Value=2", "By=Dana", "--wait", "1");
+				Assert.Contains("dispatcher 'Dana' uncoupled hosted train 0 between cars 2 and 3; the cars ahead are cut off", session.Log("bob"));
+			}
+		}
 	}
 }
