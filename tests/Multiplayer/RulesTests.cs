@@ -100,5 +100,19 @@ namespace Tests.Multiplayer
 			Assert.Equal(16, TakeoverRules.Bounded(Enumerable.Repeat(new string('x', 400), 20)).Count);
 			Assert.Equal(TakeoverRules.MaximumTextLength, TakeoverRules.Bounded(new[] { new string('x', 400) })[0].Length);
 		}
+
+		[Fact]
+		public void AnUncoupleTrainIsNotCancelledWhileItsCarsAreBeingUncoupled()
+		{
+			var severing = new UncoupleInstructionData { Serial = 3, Status = UncoupleStatus.Severing };
+			Assert.Contains("cannot be cancelled now", UncoupleRules.CancelRefusal(severing));
+			Assert.Contains("wait for it to finish", UncoupleRules.ConflictRefusal(severing, AiCommandKind.RequestTakeover, "alice"));
+		}
+
+		[Fact]
+		public void ATriggerWithoutAConfiguredDistanceIsPlacedForTheDesignSpeed()
+		{
+			Assert.Equal(100.0, CrossoverProtection.TriggerDistance(0.0, 0.0));
+		}
 	}
 }
