@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
+using Multiplayer;
 using Multiplayer.Data;
 using Xunit;
 
@@ -113,6 +114,27 @@ namespace Tests.Multiplayer
 		public void ATriggerWithoutAConfiguredDistanceIsPlacedForTheDesignSpeed()
 		{
 			Assert.Equal(100.0, CrossoverProtection.TriggerDistance(0.0, 0.0));
+		}
+
+		[Fact]
+		public void NameWithASpaceBetweenWordsIsAccepted()
+		{
+			Assert.Equal("Dana Smith", PlayerName.Attribution(" Dana Smith "));
+			Assert.True(HeldTrainDisplayName.IsAcceptable("Night Express", out string refusal));
+		}
+
+		[Fact]
+		public void ExchangeKeepsEachTrainsOwnEndValves()
+		{
+			var book = new ConsistControlsBook(1L);
+			var train = new TrainData { CarMap = ConsistCars.Whole(2) };
+			var section = new TrainData { CarMap = ConsistCars.Whole(3) };
+			book.Observe(1, train);
+			book.Observe(2, section);
+			Assert.Null(book.SetValve(2, ConsistEnd.Front, true, "Bob", 10L, out bool changed));
+			book.Exchanged(1, train, 2, section, 1);
+			Assert.Equal(EndValveState.Closed, book.Get(1).Front.State);
+			Assert.Equal(EndValveState.Open, book.Get(2).Front.State);
 		}
 	}
 }
