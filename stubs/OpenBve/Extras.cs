@@ -1,4 +1,4 @@
-// Stand-in for the parts of the openBVE game's start and main loop that call the client's extras (issue 10): the test options and
+// Stand-in for the parts of the openBVE game's start and main loop that call the client's extras: the test options and
 // scenario, the crash log and the crash prompt at the next start, the live version check, the train cache, the radio sounds, the
 // load benchmark around each frame's swap and the hitch summary. The game's Main and loop (Host.cs, Window.cs) call these.
 using System;

@@ -7,7 +7,7 @@ using Xunit;
 
 namespace Tests.Extras
 {
-	/// <summary>Issue 10: the client updater, crash reports, voice radio, test automation and load benchmark.</summary>
+	/// <summary>The client updater, crash reports, voice radio, test automation and load benchmark.</summary>
 	public class ExtrasTests
 	{
 		private static string Value(Run site, string name) => site.WaitFor(name + "=").Substring(name.Length + 1);
