@@ -149,11 +149,11 @@ namespace Multiplayer.Data {
                 changed = true;
             }
 
-            int restried = Math.Min(Math.Max(current.RestrictionDoneSerial, status.RestrictionDoneSerial), current.AnswerSerial);
-            if (restried != current.RestrictionDoneSerial) {
-                current.RestrictionDoneSerial = restried;
+            int restrictionDone = Math.Min(Math.Max(current.RestrictionDoneSerial, status.RestrictionDoneSerial), current.AnswerSerial);
+            if (restrictionDone != current.RestrictionDoneSerial) {
+                current.RestrictionDoneSerial = restrictionDone;
                 change.RestrictionDone = true;
-                change.RestrictionDoneSerial = restried;
+                change.RestrictionDoneSerial = restrictionDone;
                 changed = true;
             }
 

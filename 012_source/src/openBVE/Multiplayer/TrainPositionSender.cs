@@ -76,32 +76,32 @@ namespace OpenBve.Multiplayer
                 from global::TrainManager.Car.CarBase car in train.Cars select car != null && car.Derailed
                 ).ToArray();
             // The offset of each car's front axle and its length, from which the outline is measured.
-            var carRailgeometry = new System.Collections.Generic.List<double>(train.Cars.Length);
-            var carNoses = new System.Collections.Generic.List<double>(train.Cars.Length);
+            var carCentres = new System.Collections.Generic.List<double>(train.Cars.Length);
+            var carLengths = new System.Collections.Generic.List<double>(train.Cars.Length);
             foreach (global::TrainManager.Car.CarBase car in train.Cars)
             {
                 if (car != null)
                 {
-                    carRailgeometry.Add(car.FrontAxle?.Follower == null
+                    carCentres.Add(car.FrontAxle?.Follower == null
                         ? double.NaN
                         : car.FrontAxle.Follower.TrackPosition - car.FrontAxle.Position);
-                    carNoses.Add(car.Length);
+                    carLengths.Add(car.Length);
                 }
             }
-            global::Multiplayer.Data.TrainOutline.Measure(data, carRailgeometry, carNoses);
+            global::Multiplayer.Data.TrainOutline.Measure(data, carCentres, carLengths);
             // The track span between the front of the first car and the rear of the last one.
             var lastCar = train.Cars[train.Cars.Length - 1];
             data.OccupiedSpan = lastCar?.RearAxle?.Follower == null
                 ? 0.0
                 : Math.Abs(train.Cars[0].FrontAxle.Follower.TrackPosition - lastCar.RearAxle.Follower.TrackPosition);
             // The rail each axle is on, and the holds on those axles.
-            var axleRailgeometry = new System.Collections.Generic.List<double>(train.Cars.Length * 2);
+            var axlePositions = new System.Collections.Generic.List<double>(train.Cars.Length * 2);
             var axleRails = new System.Collections.Generic.List<int>(train.Cars.Length * 2);
-            train.GetAxleRails(axleRailgeometry, axleRails);
-            var axleHoldgeometry = new System.Collections.Generic.List<double>(axleRailgeometry.Count);
-            var axleHolds = new System.Collections.Generic.List<int>(axleRailgeometry.Count);
-            train.GetAxleHolds(axleHoldgeometry, axleHolds);
-            global::Multiplayer.Data.TrainRails.Describe(data, axleRailgeometry, axleRails, axleHolds);
+            train.GetAxleRails(axlePositions, axleRails);
+            var axleHoldPositions = new System.Collections.Generic.List<double>(axlePositions.Count);
+            var axleHolds = new System.Collections.Generic.List<int>(axlePositions.Count);
+            train.GetAxleHolds(axleHoldPositions, axleHolds);
+            global::Multiplayer.Data.TrainRails.Describe(data, axlePositions, axleRails, axleHolds);
             data.PowerNotch = train.Handles.Power.Driver;
             data.BrakeNotch = train.Handles.Brake.Driver;
             data.EmergencyBrake = train.Handles.EmergencyBrake.Driver;
