@@ -121,7 +121,7 @@ namespace OpenBve.Multiplayer
             data.ConsistSequence = train.MultiplayerConsistSequence;
             data.NumberedCars = global::Multiplayer.Data.TrainOutline.NumberedCars(
                 train.Cars.Where(car => car != null)
-                    .Select(car => (double)car.Length)
+                    .Select(car => car.Length)
                     .ToList());
             ConsistControls.Describe(train, data);
             // While a separation hold is in effect the emergency brake is reported as applied.

@@ -77,8 +77,8 @@ namespace OpenBve.Multiplayer
 				("role", role),
 				("trainId", trainId),
 				("rails", rails),
-				("front", (double)train.Cars[0].FrontAxle.Follower.TrackPosition),
-				("rear", (double)train.Cars[train.Cars.Length - 1].RearAxle.Follower.TrackPosition),
+				("front", train.Cars[0].FrontAxle.Follower.TrackPosition),
+				("rear", train.Cars[train.Cars.Length - 1].RearAxle.Follower.TrackPosition),
 				("path", train.MultiplayerRailPath?.ToString() ?? string.Empty));
 		}
 

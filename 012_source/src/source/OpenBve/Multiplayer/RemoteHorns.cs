@@ -133,10 +133,10 @@ namespace OpenBve.Multiplayer
 				("slot", keyed.Keying.Slot),
 				("hasHorn", horn != null),
 				("playing", horn?.Source != null && Program.Sounds != null && Program.Sounds.IsPlaying(horn.Source)),
-				("trackPosition", (double)keyed.Train.FrontCarTrackPosition),
+				("trackPosition", keyed.Train.FrontCarTrackPosition),
 				("distanceFromPlayer", fromPlayer),
 				("driverCar", drivingCar),
-				("driverCarPosition", drivingCarKnown ? (double)keyed.Train.Cars[drivingCar].FrontAxle.Follower.TrackPosition : double.NaN),
+				("driverCarPosition", drivingCarKnown ? keyed.Train.Cars[drivingCar].FrontAxle.Follower.TrackPosition : double.NaN),
 				("held", HeldTrains.IsHeld(clientId)));
 		}
 
