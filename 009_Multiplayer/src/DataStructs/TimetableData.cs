@@ -248,8 +248,8 @@ namespace Multiplayer.Data
 		public string EndingStation = string.Empty;
 		public bool RunCompleted;
 		public double NextStopDistance = double.NaN;
-		public int OnTimeSeconds = 60;
-		public int OffTimeSeconds = 300;
+		public int OnTimeSeconds = TimetableVariance.DefaultOnTimeSeconds;
+		public int OffTimeSeconds = TimetableVariance.DefaultOffTimeSeconds;
 		public double? PerformanceSeconds;
 		public TimetableBand PerformanceBand;
 
@@ -325,8 +325,8 @@ namespace Multiplayer.Data
 		public static OperatingTimetableModel Build(TrainTimetableData timetable, IList<TimetableStation> stations, TimetableRunTracker tracker, long nowUnixMs, double front, bool holding, int routeFirstStation)
 		{
 			OperatingTimetableModel model = new OperatingTimetableModel();
-			int onTime = timetable != null ? timetable.OnTimeSeconds : 60;
-			int offTime = timetable != null ? timetable.OffTimeSeconds : 300;
+			int onTime = timetable != null ? timetable.OnTimeSeconds : TimetableVariance.DefaultOnTimeSeconds;
+			int offTime = timetable != null ? timetable.OffTimeSeconds : TimetableVariance.DefaultOffTimeSeconds;
 			TimetableVariance.Normalise(ref onTime, ref offTime);
 			model.OnTimeSeconds = onTime;
 			model.OffTimeSeconds = offTime;

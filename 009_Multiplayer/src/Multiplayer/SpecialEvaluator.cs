@@ -272,7 +272,7 @@ namespace Multiplayer.Data
 
         private static void Step(SpecialInstructionData instruction, string key, SpecialProgram program, SpecialPlace place, SpecialSituation s, Dictionary<string, SpecialInstructionProgressData> runs, string instance, List<SpecialInstructionFiredData> fired)
         {
-            for (int guard = 0; guard < 32; guard++)
+            for (int guard = 0; guard < MaximumSteps; guard++)
             {
                 SpecialInstructionProgressData run;
                 if (!runs.TryGetValue(instance, out run) || run.State != SpecialRunState.Active)

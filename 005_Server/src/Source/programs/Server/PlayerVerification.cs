@@ -20,7 +20,7 @@ namespace Server
 		private static readonly TimeSpan OutageWindow = TimeSpan.FromSeconds(60);
 
 		/// <summary>Throttles joins refused because the website failed them.</summary>
-		private static readonly JoinThrottle outages = new JoinThrottle(() => DateTime.UtcNow, 16, 4, 3,
+		private static readonly JoinThrottle outages = new JoinThrottle(() => DateTime.UtcNow, 16, 4, OutageFailureLimit,
 			OutageWindow);
 
 		private const int OutageFailureLimit = 3;

@@ -85,7 +85,7 @@ namespace OpenBve.Multiplayer
 			public bool IsDispatcher;
 		}
 		private const int MaxClickTargets = 24;
-		internal static readonly ClickTarget[] ClickTargets = new ClickTarget[24];
+		internal static readonly ClickTarget[] ClickTargets = new ClickTarget[MaxClickTargets];
 		internal static int ClickTargetCount;
 
 		// Button rectangles, set when the overlay is drawn. A width of zero

@@ -38,7 +38,7 @@ namespace OpenBve.Multiplayer
 				}
 				toScreen(fwx, fwz, out double x0, out double y0);
 				toScreen(rwx, rwz, out double x1, out double y1);
-				DrawThickLine(x0, y0, x1, y1, 4.0, color);
+				DrawThickLine(x0, y0, x1, y1, CarPenWidthPx, color);
 				// The lead screen position is the projection of the first drawn car's front tip
 				// (see TryCarFrontTipWorld), falling back to its front axle end.
 				if (c == 0 || !anyCar)
@@ -67,16 +67,16 @@ namespace OpenBve.Multiplayer
 			if (aiMarker || detachedMarker)
 			{
 				DrawDiamond(leadMarkerX, leadMarkerY, 9.0, detachedMarker ? DetachedRing : OpenBveApi.Colors.Color128.White);
-				DrawDiamond(leadMarkerX, leadMarkerY, 7.0, color);
+				DrawDiamond(leadMarkerX, leadMarkerY, AiMarkerHalfPx, color);
 				return true;
 			}
 			const double leadPadX = 4.0;
 			const double leadPadY = 4.0;
-			Program.Renderer.Rectangle.Draw(null, new Vector2(leadMarkerX - leadPadX, leadMarkerY - leadPadY), new Vector2(8.0, 8.0), color);
+			Program.Renderer.Rectangle.Draw(null, new Vector2(leadMarkerX - leadPadX, leadMarkerY - leadPadY), new Vector2(MarkerSizePx, MarkerSizePx), color);
 			Program.Renderer.Rectangle.Draw(null, new Vector2(leadMarkerX - leadPadX - 1.0, leadMarkerY - leadPadY - 1.0), new Vector2(10.0, 1.0), OpenBveApi.Colors.Color128.Black);
 			Program.Renderer.Rectangle.Draw(null, new Vector2(leadMarkerX - leadPadX - 1.0, leadMarkerY + leadPadY), new Vector2(10.0, 1.0), OpenBveApi.Colors.Color128.Black);
-			Program.Renderer.Rectangle.Draw(null, new Vector2(leadMarkerX - leadPadX - 1.0, leadMarkerY - leadPadY), new Vector2(1.0, 8.0), OpenBveApi.Colors.Color128.Black);
-			Program.Renderer.Rectangle.Draw(null, new Vector2(leadMarkerX + leadPadX, leadMarkerY - leadPadY), new Vector2(1.0, 8.0), OpenBveApi.Colors.Color128.Black);
+			Program.Renderer.Rectangle.Draw(null, new Vector2(leadMarkerX - leadPadX - 1.0, leadMarkerY - leadPadY), new Vector2(1.0, MarkerSizePx), OpenBveApi.Colors.Color128.Black);
+			Program.Renderer.Rectangle.Draw(null, new Vector2(leadMarkerX + leadPadX, leadMarkerY - leadPadY), new Vector2(1.0, MarkerSizePx), OpenBveApi.Colors.Color128.Black);
 			return true;
 		}
 
