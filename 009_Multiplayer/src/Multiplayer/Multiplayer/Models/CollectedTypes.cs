@@ -695,9 +695,9 @@ namespace Multiplayer.Data
             {
                 return string.Empty;
             }
-            int hours = seconds / MaximumSeconds;
-            int minutes = seconds % MaximumSeconds / DefaultOnTimeSeconds;
-            int rest = seconds % DefaultOnTimeSeconds;
+            int hours = seconds / 3600;
+            int minutes = seconds % 3600 / 60;
+            int rest = seconds % 60;
             return hours > 0
                 ? "+" + hours.ToString(CultureInfo.InvariantCulture) + ":" + Two(minutes) + ":" + Two(rest)
                 : "+" + minutes.ToString(CultureInfo.InvariantCulture) + ":" + Two(rest);
