@@ -5,9 +5,7 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
-using NearSection = Multiplayer.Data.SectionRules.Facts;
 using SectionController = Multiplayer.Data.SectionController;
-using EventType = Multiplayer.Data.PacketType;
 using Packet = Multiplayer.Data.Packet;
 using PacketBuilder = Multiplayer.Data.PacketBuilder;
 
@@ -20,7 +18,7 @@ namespace Server.Multiplayer
             Connection owner = PlayerConnection(playerId);
             TrainData own = owner?.Data?.TrainData;
             HeldTrain half = sectionId >= 0 ? HeldTrains.Get(sectionId) : null;
-            var facts = new NearSection
+            var facts = new SectionRules.Facts
             {
                 PlayerHere = owner != null && own != null && HeldTrains.Get(playerId) == null,
                 SectionId = sectionId,
@@ -124,8 +122,8 @@ namespace Server.Multiplayer
                 Refusal = reason ?? string.Empty,
                 UnixMs = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds()
             };
-            BroadcastToDispatchers(PacketBuilder.Init().SetType(EventType.CONSIST_CONTROL_COMMAND).AddData(notice).Build());
-            PlayerConnection(playerId)?.SendData(PacketBuilder.Init().SetType(EventType.CONSIST_CONTROL_COMMAND).AddData(notice).Build());
+            BroadcastToDispatchers(PacketBuilder.Init().SetType(PacketType.CONSIST_CONTROL_COMMAND).AddData(notice).Build());
+            PlayerConnection(playerId)?.SendData(PacketBuilder.Init().SetType(PacketType.CONSIST_CONTROL_COMMAND).AddData(notice).Build());
         }
 
         /// <summary>
@@ -159,7 +157,7 @@ namespace Server.Multiplayer
             int sectionId = command.OtherId >= 0 ? command.OtherId : Sections.Get(playerId)?.OtherSectionId ?? -1;
             string who = dispatcher ? "dispatcher '" + ChatLog.OneLine(by) + "'" : "the player " + ConsistName(playerId);
             string subject = dispatcher ? who + " asked for " + ConsistName(playerId) + " to be moved into" : who + " asked to be moved into";
-            NearSection facts = SectionFactsOf(playerId, sectionId, now);
+            SectionRules.Facts facts = SectionFactsOf(playerId, sectionId, now);
             if (dispatcher && facts.PlayerHere)
             {
                 int current = PlayerConnection(playerId)?.Data?.TrainData?.ConsistSequence ?? 0;
@@ -213,7 +211,7 @@ namespace Server.Multiplayer
             {
                 EndSectionControl(playerId, sectionId, facts, now);
             }
-            PlayerConnection(playerId)?.SendData(PacketBuilder.Init().SetType(EventType.CONSIST_CONTROL_COMMAND).AddData(new ConsistControlCommandData
+            PlayerConnection(playerId)?.SendData(PacketBuilder.Init().SetType(PacketType.CONSIST_CONTROL_COMMAND).AddData(new ConsistControlCommandData
             {
                 Kind = ConsistControlKind.Result,
                 RequestId = command.RequestId,
@@ -236,7 +234,7 @@ namespace Server.Multiplayer
         /// ends its control and the section stands there until the player drives it off. Taken over or moved
         /// together: the record is taken out either way.
         /// </summary>
-        private void EndSectionControl(int playerId, int sectionId, NearSection facts, long now)
+        private void EndSectionControl(int playerId, int sectionId, SectionRules.Facts facts, long now)
         {
             string endedBy = Sections.Get(playerId)?.Override?.By ?? "a dispatcher";
             lock (takeoverGate)
@@ -301,7 +299,7 @@ namespace Server.Multiplayer
             BroadcastToDispatchers(packet);
             AnnounceHeldTrain(transferred);
             // Everyone gets the exchanged section under its new record.
-            Broadcast(PacketBuilder.Init().SetType(EventType.CLIENT_UPDATE_POSITION).AddData(transferred.ClientData).AddData(transferred.TrainData).Build());
+            Broadcast(PacketBuilder.Init().SetType(PacketType.CLIENT_UPDATE_POSITION).AddData(transferred.ClientData).AddData(transferred.TrainData).Build());
             StampSection(playerId, change.Remaining);
             RelayConsistReport(from, change.Remaining);
             AnnounceConsistControls();
@@ -356,7 +354,7 @@ namespace Server.Multiplayer
                 return null;
             }
             int sectionId = command.OtherId >= 0 ? command.OtherId : Sections.Get(playerId)?.OtherSectionId ?? -1;
-            NearSection facts = SectionFactsOf(playerId, sectionId, now);
+            SectionRules.Facts facts = SectionFactsOf(playerId, sectionId, now);
             string refusal = sectionId < 0 ? "The player's train has no other section: it has not been split." : SectionRules.AuthorizeRefusal(facts);
             if (refusal != null)
             {
