@@ -45,7 +45,7 @@ namespace Server.Multiplayer
             {
                 changed = ConsistOperations.Change(serial, op =>
                 {
-                    if (op.Requests.Count >= 32)
+                    if (op.Requests.Count >= ConsistOperationRules.MaximumRequests)
                     {
                         return "full";
                     }
@@ -90,7 +90,7 @@ namespace Server.Multiplayer
                 WatchLeg(op, s, leg, report, now);
                 return;
             }
-            if (Math.Abs(report.Speed) >= 0.1388888888888889)
+            if (Math.Abs(report.Speed) >= ConsistOperationRules.StandingSpeed)
             {
                 return;
             }
@@ -294,13 +294,13 @@ namespace Server.Multiplayer
             bool done = AiPaths.Active(orders) == null || AiJourneys.IsFinished(orders) || AiPaths.IsFinished(orders);
             // The end that leads on this leg is the one its stop is judged by.
             double leading = LeadingEnd(report, leg.RunsDown);
-            bool stopped = Math.Abs(report.Speed) < 0.1388888888888889;
-            bool atEnd = report.FrontRail == leg.ToRail && Math.Abs(leading - leg.ToPosition) <= 15d;
+            bool stopped = Math.Abs(report.Speed) < ConsistOperationRules.StandingSpeed;
+            bool atEnd = report.FrontRail == leg.ToRail && Math.Abs(leading - leg.ToPosition) <= ConsistOperationRules.StandWithinMetres;
             if (!stopped || !atEnd || !done)
             {
                 legStoodSince.Remove(op.Serial);
                 if (stopped && Math.Abs(leading - leg.FromPosition) < 2d
-                    && now - leg.StartedUnixMs > 120000L)
+                    && now - leg.StartedUnixMs > ConsistOperationRules.LegTakeUpWithinMs)
                 {
                     Wait(op.Serial, "Leg " + (s.Leg + 1) + " of step " + (op.StepIndex + 1)
                         + " has not set off in 120 s: "

@@ -84,7 +84,7 @@ namespace Server.Multiplayer
 			if (refusal != null)
 				return refusal;
 
-			if (double.IsNaN(report.Speed) || Math.Abs(report.Speed) >= 0.1388888888888889)
+			if (double.IsNaN(report.Speed) || Math.Abs(report.Speed) >= ConsistControlRules.StandingSpeed)
 				return ConsistControlRules.RemoteMoving(ConsistName(command.TrainId), report.Speed);
 
 			if (command.ConsistSequence != report.ConsistSequence)

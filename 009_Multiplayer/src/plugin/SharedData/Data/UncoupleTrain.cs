@@ -239,22 +239,22 @@ namespace Multiplayer.Data
                 {
                     long since = nowUnixMs - i.StatusUnixMs;
                     string reason = null;
-                    if (i.Status == UncoupleStatus.AwaitingAuthorization && since > 30000L)
+                    if (i.Status == UncoupleStatus.AwaitingAuthorization && since > UncoupleRules.TakeUpWithinMs)
                     {
                         reason = "The game hosting the train (client " + i.HostId + ") did not take it up within "
-                            + Seconds(30000L) + ".";
+                            + Seconds(UncoupleRules.TakeUpWithinMs) + ".";
                     }
-                    else if (i.Status == UncoupleStatus.Secured && since > 120000L)
+                    else if (i.Status == UncoupleStatus.Secured && since > UncoupleRules.SecureWithinMs)
                     {
-                        reason = "The train did not stand secured within " + Seconds(120000L) + ".";
+                        reason = "The train did not stand secured within " + Seconds(UncoupleRules.SecureWithinMs) + ".";
                     }
-                    else if (i.Status == UncoupleStatus.Cut && since > 60000L)
+                    else if (i.Status == UncoupleStatus.Cut && since > UncoupleRules.CutWithinMs)
                     {
-                        reason = "The cut was not registered within " + Seconds(60000L) + ".";
+                        reason = "The cut was not registered within " + Seconds(UncoupleRules.CutWithinMs) + ".";
                     }
-                    else if (i.Status == UncoupleStatus.ValidatingSections && since > 180000L)
+                    else if (i.Status == UncoupleStatus.ValidatingSections && since > UncoupleRules.ControlsWithinMs)
                     {
-                        reason = "The sections' controls were not in place within " + Seconds(180000L) + ".";
+                        reason = "The sections' controls were not in place within " + Seconds(UncoupleRules.ControlsWithinMs) + ".";
                     }
                     if (reason != null)
                     {

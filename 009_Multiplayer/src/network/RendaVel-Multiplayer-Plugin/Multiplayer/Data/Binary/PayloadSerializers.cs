@@ -1977,7 +1977,7 @@ namespace Multiplayer.Data.Binary
 					d.Serial = r.Int();
 					int count = r.Int();
 					// A serial of zero or less is never sent; one that arrives is dropped.
-					if (d.Serial <= 0 || count < 0 || count > 10000) return null;
+					if (d.Serial <= 0 || count < 0 || count > RosterCensus.MaximumTrainsOnTheWire) return null;
 					for (var i = 0; i < count; i++)
 					{
 						if (!r.HasMore) return null;
