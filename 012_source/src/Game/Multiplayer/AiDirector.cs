@@ -319,7 +319,7 @@ namespace OpenBve.Multiplayer
                 MultiplayerTestMetrics.Emit("ai_hand_back_away_secured", ("trainId", trainId),
                     ("reason", away.Reason.ToString()), ("trackPosition", leading));
             }
-            else if (Math.Abs(leading - away.SecuredAt) > 1.0)
+            else if (Math.Abs(leading - away.SecuredAt) > HandBackMovedBeyond)
             {
                 Program.FileSystem.AppendToLogFile("multiplayer: AI train " + trainId + " moved after it was secured where it stood, from " + Metres(away.SecuredAt) + " to " + Metres(leading) + "; it is secured again, and offered to its player there.", true);
                 MultiplayerTestMetrics.Emit("ai_hand_back_away_resecured", ("trainId", trainId), ("from", away.SecuredAt), ("trackPosition", leading));
@@ -518,7 +518,7 @@ namespace OpenBve.Multiplayer
                     Id = JourneyIdBase - i,
                     Position = step.Position,
                     Horn = AiHornType.AutomaticChimeWarning,
-                    DurationSeconds = 2.0,
+                    DurationSeconds = JourneyHornSeconds,
                     Pattern = string.Empty,
                     Direction = journey.RunsDown ? AiHornDirection.Down : AiHornDirection.Up,
                     Enabled = true,

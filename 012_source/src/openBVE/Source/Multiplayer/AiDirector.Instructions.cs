@@ -154,7 +154,7 @@ namespace OpenBve.Multiplayer {
 				PendingRun pending = driven.InstructionsPending[key];
 				string instanceKey = key.Substring(prefix.Length);
 				runs.TryGetValue(instanceKey, out SpecialInstructionProgressData held);
-				if (pending.Age > 6.0 || (held != null && held.Ordinal >= pending.Run.Ordinal)) {
+				if (pending.Age > InstructionPendingSeconds || (held != null && held.Ordinal >= pending.Run.Ordinal)) {
 					driven.InstructionsPending.Remove(key);
 				} else {
 					runs[instanceKey] = pending.Run.Copy();

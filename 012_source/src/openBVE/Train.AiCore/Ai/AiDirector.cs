@@ -338,7 +338,7 @@ namespace OpenBve.Multiplayer
 			// disabled or the train has derailed.
 			if (driven.Sounding != null)
 			{
-				if (driven.Sounding.EventId == -1)
+				if (driven.Sounding.EventId == WorkZoneHornEventId)
 				{
 					if (driven.WorkZoneHornZone == 0 || !orders.Enabled || train.Derailed) Silence(driven);
 				}
@@ -394,7 +394,7 @@ namespace OpenBve.Multiplayer
 						});
 						foreach (AiHornEventData horn in crossed)
 						{
-							if (horn.Id == -1) driven.WorkZoneHornSounded = true;
+							if (horn.Id == WorkZoneHornEventId) driven.WorkZoneHornSounded = true;
 							else if (IsJourneyId(horn.Id)) driven.JourneyHornsSounded.Add(horn.Id);
 							else driven.HornFired.Add(horn.Id);
 							Begin(driven, train, horn);

@@ -97,7 +97,7 @@ namespace OpenBve.Multiplayer {
             if (!double.IsNaN(direction.TestNudgeTo)) {
                 driven.HandBackNudgeClock += elapsed;
                 bool reached = Game.DispatcherDirection.DistanceAhead(direction.TestNudgeTo, front, runsReverse) <= 0;
-                if (!reached && driven.HandBackNudgeClock < 60) {
+                if (!reached && driven.HandBackNudgeClock < TestNudgeGivesUpAfterSeconds) {
                     return;
                 }
                 Program.FileSystem.AppendToLogFile("multiplayer: test nudge of AI train " + trainId + (reached ? " let go at " : " given up at ") +
@@ -115,7 +115,7 @@ namespace OpenBve.Multiplayer {
                 return;
             }
             driven.HandBackNudgeClock += elapsed;
-            if (driven.HandBackNudgeClock < 10) {
+            if (driven.HandBackNudgeClock < TestNudgeAfterSeconds) {
                 return;
             }
             if (kind == "past" && RedSignalAhead(train, -1) <= area.MetresShortOfTheBoundary(front) + 1.0) {

@@ -520,7 +520,7 @@ namespace OpenBve.Multiplayer {
 				{
 					troubles["derailed"] = "The train has derailed.";
 				}
-				else if (driven.EmergencyFor >= 3.0)
+				else if (driven.EmergencyFor >= EmergencyCountsAfterSeconds)
 				{
 					troubles["emergency"] = ((train.CurrentSectionLimit == 0.0 && !authorised) ? "The AI made an emergency brake application after passing a signal at danger." : "The AI made an emergency brake application.");
 				}
@@ -532,7 +532,7 @@ namespace OpenBve.Multiplayer {
 				{
 					troubles["workzone"] = "The train was told to hold before " + zone.ZoneName + ", which it has already run past.";
 				}
-				if (driven.UnexplainedStopFor >= 60.0)
+				if (driven.UnexplainedStopFor >= UnableToProceedAfterSeconds)
 				{
 					troubles["stuck"] = "The train has been stopped for over a minute with no signal, station or hold to explain it.";
 				}
@@ -859,7 +859,7 @@ namespace OpenBve.Multiplayer {
 				aiStatusData.Status = AiStatus.Stopping;
 				aiStatusData.Detail = "Waiting at a signal showing stop.";
 			}
-			else if (driven.UnexplainedStopFor >= 60.0)
+			else if (driven.UnexplainedStopFor >= UnableToProceedAfterSeconds)
 			{
 				aiStatusData.Status = AiStatus.Stuck;
 				aiStatusData.Detail = "Stopped with no signal, station or hold ahead to explain it.";

@@ -359,7 +359,7 @@ namespace OpenBve.Multiplayer
         private static string PointRefusal(global::Multiplayer.Data.UncoupleInstructionData i,
             global::TrainManager.Trains.TrainBase train, bool standingNow)
         {
-            if (standingNow && Math.Abs(train.CurrentSpeed) >= 0.1388888888888889)
+            if (standingNow && Math.Abs(train.CurrentSpeed) >= global::Multiplayer.Data.UncoupleRules.StandingSpeed)
             {
                 return global::Multiplayer.Data.ConsistControlRules.RemoteMoving(
                     ConsistControls.NameOf(train, i.TrainId), train.CurrentSpeed);
