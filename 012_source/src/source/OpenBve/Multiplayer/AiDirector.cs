@@ -22,7 +22,7 @@ namespace OpenBve.Multiplayer {
 			double position = train.FrontCarTrackPosition;
 			bool backwards = train.CurrentDirection == TrackDirection.Reverse;
 			double speed = Math.Abs(train.CurrentSpeed);
-			bool stopped = speed < AiDirector.InstructionsEverySeconds;
+			bool stopped = speed < 0.2;
 			driven.StandingFor = (ReturnHandOver.Standing(speed) ? (driven.StandingFor + elapsed) : 0.0);
 			if (!stopped)
 			{
