@@ -260,13 +260,13 @@ public static string ReasonFor(AiOrdersData orders)
                 : metres.ToString("0", CultureInfo.InvariantCulture) + " m";
         static string Duration(double seconds)
         {
-        if (seconds >= MaximumHoldSeconds && seconds % MaximumHoldSeconds == 0.0)
+        if (seconds >= 3600.0 && seconds % 3600.0 == 0.0)
         {
-                return (seconds / MaximumHoldSeconds).ToString("0", CultureInfo.InvariantCulture) + " h";
+                return (seconds / 3600.0).ToString("0", CultureInfo.InvariantCulture) + " h";
             }
-            if (seconds >= MinimumHoldSeconds && seconds % MinimumHoldSeconds == 0.0)
+            if (seconds >= 60.0 && seconds % 60.0 == 0.0)
             {
-                return (seconds / MinimumHoldSeconds).ToString("0", CultureInfo.InvariantCulture) + " min";
+                return (seconds / 60.0).ToString("0", CultureInfo.InvariantCulture) + " min";
             }
         return seconds.ToString("0", CultureInfo.InvariantCulture) + " s";
     }
