@@ -387,8 +387,8 @@ namespace Multiplayer.Data
 		/// <summary>Keeps ended overrides for 15 minutes, and no more than 20 of them.</summary>
 		private void PruneEnded(long now)
 		{
-			this.ended.RemoveAll(e => now - e.EndedUnixMs > 900000L);
-			while (this.ended.Count > 20)
+			this.ended.RemoveAll(e => now - e.EndedUnixMs > CrossoverOverride.EndedKeptMs);
+			while (this.ended.Count > CrossoverOverride.MaximumEnded)
 				this.ended.RemoveAt(0);
 		}
 

@@ -280,9 +280,9 @@ namespace Multiplayer.Data {
                 return "Give a speed between 1 and " + MaximumSpeedKph.ToString("0") + " km/h.";
             if (instruction == AiRequestInstruction.SignalSafetyStop && (!(command.ApproachSpeedKph > 0) || command.ApproachSpeedKph > MaximumSpeedKph))
                 return "Give an approach speed between 1 and " + MaximumSpeedKph.ToString("0") + " km/h.";
-            if (instruction == AiRequestInstruction.SignalSafetyStop && (!(command.StopSeconds >= 5.0) || command.StopSeconds > 600.0))
+            if (instruction == AiRequestInstruction.SignalSafetyStop && (!(command.StopSeconds >= AiRequests.MinimumStopSeconds) || command.StopSeconds > AiRequests.MaximumStopSeconds))
                 return "Give how long the train is to stand at the safety stop, between 5 and 600 seconds.";
-            if (instruction == AiRequestInstruction.SignalHold && command.MaxHoldSeconds != 0 && (!(command.MaxHoldSeconds >= 60.0) || command.MaxHoldSeconds > 3600.0))
+            if (instruction == AiRequestInstruction.SignalHold && command.MaxHoldSeconds != 0 && (!(command.MaxHoldSeconds >= AiRequests.MinimumHoldSeconds) || command.MaxHoldSeconds > AiRequests.MaximumHoldSeconds))
                 return "Give a maximum hold time between 1 minute and 1 hour, or Until Released.";
             if (instruction == AiRequestInstruction.SignalProceedNormal && !command.Confirmed)
                 return "Proceeding at normal speed past a signal whose condition is unknown has to be confirmed.";

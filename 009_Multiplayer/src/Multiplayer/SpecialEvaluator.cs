@@ -28,7 +28,7 @@ namespace Multiplayer.Data
 
         /// <summary>How far ahead of the train a positioned action is looked for, so the behaviour
         /// does not vary with line speed.</summary>
-        public static double Lead(SpecialSituation s) { return Math.Max(60d, Math.Abs(s.SpeedKph) / 3.6d * 4d); }
+        public static double Lead(SpecialSituation s) { return Math.Max(SpecialInstructions.MinimumLeadMetres, Math.Abs(s.SpeedKph) / 3.6d * SpecialInstructions.LeadSeconds); }
 
         /// <summary>True when an instruction is meant for a train running the way the train runs.</summary>
         public static bool DirectionAllows(SpecialInstructionData instruction, SpecialSituation s)
@@ -111,7 +111,7 @@ namespace Multiplayer.Data
 
                 place.Entry = s.RunsDown ? place.Upper : place.Lower;
                 place.Exit = s.RunsDown ? place.Lower : place.Upper;
-                if (A(s, place.Exit) < rear - KeepBehindMetres || A(s, place.Entry) > front + 2500d)
+                if (A(s, place.Exit) < rear - KeepBehindMetres || A(s, place.Entry) > front + SpecialInstructions.LookAheadMetres)
                 {
                     continue;
                 }
@@ -751,7 +751,7 @@ namespace Multiplayer.Data
                         // At least 5 m plus one second of travel ahead of the front.
                         double reference = A(s, PointAt(action.Point, action.Offset, action.Position, place, s, run));
                         if (Double.IsNaN(reference)) reference = front;
-                        double walking = front + 5d + speed;
+                        double walking = front + SpecialInstructions.HornClampMetres + speed;
                         resolved.Add(new SpecialResolvedData { Block = index, From = R(s, Math.Max(reference, walking)) });
                     }
                     break;

@@ -7,9 +7,9 @@ namespace Multiplayer.Data
 	public sealed class CouplerSettingsData
 	{
 		public bool Enabled = true;
-		public double TugFailurePercent = 3;
-		public double DelayedFailurePercent = 1;
-		public double HazardPercentPerMinute = 5;
+		public double TugFailurePercent = CouplerRules.DefaultTugFailurePercent;
+		public double DelayedFailurePercent = CouplerRules.DefaultDelayedFailurePercent;
+		public double HazardPercentPerMinute = CouplerRules.DefaultHazardPercentPerMinute;
 		public int PowerNotch;
 		public string By = string.Empty;
 		public long UnixMs;

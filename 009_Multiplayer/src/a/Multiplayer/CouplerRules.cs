@@ -99,7 +99,7 @@ namespace Multiplayer.Data
 					}
 				};
 				joints.Add(joint);
-				while (joints.Count > 512) joints.RemoveAt(0);
+				while (joints.Count > CouplerRules.MaximumJoints) joints.RemoveAt(0);
 				return joint.Data.Copy();
 			}
 		}
@@ -277,7 +277,7 @@ namespace Multiplayer.Data
 					}
 					// The 5 mph window has closed: the delayed failure case is over, and a verified
 					// joint stops being watched.
-					if (!j.PastWindow && !double.IsNaN(sample.Speed) && Math.Abs(sample.Speed) > 2.2352)
+					if (!j.PastWindow && !double.IsNaN(sample.Speed) && Math.Abs(sample.Speed) > CouplerRules.WindowSpeed)
 					{
 						j.PastWindow = true;
 						if (j.Data.State == CouplerJointState.Verified && j.Data.Watched)

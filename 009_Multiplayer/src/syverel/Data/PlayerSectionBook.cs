@@ -210,7 +210,7 @@ namespace Multiplayer.Data {
             List<KeyValuePair<int, Granted>> lost = new List<KeyValuePair<int, Granted>>();
             lock (gate) {
                 foreach (Entry entry in players.Values) {
-                    if (entry.Granted == null || nowUnixMs - entry.Granted.UnixMs < 90000L) continue;
+                    if (entry.Granted == null || nowUnixMs - entry.Granted.UnixMs < SectionRules.GrantedWaitMs) continue;
                     lost.Add(new KeyValuePair<int, Granted>(entry.PlayerId, entry.Granted));
                     entry.Granted = null;
                 }

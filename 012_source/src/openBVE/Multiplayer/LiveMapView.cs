@@ -94,7 +94,7 @@ namespace OpenBve.Multiplayer
             {
                 return false;
             }
-            double factor = delta > 0 ? 1.25 : 0.8;
+            double factor = delta > 0 ? MapViewportHelpers.ZoomStepIn : MapViewportHelpers.ZoomStepOut;
             MapViewportHelpers.ZoomAt(
                 ref zoom,
                 ref panX,
@@ -489,11 +489,11 @@ namespace OpenBve.Multiplayer
                 VectorMapHelpers.ComputeLiveMapLabelPad(1.0, out padX[i], out padY[i]);
                 boxW[i] = lw + padX[i] * 2.0;
                 boxH[i] = lineH * labelLines[i].Length + padY[i] * 2.0;
-                boxX[i] = dots[i].X + 28.0 - padX[i];
-                boxY[i] = dots[i].Y + -18.0 - padY[i];
+                boxX[i] = dots[i].X + PlayerMapOverlayHelpers.LabelOffsetX - padX[i];
+                boxY[i] = dots[i].Y + PlayerMapOverlayHelpers.LabelOffsetY - padY[i];
             }
 
-            PlayerMapOverlayHelpers.NudgeOverlappingBoxes(boxX, boxY, boxW, boxH, 0.0);
+            PlayerMapOverlayHelpers.NudgeOverlappingBoxes(boxX, boxY, boxW, boxH, PlayerMapOverlayHelpers.LabelBoxGapPx);
 
             for (int i = 0; i < dots.Count; i++)
             {

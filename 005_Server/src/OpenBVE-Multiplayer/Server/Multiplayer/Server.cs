@@ -482,7 +482,7 @@ namespace Server.Multiplayer
                         Program.Logger.Info("[TrackLayout] Left out connection '" + connection?.Id + "' from " + from + ": " + problem);
                         continue;
                     }
-                    if (set.Connections.Count >= 400) break;
+                    if (set.Connections.Count >= TrackConnections.MaximumConnections) break;
                     TrackConnectionData copy = connection.Copy();
                     string speedProblem = JunctionSpeedZones.Refusal(copy);
                     if (speedProblem != null)

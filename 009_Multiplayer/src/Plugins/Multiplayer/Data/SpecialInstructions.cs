@@ -48,7 +48,7 @@ namespace Multiplayer.Data
 		public SpecialScope Scope;
 		public SpecialDirection Direction;
 
-		public int Priority = 50;
+		public int Priority = SpecialInstructions.DefaultPriority;
 
 		public System.Collections.Generic.List<int> Places = new System.Collections.Generic.List<int>();
 

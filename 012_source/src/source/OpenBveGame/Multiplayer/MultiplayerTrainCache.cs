@@ -36,7 +36,7 @@ namespace OpenBve.Multiplayer
                 if (InFlight.Contains(cacheKey) || GetOperatorLoadsInFlight(cacheKey) > 0)
                     return false;
                 Queue<TrainManager.Trains.TrainBase> pool;
-                if (Ready.TryGetValue(cacheKey, out pool) && pool.Count >= 2)
+                if (Ready.TryGetValue(cacheKey, out pool) && pool.Count >= MaxReadyPerKey)
                     return false;
                 InFlight.Add(cacheKey);
                 return true;
@@ -104,7 +104,7 @@ namespace OpenBve.Multiplayer
                     else
                         next.Enqueue(old);
                 }
-                while (next.Count >= 2)
+                while (next.Count >= MaxReadyPerKey)
                 {
                     TrainManager.Trains.TrainBase drop = next.Dequeue();
                     if (IsTrainActive != null && IsTrainActive(drop))
@@ -120,7 +120,7 @@ namespace OpenBve.Multiplayer
             Program.FileSystem.AppendToLogFile("multiplayer: cached ready train '" + cacheKey + "'", true);
         }
 
-        internal static void TopUpPreloadPool(string cacheKeyOrFolderName, int targetReady = 2)
+        internal static void TopUpPreloadPool(string cacheKeyOrFolderName, int targetReady = MaxReadyPerKey)
         {
             string key = KeyFromRelativeName(cacheKeyOrFolderName);
             if (string.IsNullOrEmpty(key))

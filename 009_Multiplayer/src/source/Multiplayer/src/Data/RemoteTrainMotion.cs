@@ -227,7 +227,7 @@ namespace Multiplayer.Data
 			double limit = Math.Min(MaxCorrectionSpeed, Math.Sqrt(1.6 * Math.Abs(error)));
 			double target = moving + Clamp(0.75 * error, -limit, limit);
 			double wanted = Clamp(3 * (target - speed), -MaxSteeringAcceleration, MaxSteeringAcceleration);
-			double goal = Clamp(turn, -3, 3) + wanted;
+			double goal = Clamp(turn, -MaxFollowedAcceleration, MaxFollowedAcceleration) + wanted;
 			accelerationNow += (goal - accelerationNow) * (1 - Math.Exp(-interval / JerkSeconds));
 			speed += accelerationNow * interval;
 			if (direction != 0 && speed * direction < 0)
