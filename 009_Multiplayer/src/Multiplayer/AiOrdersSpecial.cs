@@ -360,7 +360,7 @@ namespace Multiplayer.Data {
                             AiCommandData horn = NewCommand(AiCommandKind.SetHornEvent);
                             horn.Position = place.From;
                             horn.HornType = row.Number == 2 ? AiHornType.Secondary : AiHornType.Primary;
-                            horn.DurationSeconds = SpecialInstructions.IsFinite(row.Value2) ? row.Value2 : 2.0;
+                            horn.DurationSeconds = SpecialInstructions.IsFinite(row.Value2) ? row.Value2 : SpecialInstructions.DefaultHornSeconds;
                             horn.HornPattern = !string.IsNullOrEmpty(place.Pattern) ? AiHornPattern.Normalize(place.Pattern) : pattern;
                             horn.HornDirection = AiHornDirection.Both;
                             work.Add(Entry(horn));
@@ -627,7 +627,7 @@ namespace Multiplayer.Data {
         }
 
         private static void Take(SpecialInstructionProgressData run, SpecialControls kind, int id, int block) {
-            if (run.Owned.Count >= 64) return;
+            if (run.Owned.Count >= SpecialInstructions.MaximumOwned) return;
             run.Owned.Add(new SpecialOwnedData { Kind = kind, Id = id, Block = block });
         }
 

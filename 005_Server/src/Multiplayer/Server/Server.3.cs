@@ -218,10 +218,9 @@ namespace Server.Multiplayer
 				return autoCancelRefusal;
 			}
 
-			const int maxNoteLength = 200;
-			if ((command.CrossoverNote ?? string.Empty).Length > maxNoteLength)
+			if ((command.CrossoverNote ?? string.Empty).Length > CrossoverOverride.MaximumNoteLength)
 			{
-				return "The dispatcher note can be at most " + maxNoteLength.ToString() + " characters.";
+				return "The dispatcher note can be at most " + CrossoverOverride.MaximumNoteLength.ToString() + " characters.";
 			}
 
 			if (!Enum.IsDefined(typeof(CrossoverOverrideAfter), command.CrossoverAfterCleared))
@@ -446,7 +445,7 @@ namespace Server.Multiplayer
 			Program.Logger.Info(string.Format("[AiOrders] Train ID={0} holds at the next signal, as its crossover hold override asked once it cleared.", reservation.TrainId));
 		}
 
-		private static int Port = 54781;
+		private static int Port = DefaultListenPort;
 
 		private static readonly long SecuringLimitMs = HeldTrainSecuringLimitMs();
 
@@ -457,7 +456,7 @@ namespace Server.Multiplayer
 		/// <summary>
 		/// The port the server listens on.
 		/// </summary>
-		public static int ListenPort { get; private set; } = 54781;
+		public static int ListenPort { get; private set; } = DefaultListenPort;
 
 		/// <summary>
 		/// Test switch for recoupling with the first requester on the AI host; off unless the

@@ -128,13 +128,13 @@ namespace OpenBve.Multiplayer {
 		                                        bool forward, bool inside) {
 			if (!orders.WorkZoneSoundHorn || driven.WorkZoneHornSounded | inside) return;
 			double lead = orders.WorkZoneHornMetres;
-			if (double.IsNaN(lead) || lead < 10d || lead > 2000d) lead = 100d;
+			if (double.IsNaN(lead) || lead < AiWorkZones.MinimumHornMetres || lead > AiWorkZones.MaximumHornMetres) lead = AiWorkZones.DefaultHornMetres;
 			double boundary = forward ? zone.FromPosition : zone.ToPosition;
 			var zoneHorn = new AiHornEventData {
-				Id = -1,
+				Id = WorkZoneHornEventId,
 				Position = forward ? boundary - lead : boundary + lead,
 				Horn = AiHornType.Passing,
-				DurationSeconds = 2d,
+				DurationSeconds = WorkZoneHornSeconds,
 				Pattern = string.Empty,
 				Direction = forward ? AiHornDirection.Forward : AiHornDirection.Reverse,
 				Enabled = true
