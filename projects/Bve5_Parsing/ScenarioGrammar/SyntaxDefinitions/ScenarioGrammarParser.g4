@@ -1,6 +1,6 @@
 /*
  * BVE Trainsim 5 scenario file: parser. ScenarioGrammarParser keeps its rule methods in
- * ../SyntaxDefinitions; this grammar is their source and gives the parser its ATN.
+ * ScenarioGrammarParser.cs beside it; this grammar is their source and gives the parser its ATN.
  */
 parser grammar ScenarioGrammarParser;
 
