@@ -29,8 +29,8 @@ namespace OpenBve.Multiplayer
 		private static readonly System.Diagnostics.Stopwatch _clock
 			= System.Diagnostics.Stopwatch.StartNew();
 
-		// Last successful send time (ms on the monotonic clock).
-		private static long _lastSendTick;
+		// Last successful send time (ms on the monotonic clock); before any send, one interval before the clock started.
+		private static long _lastSendTick = -SpamMinIntervalMs;
 
 		// Counter for the current 10s sliding window.
 		private static int _windowCount;
