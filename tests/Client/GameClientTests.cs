@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Threading;
 using Multiplayer;
 using Multiplayer.Data;
 using Newtonsoft.Json.Linq;
@@ -73,11 +72,19 @@ namespace Tests.Client
 			Run alice = Game("alice", "SampleA", "/name=alice"), bob = Game("bob", "SampleB", "/name=bob");
 			Assert.NotNull(alice.WaitFor("Joined as 'alice'"));
 			Assert.NotNull(bob.WaitFor("alice's train", "appeared"));
-			Thread.Sleep(1000); // the chat sends nothing in its first 0.75 s
 			bob.Type("to alice");
 			bob.Type("chat good morning alice");
 			Assert.NotNull(alice.WaitFor("[chat] bob: good morning alice"));
 			Assert.Contains(File.ReadAllLines(Path.Combine(folder, "server", "Logs", "chat.log")), line => line.Contains("\"bob\"") && line.EndsWith("good morning alice"));
+		}
+
+		[Fact]
+		public void FirstChatLineTypedOnJoiningIsSent()
+		{
+			Run server = Server(), alice = Game("alice", "SampleA", "/name=alice");
+			Assert.NotNull(alice.WaitFor("Joined as 'alice'"));
+			alice.Type("chat good morning");
+			Assert.NotNull(server.WaitFor("chat: good morning"));
 		}
 
 		[Fact]
